@@ -1,0 +1,381 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Platform;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using ElvaVik.Probe.Kern;
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+
+namespace ElvaVik.Probe.Avalonia {
+public sealed partial class App : global::Avalonia.Application {
+    private sealed partial class bg {
+        internal global::Avalonia.Controls.MenuFlyout aqp() {
+            global::Avalonia.Controls.MenuFlyout ergebnis;
+            Fernsitzung sitzung = this.aqh._sitzung;
+            if (sitzung == null && !App.Vorschau) {
+                ergebnis = new global::Avalonia.Controls.MenuFlyout();
+            }
+            else {
+                MenuFlyout flyout = new global::Avalonia.Controls.MenuFlyout();
+                MenuItem senden = App.Eintrag(Sprache.T("Zwischenablage zum Rechner senden"), new global::System.Action(async delegate {
+                    global::Avalonia.Input.Platform.IClipboard clip = global::Avalonia.Controls.TopLevel.GetTopLevel(this.ablage)?.Clipboard;
+                    string inhalt;
+                    inhalt = ((clip == null) ? null : await global::Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(clip));
+                    if (string.IsNullOrEmpty(inhalt)) {
+                        this.melde.Invoke(App.Desktop ? Sprache.T("Zwischenablage ist leer.") : Sprache.T("Zwischenablage am Handy ist leer"));
+                    }
+                    else {
+                        sitzung?.AblageSetzen(inhalt);
+                        this.melde.Invoke(Sprache.T("Zwischenablage gesendet ({0} Zeichen)", inhalt.Length));
+                    }
+                }), true);
+                senden.Tag = new App.Ringangabe(Sprache.T("Senden"), "M8.5,4 H15.5 V7 H8.5 Z M8.5,5.5 H5.5 V21 H18.5 V5.5 H15.5 M8.5,12 H15.5 M8.5,16 H13", null, true);
+                flyout.Items.Add(senden);
+                MenuItem holen = App.Eintrag(Sprache.T("Zwischenablage vom Rechner holen"), delegate {
+                    sitzung?.AblageHolen();
+                    this.melde.Invoke(Sprache.T("Hole Zwischenablage …"));
+                }, true);
+                holen.Tag = new App.Ringangabe(Sprache.T("Holen"), "M8.5,4 H15.5 V7 H8.5 Z M8.5,5.5 H5.5 V21 H18.5 V5.5 H15.5 M8.5,12 H15.5 M8.5,16 H13", null, true);
+                flyout.Items.Add(holen);
+                ergebnis = flyout;
+            }
+            return ergebnis;
+        }
+
+        internal global::Avalonia.Controls.MenuFlyout aqq() {
+            MenuFlyout flyout = new global::Avalonia.Controls.MenuFlyout();
+            flyout.Items.Add(App.Eintrag((App.Touchpad ? "✓ " : "") + Sprache.T("Touchpad"), aqi ?? (aqi = aqr), true));
+            flyout.Items.Add(App.Eintrag((App.Touchpad ? "" : "✓ ") + Sprache.T("Direkt tippen"), aqj ?? (aqj = aqs), true));
+            flyout.Items.Add(new global::Avalonia.Controls.Separator());
+            string[] hinweise = new string[] { Sprache.T(""), Sprache.T("Zwei Finger tippen: Rechtsklick"), Sprache.T("Halten bis der Ring kommt, loslassen: Rechtsklick"), Sprache.T("Halten bis der Ring kommt, dann ziehen: Taste gedrückt"), Sprache.T("Doppeltippen und ziehen: ebenso"), Sprache.T("Zwei Finger: zoomen und verschieben") };
+            int i = 0;
+            while (true) {
+                if (i < hinweise.Length) {
+                    string hinweis = hinweise[i];
+                    global::Avalonia.Controls.MenuItem zeile = new MenuItem {
+                        Header = hinweis,
+                        FontSize = 13.0,
+                        IsEnabled = false
+                    };
+                    flyout.Items.Add(zeile);
+                    i++;
+                    continue;
+                }
+                return flyout;
+            }
+        }
+
+        internal void aqr() {
+            App.Touchpad = true;
+            this.melde.Invoke(Sprache.T("Touchpad: Finger schiebt den Zeiger, Tippen klickt"));
+        }
+
+        internal void aqs() {
+            App.Touchpad = false;
+            this.melde.Invoke(Sprache.T("Direkt tippen: Finger ist die Maus, Ziehen zieht"));
+        }
+    }
+
+    private sealed class bh {
+        public Fernsitzung s;
+        public App.bg aqt;
+    }
+
+    private sealed class bi {
+        public string name;
+        public string text;
+        public App.bh aqu;
+
+        internal void aqv() {
+            this.aqu.s?.Aktion(this.name);
+            this.aqu.aqt.melde.Invoke(this.text + " …");
+        }
+    }
+
+    private sealed class bj {
+        public int[] tasten;
+        public string text;
+        public App.bh aqw;
+
+        internal void aqx() {
+            if (this.aqw.s != null) {
+                App.Kombination(this.aqw.s, this.tasten);
+            }
+            this.aqw.aqt.melde.Invoke(this.text.Split(" (", System.StringSplitOptions.None)[0] + Sprache.T(" gesendet"));
+        }
+    }
+
+    private sealed class bn {
+        public Fernsitzung s;
+        public global::System.Func<System.Threading.Tasks.Task<(string Name, global::System.IO.Stream Strom, long Laenge)?>> fotos;
+        public App.bg ard;
+
+        internal async void are() {
+            if (this.s != null) {
+                await this.ard.aqh.DateiSendenAsync(this.ard.dateien, this.s, this.ard.melde);
+            }
+        }
+
+        internal async void arf() {
+            if (this.s != null) {
+                await this.ard.aqh.FotoSendenAsync(this.fotos, this.s, this.ard.melde);
+            }
+        }
+
+        internal async void arg() {
+            if (this.s != null) {
+                await this.ard.aqh.DateiHolenAuswahlAsync(this.ard.dateien, this.s, this.ard.melde);
+            }
+        }
+
+        internal System.Threading.Tasks.Task<App.Ringseite?> arh() {
+            return this.ard.aqh.DateiRingAsync(this.s, this.ard.melde);
+        }
+
+        internal void ari() {
+            this.s?.OrdnerOeffnen();
+            this.ard.melde.Invoke(App.DesktopText("T.Dateien.OrdnerDrueben.Hinweis"));
+        }
+    }
+
+    private sealed class bp {
+        public App arm;
+        public global::Avalonia.Controls.Window fenster;
+
+        internal void arn() {
+            global::Avalonia.Controls.NativeMenu nativeMenu = new global::Avalonia.Controls.NativeMenu();
+            nativeMenu.Items.Add(App.tz(App.DesktopText("T.Ein.Ueber") + " elvavik Support", aro, null));
+            nativeMenu.Items.Add(App.tz(Sprache.T("Einstellungen") + "…", arp, new global::Avalonia.Input.KeyGesture(global::Avalonia.Input.Key.OemComma, global::Avalonia.Input.KeyModifiers.Meta)));
+            nativeMenu.Items.Add(new global::Avalonia.Controls.NativeMenuItemSeparator());
+            nativeMenu.Items.Add(App.tz(App.DesktopText("T.Tray.Beenden"), delegate {
+                global::System.Action desktopBeenden;
+                if ((desktopBeenden = App.DesktopBeenden) != null) {
+                    desktopBeenden();
+                }
+                else {
+                    fenster.Close();
+                }
+            }, new global::Avalonia.Input.KeyGesture(global::Avalonia.Input.Key.Q, global::Avalonia.Input.KeyModifiers.Meta)));
+            global::Avalonia.Controls.NativeMenu.SetMenu(this.arm, nativeMenu);
+        }
+
+        internal void aro() {
+            this.arm.DesktopEinstellungenOeffnen(4);
+        }
+
+        internal void arp() {
+            this.arm.DesktopEinstellungenOeffnen(-1);
+        }
+
+        internal void arr(object sender, global::System.EventArgs e) {
+            Sprache.Gewechselt -= arn;
+        }
+    }
+    private sealed class bv {
+        public Fernsitzung s;
+        public Dateiweg.Eintrag e;
+        public global::System.Threading.CancellationTokenSource lauf;
+        public global::System.IProgress<double> fortschritt;
+        public string name;
+    }
+
+    private sealed class bw {
+        public global::System.IO.FileStream strom;
+        public App.bv asb;
+
+        internal System.Threading.Tasks.Task<(global::System.Boolean pruefung, global::System.String datei)> asc() {
+            return this.asb.s.Dateien.HoleAsync(this.asb.e.Name, this.strom, this.asb.fortschritt, this.asb.lauf.Token);
+        }
+    }
+
+    private sealed class bx {
+        public global::System.Func<string, System.Threading.Tasks.Task<Empfangsablage.Dokument>> systemauswahl;
+        public global::Avalonia.Platform.Storage.IStorageProvider ablage;
+        public App.bv asd;
+
+        internal System.Threading.Tasks.Task<Empfangsablage.Dokument> ase() {
+            return this.systemauswahl(this.asd.name);
+        }
+
+        internal System.Threading.Tasks.Task<global::Avalonia.Platform.Storage.IStorageFile?> asf() {
+            return this.ablage.SaveFilePickerAsync(new global::Avalonia.Platform.Storage.FilePickerSaveOptions {
+                Title = Sprache.T("Datei speichern"),
+                SuggestedFileName = this.asd.name,
+                ShowOverwritePrompt = true
+            });
+        }
+    }
+
+    private sealed class cd {
+        public ElvaVik.DeviceDirectory.Client.DirectoryCatalog katalog;
+        public App ast;
+        public global::System.String konto;
+
+        internal global::System.Boolean asu() {
+            return this.katalog == this.ast._katalog && this.konto == this.ast._konto;
+        }
+
+        internal void asv() {
+            if (this.asu() && this.ast._reiter == 0 && this.ast._sitzung == null && !this.ast._wartenderLink.HasValue) {
+                this.ast.Zeige(0);
+            }
+        }
+    }
+
+    private sealed class cg {
+        public global::Avalonia.Controls.Platform.IInsetsManager raender;
+        public App asz;
+
+        internal void ata() {
+            global::Avalonia.Thickness safeAreaPadding;
+            safeAreaPadding = this.raender.SafeAreaPadding;
+            this.asz._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12, 16 + safeAreaPadding.Right, 12);
+            this.asz._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, 0);
+        }
+
+        internal void atb(object sender, global::Avalonia.Controls.Platform.SafeAreaChangedArgs e) {
+            this.ata();
+        }
+
+        internal void atc() {
+            global::Avalonia.Thickness safeAreaPadding;
+            safeAreaPadding = this.raender.SafeAreaPadding;
+            this.asz._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12 + safeAreaPadding.Top, 16 + safeAreaPadding.Right, 12);
+            this.asz._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, safeAreaPadding.Bottom);
+        }
+
+        internal void atd(object sender, global::Avalonia.Controls.Platform.SafeAreaChangedArgs e) {
+            this.atc();
+        }
+    }
+    private sealed class ck {
+        public global::Avalonia.Controls.TextBox feld;
+        public global::Avalonia.Controls.Shapes.Path zeichen;
+        public global::Avalonia.Threading.DispatcherTimer uhr;
+
+        internal void atk(bool offen) {
+            this.feld.RevealPassword = offen;
+            this.zeichen.Data = global::Avalonia.Media.Geometry.Parse(offen ? AugeZu : AugeOffen);
+            this.zeichen.Stroke = (global::Avalonia.Media.IBrush)(offen ? Skin.Action : Skin.Subtle);
+            this.uhr?.Stop();
+            if (offen) {
+                this.uhr = new global::Avalonia.Threading.DispatcherTimer {
+                    Interval = global::System.TimeSpan.FromSeconds(10)
+                };
+                this.uhr.Tick += (_, _) => {
+                    this.atk(false);
+                };
+                this.uhr.Start();
+            }
+        }
+
+        internal void atm(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+            this.atk(!this.feld.RevealPassword);
+            this.feld.Focus(global::Avalonia.Input.NavigationMethod.Unspecified, global::Avalonia.Input.KeyModifiers.None);
+        }
+
+        internal void atn(object sender, global::Avalonia.Controls.TextChangedEventArgs e) {
+            if (this.feld.RevealPassword) {
+                this.uhr?.Stop();
+                this.uhr?.Start();
+            }
+        }
+
+        internal void ato(object sender, global::Avalonia.VisualTreeAttachmentEventArgs e) {
+            this.atk(false);
+        }
+    }
+    private sealed class cm {
+        public global::Avalonia.Controls.Button knopf;
+        public global::Avalonia.Controls.TextBlock zustand;
+        public global::Avalonia.Controls.TextBox email;
+        public global::Avalonia.Controls.TextBox kennwort;
+        public App atq;
+        public global::Avalonia.Controls.ContentControl huelle;
+        public global::Avalonia.Controls.StackPanel anmelden;
+
+        internal async void atr(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+            this.knopf.IsEnabled = false;
+            try {
+                this.zustand.Text = Sprache.T("Melde an …");
+                ElvaVik.DeviceDirectory.Client.DirectoryCatalog katalog = new ElvaVik.DeviceDirectory.Client.DirectoryCatalog(Vermittlung, (this.email.Text ?? "").Trim(), (this.kennwort.Text ?? ""));
+                IReadOnlyList<ElvaVik.DeviceDirectory.Client.DirectoryHost> hosts = await katalog.FetchAsync();
+                this.atq._katalog?.Dispose();
+                this.atq._katalog = katalog;
+                this.atq._konto = (this.email.Text ?? "").Trim();
+                App.Anmeldeart = "kennwort";
+                this.atq._geraete = await App.GeraetelisteAsync(this.atq._katalog, hosts);
+                this.atq.GeraetebilderHolenAsync(this.atq._katalog, this.atq._geraete);
+                if (App.Ausweisablage != null) {
+                    string token = await katalog.HoleTokenAsync();
+                    if (!string.IsNullOrEmpty(token)) {
+                        App.Ausweisablage.Schreibe(this.atq._konto + "\n" + token);
+                    }
+                }
+                this.atq.Zeige(0);
+            }
+            catch (Exception ex) {
+                this.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + ex.Message;
+            }
+            this.kennwort.Text = "";
+            this.knopf.IsEnabled = true;
+        }
+
+        internal void ats() {
+            this.huelle.Content = this.anmelden;
+        }
+
+        internal void att(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+            this.huelle.Content = this.atq.KennwortVergessenMaske(ats);
+        }
+
+        internal void atu(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+            this.huelle.Content = this.atq.Registrierungsmaske(ats);
+        }
+    }
+    private sealed partial class cn {
+        public global::Avalonia.Controls.Button google;
+        public global::System.Func<global::System.Uri, string, System.Threading.Tasks.Task<global::System.Uri?>> browser;
+        public global::Avalonia.Controls.Button microsoft;
+        public App.cm atv;
+        public global::System.Action atw;
+
+        internal async System.Threading.Tasks.Task atz() {
+            int[] wartezeiten = new int[]
+            {
+                0,
+                2,
+                5
+            };
+            for (int i = 0; i < wartezeiten.Length; i = i + 1) {
+                int wait = wartezeiten[i];
+                try {
+                    if (wait > 0) {
+                        await Task.Delay(TimeSpan.FromSeconds(wait));
+                    }
+                    object clientId = await ElvaVik.Probe.Kern.MicrosoftHandy.ClientIdAsync(Vermittlung);
+                    if (clientId != null) {
+                        App._microsoftBereit = true;
+                        Dispatcher.UIThread.Post(this.atw ?? (this.atw = () => {
+                            this.microsoft.IsVisible = true;
+                        }));
+                        break;
+                    }
+                }
+                catch (Exception ex) {
+                    Action<string> protokoll;
+                    if ((protokoll = Protokoll) != null) {
+                        protokoll("Microsoft-Anmeldung nicht abfragbar: " + ex.GetType().Name);
+                    }
+                }
+            }
+        }
+    }
+}
+}
