@@ -117,7 +117,7 @@ public sealed partial class App : global::Avalonia.Application
         if (HostStarten != null) knoepfe.Add(DesktopKnopf(Sprache.T(""), "Bildschirm", () => ReiterGewaehlt(4)));
         foreach (var k in knoepfe) VerkleinereLeistenknopf(k);
         var aktionen = new DesktopAktionsleiste(knoepfe.ToArray(), DesktopKnopf(DesktopText("T.Allgemein.Weitere"), "Mehr", () => { }, true)) { Margin = new Thickness(14, 6) };
-        aktionen.Weitere.Click += (_, _) => DesktopAktionsmenue(aktionen).ShowAt(aktionen.Weitere);
+        aktionen.Mehr.Click += (_, _) => DesktopAktionsmenue(aktionen).ShowAt(aktionen.Mehr);
         _desktopAktionen.Child = aktionen;
         _desktopAktionen.Background = Skin.Panel; _desktopAktionen.BorderBrush = Skin.BorderSoft; _desktopAktionen.BorderThickness = new Thickness(0, 0, 0, 1);
         _desktopAktionen.IsEnabled = NavigationFreigegeben; _desktopAktionen.Opacity = NavigationFreigegeben ? 1 : .6;

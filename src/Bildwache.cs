@@ -33,8 +33,8 @@ sealed class Bildwachenstand
         {
             ohneAusgabeMs = Math.Max(0, jetzt - Math.Max(_seit, _ausgang)); bilder = _bilder;
             // An intervention needs at least two waiting frames and input within the last second.
-            // It also needs 2.5 s without output and 3 s since the last one. Input from t=0 gives
-            // interventions at 2500, then 5500.
+            // It also needs 2.5 s without output and 3 s since the last one. Steady input from a
+            // clock value t well above 3000 gives interventions at t+2500, then t+5500.
             if (!_wartet || _bilder < 2 || jetzt - _eingang >= 1000 || jetzt - Math.Max(_seit, _eingriff) < 2500 || jetzt - _eingriff < 3000) return false;
             _eingriff = jetzt; return true;
         }

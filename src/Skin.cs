@@ -10,7 +10,7 @@ namespace ElvaVik.Probe.Avalonia;
 public static class Skin
 {
     /// <summary>Die wählbaren Schemata; ohne eigene Werte gilt das dunkle.</summary>
-    public enum Schema { System, Hell, Dunkel, Tuerkis }
+    public enum Schema { System, Hell, Dunkel, Tuerkis, HochkontrastDunkel, HochkontrastHell }
 
     /// <summary>Ob das dunkle Schema aktiv ist.</summary>
     public static bool IstDunkel { get; private set; } = true;
@@ -46,6 +46,12 @@ public static class Skin
     /// <summary>Die Navigationsleiste.</summary>
     public static readonly SolidColorBrush Leiste       = B("#060C18");
 
+    /// <summary>Trennlinien; folgt <see cref="BorderSoft"/>.</summary>
+    public static SolidColorBrush Rule => BorderSoft;
+
+    /// <summary>Hervorgehobene Flächen; folgt <see cref="Panel"/>.</summary>
+    public static SolidColorBrush Surface => Panel;
+
     /// <summary>
     /// Each row has 15 colours in the order of the pinsel array in Setze. ControlBorder, Danger and
     /// OnDanger are not in the table. Schema.System has no row and takes the Dunkel colours.
@@ -59,6 +65,10 @@ public static class Skin
             ["#F2F5F8", "#FBFDFF", "#0B1220", "#0B1736", "#5D6880", "#5C6880", "#D5E0EB", "#E6EDF4", "#E1F1F0", "#066D68", "#FFFFFF", "#087453", "#895800", "#765700", "#FBFDFF"],
         [Schema.Tuerkis] =
             ["#EAF6F5", "#FBFEFE", "#04353A", "#06282C", "#426367", "#45656A", "#BEDFDD", "#D8EEED", "#CCEAE7", "#006560", "#FFFFFF", "#146B39", "#825500", "#745500", "#FBFEFE"],
+        [Schema.HochkontrastDunkel] =
+            ["#000000", "#000000", "#000000", "#FFFFFF", "#FFFFFF", "#E6E6E6", "#FFFFFF", "#BFBFBF", "#3A3A00", "#FFFF00", "#000000", "#3FFF3F", "#FFB000", "#FFFF00", "#000000"],
+        [Schema.HochkontrastHell] =
+            ["#FFFFFF", "#FFFFFF", "#000000", "#000000", "#000000", "#1A1A1A", "#000000", "#404040", "#CCE0FF", "#00007F", "#FFFFFF", "#005A00", "#6B3E00", "#5C4600", "#FFFFFF"],
     };
 
     /// <summary>
@@ -86,15 +96,17 @@ public static class Skin
         for (var i = 0; i < pinsel.Length; i++)
             pinsel[i].Color = Color.Parse(farben[i]);
 
-        IstDunkel = schema == Schema.Dunkel;
         // System and any value without a row are stored as Dunkel.
         Aktuell = Werte.ContainsKey(schema) ? schema : Schema.Dunkel;
+        IstDunkel = Aktuell is Schema.Dunkel or Schema.HochkontrastDunkel;
 
         // Steuerrand und Gefahrfarben hängen vom Schema ab.
         ControlBorder.Color = Color.Parse(Aktuell switch
         {
             Schema.Hell => "#748198",
             Schema.Tuerkis => "#627F83",
+            Schema.HochkontrastDunkel => "#FFFFFF",
+            Schema.HochkontrastHell => "#000000",
             _ => "#71849C",
         });
         Danger.Color = Color.Parse(IstDunkel ? "#FF7B8F" : "#B02D40");

@@ -9,10 +9,10 @@ namespace ElvaVik.Probe.Avalonia;
 public static class Wiederanlauf
 {
     /// <summary>
-    /// Verbunden ends the run with success. Beenden ends it at once without further attempts.
-    /// Netzfehler moves on to the next pause.
+    /// Bestanden ends the run with success. Beenden ends it at once without further attempts.
+    /// Wiederholen moves on to the next pause.
     /// </summary>
-    public enum Ergebnis { Verbunden, Netzfehler, Beenden }
+    public enum Ergebnis { Bestanden, Wiederholen, Beenden }
 
     /// <summary>
     /// Transient failures are timeouts, cancellations, HTTP errors without a status, 5xx, 408 and
@@ -42,7 +42,7 @@ public static class Wiederanlauf
             if (!erlaubt()) return false;
             var erg = await verbinde(ct);
             ct.ThrowIfCancellationRequested();
-            if (erg == Ergebnis.Verbunden) return true;
+            if (erg == Ergebnis.Bestanden) return true;
             if (erg == Ergebnis.Beenden) return false;
         }
         return false;
