@@ -10,7 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.Codec.OpenH264;
-using Alralix.Mobilkern;
 using ElvaVik.DeviceDirectory.Client;
 using QRCoder;
 using System.Diagnostics;

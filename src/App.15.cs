@@ -9,8 +9,6 @@ using global::Avalonia.Interactivity;
 using global::Avalonia.Layout;
 using global::Avalonia.Media;
 using global::Avalonia.Themes.Fluent;
-using MobilKern.Client;
-using MobilKern.Client.Abstractions;
 using System.Text.Json.Nodes;
 
 public sealed partial class App : Application

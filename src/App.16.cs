@@ -19,7 +19,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
-using MobilKern;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
 

@@ -13,8 +13,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Threading;
-using ElvaVik.Probe.Avalonia.Controls;
-using ElvaVik.Probe.Core;
 using ElvaVik.DeviceDirectory.Client;
 using QRCoder;
 using System.Net.WebSockets;

@@ -8,9 +8,9 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using MobilKern;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Probe.Kern;
 using ElvaVik.Probe.Kern.Fernsitzung;
 using QRCoder;
 

@@ -17,7 +17,6 @@ using Avalonia.VisualTree;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.Console.Wpf;
 using ElvaVik.DeviceDirectory.Client;
-using ElvaVik.Desktop;
 using ElvaVik.Probe.Kern;
 
 namespace ElvaVik.Probe.Avalonia;
@@ -46,7 +45,7 @@ public sealed partial class App : Application
     private string _konto = "";
     private Image _bild = new() { Stretch = Stretch.Uniform };
     private Canvas _zeigerebene = new() { IsHitTestVisible = false };
-    private Path _zeiger = new()
+    private global::Avalonia.Controls.Shapes.Path _zeiger = new()
     {
         Data = Geometry.Parse("M0,0 L0,17 L4.6,12.9 L7.6,19.6 L10.4,18.4 L7.4,11.8 L13,11.8 Z"),
         Fill = Brushes.White, Stroke = Brushes.Black, StrokeThickness = 1.2, IsVisible = false,
@@ -84,7 +83,7 @@ public sealed partial class App : Application
         new EigenesWerkzeug("Dokumente", "C:\\Users\\Public\\Documents", false, "windows"),
         new EigenesWerkzeug("Downloads", "C:\\Users\\Public\\Downloads", true, "windows")
     ];
-    private List<(App Fenster, TabItem Reiter, string Titel)> _desktopSitzungen = new();
+    private List<(App Sitzung, TabItem Reiter, string HostId)> _desktopSitzungen = new();
 
     /// <summary>Der Anker für ein Werkzeug: sichtbar der Knopf selbst, sonst der Überlauf-Knopf.</summary>
     private static Control WerkzeugAnker(Button knopf)

@@ -150,10 +150,10 @@ public sealed partial class App : global::Avalonia.Application {
 
         internal void arn() {
             global::Avalonia.Controls.NativeMenu nativeMenu = new global::Avalonia.Controls.NativeMenu();
-            nativeMenu.Items.Add(App.tz(App.DesktopText("T.Ein.Ueber") + " elvavik Support", aro, null));
-            nativeMenu.Items.Add(App.tz(Sprache.T("Einstellungen") + "…", arp, new global::Avalonia.Input.KeyGesture(global::Avalonia.Input.Key.OemComma, global::Avalonia.Input.KeyModifiers.Meta)));
+            nativeMenu.Items.Add(App.MenuePunktText(App.DesktopText("T.Ein.Ueber") + " elvavik Support", aro, null));
+            nativeMenu.Items.Add(App.MenuePunktText(Sprache.T("Einstellungen") + "…", arp, new global::Avalonia.Input.KeyGesture(global::Avalonia.Input.Key.OemComma, global::Avalonia.Input.KeyModifiers.Meta)));
             nativeMenu.Items.Add(new global::Avalonia.Controls.NativeMenuItemSeparator());
-            nativeMenu.Items.Add(App.tz(App.DesktopText("T.Tray.Beenden"), delegate {
+            nativeMenu.Items.Add(App.MenuePunktText(App.DesktopText("T.Tray.Beenden"), delegate {
                 global::System.Action desktopBeenden;
                 if ((desktopBeenden = App.DesktopBeenden) != null) {
                     desktopBeenden();

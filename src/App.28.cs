@@ -173,7 +173,7 @@ public sealed partial class App : Application
         internal async void LokalAbmelden() => await app.MeldeLokalAbAsync();
     }
 
-    private sealed class Aktualisierung
+    private sealed class Aktualisierungsinstallation
     {
         public Button knopf = null!;
         public ProgressBar balken = null!;
@@ -369,7 +369,7 @@ public sealed partial class App : Application
         internal NativeMenu Untermenue(string key)
         {
             var unter = new NativeMenu();
-            menue.Items.Add(new NativeMenuItem { Header = MenueTitel(key), Menu = unter });
+            menue.Items.Add(new NativeMenuItem { Header = MenueText(key), Menu = unter });
             return unter;
         }
 
@@ -408,7 +408,7 @@ public sealed partial class App : Application
 
         internal void Bearbeiten(string key, Key taste, Action<TextBox> aktion, Func<TextBox, bool> aktiv)
         {
-            var eintrag = MenueEintrag(key, () =>
+            var eintrag = MenuePunkt(key, () =>
             {
                 var feld = FokussiertesFeld();
                 if (feld != null && aktiv(feld))

@@ -15,7 +15,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
-using RenreLio;
 using ElvaVik.Probe.Kern;
 
 namespace ElvaVik.Probe.Avalonia;

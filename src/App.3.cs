@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using MobilKern;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls.ApplicationLifetimes;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using MobilKern;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -22,6 +21,7 @@ using Avalonia.Input;
 using Avalonia.Media.Imaging;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Probe.Kern;
 using QRCoder;
 
 namespace ElvaVik.Probe.Avalonia;

@@ -9,7 +9,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Layout;
 using Avalonia.Media;
-using MobilKern;
 using ElvaVik.DeviceDirectory.Client;
 
 namespace ElvaVik.Probe.Avalonia;

@@ -15,7 +15,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using MobilKern;
 using QRCoder;
 using System.Threading;
 using ElvaVik.Codec.OpenH264;

@@ -7,7 +7,6 @@ using Avalonia.Styling;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using MobilKern;
 using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Probe.Kern;
 using ElvaVik.Probe.Kern.Dateiweg;

@@ -11,9 +11,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using MobilKern.Desktop;
 using ElvaVik.Probe;
-using ElvaVik.Probe.Codecs;
 namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : Application

@@ -24,7 +24,6 @@ using System.Diagnostics.CodeAnalysis;
 using ElvaVik.Codec.OpenH264;
 using ElvaVik.DeviceDirectory.Client;
 using QRCoder;
-using MobilKern;
 
 namespace ElvaVik.Probe.Avalonia;
 

@@ -302,7 +302,7 @@ public sealed partial class App : global::Avalonia.Application
             if (token is null || token.Length == 0 || !Noch())
                 return;
             using var http = new System.Net.Http.HttpClient
-                { BaseAddress = new Uri("https://turn.geraetedienst.example/"), Timeout = TimeSpan.FromSeconds(15) };
+                { BaseAddress = new Uri(Vermittlung + "/"), Timeout = TimeSpan.FromSeconds(15) };
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             // Mit dem ETag im `If-None-Match` kommt bei unverändertem Bild `304` ohne Körper.
             bool geaendert = false;
@@ -359,7 +359,7 @@ public sealed partial class App : global::Avalonia.Application
             }
             // One redraw after the whole loop, posted to the UI thread at background priority.
             if (geaendert)
-                Dispatcher.UIThread.Post(ZeigeGeraete, DispatcherPriority.Background);
+                Dispatcher.UIThread.Post(new cd { katalog = katalog, ast = this, konto = konto }.asv, DispatcherPriority.Background);
         }
         catch (Exception fehler)
         {

@@ -42,7 +42,7 @@ public sealed partial class App : Application
                         (g, i) => i % 3 == 0 ? g with { Gruppe = "Familie" }
                             : i % 3 == 1 ? g with { Gruppe = "Büro" } : g)];
                     // Group names match ignoring case under the current culture.
-                    Uebersicht.Gruppensymbole = new(StringComparer.CurrentCultureIgnoreCase)
+                    Uebersicht.Gruppensymbole = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase)
                     {
                         ["Familie"] = "Sym.Haus",
                         ["Büro"] = "Sym.Aktentasche",
@@ -401,7 +401,7 @@ public sealed partial class App : Application
         {
             using var http = new HttpClient
             {
-                BaseAddress = new Uri("https://turn.misatro.example/"),
+                BaseAddress = new Uri(Vermittlung + "/"),
                 Timeout = TimeSpan.FromSeconds(10),
             };
             using var anfrage = new HttpRequestMessage(HttpMethod.Post, "api/auth/renew");

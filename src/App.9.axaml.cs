@@ -6,7 +6,6 @@ using Avalonia.Platform;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using ElvaVik.DeviceDirectory.Client;
-using ElvaVik.Probe.Avalonia.Screens;
 using QRCoder;
 using System;
 using System.IO;
@@ -35,11 +34,8 @@ using Avalonia.Media.Transformation;
 using Avalonia.VisualTree;
 using Microsoft.AspNetCore.SignalR;
 using System.Net.WebSockets;
-using ElvaVik.Client.OpenH264.Avalonia;
 using ElvaVik.Codec.OpenH264;
 using Avalonia.LogicalTree;
-using RenreLio;
-using ElvaVik.Client.SharedUI.Auftragsassistenten;
 using System.Windows.Input;
 
 namespace ElvaVik.Probe.Avalonia;
@@ -331,7 +327,7 @@ public sealed partial class App : Application
         }
     }
 
-    private sealed class Bearbeitungsfenster
+    private sealed class Bearbeitungsueberlage
     {
         public Border decke;
         public TopLevel top;

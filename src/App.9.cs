@@ -11,9 +11,7 @@ using Avalonia.Threading;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using ElvaVik.Companion;
 using ElvaVik.DeviceDirectory.Client;
-using ElvaVik.Integration;
 using AssetFile = Avalonia.Platform.AssetLoader;
 namespace ElvaVik.Probe.Avalonia;
 public sealed partial class App : Application
@@ -136,7 +134,7 @@ public sealed partial class App : Application
         {
             0 when _geraete is null => MitAktualisierung(Anmeldemaske()),
             0 => MitAktualisierung(Desktop ? DesktopUebersicht() : Uebersicht.Baue(_geraete, Verbinde)),
-            1 => Desktop ? NeueVerbindung() : Verbindenseite(),
+            1 => Verbindenseite(),
             2 => Verlaufseite(),
             6 when Desktop => DesktopProtokollseite(),
             7 => Geraeteverwaltungsseite(),

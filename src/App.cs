@@ -17,7 +17,6 @@ using System.Xml.Linq;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory;
 using ElvaVik.Console.Wpf;
-using MobilKern;
 using QRCoder;
 
 namespace ElvaVik.Probe.Avalonia;
@@ -211,15 +210,15 @@ public sealed partial class App : Application
             // The same menu is set on the application and on the window.
             NativeMenu.SetMenu(Application.Current!, menue);
             NativeMenu.SetMenu(fenster, menue);
-            NativeMenuItem programm = new(Sprache.T("DesktopProgramm"));
+            NativeMenuItem programm = new(MenueText("DesktopProgramm"));
             programm.Menu = new NativeMenu();
-            programm.Menu.Add(new NativeMenuItem(Sprache.T("DesktopBeenden")) { Command = new CommandInstance(DesktopBeenden) });
+            programm.Menu.Add(new NativeMenuItem(MenueText("DesktopBeenden")) { Command = new CommandInstance(() => DesktopBeenden?.Invoke()) });
             menue.Add(programm);
             NativeMenuItem konto = new(Sprache.T("Konto"));
             konto.Menu = new NativeMenu();
-            konto.Menu.Add(new NativeMenuItem(Sprache.T("DesktopAbmelden")) { Command = new CommandInstance(() => Schutzabschaltung.Ausloesen()) });
+            konto.Menu.Add(new NativeMenuItem(MenueText("DesktopAbmelden")) { Command = new CommandInstance(() => _ = MeldeLokalAbAsync()) });
             menue.Add(konto);
-            NativeMenuItem skinmenue = new(Sprache.T("SkinWechselnNameKurz"));
+            NativeMenuItem skinmenue = new(MenueText("SkinWechselnNameKurz"));
             skinmenue.Menu = new NativeMenu();
             foreach ((Skin.Schema schema, string namensschluessel) in new[]
             {
@@ -227,20 +226,15 @@ public sealed partial class App : Application
                 (Skin.Schema.HochkontrastHell, "DesktopSkinHochkontrastHell"),
             })
             {
-                if (Skinwechsel(schema, rueckkopplung: false) is not { } schutzhinweis)
+                skinmenue.Menu.Add(new NativeMenuItem(MenueText(namensschluessel))
                 {
-                    DesktopSchemaWaehlen(schema);
-                    schutzhinweis = SoebeGewaehlterSkinHinweis();
-                }
-                skinmenue.Menu.Add(new NativeMenuItem(Sprache.T(namensschluessel))
-                {
-                    Command = new CommandInstance(() => DesktopSkinwechselEntscheiden(schema, schutzhinweis))
+                    Command = new CommandInstance(() => DesktopSchemaWaehlen(schema))
                 });
             }
-            NativeMenuItem skinhilfe = new(Sprache.T("DesktopSkinwechselHilfe")) { Command = new CommandInstance(() => DesktopEinstellungenOeffnen(8)) };
+            NativeMenuItem skinhilfe = new(MenueText("DesktopSkinwechselHilfe")) { Command = new CommandInstance(() => DesktopEinstellungenOeffnen(8)) };
             ((NativeMenu)skinmenue.Menu).Add(skinhilfe);
             konto.Menu.Add(skinmenue);
-            konto.Menu.Add(new NativeMenuItem(Sprache.T("DesktopHilfe")) { Command = new CommandInstance(() => DesktopEinstellungenOeffnen(8)) });
+            konto.Menu.Add(new NativeMenuItem(MenueText("DesktopHilfe")) { Command = new CommandInstance(() => DesktopEinstellungenOeffnen(8)) });
         }
         // The menu is built now and rebuilt on every language change so its labels follow the
         // language.
@@ -355,23 +349,22 @@ public sealed partial class App : Application
     internal MenuFlyout DesktopKontomenue()
     {
         MenuFlyout menue = new();
+        Einstellungsmenue wahl = new() { menue = menue, app = this };
         // The disabled header shows the signed-in account, or a hint when the account string is
         // empty.
         menue.Items.Add(new MenuItem { Header = _konto.Length > 0 ? _konto : Sprache.T("nicht angemeldet"), IsEnabled = false });
         menue.Items.Add(new Separator());
         void Menuepunkt(string titel, string symbol, Action tun)
         {
-            PathIcon icon = new() { Data = global::Avalonia.Media.Geometry.Parse(Sinnbild(symbol)), Width = 18, Height = 18 };
+            PathIcon icon = new() { Data = global::Avalonia.Media.Geometry.Parse(DesktopSymbole.Pfade[symbol]), Width = 18, Height = 18 };
             // Every entry closes the connected window first and only then runs its action.
-            menue.Items.Add(new MenuItem { Header = titel, Icon = icon, Command = new CommandInstance(() => { Verbundenfenster?.Close(); tun(); }) });
+            menue.Items.Add(new MenuItem { Header = titel, Icon = icon, Command = new CommandInstance(() => { _desktopVerbindungsfenster?.Close(); tun(); }) });
         }
-        // This entry checks the navigation gate itself, because it does not go through
-        // DesktopEinstellungenOeffnen.
-        Menuepunkt(Sprache.T("Konto"), "Person", () => { if (!NavigationFreigegeben) return; _einstellungenReiter = 0; Seite(HaupLeiste()); });
-        Menuepunkt(Sprache.T("Einstellungen"), "Zahnrad", () => DesktopEinstellungenOeffnen());
-        Menuepunkt(DesktopText("T.Aktion.Hilfe"), "Hilfe", () => DesktopEinstellungenOeffnen(8));
+        Menuepunkt(Sprache.T("Konto"), "Person", wahl.ErsterAbschnitt);
+        Menuepunkt(Sprache.T("Einstellungen"), "Zahnrad", wahl.AlleEinstellungen);
+        Menuepunkt(DesktopText("T.Aktion.Hilfe"), "Hilfe", wahl.AbschnittAcht);
         menue.Items.Add(new Separator());
-        Menuepunkt(Sprache.T("Abmelden"), "Schliessen", () => Schutzabschaltung.Ausloesen());
+        Menuepunkt(Sprache.T("Abmelden"), "Schliessen", wahl.LokalAbmelden);
         return menue;
     }
 

@@ -19,6 +19,7 @@ public static class Programm
 			Environment.SpecialFolder.ApplicationData), "elvavik", "support.log");
 		// Preview runs discard log text and record no log file path.
 		var headlessvorschau = Environment.GetEnvironmentVariable("ELVAVIK_VORSCHAU") == "1";
+		App.Vorschau = headlessvorschau;
 		var protokoll = headlessvorschau ? new Action<string>(_ => { }) : DesktopStartdiagnose.Dateischreiber(protokolldatei);
 		using var diagnose = new DesktopStartdiagnose(protokoll);
 		try

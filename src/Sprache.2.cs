@@ -9,7 +9,7 @@ namespace ElvaVik.Probe.Avalonia;
 public static partial class Sprache
 {
     /// <summary>Die Sprachen, die zur Wahl stehen.</summary>
-    public static readonly string[] Unterstuetzt = [ "de", "en", "es", "fr", "it", "nl", "pl", "sv", "uk" ];
+    public static readonly string[] Unterstuetzt = [ "de", "en", "es", "fr", "it", "nl", "pl", "sv", "uk", "wien" ];
 
     /// <summary>
     /// Null means no language has been chosen yet. Kuerzel then runs Waehle once and caches the

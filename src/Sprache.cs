@@ -5,11 +5,6 @@ namespace ElvaVik.Probe.Avalonia
     public static partial class Sprache
     {
         /// <summary>
-        /// The readonly reference stays fixed, but the array's elements can still be overwritten.
-        /// </summary>
-        public static readonly string[] Unterstuetzt;
-        private static string _kuerzel;
-        /// <summary>
         /// These tables can be assigned only by a static initializer or static constructor in some
         /// part of this partial class.
         /// </summary>
