@@ -60,6 +60,7 @@ public sealed partial class App : Application
             Padding = new(14, 8), VerticalAlignment = VerticalAlignment.Center
         };
         DockPanel.SetDock(knopf, Dock.Right);
+        knopf.Click += new Aktualisierungsinstallation { knopf = knopf, balken = balken, unter = unter, neu = neu }.Installieren;
 
         var text = new StackPanel { Spacing = 3, Margin = new(0, 0, 10, 0), Children = { überschrift, unter } };
         // The button is added first and docked right, so the text takes the remaining width.

@@ -14,6 +14,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Probe.Kern;
 
 namespace ElvaVik.Probe.Avalonia;
 
@@ -235,6 +236,13 @@ public sealed partial class App : Application
                     zustand.Text = DesktopText("T.Telefonpflicht.Versand.fehlt");
                 }
             }
+            // An expired or revoked sign-in leads back to the sign-in mask.
+            catch (Exception ex) when (ex is AnmeldungAbgelaufenException or AnmeldungWiderrufenException)
+            {
+                // Only while this mask's catalog is still the current one.
+                if (katalog == _katalog) await MeldeLokalAbAsync();
+                return;
+            }
             catch (TelefonpruefungProtokollException ex)
             {
                 zustand.Text = TelefonpruefungMeldung(ex);
@@ -275,6 +283,11 @@ public sealed partial class App : Application
                 code.IsVisible = bestaetigen.IsVisible = false;
                 code.Text = "";
             }
+            catch (Exception ex) when (ex is AnmeldungAbgelaufenException or AnmeldungWiderrufenException)
+            {
+                if (katalog == _katalog) await MeldeLokalAbAsync();
+                return;
+            }
             catch (TelefonpruefungProtokollException ex) when (ex.Fehlercode is "cooldown" or "abgelaufen" or "gesperrt")
             {
                 zustand.Text = TelefonpruefungMeldung(ex);
@@ -293,7 +306,7 @@ public sealed partial class App : Application
                 senden.IsEnabled = true;
             }
             arbeitet = false;
-            bestaetigen.IsEnabled = !bestaetigen.IsVisible;
+            bestaetigen.IsEnabled = true;
         };
         // Abmelden ist in dieser Pflichtmaske der einzige Rückweg in die Anmeldung.
         abmelden.Click += (_, _) => MelderedenKatalogOeffnen();

@@ -323,21 +323,14 @@ public sealed partial class App : Application
         lage.Children.Add(decke);
         // Die offene Bildschirmtastatur schiebt das Fenster nach oben.
         var top = TopLevel.GetTopLevel(_rahmen);
-        // Lifts the overlay by the keyboard's height while the keyboard is open.
-        if (top?.InputPane is { } scheibe) scheibe.StateChanged += (_, e) =>
-            decke.Margin = new Thickness(0, 0, 0, e.NewState == InputPaneState.Open ? e.EndRect.Height : 0);
-        _bearbeitungsfensterZu = () =>
-        {
-            // Cleared first, so a second close is a no-op.
-            _bearbeitungsfensterZu = null;
-            // Removed from the grid before reattaching, again because of the single-parent rule.
-            if (hintergrund is not null) lage.Children.Remove(hintergrund);
-            _rahmen.Child = hintergrund;
-            if (hintergrund is not null) hintergrund.IsEnabled = hintergrundAktiv;
-        };
-        schliessen.Click += (_, _) => _bearbeitungsfensterZu?.Invoke();
-        // Escape closes only if no inner control already handled it.
-        decke.KeyDown += (_, e) => { if (e.Key == Key.Escape && !e.Handled) { e.Handled = true; _bearbeitungsfensterZu?.Invoke(); } };
+        // Closing unsubscribes the keyboard handler and hands the background back to the frame,
+        // or to the lock screen when the app locked meanwhile.
+        var ueberlage = new Bearbeitungsueberlage { decke = decke, top = top!, app = this, lage = lage, hintergrund = hintergrund, hintergrundAktiv = hintergrundAktiv };
+        if (top?.InputPane is { } scheibe) scheibe.StateChanged += ueberlage.EingabeflaecheGeaendert;
+        _bearbeitungsfensterZu = ueberlage.Schliessen;
+        schliessen.Click += ueberlage.SchliessenGeklickt;
+        // Escape closes only if no inner control already handled it: KeyDown skips handled keys.
+        decke.KeyDown += ueberlage.TasteGedrueckt;
         _rahmen.Child = lage;
         // Moves focus into the overlay, away from the disabled background.
         schliessen.Focus();

@@ -275,12 +275,12 @@ public sealed partial class App : Application
         var kennwort = Zweitknopf(Sprache.T("Kennwort ändern"), Skin.Ink);
         var ueberall = Zweitknopf(Sprache.T("Überall abmelden"), Skin.Ink);
         var loeschen = Zweitknopf(Sprache.T("Konto löschen"), new SolidColorBrush(Color.Parse("#EF4444")));
-        Control? kennwortTeil = null, ueberallTeil = null, loeschenTeil = null;
-        // ??= builds each sub-form once, so text typed into one survives switching to another. The
-        // Border shows one form at a time.
-        kennwort.Click += (_, _) => { offen.Child = kennwortTeil ??= Kennwortwechsel(); };
-        ueberall.Click += (_, _) => { offen.Child = ueberallTeil ??= Anmeldungenbereich(); };
-        loeschen.Click += (_, _) => { offen.Child = loeschenTeil ??= Kontoloeschenbereich(); };
+        // Kontobereich builds each sub-form once, so text typed into one survives switching to
+        // another. The Border shows one form at a time; a second click on its button closes it.
+        var bereich = new Kontobereich { app = this, offen = offen };
+        kennwort.Click += bereich.KennwortGeklickt;
+        ueberall.Click += bereich.UeberallGeklickt;
+        loeschen.Click += bereich.LoeschenGeklickt;
         inhalt.Children.Add(kennwort);
         inhalt.Children.Add(ueberall);
         inhalt.Children.Add(loeschen);

@@ -530,10 +530,6 @@ public sealed partial class App : Application
 
     private Control Mailbestaetigungsbereich(bool adresseAnzeigen = true)
     {
-        var katalog = _katalog;
-        var ende = new CancellationTokenSource();
-        var arbeitet = false;
-        var gestartet = false;
         var wurzel = new StackPanel { Spacing = 12, Name = "Mailbestaetigung" };
         TextBlock Text(string text) => new() { Text = text, Foreground = Skin.Ink, FontSize = 15, TextWrapping = TextWrapping.Wrap };
         Button Taste(string key)
@@ -548,7 +544,8 @@ public sealed partial class App : Application
         titel.FontSize = 21;
         titel.FontWeight = FontWeight.SemiBold;
         wurzel.Children.Add(titel);
-        wurzel.Children.Add(Text(DesktopText("T.Mailpflicht.Grund")));
+        var grund = Text(DesktopText("T.Mailpflicht.Grund"));
+        wurzel.Children.Add(grund);
         var adresse = Text("");
         wurzel.Children.Add(adresse);
         var zustand = Text("");
@@ -566,80 +563,19 @@ public sealed partial class App : Application
         neu.MinHeight = 52;
         neu.HorizontalAlignment = HorizontalAlignment.Left;
         wurzel.Children.Add(neu);
-        var fertig = false;
-        var bereit = false;
-        // The code field and confirm button appear only after a code was sent. The grace flag
-        // switches the send label and the state text.
-        void Stand(bool gesendet)
+        // kj keeps the state and makes the calls: it loads the mail state on the first attach,
+        // and "Aktualisieren" reloads it in place.
+        var k = new kj
         {
-            codeLabel.IsVisible = gesendet;
-            code.IsVisible = gesendet;
-            bestaetigen.IsVisible = gesendet;
-            if (!gesendet)
-            {
-                return;
-            }
-            var offen = katalog?.MailVerificationGrace ?? false;
-            senden.Content = DesktopText(offen ? "T.Mailfrist.Senden" : "T.Mailpflicht.Senden");
-            zustand.Text = DesktopText(offen ? "T.Mailfrist.Zustand" : "T.Mailpflicht.Zustand");
-            zustand.IsVisible = true;
-        }
-        senden.Click += async (_, _) =>
-        {
-            if (arbeitet || katalog is null)
-            {
-                return;
-            }
-            // arbeitet is shared with confirm, so send and confirm never overlap.
-            arbeitet = true;
-            try
-            {
-                var gesendet = await katalog.StartMailVerificationAsync();
-                Stand(gesendet);
-                // This overwrites the state text Stand just set, so the send result is what shows.
-                zustand.Text = gesendet ? DesktopText("T.Mailpflicht.Gesendet") : DesktopText("T.Mailpflicht.Fehlgeschlagen");
-                zustand.IsVisible = true;
-            }
-            catch (Exception ex)
-            {
-                zustand.Text = ex.Message;
-                zustand.IsVisible = true;
-            }
-            finally
-            {
-                arbeitet = false;
-            }
+            ende = new CancellationTokenSource(), katalog = _katalog!, bxz = this, senden = senden, codeLabel = codeLabel,
+            code = code, bestaetigen = bestaetigen, titel = titel, grund = grund, neu = neu, adresse = adresse,
+            adresseAnzeigen = adresseAnzeigen, zustand = zustand,
         };
-        bestaetigen.Click += async (_, _) =>
-        {
-            if (arbeitet || katalog is null)
-            {
-                return;
-            }
-            arbeitet = true;
-            try
-            {
-                await katalog.FinishMailVerificationAsync(code.Text ?? "");
-                // The code is cleared only on success, so a wrong code stays for correction.
-                code.Text = "";
-                zustand.Text = DesktopText("T.Mailpflicht.Bestaetigt");
-                zustand.IsVisible = true;
-            }
-            catch (Exception ex)
-            {
-                zustand.Text = ex.Message;
-                zustand.IsVisible = true;
-            }
-            finally
-            {
-                arbeitet = false;
-            }
-        };
-        neu.Click += (_, _) => _ = Dispatcher.UIThread.InvokeAsync(() => Zeige(5));
-        wurzel.AttachedToVisualTree += (_, _) => _ = AnzeigenAsync();
-        wurzel.DetachedFromVisualTree += (_, _) => ende.Cancel();
-        // The section loads at once and again on each attach to the visual tree.
-        _ = AnzeigenAsync();
+        senden.Click += k.CodeAnfordernClick;
+        bestaetigen.Click += k.CodeBestaetigenClick;
+        neu.Click += k.AktualisierenClick;
+        wurzel.AttachedToVisualTree += k.BeimAnhaengen;
+        wurzel.DetachedFromVisualTree += k.BeimAbhaengen;
         return Karte(wurzel);
     }
 

@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Probe.Kern;
 
 namespace ElvaVik.Probe.Avalonia;
 
@@ -133,10 +134,16 @@ public sealed partial class App : Application
 					if (Haken.IsChecked.GetValueOrDefault())
 						Stand.Text = "✓ " + Sprache.T("Bestätigt");
 				}
+				catch (Exception ex)
+				{
+					// A failed check (e.g. offline) unticks the box, which clears the status, and
+					// then shows why.
+					Haken.IsChecked = false;
+					Stand.Text = ex.Message;
+				}
 				finally
 				{
-					// Re-enabled in finally, so a failing check does not leave the box locked. The
-					// status then keeps the waiting text.
+					// Re-enabled in finally, so a failing check does not leave the box locked.
 					Haken.IsEnabled = true;
 				}
 			};

@@ -305,20 +305,7 @@ public sealed partial class App : global::Avalonia.Application {
             try {
                 this.zustand.Text = Sprache.T("Melde an …");
                 ElvaVik.DeviceDirectory.Client.DirectoryCatalog katalog = new ElvaVik.DeviceDirectory.Client.DirectoryCatalog(Vermittlung, (this.email.Text ?? "").Trim(), (this.kennwort.Text ?? ""));
-                IReadOnlyList<ElvaVik.DeviceDirectory.Client.DirectoryHost> hosts = await katalog.FetchAsync();
-                this.atq._katalog?.Dispose();
-                this.atq._katalog = katalog;
-                this.atq._konto = (this.email.Text ?? "").Trim();
-                App.Anmeldeart = "kennwort";
-                this.atq._geraete = await App.GeraetelisteAsync(this.atq._katalog, hosts);
-                this.atq.GeraetebilderHolenAsync(this.atq._katalog, this.atq._geraete);
-                if (App.Ausweisablage != null) {
-                    string token = await katalog.HoleTokenAsync();
-                    if (!string.IsNullOrEmpty(token)) {
-                        App.Ausweisablage.Schreibe(this.atq._konto + "\n" + token);
-                    }
-                }
-                this.atq.Zeige(0);
+                await this.atq.AnmeldungAbschliessenAsync(katalog, (this.email.Text ?? "").Trim(), "kennwort");
             }
             catch (Exception ex) {
                 this.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + ex.Message;

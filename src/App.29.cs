@@ -19,9 +19,9 @@ public sealed partial class App : global::Avalonia.Application
         internal async Task MitPruefungAsync(
             Func<Telefonpruefung?, CancellationToken, Task> aktion)
         {
-            // A second click while a check is running is dropped, and nothing runs when bct()
-            // returns false.
-            if (arbeitet || !bct()) { return; }
+            // A second click while a check is running is dropped, and nothing runs when
+            // GehoertZumKatalog() returns false.
+            if (arbeitet || !GehoertZumKatalog()) { return; }
             arbeitet = true;
             senden.IsEnabled = bestaetigen.IsEnabled = false;
             try
@@ -51,20 +51,21 @@ public sealed partial class App : global::Avalonia.Application
                 }
                 catch (OperationCanceledException)
                 {
-                    if (bct()) { zustand.Text = Sprache.T("Die Vermittlung ist nicht erreichbar."); }
+                    if (GehoertZumKatalog()) { zustand.Text = Sprache.T("Die Vermittlung ist nicht erreichbar."); }
                 }
                 catch (HttpRequestException)
                 {
-                    if (bct()) { zustand.Text = Sprache.T("Die Vermittlung ist nicht erreichbar."); }
+                    if (GehoertZumKatalog()) { zustand.Text = Sprache.T("Die Vermittlung ist nicht erreichbar."); }
                 }
                 catch (Exception ex)
                 {
-                    if (bct()) { zustand.Text = ex.Message; }
+                    if (GehoertZumKatalog()) { zustand.Text = ex.Message; }
                 }
 
-                // The logout also requires bct() to still be true, as the error messages do.
-                if (kataTok == 1 && bct())
-                    await bcs.MeldeLokalAbAsync();
+                // The logout also requires GehoertZumKatalog() to still be true, as the error
+                // messages do.
+                if (kataTok == 1 && GehoertZumKatalog())
+                    await app.MeldeLokalAbAsync();
             }
             finally
             {
@@ -85,7 +86,7 @@ public sealed partial class App : global::Avalonia.Application
             }
             await MitPruefungAsync(async (p, ct) =>
             {
-                if (p is not null) { await p.ForderCodeAnAsync(eingabe, ct); }
+                if (p is not null) { await p.HinterlegeNummerAsync(eingabe, ct); }
                 zustand.Text = DesktopText("T.Ein.Telefon.Gesendet");
                 codeHinweis.IsVisible = code.IsVisible = bestaetigen.IsVisible = true;
                 senden.Content = DesktopText("T.Telefonpflicht.Nochmal");
@@ -104,18 +105,19 @@ public sealed partial class App : global::Avalonia.Application
             }
             await MitPruefungAsync(async (p, ct) =>
             {
-                if (p is not null) { await p.PruefeAsync(ziffern, ct); }
+                // A wrong code comes back as a stand that is not checked.
+                if (p is not null && !(await p.BestaetigeAsync(ziffern, ct)).Geprueft) { zustand.Text = DesktopText("T.Ein.Telefon.Code.falsch"); return; }
                 zustand.Text = DesktopText("T.Ein.Telefon.Bestaetigt");
                 Protokoll?.Invoke("Telefonnummer bestätigt");
-                bcs._telefonFehlt = false;
-                bcs.Zeige(0);
+                app._telefonFehlt = false;
+                app.Zeige(0);
             });
         }
 
         internal async void Abmelden_Click(object? a, RoutedEventArgs b)
         {
-            bcs._telefonFehlt = false;
-            await bcs.MeldeLokalAbAsync();
+            app._telefonFehlt = false;
+            await app.MeldeLokalAbAsync();
         }
     }
 

@@ -195,7 +195,7 @@ public sealed partial class App : Application
     /// <summary>Plattformhilfe: Anmeldung über den Browser.</summary>
     public static Func<System.Uri, string, Task<System.Uri>>? Browseranmeldung { get; set; }
 
-    public static Func<string, System.Threading.CancellationToken, Task<GoogleHandy.Ergebnis>>? GoogleDesktop { get; set; }
+    public static Func<string, System.Threading.CancellationToken, Task<Kern.GoogleHandy.Ergebnis>>? GoogleDesktop { get; set; }
 
     /// <summary>Touchpad-Modus: die Fläche des Bildes wird zum Trackpad.</summary>
     private static bool Touchpad { get; set; }

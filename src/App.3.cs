@@ -74,6 +74,8 @@ public sealed partial class App : Application
     Control DesktopEinstellungsinhalt(int abschnitt)
     {
         var teile = new StackPanel { Spacing = 16 };
+        // Adds the phone settings content of tab n.
+        void Abgetrennt(int n) => FuegeEinstellungenAn(n, teile);
         switch (abschnitt)
         {
             case 0:

@@ -96,11 +96,14 @@ public sealed partial class App : Application
                 fertig = stand.Bestaetigt;
                 bereit = stand.VersandBereit;
                 adresse.Text = stand.Email;
+                // Until the grace period (Frist, UTC) ends the account keeps working unconfirmed.
+                var frist = !fertig && stand.Frist > DateTime.UtcNow;
+                senden.Content = DesktopText(frist ? "T.Mailfrist.Senden" : "T.Mailpflicht.Senden");
                 zustand.Text = fertig
                     ? DesktopText("T.Mensch.Bestaetigt") + " ✓"
                     : !bereit
                         ? F("mailfehlt")
-                        : DesktopText("T.Mailpflicht.Schritt1.Hinweis");
+                        : DesktopText(frist ? "T.Mailfrist.Zustand" : "T.Mailpflicht.Schritt1.Hinweis");
             }
         /// <summary>
         /// The delegate is created on the first click and reused by every later click.

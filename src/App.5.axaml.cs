@@ -348,6 +348,9 @@ public sealed partial class App
             ? Sprache.T("Die Starteinstellungen konnten nicht gelesen oder gespeichert werden. Bitte erneut versuchen.")
             : "";
 
+        // Each switch shows a failed save in meldung.
+        Control Startschalter(string titel, string info, Func<bool> lies, Action<bool> setze) => StarteinstellungZeile(meldung, titel, info, lies, setze);
+
         var bereich = new StackPanel { Spacing = 10 };
         bereich.Children.Add(new TextBlock
         {

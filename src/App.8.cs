@@ -16,6 +16,7 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Microsoft.Extensions.Logging.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Probe.Kern;
 using ElvaVik.Transport.WebRtc;
 using QRCoder;
 

@@ -31,6 +31,11 @@ public sealed partial class App : global::Avalonia.Application
     // same 1.4.
     private const double Tempo = 1.4;
 
+    // Row height of the start switches and connect rows, tool width on the phone bar, the lock
+    // screen's top margin before its first resize (which sets 64 or 20) and the side room of the
+    // own-tool form.
+    internal const double DesktopVerbindenRand = 64;
+
     // The tabs sit on Paper, so their ink follows the scheme. The header buttons sit on Brand,
     // which is dark in every scheme.
     private static IBrush DesktopKopfTinte => Skin.Ink;
@@ -53,6 +58,15 @@ public sealed partial class App : global::Avalonia.Application
     private bool _desktopLeisteKlein;
     private Window? _desktopEinstellungsfenster;
     private Window? _desktopVerbindungsfenster;
+    // Desktop settings sections, in the order DesktopEinstellungsinhalt numbers its cases: the
+    // settings tab each opens (Sitzung and Ablage have none on the phone, so they take 11 and 12),
+    // the name for Sprache.T, the DesktopSymbole key and the DesktopText key of the hint.
+    private static readonly int[] DesktopAbschnitte = [0, 7, 1, 2, 11, 12, 3, 4];
+    private static readonly string[] DesktopAbschnittNamen = ["Konto", "Allgemein", "Darstellung", "Sicherheit", "Sitzung", "Ablage", "Familie", "Über"];
+    private static readonly string[] DesktopAbschnittSymbole = ["Person", "Zahnrad", "Palette", "Schloss", "Bildschirm", "Ordner", "Schutzengel", "Hinweis"];
+    private static readonly string[] DesktopAbschnittHinweise = ["T.Abschnitt.Konto.Hinweis", "T.Abschnitt.Allgemein.Hinweis",
+        "T.Abschnitt.Darstellung.Hinweis", "T.Abschnitt.Sicherheit.Hinweis", "T.Abschnitt.Sitzung.Hinweis",
+        "T.Abschnitt.Ablage.Hinweis", "T.Abschnitt.Familie.Hinweis", "T.Abschnitt.Ueber.Hinweis"];
     private NativeMenu? _macSystemmenue;
 
     // A session tab is its own App: its owner, its tab number 1-8, and the one-time host it got.
@@ -72,6 +86,8 @@ public sealed partial class App : global::Avalonia.Application
     private bool _familienLinkWartet;
     private bool _desktopAlarmWartet;
     private bool _gesperrt;
+    // What the lock screen covers; the unlock and a closing edit overlay put it back.
+    private Control? _vorSperre;
     private Neufassung? _neufassung;
     private Action? _bearbeitungsfensterZu;
     private DirectoryCatalog? _bilderKatalogLauf;
@@ -82,6 +98,9 @@ public sealed partial class App : global::Avalonia.Application
     private void Verbinde(Geraetezeile g) => _ = VerbindeAsync(g);
 
     private Task TrenneAsync() => AbbrechenAsync();
+
+    // The rows of the phone settings overview open their number like the menu does.
+    private void Grundseiten(int n) => OeffneEinstellungen(n);
 
     private static Task<List<Geraetezeile>> GeraetelisteAsync(DirectoryCatalog katalog, IReadOnlyList<DirectoryHost> hosts)
         => LadeGeraeteAsync(katalog, hosts);

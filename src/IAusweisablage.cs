@@ -7,5 +7,5 @@ public interface IAusweisablage
     string? Lies();
 
     /// <summary>Ersetzt den Ausweis in der geschützten Ablage.</summary>
-    void Schreibe(string inhalt);
+    void Schreibe(string? inhalt);
 }
