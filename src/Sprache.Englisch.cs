@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Not delivered",
         ["Noch keine Messung"] = "No measurement yet",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "No sessions from this phone yet. Every connection appears here with its time and duration.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "No custom tools yet for this ",
         ["Noch keine neuere Fassung bestätigt."] = "No newer version confirmed yet.",
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Entering number …",

@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Non remis",
         ["Noch keine Messung"] = "Pas encore de mesure",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "Aucune session depuis ce téléphone pour l’instant. Chaque connexion apparaît ici avec l’heure et la durée.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "Pas encore d’outils personnalisés pour ce ",
         ["Noch keine neuere Fassung bestätigt."] = "Aucune version plus récente confirmée pour l’instant.",
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Enregistrement du numéro …",

@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Non recapitato",
         ["Noch keine Messung"] = "Nessuna misurazione",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "Ancora nessuna sessione da questo telefono. Ogni connessione compare qui con ora e durata.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "Ancora nessuno strumento personalizzato per questo ",
         ["Noch keine neuere Fassung bestätigt."] = "Nessuna versione più recente confermata.",
         ["Normal"] = "Normale",
         ["Nummer wird eingetragen …"] = "Registrazione del numero …",

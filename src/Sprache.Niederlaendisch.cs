@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Niet afgeleverd",
         ["Noch keine Messung"] = "Nog geen meting",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "Nog geen sessies vanaf deze telefoon. Elke verbinding verschijnt hier met tijd en duur.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "Nog geen eigen tools voor dit ",
         ["Noch keine neuere Fassung bestätigt."] = "Nog geen nieuwere versie bevestigd.",
         ["Normal"] = "Normaal",
         ["Nummer wird eingetragen …"] = "Nummer wordt ingevoerd …",

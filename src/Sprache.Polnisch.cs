@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Nie dostarczono",
         ["Noch keine Messung"] = "Brak pomiaru",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "Brak jeszcze sesji z tego telefonu. Każde połączenie pojawi się tutaj z godziną i czasem trwania.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "Brak jeszcze własnych narzędzi dla tego ",
         ["Noch keine neuere Fassung bestätigt."] = "Nie potwierdzono jeszcze nowszej wersji.",
         ["Normal"] = "Normalna",
         ["Nummer wird eingetragen …"] = "Wpisuję numer …",

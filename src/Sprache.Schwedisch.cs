@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Inte levererat",
         ["Noch keine Messung"] = "Ingen mätning ännu",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "Inga sessioner från den här mobilen ännu. Varje anslutning visas här med tid och längd.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "Inga egna verktyg ännu för det här ",
         ["Noch keine neuere Fassung bestätigt."] = "Ingen nyare version har bekräftats ännu.",
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Numret fylls i …",

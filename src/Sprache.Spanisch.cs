@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "No entregado",
         ["Noch keine Messung"] = "Aún sin medición",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "Todavía no hay sesiones desde este móvil. Cada conexión aparece aquí con la hora y la duración.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "Aún no hay herramientas propias para este ",
         ["Noch keine neuere Fassung bestätigt."] = "Aún no se ha confirmado ninguna versión más reciente.",
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Introduciendo el número …",

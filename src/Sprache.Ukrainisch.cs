@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Не доставлено",
         ["Noch keine Messung"] = "Ще немає вимірювань",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "З цього телефона ще не було сеансів. Кожне підключення з’явиться тут із часом і тривалістю.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "Ще немає власних інструментів для цієї ",
         ["Noch keine neuere Fassung bestätigt."] = "Новішу версію ще не підтверджено.",
         ["Normal"] = "Звичайна",
         ["Nummer wird eingetragen …"] = "Введення номера …",

@@ -317,7 +317,6 @@ public static partial class Sprache
         ["Nicht zugestellt"] = "Net zugstellt",
         ["Noch keine Messung"] = "No ka Messung",
         ["Noch keine Sitzungen von diesem Handy. Jede Verbindung erscheint hier mit Zeit und Dauer."] = "No ka Sitzungen von dem Handy. Jede Verbindung kummt do her, mit Zeit und Dauer.",
-        ["Noch keine eigenen Werkzeuge für dieses "] = "No ka eigene Werkzeug für des ",
         ["Noch keine neuere Fassung bestätigt."] = "No ka neichere Fassung bestätigt.",
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Die Nummer wird eintragn …",

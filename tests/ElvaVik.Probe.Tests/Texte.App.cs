@@ -1,6 +1,7 @@
 using ElvaVik.Console.Wpf;
 using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
+using System.Text.RegularExpressions;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
 
@@ -45,5 +46,19 @@ public sealed class TexteApp
         {
             Sprache.Setze(vorher);
         }
+    }
+
+    [Fact]
+    public void Jeder_deutsche_Text_steht_in_jeder_Tabelle()
+    {
+        var src = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(src.FullName, "src"))) src = src.Parent!;
+        var texte = Directory.GetFiles(Path.Combine(src.FullName, "src"), "*.cs")
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"Sprache\.T\(\s*""((?:[^""\\]|\\.)+)""(?!\s*\+)"))
+            .Select(m => Regex.Unescape(m.Groups[1].Value)).ToHashSet();
+        Assert.True(texte.Count > 400);
+        foreach (var tabelle in new IReadOnlyDictionary<string, string>[] { Sprache.Englisch, Sprache.Spanisch, Sprache.Franzoesisch,
+            Sprache.Italienisch, Sprache.Niederlaendisch, Sprache.Polnisch, Sprache.Schwedisch, Sprache.Ukrainisch, Sprache.Wienerisch })
+            Assert.Empty(texte.Where(t => !tabelle.ContainsKey(t)));
     }
 }
