@@ -147,7 +147,7 @@ public sealed partial class App : global::Avalonia.Application
         programm.Items.Add(MenuePunkt("andereAusblenden", () => MacProgrammAktion.Ausfuehren("hideOtherApplications:"), Key.H, KeyModifiers.Alt));
         programm.Items.Add(MenuePunkt("alleEinblenden", () => MacProgrammAktion.Ausfuehren("unhideAllApplications:")));
         programm.Items.Add(new NativeMenuItemSeparator());
-        programm.Items.Add(MenuePunkt("beenden", mac.Beenden, Key.Q));
+        programm.Items.Add(MenuePunkt("DesktopBeenden", mac.Beenden, Key.Q));
         NativeMenu.SetMenu(this, programm);
         var ablage = mac.Untermenue("menueAblage");
         ablage.Items.Add(MenuePunkt("startseite", mac.StartseiteZeigen));
@@ -164,7 +164,7 @@ public sealed partial class App : global::Avalonia.Application
         fenstermenue.Items.Add(MenuePunkt("zoomen", mac.Zoomen));
         fenstermenue.Items.Add(MenuePunkt("vollbild", mac.Vollbild, Key.F, KeyModifiers.Control));
         var hilfe = mac.Untermenue("menueHilfe");
-        hilfe.Items.Add(MenuePunkt("hilfe", mac.AbschnittAcht));
+        hilfe.Items.Add(MenuePunkt("DesktopHilfe", mac.AbschnittAcht));
         hilfe.Items.Add(MenuePunkt("datenschutz", mac.AbschnittNeun));
         hilfe.Items.Add(MenuePunkt("rueckmeldung", mac.RueckmeldungSchreiben));
         NativeMenu.SetMenu(fenster, mac.menue);
