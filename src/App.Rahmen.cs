@@ -1,3 +1,5 @@
+// The menus' command is the tray menu's.
+global using CommandInstance = ElvaVik.Probe.Avalonia.DesktopHintergrund.Menueaktion;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -172,14 +174,6 @@ public sealed partial class App : global::Avalonia.Application
 
     private void OeffneMacVerweis(string adresse)
         => _ = TopLevel.GetTopLevel(_rahmen)?.Launcher.LaunchUriAsync(new Uri(adresse));
-
-    private sealed class CommandInstance(Action aktion) : System.Windows.Input.ICommand
-    {
-        // Always executable, so the change event is never raised.
-        public event EventHandler? CanExecuteChanged { add { } remove { } }
-        public bool CanExecute(object? parameter) => true;
-        public void Execute(object? parameter) => aktion();
-    }
 
     /// <summary>
     /// Die Reiterzeile im Kopf: alle Reiter gleich breit, höchstens 220 px, zusammen nicht breiter

@@ -135,7 +135,7 @@ public sealed class DesktopHintergrund : IDisposable
         _leben.Shutdown();
     }
 
-    private sealed class Menueaktion(Action aktion) : System.Windows.Input.ICommand
+    internal sealed class Menueaktion(Action aktion) : System.Windows.Input.ICommand
     {
         /// <summary>
         /// CanExecute is always true, so no change is ever raised.
