@@ -26,8 +26,15 @@ internal static class Vermittlungsaufruf
         object? inhalt, CancellationToken ct, Func<string, string?, Exception?>? eigene = null)
     {
         using var anfrage = new HttpRequestMessage(methode, pfad);
-        if (token is not null) anfrage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         if (inhalt is not null) anfrage.Content = JsonContent.Create(inhalt, options: Json);
+        return (await SendeAsync(http, anfrage, token, ct, eigene)).Wert;
+    }
+
+    /// <summary>Sends a prepared request; the answer's headers come along (e.g. its ETag).</summary>
+    internal static async Task<(JsonElement Wert, HttpResponseHeaders Kopf)> SendeAsync(HttpClient http, HttpRequestMessage anfrage,
+        string? token, CancellationToken ct, Func<string, string?, Exception?>? eigene = null)
+    {
+        if (token is not null) anfrage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var antwort = await http.SendAsync(anfrage, ct);
         var text = await antwort.Content.ReadAsStringAsync(ct);
         JsonElement wert = default;
@@ -41,7 +48,7 @@ internal static class Vermittlungsaufruf
         }
         // An error page that is not JSON still ends in the status-code exception below.
         catch (JsonException) when (!antwort.IsSuccessStatusCode) { }
-        if (antwort.IsSuccessStatusCode) return wert;
+        if (antwort.IsSuccessStatusCode) return (wert, antwort.Headers);
         string fehler = Text(wert, "fehler") ?? "", meldung = Text(wert, "meldung") ?? "";
         if (eigene?.Invoke(fehler, meldung) is { } eigen) throw eigen;
         switch (fehler)

@@ -20,7 +20,11 @@ sealed class Konto
     public string? Telefon;
     public Code? Kennwortcode, Mailcode, Telefoncode;
     public DateTime MailVersand, TelefonVersand;
-    public readonly List<Geraet> Geraete = [];
+    /// <summary>The HostIds of the devices claimed into the account.</summary>
+    public readonly HashSet<string> Geraete = [];
+    /// <summary>The account's profile document and its version (0 while there is none).</summary>
+    public byte[]? Profil;
+    public long Profilstand;
 }
 
 /// <summary>Ein verschickter Code mit Ablauf und Fehlversuchen.</summary>
@@ -34,7 +38,7 @@ sealed class Code(TimeSpan dauer)
 enum Codepruefung { Richtig, Falsch, Abgelaufen, Gesperrt }
 
 /// <summary>Konten, Anmeldungen, Codes und Mensch-Prüfungen. Callers hold the lock on it.</summary>
-sealed class Kontenbuch(TextWriter ausgabe, TimeSpan gueltigkeit)
+sealed partial class Kontenbuch(TextWriter ausgabe, TimeSpan gueltigkeit)
 {
     /// <summary>Zero bits the human check's hash must start with.</summary>
     public const int Stellen = 12;

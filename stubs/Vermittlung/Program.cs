@@ -1,6 +1,7 @@
 // Stand-in for the broker and directory server ("Vermittlung") the program talks to: an ASP.NET
-// Core minimal API on 127.0.0.1 that keeps its accounts, tokens and codes in memory and "sends"
-// mail and phone codes by printing them. Start: Vermittlung <port> (0 picks a free port); it
+// Core minimal API on 127.0.0.1 that keeps its accounts, tokens, codes, devices and profiles in
+// memory and "sends" mail and phone codes by printing them, with the SignalR hub /hub/signaling
+// that relays between the program and the devices. Start: Vermittlung <port> (0 picks a free port); it
 // prints its address.
 using System.Net;
 
@@ -25,10 +26,12 @@ public static partial class Vermittlungsdienst
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port));
-        var app = builder.Build();
         var buch = new Kontenbuch(ausgabe, gueltigkeit ?? TimeSpan.FromDays(30));
+        builder.Services.AddSingleton(buch).AddSignalR();
+        var app = builder.Build();
         MapKonto(app, buch);
         MapGeraete(app, buch);
+        app.MapHub<Signalisierung>("/hub/signaling");
         await app.StartAsync();
         buch.Drucke("Vermittlung: " + app.Urls.First());
         return app;
