@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "App lock only works once a screen lock is set up.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Screen lock can't be checked right now. Please try again.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Installation cancelled or not allowed.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "The new version is no longer available.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Choose a known device. You add new devices with their ID and pairing code.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "The ID and pairing code are shown on the other device. Only connect with the consent of the person there.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Open the tools via the tab at the top. Disconnect ends the session at any time.",

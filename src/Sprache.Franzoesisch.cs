@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "Le verrouillage de l’app ne fonctionne qu’avec un verrouillage d’écran configuré.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Impossible de vérifier le verrouillage d’écran pour le moment. Veuillez réessayer.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Installation annulée ou non autorisée.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "La nouvelle version n’est plus disponible.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Choisissez un appareil connu. Ajoutez de nouveaux appareils avec leur identifiant et leur code d’association.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "L’identifiant et le code d’association s’affichent sur l’autre appareil. Connectez-vous uniquement avec l’accord de la personne qui s’y trouve.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Ouvrez les outils via l’onglet en haut. « Déconnecter » met fin à la session à tout moment.",

@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "Il blocco dell’app funziona solo con un blocco schermo impostato.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Al momento non è possibile verificare il blocco schermo. Riprova.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Installazione annullata o non consentita.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "La nuova versione non è più disponibile.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Scegli un dispositivo noto. I nuovi dispositivi si aggiungono con ID e codice di abbinamento.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "ID e codice di abbinamento sono indicati sull’altro dispositivo. Connettiti solo con il consenso della persona che lo usa.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Apri gli strumenti dalla linguetta in alto. Con «Disconnetti» chiudi la sessione in qualsiasi momento.",

@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "De app-vergrendeling werkt pas als er een schermvergrendeling is ingesteld.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "De schermvergrendeling kan nu niet worden gecontroleerd. Probeer het opnieuw.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Installatie geannuleerd of niet toegestaan.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "De nieuwe versie is niet meer beschikbaar.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Kies een bekend apparaat. Nieuwe apparaten voeg je toe met ID en koppelcode.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "ID en koppelcode staan op het andere apparaat. Maak alleen verbinding met toestemming van de persoon daar.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Open de tools via het tabblad bovenaan. Met ‘Verbreken’ beëindig je de sessie op elk moment.",

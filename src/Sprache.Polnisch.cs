@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "Blokada aplikacji działa dopiero po ustawieniu blokady ekranu.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Nie można teraz sprawdzić blokady ekranu. Spróbuj ponownie.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Instalacja anulowana lub niedozwolona.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "Nowa wersja nie jest już dostępna.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Wybierz znane urządzenie. Nowe urządzenia dodajesz za pomocą identyfikatora i kodu parowania.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "Identyfikator i kod parowania są wyświetlane na drugim urządzeniu. Łącz się tylko za zgodą osoby, która przy nim jest.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Otwórz narzędzia przez kartę u góry. Przyciskiem Rozłącz w każdej chwili zakończysz sesję.",

@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "Applåset fungerar först när ett skärmlås har ställts in.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Skärmlåset kan inte kontrolleras just nu. Försök igen.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Installationen avbröts eller tilläts inte.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "Den nya versionen finns inte längre.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Välj en känd enhet. Nya enheter lägger du till med ID och parkopplingskod.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "ID och parkopplingskod visas på den andra enheten. Anslut bara med samtycke från personen där.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Öppna verktygen via fliken högst upp. Med Koppla från avslutar du sessionen när som helst.",

@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "El bloqueo de la app solo funciona si hay un bloqueo de pantalla configurado.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Ahora no se puede comprobar el bloqueo de pantalla. Inténtalo de nuevo.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Instalación cancelada o no permitida.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "La nueva versión ya no está disponible.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Elige un dispositivo conocido. Los dispositivos nuevos se añaden con su ID y su código de emparejamiento.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "El ID y el código de emparejamiento aparecen en el otro dispositivo. Conéctate solo con el consentimiento de la persona que está allí.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Abre las herramientas con la pestaña de arriba. Con Desconectar terminas la sesión en cualquier momento.",

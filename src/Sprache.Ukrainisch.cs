@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "Блокування застосунку працює лише після налаштування блокування екрана.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Зараз не вдається перевірити блокування екрана. Спробуйте ще раз.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Встановлення скасовано або не дозволено.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "Нова версія більше не доступна.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Виберіть відомий пристрій. Нові пристрої додаються за ID і кодом сполучення.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "ID і код сполучення показано на іншому пристрої. Підключайтеся лише за згодою людини, яка біля нього.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Відкрийте інструменти через вкладку вгорі. Кнопкою «Від’єднати» можна будь-коли завершити сеанс.",

@@ -497,6 +497,7 @@ public static partial class Sprache
         ["App-Sperre wirkt erst mit eingerichteter Displaysperre."] = "Die App-Sperr geht erst, wennst a Displaysperr eingricht hast.",
         ["Displaysperre kann gerade nicht geprüft werden. Bitte erneut versuchen."] = "Die Displaysperr kann ma grad net prüfn. Probier’s no amal.",
         ["Installation abgebrochen oder nicht erlaubt."] = "Installation abbrochn oder net erlaubt.",
+        ["Die neue Fassung liegt nicht mehr bereit."] = "Die neiche Fassung is nimma do.",
         ["Wähle ein bekanntes Gerät. Neue Geräte fügst du mit Kennung und Kopplungscode hinzu."] = "Such da a bekannts Gerät aus. Neiche Geräte tuast mit Kennung und Kopplungscode dazua.",
         ["Kennung und Kopplungscode stehen am anderen Gerät. Verbinde dich nur mit Zustimmung der Person dort."] = "Kennung und Kopplungscode stehn am andern Gerät. Verbind di nur, wenn die Person dort einverstandn is.",
         ["Öffne die Werkzeuge über die Lasche oben. Mit Trennen beendest du die Sitzung jederzeit."] = "Mach die Werkzeug über die Lasche obn auf. Mit Trennen beendest die Sitzung, wannst willst.",

@@ -29,6 +29,7 @@ public static partial class Vermittlungsdienst
         var buch = new Kontenbuch(ausgabe, gueltigkeit ?? TimeSpan.FromDays(30));
         MapKonto(app, buch);
         MapGeraete(app, buch);
+        MapAktualisierung(app);
         await app.StartAsync();
         buch.Drucke("Vermittlung: " + app.Urls.First());
         return app;
