@@ -198,7 +198,8 @@ public sealed partial class App : Application
         desktopInhalt.Children.Add(raster);
         return Einstellungskarte(desktopInhalt);
     }
-    Control Hilfebereich() => Hilfe0812();
+    // The steps with pictures, then the help online in the chosen language.
+    Control Hilfebereich() => new StackPanel { Spacing = 16, Children = { Anleitung0812(), Verweisknopf(Sprache.T("Online ansehen"), Anleitung) } };
     Control Datenschutzbereich() => Datenschutz0812();
     void GeraetBearbeiten(Geraetezeile g, Control anker) => GeraetBearbeitungsfenster(g, anker, false);
     void GeraetBearbeitungsfenster(Geraetezeile g, Control anker, bool entfernenFragen)

@@ -244,16 +244,16 @@ public sealed partial class App : Application
         // A sleep time takes precedence over "last seen". The one-day margin filters out a
         // heartbeat still at its default minimum.
         if (g.SchlaeftSeit is { } schlaeftSeit)
-            zeilen.Add(string.Format(Sprache.T("Schläft seit {0}"), Uhrzeit(schlaeftSeit, kultur)));
+            zeilen.Add(string.Format(Sprache.T("Schläft seit {0}"), FormatDate(schlaeftSeit, kultur)));
         else if (!g.IsOnline && g.LastHeartbeat > DateTime.MinValue.AddDays(1))
-            zeilen.Add(string.Format(Sprache.T("Zuletzt gesehen {0}"), Uhrzeit(g.LastHeartbeat, kultur)));
+            zeilen.Add(string.Format(Sprache.T("Zuletzt gesehen {0}"), FormatDate(g.LastHeartbeat, kultur)));
         // Load, memory, battery and uptime are listed only while the device is online.
         if (g.IsOnline && g.Zustand is { } z)
         {
-            if (z.Cpu is { } cpu) zeilen.Add(string.Format(Sprache.T("CPU {0} %"), Zahl(cpu, 0, kultur)));
-            if (z.RamProzent is { } ram) zeilen.Add(string.Format(Sprache.T("Speicher {0} %"), Zahl(ram, 0, kultur)));
-            if (z.Akku is { } akku) zeilen.Add(string.Format(Sprache.T("Akku {0} %"), Zahl(akku, 0, kultur)) + (z.AmNetz == true ? " ⚡" : ""));
-            if (z.LaufzeitStunden is { } laufzeit) zeilen.Add(string.Format(Sprache.T("Läuft seit {0} h"), Zahl(laufzeit, 1, kultur)));
+            if (z.Cpu is { } cpu) zeilen.Add(string.Format(Sprache.T("CPU {0} %"), FormatDouble(cpu, kultur, 0)));
+            if (z.RamProzent is { } ram) zeilen.Add(string.Format(Sprache.T("Speicher {0} %"), FormatDouble(ram, kultur, 0)));
+            if (z.Akku is { } akku) zeilen.Add(string.Format(Sprache.T("Akku {0} %"), FormatDouble(akku, kultur, 0)) + (z.AmNetz == true ? " ⚡" : ""));
+            if (z.LaufzeitStunden is { } laufzeit) zeilen.Add(string.Format(Sprache.T("Läuft seit {0} h"), FormatDouble(laufzeit, kultur, 1)));
         }
         return string.Join(" · ", zeilen.Select(t =>
             // A non-breaking space keeps the unit with its number.

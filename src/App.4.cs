@@ -153,6 +153,9 @@ public sealed partial class App : Application
         gehalt.Children.Add(DesktopDialogkopf(DesktopText("T.Details.Titel"),
             () => { MeldeVollbildzustand(false); _widerruf(); }));
         var inhalt = new StackPanel { Spacing = 14, Margin = new Thickness(24, 0, 24, 24) };
+        // Each row goes into inhalt as "label · value", as the details window's rows do.
+        var zeilen = new VerbindungsdetailsFenster { inhalt = inhalt };
+        TextBlock DesktopTextzeile(string titel) => zeilen.Zeile(titel);
 
         var scroll = new global::Avalonia.Controls.ScrollViewer { Content = inhalt,
             HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };

@@ -46,7 +46,7 @@ public sealed partial class App : Application
         {
             new Einstellungspunkt(-1, Sprache.T("Abmelden"), ZeichenAbmelden, "#EF4444"),
         }];
-        var m = Uebersichtsmass.Waehle(flaeche, gruppen);
+        var m = Uebersichtsmass.Waehle(flaeche, gruppen, angemeldet);
 
         var spalte = new StackPanel { Spacing = m.Abstand };
         var version = new TextBlock
@@ -55,7 +55,7 @@ public sealed partial class App : Application
             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 2, 4),
         };
         DockPanel.SetDock(version, Dock.Right);
-        var titel = Einstellungskopf(Sprache.T("Einstellungen"), zentriert: false, schrift: m.TitelSchrift);
+        var titel = Einstellungskopf(Sprache.T("Einstellungen"), zurueck: false, schrift: m.TitelSchrift);
         var kopf = new DockPanel { Children = { version, titel } };
         var abmelden = angemeldet && m.Nebeneinander ? Abmeldeknopf() : null;
         if (abmelden is not null)
@@ -86,6 +86,12 @@ public sealed partial class App : Application
             spalte.Children.Add(kopfzeile);
         }
         else spalte.Children.Add(kopf);
+        // The account card opens tab 0 (sign-in method, e-mail confirmation), which has no row.
+        var konto = new Wischknopf { Content = Kontokarte(m.Konto, m.KontoRand, m.NameSchrift, m.ArtSchrift), Background = Brushes.Transparent,
+            Padding = new(0), BorderThickness = new(0), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        AutomationProperties.SetName(konto, Sprache.T("Konto"));
+        konto.Click += (_, _) => Grundseiten(0);
+        spalte.Children.Add(konto);
         if (!m.Nebeneinander)
             foreach (var gruppe in gruppen)
                 spalte.Children.Add(Listengruppe(gruppe, Grundseiten, null, zeilenhoehe: m.Zeile, symbol: m.Symbol, schrift: m.Schrift));

@@ -30,6 +30,8 @@ internal static class Barrierefreiheit
     public static Func<Task>? SystemAktualisieren { get; set; }
     public static event Action? TextgroesseGeaendert;
     public static double Textfaktor { get; private set; } = 1;
+    /// <summary>The name screen readers announce for the control.</summary>
+    internal static void SetzeName(Control c, string? name) => AB.SetName(c, name);
     /// <summary>
     /// Non-finite factors fall back to 1. Others are clamped to 0.8–3.5, so 5 becomes 3.5.
     /// </summary>

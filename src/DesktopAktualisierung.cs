@@ -16,27 +16,28 @@ internal static class DesktopAktualisierung
     private static readonly string Ablage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "elvavik", "aktualisierung");
     /// <summary>
     /// Arguments: $1 disk image, $2 app bundle, $3 process id. It waits at most 400 × 0.3 s = 120 s
-    /// for that process to exit. On any failure, the trap reopens the old bundle once the process
-    /// is gone. The old copy stays in the temporary folder next to the bundle.
+    /// for that process to exit. On any failure, the trap waits within the same limit for the process
+    /// to end and then reopens the old bundle. The old copy stays in the temporary folder next to
+    /// the bundle.
     /// </summary>
     internal const string MacTausch = """
 set -eu
-dmg=$1; app=$2; pid=$3
-basis=$(mktemp -d "${app}.update.XXXXXX")
-mkdir "$basis/mount"
+dmg=$1; app=$2; pid=$3; i=0; basis=
 aufraeumen() {
   status=$?
-  /usr/bin/hdiutil detach "$basis/mount" -quiet 2>/dev/null || true
+  [ -z "$basis" ] || /usr/bin/hdiutil detach "$basis/mount" -quiet 2>/dev/null || true
+  while [ "$status" -ne 0 ] && [ "$i" -le 400 ] && kill -0 "$pid" 2>/dev/null; do i=$((i+1)); sleep 0.3; done
   if [ "$status" -ne 0 ] && ! kill -0 "$pid" 2>/dev/null && [ -d "$app" ]; then
     /usr/bin/open "$app" || true
   fi
 }
 trap aufraeumen EXIT
+basis=$(mktemp -d "${app}.update.XXXXXX")
+mkdir "$basis/mount"
 /usr/bin/hdiutil attach -nobrowse -readonly -mountpoint "$basis/mount" "$dmg" -quiet
 set -- "$basis/mount/"*.app
-[ "$#" -eq 1 ] && [ -d "$1" ]
+[ "$#" -eq 1 ] && [ -d "$1" ] || exit 1
 /usr/bin/ditto "$1" "$basis/neu.app"
-i=0
 while kill -0 "$pid" 2>/dev/null; do
   i=$((i+1)); [ "$i" -le 400 ] || exit 1; sleep 0.3
 done
