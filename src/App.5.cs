@@ -46,7 +46,7 @@ public sealed partial class App : Application
         {
             new Einstellungspunkt(-1, Sprache.T("Abmelden"), ZeichenAbmelden, "#EF4444"),
         }];
-        var m = Uebersichtsmass.Waehle(flaeche, gruppen, angemeldet);
+        var m = Uebersichtsmass.Waehle(flaeche, gruppen, false);
 
         var spalte = new StackPanel { Spacing = m.Abstand };
         var version = new TextBlock
