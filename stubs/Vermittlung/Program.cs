@@ -32,6 +32,7 @@ public static partial class Vermittlungsdienst
         MapKonto(app, buch);
         MapGeraete(app, buch);
         app.MapHub<Signalisierung>("/hub/signaling");
+        MapAktualisierung(app);
         await app.StartAsync();
         buch.Drucke("Vermittlung: " + app.Urls.First());
         return app;
