@@ -3,7 +3,8 @@
 // goes offline when stopped and answers the programs' signals. It uses the client library's
 // DirectoryRegistration and DeviceIdentity, as the program does when it shares itself.
 // Start: Geraet [--vermittlung URL] [--kennung 123456789] [--code ABCD2345] [--ordner DIR] [--name NAME]
-// [--bild FILE]; the broker address comes from ELVAVIK_VERMITTLUNG when not given. ID and code, when not
+// [--bild FILE] [--pin NNNN] [--zustimmung ja|nein|frage] [--system windows|macos|linux] (session options and
+// console commands: Sitzung.cs); the broker address comes from ELVAVIK_VERMITTLUNG when not given. ID and code, when not
 // given, are made once and kept in the folder. It prints ID, code and broker address; Ctrl+C stops it.
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -40,6 +41,7 @@ public sealed partial class Geraetedienst : IAsyncDisposable
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "elvavik-geraet");
         await using var geraet = await StarteAsync(vermittlung, ordner, a.GetValueOrDefault("kennung"), a.GetValueOrDefault("code"),
             a.GetValueOrDefault("name") ?? Environment.MachineName, Console.Out);
+        geraet.SitzungEinstellen(a);
         if (a.TryGetValue("bild", out var bild)) await geraet.Hub.BildFreigebenAsync(await File.ReadAllBytesAsync(bild));
         var ende = new TaskCompletionSource();
         using var unterbrechen = PosixSignalRegistration.Create(PosixSignal.SIGINT, s => { s.Cancel = true; ende.TrySetResult(); });
