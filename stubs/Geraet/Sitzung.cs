@@ -278,7 +278,7 @@ public sealed partial class Geraetedienst
         lock (Bild) Bild.Geschuetzt = gesperrt;
         _schutz = new { grund, gesperrt, seitUtc = DateTime.UtcNow };
         Drucke($"Schutz: {grund}");
-        return MeldeAllenAsync("schutz", _schutz);
+        return Task.WhenAll(MeldeAllenAsync("schutz", _schutz), FamilieMeldeSchutzAsync(grund));
     }
 
     /// <summary>The lock notice: the device's screen is locked or unlocked.</summary>

@@ -31,6 +31,7 @@ public static partial class Vermittlungsdienst
         var app = builder.Build();
         MapKonto(app, buch);
         MapGeraete(app, buch);
+        MapFamilie(app, buch);
         app.MapHub<Signalisierung>("/hub/signaling");
         MapAktualisierung(app);
         await app.StartAsync();
