@@ -17,7 +17,7 @@ public sealed partial class App
 {
     Border SteuerhilfeOffenlegung(Action zustimmen)
     {
-        var titel = Absatz("Steuerung über die Android-Bedienungshilfe", 16.5);
+        var titel = wm("Steuerung über die Android-Bedienungshilfe", 16.5);
         titel.FontWeight = FontWeight.SemiBold;
         var zustimmenKnopf = Knopf(Sprache.T("Zustimmen und Einstellungen öffnen"));
         zustimmenKnopf.MinHeight = 52;
@@ -38,8 +38,8 @@ public sealed partial class App
             Background = Skin.Panel,
             Child = new StackPanel { Spacing = 10, Children = {
                 titel,
-                Absatz("Damit jemand dieses Gerät aus der Ferne bedienen kann, nutzt elvavik die Android-Bedienungshilfe „elvavik“. Sie führt Tippen, Wischen und Texteingaben aus, die von der verbundenen Gegenstelle kommen. Außerdem erkennt sie Kennwortfelder und Banking-Apps, damit diese Bildschirme für die Gegenstelle verdeckt werden.", 14.5),
-                Absatz("Es werden keine Eingaben aufgezeichnet und keine Feldinhalte gespeichert oder übertragen. Die Bedienungshilfe arbeitet nur, während du deinen Bildschirm freigibst, und lässt sich in den Android-Einstellungen jederzeit abschalten.", 14.5),
+                wm("Damit jemand dieses Gerät aus der Ferne bedienen kann, nutzt elvavik die Android-Bedienungshilfe „elvavik“. Sie führt Tippen, Wischen und Texteingaben aus, die von der verbundenen Gegenstelle kommen. Außerdem erkennt sie Kennwortfelder und Banking-Apps, damit diese Bildschirme für die Gegenstelle verdeckt werden.", 14.5),
+                wm("Es werden keine Eingaben aufgezeichnet und keine Feldinhalte gespeichert oder übertragen. Die Bedienungshilfe arbeitet nur, während du deinen Bildschirm freigibst, und lässt sich in den Android-Einstellungen jederzeit abschalten.", 14.5),
                 zustimmenKnopf,
                 ablehnen,
             } },
@@ -55,13 +55,14 @@ public sealed partial class App
 
     Control Hostfreigabebereich()
     {
-        var zustand = new TextBlock { Foreground = Skin.Ink, TextWrapping = TextWrapping.Wrap };
-        var starten = Knopf(Sprache.T(""));
-        var stoppen = Knopf(Sprache.T("Freigabe beenden"));
-        var bildStatus = Werkzeugtext("");
-        var steuerStatus = Werkzeugtext("");
-        var steuerung = Knopf(Sprache.T("Steuerung erlauben"));
-        var offenlegung = SteuerhilfeOffenlegung(() => SteuerhilfeOeffnen?.Invoke());
+        var a = new HostAnsicht { app = this };
+        var zustand = a.zustand = new TextBlock { Foreground = Skin.Ink, TextWrapping = TextWrapping.Wrap };
+        var starten = a.starten = Knopf(Sprache.T(""));
+        var stoppen = a.stoppen = Knopf(Sprache.T("Freigabe beenden"));
+        var bildStatus = a.bildStatus = Werkzeugtext("");
+        var steuerStatus = a.steuerStatus = Werkzeugtext("");
+        var steuerung = a.steuerung = Knopf(Sprache.T("Steuerung erlauben"));
+        var offenlegung = a.offenlegung = SteuerhilfeOffenlegung(() => SteuerhilfeOeffnen?.Invoke());
         TextBox Wert()
             => new() { IsReadOnly = true, FontSize = 20, FontWeight = FontWeight.SemiBold, MinHeight = 52,
                 Padding = new Thickness(8, 8), FontFamily = new FontFamily("Menlo, Consolas, DejaVu Sans Mono, monospace"),
@@ -73,7 +74,7 @@ public sealed partial class App
             AutomationProperties.SetName(kopieren, Sprache.T("Kopieren") + ": " + titel);
             var hinweis = new TextBlock { Text = Sprache.T("Kopiert") + " ✓", Foreground = Skin.Success, FontSize = 15, FontWeight = FontWeight.SemiBold,
                 IsVisible = false, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-            kopieren.Click += async (_, _) => await KopierenAsync(wert.Text ?? "", kopieren, hinweis);
+            kopieren.Click += async (_, _) => await wo(wert.Text ?? "", kopieren, hinweis);
             DockPanel.SetDock(kopieren, Dock.Right);
             var rechts = new StackPanel { Orientation = Orientation.Horizontal };
             rechts.Children.Add(new TextBlock { Text = titel, Foreground = Skin.Subtle, FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
@@ -96,33 +97,30 @@ public sealed partial class App
             bahn.Children.Add(text);
             return bahn;
         }
-        steuerung.Click += Steuerung;
-        string? fehler = null;
-        var startet = false;
-        var kennungFeld = Wert();
-        var codeFeld = Wert();
+        steuerung.Click += a.OffenlegungZeigen;
+        var kennungFeld = a.kennungFeld = Wert();
+        var codeFeld = a.codeFeld = Wert();
         codeFeld.Foreground = Skin.Action;
-        var beides = Knopf(Sprache.T("Kennung und Code kopieren"));
-        beides.Click += KennungUndCodeKopieren;
-        var anzeige = new StackPanel { Spacing = 12, IsVisible = false };
+        var beides = a.beides = Knopf(Sprache.T("Kennung und Code kopieren"));
+        beides.Click += a.BeidesUebernehmen;
+        var anzeige = a.anzeige = new StackPanel { Spacing = 12, IsVisible = false };
         anzeige.Children.Add(Zeile(Sprache.T("Kennung"), kennungFeld));
         anzeige.Children.Add(Zeile(Sprache.T("Code"), codeFeld));
-        var qrRahmen = new Border { Background = Brushes.White, Padding = new Thickness(12), CornerRadius = new CornerRadius(12),
+        var qrRahmen = a.qrRahmen = new Border { Background = Brushes.White, Padding = new Thickness(12), CornerRadius = new CornerRadius(12),
             HorizontalAlignment = HorizontalAlignment.Center };
-        qrLink = null;
-        var qrBlock = new StackPanel { Spacing = 6, Children = {
+        var qrBlock = a.qrBlock = new StackPanel { Spacing = 6, Children = {
             new TextBlock { Text = Sprache.T("Mit dem Handy hinzufügen"), HorizontalAlignment = HorizontalAlignment.Stretch,
                 Foreground = Skin.Ink, FontSize = 16, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center },
             qrRahmen,
         } };
-        var aufgenommen = Werkzeugtext("");
+        var aufgenommen = a.aufgenommen = Werkzeugtext("");
         aufgenommen.TextAlignment = TextAlignment.Left;
         aufgenommen.HorizontalAlignment = HorizontalAlignment.Stretch;
-        var meldebereich = new StackPanel { Spacing = 8 };
-        aufnahmebereich = new StackPanel { Spacing = 8, Children = { aufgenommen, meldebereich } };
-        qrBlock.Children.Add(aufnahmebereich);
-        meldestand = "";
+        var meldebereich = a.meldebereich = new StackPanel { Spacing = 8 };
+        a.aufnahmebereich = new StackPanel { Spacing = 8, Children = { aufgenommen, meldebereich } };
+        qrBlock.Children.Add(a.aufnahmebereich);
+        a.meldestand = "";
         qrBlock.Margin = new Thickness(0, 8, 0, 4);
         var wand = new StackPanel { Spacing = 12, Children = { anzeige, beides, qrBlock, zustand } };
         foreach (var bildzeile in new[] { bildStatus, steuerStatus })
@@ -134,29 +132,29 @@ public sealed partial class App
         stoppen.MinHeight = starten.MinHeight = steuerung.MinHeight = 52;
         wand.Children.Add(bildStatus);
         wand.Children.Add(starten);
-        var androidBild = OperatingSystem.IsAndroid() || (Vorschau
+        var androidBild = a.androidBild = OperatingSystem.IsAndroid() || (Vorschau
             && Environment.GetEnvironmentVariable("ELVAVIK_ANDROIDBILD") == "1") ? AndroidFreigabebild() : null;
         if (androidBild != null) { wand.Children.Add(androidBild); }
         wand.Children.Add(stoppen);
-        wand.Children.Add(LokalerHostschutz());
+        wand.Children.Add(Hostschutz());
         if (SteuerhilfeOeffnen != null)
         {
             wand.Children.Add(steuerStatus);
             wand.Children.Add(steuerung);
             wand.Children.Add(offenlegung);
         }
-        setzeDauer = DauerzugangSetzen;
-        if (setzeDauer != null && DauerzugangAn != null)
+        a.setzeDauer = DauerzugangSetzen;
+        if (a.setzeDauer != null && DauerzugangAn != null)
         {
-            wand.Children.Add(Schalterzeile(Sprache.T("Dauerzugang"), "", DauerzugangAn(), setzeDauer));
+            wand.Children.Add(Schalterzeile(Sprache.T("Dauerzugang"), "", DauerzugangAn(), a.FreigabeUmschalten));
         }
         if (FremdanfragenAn != null)
         {
-            setzeFremde = FremdanfragenSetzen;
-            if (setzeFremde != null)
+            a.setzeFremde = FremdanfragenSetzen;
+            if (a.setzeFremde != null)
             {
                 wand.Children.Add(Schalterzeile(Sprache.T("Anfragen von Fremden zulassen"), "",
-                    FremdanfragenAn(), setzeFremde));
+                    FremdanfragenAn(), a.FremdeSetzen));
             }
         }
         var warnung = new StackPanel { Spacing = 10, Children = {
@@ -195,19 +193,14 @@ public sealed partial class App
         }
         wand.Children.Add(new Border { Background = Skin.Selected, BorderBrush = Skin.Success, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 12), Child = warnung });
-        starten.Click += Start;
-        stoppen.Click += Stopp;
-        takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        takt.Tick += Sekundentakt;
-        var holt = false;
-        codeTakt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-        codeTakt.Tick += async (_, _) =>
-        {
-            var gesehen = Kopplung.ZurücksetzungGesehen;
-            if (gesehen != koppelnSeit) { koppelnSeit = gesehen; await UmstellenAsync(); }
-        };
-        wand.AttachedToVisualTree += async (_, _) => await ErstePruefungAsync();
-        wand.DetachedFromVisualTree += (_, _) => codeTakt!.Stop();
+        starten.Click += a.StartenKlick;
+        stoppen.Click += a.StoppenKlick;
+        a.takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        a.takt.Tick += a.TaktTick;
+        a.codeTakt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        a.codeTakt.Tick += a.CodeTaktTick;
+        wand.AttachedToVisualTree += a.Angehaengt;
+        wand.DetachedFromVisualTree += a.Abgehaengt;
         return Karte(wand);
     }
 

@@ -11,7 +11,7 @@ using Avalonia.Threading;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Probe.Kern;
-using ElvaVik.Probe.Kern.Fernsitzung;
+using static ElvaVik.Probe.Kern.Fernsitzung;
 using QRCoder;
 
 namespace ElvaVik.Probe.Avalonia;
@@ -92,7 +92,7 @@ public sealed partial class App : Application
         }
         halten.AddHandler(global::Avalonia.Input.InputElement.PointerReleasedEvent, (_, _) => Loslassen(), global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
         halten.PointerCaptureLost += (_, _) => Loslassen();
-        halten.PointerExited += (_, ereignis) => { if (ReferenceEquals(halten.InputHitTest(ereignis.GetPosition(halten)), halten)) { Loslassen(); } };
+        halten.PointerExited += (_, ereignis) => { if (ReferenceEquals(global::Avalonia.Input.InputExtensions.InputHitTest(halten, ereignis.GetPosition(halten)), halten)) { Loslassen(); } };
         halten.LostFocus += (_, _) => Loslassen();
 
         var chat = Werkzeugtext("");
@@ -254,8 +254,8 @@ public sealed partial class App : Application
                     var nachber = await KatalogVerbindung.VerbindeAsync();
                     if (nachber is not null)
                     {
-                        katalog = _katalog = DirectoryCatalog.CreateAsync(new HttpClient(),
-                            "https://hilfe.example", nachber.Zugangstoken).GetAwaiter().GetResult();
+                        katalog = _katalog = await DirectoryCatalog.CreateAsync(new HttpClient(),
+                            Vermittlung, nachber.Zugangstoken);
                         _ = Task.Run(async () =>
                         {
                             try
@@ -304,9 +304,9 @@ public sealed partial class App : Application
         {
             if (ApplicationLifetime is IControlledApplicationLifetime desktopLifetime)
             {
-                _ = new DesktopAlarmtakt(desktopLifetime, FamilienstandLadenAsync, () =>
+                _ = new DesktopAlarmtakt(desktopLifetime, FamilienstandLadenAsync, async () =>
                 {
-                    var stand = _katalog is null ? null : _katalog.FamilyStatusAsync().GetAwaiter().GetResult().Affiliation;
+                    var stand = _katalog is null ? null : (await _katalog.FamilyStatusAsync()).Affiliation;
                     if (stand is null)
                     {
                         return;

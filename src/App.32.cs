@@ -339,7 +339,7 @@ public sealed partial class App : Application
         }
     }
 
-    private sealed partial class jm
+    private sealed partial class HostAnsicht
     {
         public Border offenlegung;
         public TextBox kennungFeld;
@@ -368,7 +368,7 @@ public sealed partial class App : Application
         public bool holt;
         public DispatcherTimer takt;
         public DispatcherTimer codeTakt;
-        public jm()
+        public HostAnsicht()
         {
         }
 

@@ -206,7 +206,7 @@ public sealed partial class App : Application
             // 294, a width of 250 gives 200, and a width of 700 gives 520.
             var groesse = Math.Min(520d, Math.Max(200d, breite - 96d));
             Vibrieren?.Invoke(5);
-            bto.Bearbeitungsfenster(new Border
+            app.Bearbeitungsfenster(new Border
             {
                 Background = Brushes.White,
                 Padding = new Thickness(14),
@@ -544,7 +544,7 @@ public sealed partial class App : Application
         public bool arbeitet;
         public CancellationTokenSource ende;
         public DirectoryCatalog katalog;
-        public List<(string, string)> geraete;
+        public List<(string Id, string Name)> geraete;
         public Familienstand stand;
         public App app;
         public int standNr;

@@ -15,7 +15,7 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App
 {
-    private sealed partial class jv
+    private sealed partial class Familienassistent
     {
         /// <summary>Eine Schutzengelaktion: einzeln im Hintergrund, 15 s Frist, Fehler zeigt die Oberfläche an.
         /// Danach wird der Stand neu geladen; mit Nachweis werden abgelehnte oder fehlende Einladungen gemeldet.</summary>
@@ -30,7 +30,7 @@ public sealed partial class App
             // Only one action runs at a time. An action is dropped in preview, after shutdown has
             // begun, or when the catalog it was opened for is no longer the current one.
             if (arbeitet || Vorschau || ende.IsCancellationRequested ||
-                katalog is null || katalog != bvd._katalog) return;
+                katalog is null || katalog != app._katalog) return;
             arbeitet = true;
             seite.IsEnabled = false;
             try
@@ -43,9 +43,9 @@ public sealed partial class App
                 if (ende.IsCancellationRequested) return;
                 // If the catalog changed during the await, there is no message, no reset and no
                 // reload. The finally block still unlocks the page.
-                if (katalog != bvd._katalog) return;
+                if (katalog != app._katalog) return;
                 // Invitations always report "versandAuftrag", even if erfolg is given.
-                Melden(einladung ? F("versandAuftrag") : erfolg is null ? "" : F(erfolg));
+                ZeigeMeldung(einladung ? F("versandAuftrag") : erfolg is null ? "" : F(erfolg));
                 schritt = 0;
                 if (einladung)
                 {
@@ -57,7 +57,7 @@ public sealed partial class App
             {
                 if (!ende.IsCancellationRequested)
                 {
-                    FehlerZeigen(e);
+                    ZeigeFehler(e);
                     // Only the overview is redrawn after an error. A form in another step stays
                     // open with its entries.
                     if (schritt == 0) Uebersicht();
@@ -88,7 +88,7 @@ public sealed partial class App
                     string name(string host) => geraete.FirstOrDefault(g => g.Item1 == host).Item2 ?? host;
                     string grund(string zeichen) => F(zeichen);
                     string liste = string.Join("\n", verweigert.Select(e => name(e.Key) + ": " + grund(e.Value)));
-                    Melden(F("einladungTeilweise", liste));
+                    ZeigeMeldung(F("einladungTeilweise", liste));
                 }
             }
         }
@@ -99,11 +99,11 @@ public sealed partial class App
             schritt = 4;
             ContentControl aktuell = seite;
             StackPanel k = new() { Spacing = 16 };
-            k.Children.Add(Text(text, true));
-            k.Children.Add(Knopf(F("weiter"), ja, true));
-            k.Children.Add(Knopf(F("abbrechen"), () => { schritt = 0; Uebersicht(); }, false));
+            k.Children.Add(ws(text, true));
+            k.Children.Add(Schaltflaeche(F("weiter"), ja, true));
+            k.Children.Add(Schaltflaeche(F("abbrechen"), () => { schritt = 0; Uebersicht(); }, false));
             aktuell.Content = k;
-            SeiteZeigen();
+            NachObenScrollen();
         }
 
         /// <summary>Karte eines anderen Schutzengels. Vom Gegenüber beendet: nur der Hinweis, keine Knöpfe.
@@ -129,37 +129,37 @@ public sealed partial class App
             };
             Grid kopf = new() { ColumnDefinitions = new ColumnDefinitions("64,*"), MinHeight = 52 };
             kopf.Children.Add(kreis);
-            TextBlock beschriftung = Text(name, false);
+            TextBlock beschriftung = ws(name, false);
             Grid.SetColumn(beschriftung, 1);
             kopf.Children.Add(beschriftung);
             s.Children.Add(kopf);
-            if (k.VomGegenueberBeendet) s.Children.Add(Hinweis(F("beendetAndere"), Skin.Subtle));
+            if (k.VomGegenueberBeendet) s.Children.Add(wt(F("beendetAndere"), Skin.Subtle));
             else
             {
-                s.Children.Add(Hinweis(F(k.Bestaetigt ? "aktiv" : "wartet"), k.Bestaetigt ? Skin.Success : Skin.Subtle));
-                if (k.Bestaetigt && k.SeitUtc is { } seit) s.Children.Add(Text(F("seit", seit.ToLocalTime().ToString("d", Sprache.Kultur)), false));
-                if (k.Bestaetigt && k.SeitUtc is null) s.Children.Add(Text(F("seitUnbekannt"), false));
+                s.Children.Add(wt(F(k.Bestaetigt ? "aktiv" : "wartet"), k.Bestaetigt ? Skin.Success : Skin.Subtle));
+                if (k.Bestaetigt && k.SeitUtc is { } seit) s.Children.Add(ws(F("seit", seit.ToLocalTime().ToString("d", Sprache.Kultur)), false));
+                if (k.Bestaetigt && k.SeitUtc is null) s.Children.Add(ws(F("seitUnbekannt"), false));
                 if (!k.Bestaetigt)
                 {
                     // Only "gesendet" and "fehler" produce a mail notice. Any other status shows
                     // none.
                     if (k.Einladungsmail is "gesendet" or "fehler")
-                        s.Children.Add(Hinweis(F(k.Einladungsmail is "gesendet" ? "mailOk" : "mailFehler"), k.Einladungsmail is "fehler" ? gefahr : Skin.Subtle));
-                    if (k.Einladungsmail is "fehler") s.Children.Add(Text(F("versandGrund"), false));
-                    s.Children.Add(Text(F("keinAlarm"), false));
+                        s.Children.Add(wt(F(k.Einladungsmail is "gesendet" ? "mailOk" : "mailFehler"), k.Einladungsmail is "fehler" ? gefahr : Skin.Subtle));
+                    if (k.Einladungsmail is "fehler") s.Children.Add(ws(F("versandGrund"), false));
+                    s.Children.Add(ws(F("keinAlarm"), false));
                     if (k.Eingehend)
                     {
-                        Button annehmen = Knopf(F("annehmen"), () => Annehmen(k), true);
+                        Button annehmen = Schaltflaeche(F("annehmen"), () => Annehmen(k), true);
                         annehmen.Background = Skin.Success;
                         ((TextBlock)annehmen.Content!).Foreground = Skin.IstDunkel ? Skin.Brand : new SolidColorBrush(Color.Parse("#FBFDFF"));
                         s.Children.Add(annehmen);
                     }
-                    else s.Children.Add(Knopf(F("erneut"), () => ErneutEinladen(k), false));
+                    else s.Children.Add(Schaltflaeche(F("erneut"), () => ErneutEinladen(k), false));
                 }
                 // All three labels call Entfernen. An unconfirmed incoming contact reads
                 // "ablehnen", an unconfirmed outgoing one "zurueckziehen", and a confirmed one
                 // "entfernen".
-                s.Children.Add(Knopf(F(!k.Bestaetigt ? k.Eingehend ? "ablehnen" : "zurueckziehen" : "entfernen"), () => Entfernen(k), false));
+                s.Children.Add(Schaltflaeche(F(!k.Bestaetigt ? k.Eingehend ? "ablehnen" : "zurueckziehen" : "entfernen"), () => Entfernen(k), false));
             }
             return s;
         }
@@ -178,7 +178,7 @@ public sealed partial class App
                                  Sprache.T("Betrugsverdacht? Trennen und die **Polizei** selbst kontaktieren.")];
             foreach (string hinweis in hinweise)
             {
-                TextBlock t = Text("", false);
+                TextBlock t = ws("", false);
                 // Text between "**" pairs is bold. Odd segment indexes lie inside a pair. For "die
                 // **Polizei** selbst", segment 1, "Polizei", is bold. A leading "**" yields an
                 // empty segment 0, which keeps the count right. Translations must keep the markers
@@ -199,32 +199,32 @@ public sealed partial class App
                 if (MeldungenFreigeben is { } freigeben)
                 {
                     StackPanel erlauben = new() { Spacing = 12 };
-                    erlauben.Children.Add(Hinweis(F("meldungenErlauben"), Skin.Warning));
-                    erlauben.Children.Add(Text(F("meldungenAus"), false));
-                    erlauben.Children.Add(Knopf(F("meldungenErlauben"), () => freigeben(), true));
+                    erlauben.Children.Add(wt(F("meldungenErlauben"), Skin.Warning));
+                    erlauben.Children.Add(ws(F("meldungenAus"), false));
+                    erlauben.Children.Add(Schaltflaeche(F("meldungenErlauben"), new kd { freigeben = freigeben, bxj = this }.bxk, true));
                     k.Children.Add(Einstellungskarte(erlauben));
                 }
             }
             if (!stand.MailBereit)
-                k.Children.Add(Knopf(DesktopText("T.Mailpflicht.Titel"), MailbestaetigungZeigen, false));
-            StackPanel alarme = Abschnitt(F("alarme7"));
+                k.Children.Add(Schaltflaeche(DesktopText("T.Mailpflicht.Titel"), MailbestaetigungZeigen, false));
+            StackPanel alarme = wu(F("alarme7"));
             // Alarms older than seven days are hidden. Both sides of the comparison are in UTC.
             DateTime grenze = DateTime.UtcNow.AddDays(-7);
-            Familienmeldung[] gezeigt = [.. stand.Alarme.Where(a => a.ZeitpunktUtc >= grenze)];
+            Familienmeldung[] gezeigt = [.. stand.Alarme.Where(new kd { grenze = grenze }.bxl)];
             foreach (Familienmeldung meldung in gezeigt)
             {
-                StackPanel z = Abschnitt(meldung.Geraet);
-                z.Children.Add(Text(meldung.ZeitpunktUtc.ToLocalTime().ToString("g", Sprache.Kultur), false));
-                z.Children.Add(Hinweis(F(meldung.Beendet ? "beendet" : meldung.TrennenAngefordert ? "angefordert" : "alarm"), meldung.Beendet ? Skin.Subtle : Skin.Warning));
-                Button trennen = Knopf(F("trennen"), () => Trennen(meldung), false);
+                StackPanel z = wu(meldung.Geraet);
+                z.Children.Add(ws(meldung.ZeitpunktUtc.ToLocalTime().ToString("g", Sprache.Kultur), false));
+                z.Children.Add(wt(F(meldung.Beendet ? "beendet" : meldung.TrennenAngefordert ? "angefordert" : "alarm"), meldung.Beendet ? Skin.Subtle : Skin.Warning));
+                Button trennen = Schaltflaeche(F("trennen"), () => Trennen(meldung), false);
                 // DarfTrennen is checked once, when the page is drawn. The button keeps that state
                 // until the next redraw.
                 trennen.IsEnabled = Familienaktionen.DarfTrennen(meldung, DateTime.UtcNow);
                 z.Children.Add(trennen);
                 alarme.Children.Add(Einstellungskarte(z));
             }
-            if (gezeigt.Length == 0) alarme.Children.Add(Text(F("leerAlarme"), false));
-            Button aktualisieren = Knopf(F("aktualisieren"), () => _ = Neuladen(), false);
+            if (gezeigt.Length == 0) alarme.Children.Add(ws(F("leerAlarme"), false));
+            Button aktualisieren = Schaltflaeche(F("aktualisieren"), () => _ = Neuladen(), false);
             aktualisieren.HorizontalAlignment = HorizontalAlignment.Center;
             aktualisieren.MinWidth = 180;
             alarme.Children.Add(aktualisieren);
@@ -232,57 +232,58 @@ public sealed partial class App
             Vertrauenskontakt[] offen = Schutzengelliste.OffeneEinladungen(stand);
             if (offen.Length != 0)
             {
-                StackPanel offeneKarte = Abschnitt(F("offeneEinladungen"));
+                StackPanel offeneKarte = wu(F("offeneEinladungen"));
                 foreach (Vertrauenskontakt kontakt in offen)
                 {
-                    StackPanel t = Abschnitt(kontakt.Geraet);
+                    StackPanel t = wu(kontakt.Geraet);
                     t.Children.Add(Kontaktkarte(kontakt));
                     offeneKarte.Children.Add(Einstellungskarte(t));
                 }
                 k.Children.Add(offeneKarte);
             }
-            StackPanel betreuung = Abschnitt(F("betreue"));
+            StackPanel betreuung = wu(F("betreue"));
             Vertrauenskontakt[] betreut = Schutzengelliste.Betreut(stand);
             // The delivery choice appears only when at least one cared-for contact allows
             // delivery.
             if (betreut.Any(ZustellungMoeglich))
             {
-                betreuung.Children.Add(Text(F("zustellung"), false));
+                betreuung.Children.Add(ws(F("zustellung"), false));
                 ComboBox zustellung = new()
                 {
                     Name = "FamilienZustellung",
                     MinHeight = 52,
                     HorizontalAlignment = HorizontalAlignment.Left,
-                    ItemsSource = Schutzengelliste.Zustellungen.Select(z => Text(z.Name, false)).ToArray(),
+                    ItemsSource = Schutzengelliste.Zustellungen.Select(z => ws(z.Name, false)).ToArray(),
                     SelectedIndex = Schutzengelliste.ZustellungsIndex(Schutzengelliste.AktuelleZustellung(stand)),
                 };
                 AutomationProperties.SetName(zustellung, F("zustellung"));
                 AutomationProperties.SetHelpText(zustellung, F("zustellung"));
                 // The handler is attached only after the initializer has set SelectedIndex, so
                 // showing the current delivery mode does not call ZustellungGewaehlt.
-                zustellung.SelectionChanged += (_, _) => ZustellungGewaehlt(zustellung);
+                zustellung.SelectionChanged += new kf { wahl = zustellung, bxs = new kd { bxj = this } }.bxt;
                 betreuung.Children.Add(zustellung);
-                if (!Desktop) betreuung.Children.Add(Text(F("mitteilungenLaufend"), false));
+                if (!Desktop) betreuung.Children.Add(ws(F("mitteilungenLaufend"), false));
             }
             foreach (Vertrauenskontakt kontakt in betreut)
             {
-                StackPanel karte = Abschnitt(kontakt.Geraet);
+                StackPanel karte = wu(kontakt.Geraet);
                 karte.Children.Add(Kontaktkarte(kontakt));
                 betreuung.Children.Add(Einstellungskarte(karte));
             }
-            if (betreut.Length == 0) betreuung.Children.Add(Text(F("leerAufpassen"), false));
+            if (betreut.Length == 0) betreuung.Children.Add(ws(F("leerAufpassen"), false));
             k.Children.Add(betreuung);
             // Nur Geräte, zu denen ein eigener ausgehender Kontakt besteht.
-            (string, string)[] ziele = [.. geraete.Where(g => stand.Kontakte.Any(kontakt => !kontakt.Eingehend && kontakt.HostId == g.Item1))];
-            StackPanel vertraeger = Abschnitt(F("meine"));
+            (string, string)[] ziele = [.. geraete.Where(g => stand.Kontakte.Any(new ki { g = g }.bxy))];
+            StackPanel vertraeger = wu(F("meine"));
             foreach ((string, string) g in ziele)
             {
-                StackPanel gast = Abschnitt(g.Item2);
-                foreach (Vertrauenskontakt kontakt in stand.Kontakte.Where(kontakt => !kontakt.Eingehend && kontakt.HostId == g.Item1))
+                StackPanel gast = wu(g.Item2);
+                foreach (Vertrauenskontakt kontakt in stand.Kontakte.Where(new ki { g = g }.bxy))
                     gast.Children.Add(Kontaktkarte(kontakt));
                 vertraeger.Children.Add(Einstellungskarte(gast));
             }
-            vertraeger.Children.Add(Text(F("nurAmGeraet"), false));
+            vertraeger.Children.Add(Schaltflaeche(F("hinzufuegen"), () => { schritt = 1; bvz(); }, true));
+            vertraeger.Children.Add(ws(F("nurAmGeraet"), false));
             k.Children.Add(vertraeger);
             seite.Content = k;
         }
@@ -299,10 +300,10 @@ public sealed partial class App
             schritt = 5;
             ContentControl aktuell = seite;
             StackPanel k = new() { Spacing = 16 };
-            k.Children.Add(bvd.Mailbestaetigungsbereich(true));
-            k.Children.Add(Knopf(F("zurueck"), () => { schritt = 0; Uebersicht(); }, false));
+            k.Children.Add(app.Mailbestaetigungsbereich(true));
+            k.Children.Add(Schaltflaeche(F("zurueck"), () => { schritt = 0; Uebersicht(); }, false));
             aktuell.Content = k;
-            SeiteZeigen();
+            NachObenScrollen();
         }
     }
 }

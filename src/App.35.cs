@@ -29,7 +29,7 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : global::Avalonia.Application
 {
-    private sealed partial class jv
+    private sealed partial class Familienassistent
 	{
 		public void bvz()
 		{
@@ -37,7 +37,7 @@ public sealed partial class App : global::Avalonia.Application
 			{
 				besitzer = this
 			};
-			bvk("");
+			ZeigeMeldung("");
 			// The page shares the same set as `gewaehlt`, so ticks survive rebuilding the page; on
 			// first open every device is selected.
 			page.auswahl = this.gewaehlt ??= new HashSet<string>(this.geraete.Select(g => g.Id), StringComparer.Ordinal);
@@ -47,7 +47,7 @@ public sealed partial class App : global::Avalonia.Application
 			page.name.PropertyChanged += page.NameGeaendert;
 				page.adresse = page.Feld("email", this.email, 254);
 				page.adresse.PropertyChanged += page.AdresseGeaendert;
-				page.p.Children.Add(App.ws(F("geraeteWahl"), muted: true));
+				page.p.Children.Add(App.ws(F("geraeteWahl")));
 				// Created before the checkboxes, whose handlers refresh the preview.
 				page.vorschau = new();
 				foreach (var (id, name) in this.geraete)
@@ -59,7 +59,7 @@ public sealed partial class App : global::Avalonia.Application
 						IsChecked = selected,
 						MinHeight = 52,
 						HorizontalAlignment = HorizontalAlignment.Stretch,
-						Content = App.ws(name, muted: false)
+						Content = App.ws(name)
 					};
 					AutomationProperties.SetName(item, name);
 					item.IsCheckedChanged +=  (avaloniaObject, _) =>
@@ -68,19 +68,19 @@ public sealed partial class App : global::Avalonia.Application
 		                    page.auswahl.Add(id);
 		                else
 		                    page.auswahl.Remove(id);
-		                this.bvk("");
+		                this.ZeigeMeldung("");
 		                page.VorschauAktualisieren();
 		            };
 					page.p.Children.Add(item);
 				}
 				if (this.geraete.Count == 0) page.p.Children.Add(App.ws(F("keingeraet")));
-            page.p.Children.Add(bvl(F("sendenEinladung"), page.Senden));
-            page.p.Children.Add(bvl(F("vorschauMail"), page.VorschauUmschalten, false));
+            page.p.Children.Add(Schaltflaeche(F("sendenEinladung"), page.Senden));
+            page.p.Children.Add(Schaltflaeche(F("vorschauMail"), page.VorschauUmschalten, false));
             page.p.Children.Add(page.vorschau);
             page.VorschauAktualisieren();
-            page.p.Children.Add(bvl(F("abbrechen"),  () => { this.schritt = 0; this.bvt(); }, false));
+            page.p.Children.Add(Schaltflaeche(F("abbrechen"),  () => { this.schritt = 0; this.Uebersicht(); }, false));
 			this.seite.Content = page.p;
-            this.bvi();
+            this.NachObenScrollen();
         }
 
 		public async void bwc(object avaloniaObject, EventArgs args)
@@ -88,7 +88,7 @@ public sealed partial class App : global::Avalonia.Application
 			// Timer refreshes only on the overview step, so an open invitation form is not
 			// replaced.
 			if (this.schritt == 0)
-				await this.bvn();
+				await this.Neuladen();
 		}
 
 		public async void bwd(object avaloniaObject, VisualTreeAttachmentEventArgs args)
@@ -97,7 +97,7 @@ public sealed partial class App : global::Avalonia.Application
 				return;
 			if (!Vorschau)
 				this.takt.Start();
-			await this.bvn();
+			await this.Neuladen();
 			// Preview only: a step value of 1 to 3 opens the invitation form with sample input.
 			if (Vorschau
 				&& int.TryParse(Environment.GetEnvironmentVariable("ELVAVIK_FAMILIENSCHRITT"), out var schritt)
@@ -110,7 +110,7 @@ public sealed partial class App : global::Avalonia.Application
 			}
 			// Posted at ContextIdle so scrolling happens after layout has sized the content.
 			if (Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_FAMILIENUNTEN") == "1")
-				Dispatcher.UIThread.Post( this.bvh ??= () => this.wurzel.GetVisualAncestors().OfType<ScrollViewer>().FirstOrDefault()?.ScrollToEnd(), DispatcherPriority.ContextIdle);
+				Dispatcher.UIThread.Post(() => this.wurzel.GetVisualAncestors().OfType<ScrollViewer>().FirstOrDefault()?.ScrollToEnd(), DispatcherPriority.ContextIdle);
 		}
 
 		public void bwf(object avaloniaObject, VisualTreeAttachmentEventArgs args)
@@ -119,7 +119,7 @@ public sealed partial class App : global::Avalonia.Application
 			this.ende.Cancel();
 		}
 
-		private async Task bvn()
+		private async Task Neuladen()
 		{
 			// Re-entrancy guard: a timer tick during a running load is skipped. Outside preview
 			// there is nothing to load without a catalog, and once `ende` is cancelled every later
@@ -156,25 +156,25 @@ public sealed partial class App : global::Avalonia.Application
 				// Both awaits can finish after the page is detached or after another catalog has
 				// taken over, so the result is dropped rather than applied to the wrong page or
 				// account.
-				if (this.ende.IsCancellationRequested || (!Vorschau && this.katalog != this.bvd._katalog)) return;
+				if (this.ende.IsCancellationRequested || (!Vorschau && this.katalog != this.app._katalog)) return;
 				this.standNr++;
-				this.bvd._familienAlarmeGesehen = DateTime.UtcNow;
-				this.bvd.SetzeFamilienzahl(this.stand);
-				if (!this.stand.MailBereit) this.bvk(F("mailfehlt"));
+				this.app._familienAlarmeGesehen = DateTime.UtcNow;
+				this.app.SetzeFamilienzahl(this.stand);
+				if (!this.stand.MailBereit) this.ZeigeMeldung(F("mailfehlt"));
 				this.geladen = true;
 				// The overview is only rebuilt while it is the visible step.
-				if (this.schritt == 0) this.bvt();
+				if (this.schritt == 0) this.Uebersicht();
 			}
 			catch (OperationCanceledException)
 			{
 				// Only the timeout reports an error; cancellation from detaching stays silent.
 				if (!this.ende.IsCancellationRequested)
-					this.bvk(F("fehler"));
+					this.ZeigeMeldung(F("fehler"));
 			}
 			catch (Exception ex)
 			{
 				if (!this.ende.IsCancellationRequested)
-					this.bvm(ex);
+					this.ZeigeFehler(ex);
 			}
 			finally
 			{
@@ -189,7 +189,7 @@ public sealed partial class App : global::Avalonia.Application
 		public TextBox adresse;
 		public ContentControl vorschau;
 		public HashSet<string> auswahl;
-		public jv besitzer;
+		public Familienassistent besitzer;
 
 		public TextBox Feld(string key, string wert, int max)
 		{
@@ -213,7 +213,7 @@ public sealed partial class App : global::Avalonia.Application
 			if (e.Property == TextBox.TextProperty)
 			{
 				besitzer.nameEingabe = this.name.Text ?? "";
-				besitzer.bvk("");
+				besitzer.ZeigeMeldung("");
 			}
 		}
 
@@ -222,15 +222,15 @@ public sealed partial class App : global::Avalonia.Application
 			if (e.Property == TextBox.TextProperty)
 			{
 				besitzer.email = adresse.Text?.Trim() ?? "";
-				besitzer.bvk("");
+				besitzer.ZeigeMeldung("");
 			}
 		}
 
 		public void VorschauAktualisieren()
 		{
-			this.vorschau.Content = this.besitzer.mailVorschau ? Einstellungskarte(App.ws(F("einladungMail", besitzer.bvd._konto,
+			this.vorschau.Content = this.besitzer.mailVorschau ? Einstellungskarte(App.ws(F("einladungMail", besitzer.app._konto,
 				string.Join(", ", besitzer.geraete.Where(g => this.auswahl.Contains(g.Id)).Select(g => g.Name)),
-				"elvavik://familie")), false) : null;
+				"elvavik://familie"), false)) : null;
 		}
 
 		public void Senden()
@@ -240,7 +240,7 @@ public sealed partial class App : global::Avalonia.Application
 			this.besitzer.nameEingabe = this.name.Text ?? "";
 			if (!Schutzengelliste.IstEmail(this.besitzer.email))
 			{
-				this.besitzer.bvk(F("emailUngueltig"));
+				this.besitzer.ZeigeMeldung(F("emailUngueltig"));
 				return;
 			}
 			// Ids come in device order and only for devices still listed, so stale ids left in
@@ -248,7 +248,7 @@ public sealed partial class App : global::Avalonia.Application
 			var ids = besitzer.geraete.Select(g => g.Id).Where(this.auswahl.Contains).ToArray();
 			if (ids.Length == 0)
 			{
-				this.besitzer.bvk(F(this.besitzer.geraete.Count == 0 ? "keingeraet": "geraeteKeins"));
+				this.besitzer.ZeigeMeldung(F(this.besitzer.geraete.Count == 0 ? "keingeraet": "geraeteKeins"));
 				return;
 			}
 			// Helper limit is per device: if any chosen device already has 3 outgoing contacts not
@@ -256,7 +256,7 @@ public sealed partial class App : global::Avalonia.Application
 			// still goes through.
 			if (ids.Any(id => besitzer.stand.Kontakte.Count(k => !k.Eingehend && !k.VomGegenueberBeendet && k.HostId == id) >= 3))
 			{
-				this.besitzer.bvk(F("voll"));
+				this.besitzer.ZeigeMeldung(F("voll"));
 				return;
 			}
 			var mail = this.besitzer.email;
@@ -264,7 +264,7 @@ public sealed partial class App : global::Avalonia.Application
 			Familieneinladungsantwort? antwort = null;
 			// The response is written by the async call; the returned delegate lets the follow-up
 			// step read it once the call has finished.
-			this.besitzer.bvo(async ct => antwort = await this.besitzer.katalog!.FamilieEinladenAsync(ids, mail, person, Sprache.Kuerzel, ct), true,
+			this.besitzer.Ausfuehren(async ct => antwort = await this.besitzer.katalog!.FamilieEinladenAsync(ids, mail, person, Sprache.Kuerzel, ct), true,
 				null, (ids, mail, (Func<Familieneinladungsantwort?>)(() => antwort)));
 		}
 
@@ -279,7 +279,7 @@ public sealed partial class App : global::Avalonia.Application
 	private sealed class kc
 	{
 		public Vertrauenskontakt k;
-		public jv bwx;
+		public Familienassistent bwx;
 		public Func<CancellationToken, Task> bwy;
 		public Func<CancellationToken, Task> bwz;
 		public Func<CancellationToken, Task> bxa;
@@ -287,17 +287,17 @@ public sealed partial class App : global::Avalonia.Application
 
 		public void bxc()
 		{
-			this.bwx.bvo(this.bwy ??= (ct) => this.bwx.katalog!.FamilieAnnehmenAsync(this.k.Id, Sprache.Kuerzel, ct), false);
+			this.bwx.Ausfuehren(this.bwy ??= (ct) => this.bwx.katalog!.FamilieAnnehmenAsync(this.k.Id, Sprache.Kuerzel, ct), false);
 		}
 
 		public void bxe()
 		{
-			this.bwx.bvo(this.bwz ??= (ct) => this.bwx.katalog!.FamilieErneutAsync(this.k.Id, Sprache.Kuerzel, ct), true);
+			this.bwx.Ausfuehren(this.bwz ??= (ct) => this.bwx.katalog!.FamilieErneutAsync(this.k.Id, Sprache.Kuerzel, ct), true);
 		}
 
 		public void bxg()
 		{
-			this.bwx.bvq(F("entfernenFrage"),  this.bxb ??= () => this.bwx.bvo(this.bxa ??= (ct) => this.bwx.katalog!.FamilieEntfernenAsync(this.k.Id, ct), false));
+			this.bwx.Nachfragen(F("entfernenFrage"),  this.bxb ??= () => this.bwx.Ausfuehren(this.bxa ??= (ct) => this.bwx.katalog!.FamilieEntfernenAsync(this.k.Id, ct), false));
 		}
 	}
 
@@ -305,13 +305,13 @@ public sealed partial class App : global::Avalonia.Application
 	{
 		public Action freigeben;
 		public DateTime grenze;
-		public jv bxj;
+		public Familienassistent bxj;
 
 		public void bxk()
 		{
 			this.freigeben();
 			// After release the refresh runs once, 4 seconds later; the cached delegate is reused.
-			DispatcherTimer.RunOnce(bxj.bve ?? (bxj.bve = this.bxj.bvu), TimeSpan.FromSeconds(4));
+			DispatcherTimer.RunOnce(bxj.UebersichtAuffrischen, TimeSpan.FromSeconds(4));
 		}
 
 		public bool bxl(Familienmeldung a)
@@ -330,9 +330,9 @@ public sealed partial class App : global::Avalonia.Application
 
 		public void bxp()
 		{
-			this.bxm.bxj.bvq(F("trennfrage"),  bxo ??= () =>
+			this.bxm.bxj.Nachfragen(F("trennfrage"),  bxo ??= () =>
 			{
-			this.bxm.bxj.bvo(bxn ??= (ct) => this.bxm.bxj.katalog!.FamilieTrennenAsync(a.Id, ct), false);
+			this.bxm.bxj.Ausfuehren(bxn ??= (ct) => this.bxm.bxj.katalog!.FamilieTrennenAsync(a.Id, ct), false);
 		});
 		}
 	}
@@ -349,7 +349,7 @@ public sealed partial class App : global::Avalonia.Application
 			// The selected index addresses `Zustellungen` directly, so the combo items must keep
 			// the same order.
 			var wert = Schutzengelliste.Zustellungen[wahl.SelectedIndex].Wert;
-			this.bxs.bxj.bvo(ct => this.bxs.bxj.katalog!.FamilieZustellungAsync(wert, ct), false, "gespeichert");
+			this.bxs.bxj.Ausfuehren(ct => this.bxs.bxj.katalog!.FamilieZustellungAsync(wert, ct), false, "gespeichert");
 		}
 	}
 	private sealed class ki
