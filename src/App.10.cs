@@ -188,40 +188,13 @@ public sealed partial class App : global::Avalonia.Application
         };
         // Die Knöpfe stehen untereinander.
         var knoepfe = new StackPanel { Spacing = 10, Children = { ja, nein } };
-        nein.Click += (_, _) => { _wartenderLink = null; Zeige(_reiter); };
-        async Task hinfort()
-        {
-            meldung.Text = Sprache.T("Wird ins Konto aufgenommen …");
-            meldung.IsVisible = true;
-            // Both buttons stay disabled while the request runs, so it cannot be sent twice. They
-            // are enabled again only on failure.
-            ja.IsEnabled = nein.IsEnabled = false;
-            try
-            {
-                var wer = await SpeicherEinrichten().AddPublicDevicePresence(_familienKonto, kennung, Sprache.T(gerätebezeichnung));
-                // The waiting link is cleared only after the device was added, so a failed attempt
-                // can be repeated.
-                _wartenderLink = null;
-                // Die eigene Geräteliste hat den vollen Gruppenschlüssel; neu laden, damit der Link
-                // verschwindet und das Gerät da steht (sonst hängt der stale Code in der UI fest).
-                if (_familienKonto is not null && _namensweg != null) {
-                    _katalog = await _namensweg.FamilienkatalogAbholenAsync(_familienKonto, Familienlink.SchluesselAus(_familienKonto));
-                    Speichere();
-                }
-                meldung.Text = Sprache.T("{0} gehört jetzt zu {1}. Die anderen erfahren nichts davon.", kennung, Anliegen.Name(wer));
-                _einstellungenReiter = 3;
-                Zeige(3);
-            }
-            catch (Exception eintragfehler)
-            {
-                meldung.Text = Sprache.T("Konnte nicht ins Konto aufgenommen werden: ") + eintragfehler.Message;
-                ja.IsEnabled = nein.IsEnabled = true;
-            }
-        }
-        // The task is discarded; hinfort catches its own exceptions and shows them in the message.
-        ja.Click += (_, _) => _ = hinfort();
+        var bestaetigung = new Linkbestaetigung { app = this, kennung = kennung, code = code, meldung = meldung, knoepfe = knoepfe, ja = ja };
+        nein.Click += bestaetigung.Abbrechen;
+        // Claims the device with its pairing code; the result shows with "Jetzt verbinden" and
+        // "Zur Geräteliste".
+        ja.Click += bestaetigung.Aufnehmen;
         // Steht die Kennung schon im Konto, sagt die Seite das gleich.
-        if (_geraete?.FirstOrDefault(g => g.Kennung.Equals(kennung, StringComparison.Ordinal)) is { } da)
+        if (_geraete?.FirstOrDefault(bestaetigung.PasstZurKennung) is { } da)
         {
             meldung.Text = Sprache.T("{0} steht schon in deinem Konto.", da.Name);
             meldung.IsVisible = true;

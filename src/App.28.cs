@@ -18,7 +18,7 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : Application
 {
-    private sealed partial class dq
+    private sealed partial class Linkbestaetigung
     {
         internal void ZeigeErgebnis(Geraetezeile? zeile, string text)
         {
@@ -34,8 +34,8 @@ public sealed partial class App : Application
                 verbinden.Click += (_, _) =>
                 {
                     // The pending link is dropped once the user has chosen.
-                    ayi._wartenderLink = null;
-                    ayi.Verbinde(zeile);
+                    app._wartenderLink = null;
+                    app.Verbinde(zeile);
                 };
                 knoepfe.Children.Add(verbinden);
             }
@@ -55,13 +55,13 @@ public sealed partial class App : Application
 
         internal void ZurGeraeteliste(object? sender, RoutedEventArgs e)
         {
-            ayi._wartenderLink = null;
-            ayi.Zeige(0);
+            app._wartenderLink = null;
+            app.Zeige(0);
         }
 
         internal async void Aufnehmen(object? sender, RoutedEventArgs e)
         {
-            if (ayi._katalog == null)
+            if (app._katalog == null)
                 return;
             // Disabled during the claim to stop a second claim; only the failure path enables it
             // again.
@@ -70,12 +70,12 @@ public sealed partial class App : Application
             meldung.IsVisible = true;
             try
             {
-                await ayi._katalog.ClaimAsync(kennung, code, CancellationToken.None);
-                var hosts = await ayi._katalog.FetchAsync(CancellationToken.None);
-                ayi._geraete = await GeraetelisteAsync(ayi._katalog, hosts);
+                await app._katalog.ClaimAsync(kennung, code, CancellationToken.None);
+                var hosts = await app._katalog.FetchAsync(CancellationToken.None);
+                app._geraete = await GeraetelisteAsync(app._katalog, hosts);
                 // Not awaited, so the result appears without waiting for the pictures.
-                ayi.GeraetebilderHolenAsync(ayi._katalog, ayi._geraete);
-                var geraet = ayi._geraete.FirstOrDefault(IstGesuchtesGeraet);
+                app.GeraetebilderHolenAsync(app._katalog, app._geraete);
+                var geraet = app._geraete.FirstOrDefault(IstGesuchtesGeraet);
                 Protokoll?.Invoke("Per QR-Code aufgenommen: " + Uebersicht.Gruppiert(kennung));
                 ZeigeErgebnis(geraet, geraet == null
                     ? Sprache.T("Aufgenommen.")
