@@ -97,7 +97,7 @@ public sealed partial class App : Application
 
     private void GruppenAnschliessen() {
         Uebersicht.GruppeMenue = GruppeMenueOeffnen;
-        Uebersicht.NeueGruppe = () => { if (Desktop) DesktopNeueGruppe(); else Gruppenfenster(); };
+        Uebersicht.NeueGruppe = () => { if (Desktop) DesktopNeueGruppe(); else Gruppenfenster(null); };
     }
     private void GruppeMenueOeffnen(string name, Control anker) {
         // Without a catalog the menu does nothing, except in preview mode.
@@ -160,7 +160,7 @@ public sealed partial class App : Application
             Uebersicht.Gruppensymbole = new(Uebersicht.Gruppensymbole, StringComparer.CurrentCultureIgnoreCase) { [name] = symbol };
             return;
         }
-        await AendereProfilWurzelAsync(wurzel => {
+        await AendereProfilAsync(wurzel => {
             // An existing root key that differs only in case is reused, so the profile never holds
             // two icon maps.
             var schluessel = wurzel.Select(p => p.Key)

@@ -49,7 +49,7 @@ public sealed partial class App : Application
             _geraete = (_geraete ?? []).Select(g => NameGleich(g.Gruppe, alt) ? g with { Gruppe = neu ?? "" } : g).ToArray();
             return;
         }
-        await AendereProfilWurzelAsync(wurzel =>
+        await AendereProfilAsync(wurzel =>
         {
             // Finds the existing key regardless of case, so the profile keeps its own spelling. A
             // missing key falls back to the given name, and its lookup then yields null, so that
@@ -161,11 +161,14 @@ public sealed partial class App : Application
         anheften.Children.Add(pin);
         Grid.SetColumn(pinText, 1);
         anheften.Children.Add(pinText);
-        // Tapping the label toggles the box like tapping the box itself.
-        pinText.PointerPressed += (_, _) => pin.IsChecked = pin.IsChecked != true;
 
         var symbole = new WrapPanel();
         var motive = new List<(Button b, string Sym)>();
+        var fehler = Werkzeugtext("");
+        var speichern = Knopf(Sprache.T("Speichern"));
+        var bearbeitung = new GruppenBearbeitung { app = this, alt = alt, name = name, pin = pin, symbol = symbol, symbole = motive, speichern = speichern, fehler = fehler };
+        // Tapping the label toggles the box like tapping the box itself.
+        pinText.PointerPressed += bearbeitung.PinAngetippt;
         foreach (var (sym, token) in GruppensymbolVorschlaege)
         {
             var b = new Button
@@ -176,23 +179,13 @@ public sealed partial class App : Application
             };
             AutomationProperties.SetName(b, DesktopText(token));
             ToolTip.SetTip(b, DesktopText(token));
-            b.Click += (_, _) =>
-            {
-                symbol = sym;
-                foreach (var (baukasten, s) in motive) OberflaecheBilder.MarkierungSetzen(baukasten, sym == s);
-            };
+            b.Click += new SymbolWahl { sym = sym, bearbeitung = bearbeitung }.Gewaehlt;
             motive.Add((b, sym));
             symbole.Children.Add(b);
         }
-        void Hervorheben()
-        {
-            foreach (var (b, sym) in motive) OberflaecheBilder.MarkierungSetzen(b, sym == symbol);
-        }
-        Hervorheben();
-        var fehler = Werkzeugtext("");
-        var speichern = Knopf(Sprache.T("Speichern"));
+        bearbeitung.SymboleAuffrischen();
         speichern.IsEnabled = !string.IsNullOrWhiteSpace(name.Text);
-        name.TextChanged += (_, _) => speichern.IsEnabled = !string.IsNullOrWhiteSpace(name.Text);
+        name.TextChanged += bearbeitung.NameGeaendert;
         var inhalt = new StackPanel { Spacing = 12 };
         inhalt.Children.Add(Titel(alt == null ? DesktopText("T.Aktion.NeueGruppe") : Sprache.T("Gruppe")));
         inhalt.Children.Add(name);
@@ -206,13 +199,9 @@ public sealed partial class App : Application
         // New groups on desktop offer no pinning, so the box stays unchecked and the save does not
         // pin.
         if (Desktop && alt == null) inhalt.Children.Remove(anheften);
-        speichern.Click += async (_, _) =>
-        {
-            if (!nameisch(name.Text?.Trim() ?? "")) { OberflaecheBilder.MeldungMitBucketEdit(fehler, Sprache.T("Der Name darf die einleitende Gruppenkennung und die Pfadtrennung nicht enthalten.")); return; }
-            await Oberflaeche.Versuch(fehler, () => AendereProfilWurzelAsync(wurzel => GruppenprofilAendern(wurzel, alt, name.Text!.Trim(), symbol, pin.IsChecked == true)), () => { Bearbeitungsfenster(null); Zeige(_aktiveSeite, Raum.Geraete); });
-        };
+        speichern.Click += bearbeitung.SpeichernGeklickt;
         // Enter im Feld speichert wie der Knopf.
-        name.KeyDown += (_, e) => { if (e.Key == Key.Enter && speichern.IsEnabled) speichern.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); };
+        name.KeyDown += bearbeitung.NameTasteGedrueckt;
         // Löschen nur für eine vorhandene Gruppe, mit Rückfrage.
         if (alt is not null)
         {
@@ -220,7 +209,8 @@ public sealed partial class App : Application
             var ja = Knopf(DesktopText("T.Gruppe.Loeschen.Ja"));
             ja.Background = Skin.Danger;
             ja.Foreground = Skin.OnDanger;
-            ja.Click += async (_, _) => await Oberflaeche.Versuch(fehler, () => GruppeLoeschenAsync(alt), () => { Bearbeitungsfenster(null); Zeige(_aktiveSeite, Raum.Geraete); });
+            var loeschung = new GruppenLoeschung { ja = ja, frage = frage, bearbeitung = bearbeitung };
+            ja.Click += loeschung.LoeschenGeklickt;
             // {0} in the question text is replaced with the group name.
             frage.Children.Add(Werkzeugtext(DesktopText("T.Gruppe.Loeschen.Frage").Replace("{0}", alt)));
             frage.Children.Add(ja);

@@ -306,70 +306,7 @@ public sealed partial class App : Application
         // NaN replaces the fixed width set above with automatic sizing, capped at 520.
         inhalt.Width = double.NaN;
         inhalt.MaxWidth = 520;
-        speichern.Click += (_, _) =>
-        {
-            try
-            {
-                var favoritAn = favorit.IsChecked == true;
-                var gruppeAuswahl = gruppen[gruppe.SelectedIndex];
-                var katalog = _katalog;
-                // The catalog path is taken only when favourite or group changed. Edits to the
-                // name alone fall through to local storage below.
-                if (katalog is not null && g.HostId.Length > 0 &&
-                    (favoritAn != g.Favorit || gruppeAuswahl != g.Gruppe))
-                {
-                    var katalogName = g.Rechnername.Length > 0 ? g.Name : "";
-                    // An empty group is sent as null, and an unset favourite is sent as sort 0.
-                    var neu = katalog.SetzeRechnerMetadaten(
-                        g.HostId,
-                        katalogName,
-                        gruppeAuswahl.Length > 0 ? gruppeAuswahl : null,
-                        favoritAn ? g.Sort : 0);
-                    // Network entries are keyed with a "net:" prefix on their catalog value; the
-                    // others are keyed by Id.
-                    var kennung = g.Katalogwert is null ? g.Id : "net:" + g.Katalogwert;
-                    foreach (var geraet in _geraete)
-                        geraet.OrtKandidaten[kennung] = katalogName;
-                    // The row is replaced by its position g.Index, so _geraete must still be in
-                    // the order it had when the dialog opened.
-                    _geraete = _geraete.Select((x, i) => i == g.Index ? neu : x).ToArray();
-                    // neu is a separate object returned by the catalog, so it gets the name entry
-                    // as well.
-                    neu.OrtKandidaten[kennung] = katalogName;
-                    foreach (Geraetezeilenansicht? zeile in (IEnumerable<Control?>)_geraeteliste?.Children ?? [])
-                        zeile?.Aktualisiere(_geraete.ToArray());
-                    foreach (Geraetezeilenansicht? zeile in (IEnumerable<Control?>)_geraeteliste?.Children ?? [])
-                        zeile?.Aktualisiere(_geraete.ToArray());
-                    _geraeteliste?.Bildmodus(false);
-                    return;
-                }
-                var (neueName, neuerRechnername, neuerArbeitsplatz) = Geraetenamen.VonBenutzeroberflaeche(name.Text, g.Hersteller, g.Rechnername, g.Arbeitsplatz);
-                // The group at index 0 is stored as "" rather than as the "Keine Gruppe" label.
-                EndpunktMetadaten.Speichere(g.Hersteller, g.Id, neueName, g.Favorit, g.Info, gruppe.SelectedIndex == 0 ? "" : gruppen[gruppe.SelectedIndex], g.Sort, neuerRechnername, neuerArbeitsplatz);
-                if (Vorschau)
-                {
-                    var neu = new Geraetezeile(g.Index, g.Hersteller, g.Id, neueName,
-                        g.Info, g.Favorit, g.Sort, gruppen[gruppe.SelectedIndex], neuerRechnername, neuerArbeitsplatz);
-                    _geraete = _geraete.Select((x, i) => i == g.Index ? neu : x).ToArray();
-                    foreach (Geraetezeilenansicht? zeile in (IEnumerable<Control?>)_geraeteliste?.Children ?? [])
-                        zeile?.Aktualisiere(_geraete.ToArray());
-                    _geraeteliste?.Bildmodus(false);
-                }
-                else
-                {
-                    // The refresh is posted to the UI thread so it runs after this click handler
-                    // returns.
-                    global::Avalonia.Threading.Dispatcher.UIThread.Post(() => Ui(BereitschaftAsync));
-                }
-            }
-            catch (Exception ex)
-            {
-                // Failures stay inside the dialog as a message, so the user can correct the input
-                // and save again.
-                fehler.Text = Geraetezeile.Fehlertext(ex.Message);
-                fehler.IsVisible = true;
-            }
-        };
+        speichern.Click += (_, _) => GeraetSpeichern(g, speichern, fehler, name, gruppen, gruppe, favorit);
         Bearbeitungsfenster(inhalt, null);
     }
 }

@@ -108,29 +108,7 @@ public sealed partial class App : Application
             var punkt = new MenuItem { Header = gruppe.Length == 0 ? Sprache.T("Keine Gruppe") : gruppe,
                 ToggleType = MenuItemToggleType.Radio,
                 IsChecked = string.Equals(gruppe, g.Gruppe, StringComparison.CurrentCultureIgnoreCase) };
-            punkt.Click += async (_, _) =>
-            {
-                // Checked again at click time, because in preview the menu is enabled without a
-                // catalog.
-                if (_katalog == null || g.HostId.Length == 0) return;
-                if (_geraet.Kennung == g.Kennung) Details(g);
-                var (fehler, belehrung) = await DieGruppeSetzenAsync(_katalog, _werkzeuge, g.HostId, gruppe);
-                // An error takes precedence over a notice, and the success message appears only on
-                // the desktop.
-                if (fehler is not HubFehler.Ok) Trage(HubText(fehler));
-                else if (belehrung != null) Belehrung(belehrung.Value);
-                else if (Desktop)
-                {
-                    Trage(Sprache.T("Gruppe geändert."));
-                    // The current catalog is held in a local so the awaited reload uses the
-                    // catalog seen at this moment.
-                    var aktiv = _katalog;
-                    // Reloads only when the client returns a non-empty sequence value.
-                    if (aktiv != null && !string.IsNullOrEmpty(_client?.GeraeteListeAnfordernAbSeq()))
-                        await RechnerneuEinlesenAsync(aktiv);
-                    Zeige(_reiter);
-                }
-            };
+            punkt.Click += (_, _) => GruppeSetzen(menue, g, gruppe);
             menue.Items.Add(punkt);
         }
         return menue;
@@ -229,9 +207,10 @@ public sealed partial class App : Application
             BorderBrush = Skin.BorderSoft, BorderThickness = new Thickness(1, 0, 0, 0), IsVisible = false };
         var raster = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 16 };
         var zeilen = new List<(Geraetezeile g, Aktionsflaeche a)>();
-        // The search text is kept in _desktopSuche so a rebuilt list starts with the same query.
-        suche.TextChanged += (_, _) => _desktopSuche = suche.Text ?? "";
         var aktion = VerbindenMitKennung(suche);
+        var anzeige = new jf { bsm = this, zeilen = zeilen, liste = liste, details = details, suche = suche, aktion = aktion, raster = raster };
+        // The search text is kept in _desktopSuche so a rebuilt list starts with the same query.
+        suche.TextChanged += anzeige.SucheGeaendert;
         aktion.VerticalAlignment = VerticalAlignment.Top;
         var links = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
         suche.MaxWidth = 420; suche.HorizontalAlignment = HorizontalAlignment.Left; suche.VerticalAlignment = VerticalAlignment.Top;
@@ -240,22 +219,7 @@ public sealed partial class App : Application
         links.RowDefinitions = new RowDefinitions("Auto,Auto"); links.RowSpacing = 8;
         var raeder = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), RowSpacing = 12 };
         raeder.Children.Add(links);
-        // Null means no layout applied yet, so the first size event always arranges the controls.
-        // After that, the grid is only rearranged when the narrow state flips.
-        bool? warSchmal = null;
-        raeder.SizeChanged += (_, _) =>
-        {
-            var schmal = raeder.IsEffectivelyVisible && raeder.ColumnDefinitions == null && raeder.Bounds.Width > 0
-                && raeder.Bounds.Width < BreiteSchmal;
-            if (schmal == warSchmal) return;
-            warSchmal = schmal;
-            // When narrow, the search field moves to row 1 and spans both columns, and the connect
-            // control moves to column 0 of row 0.
-            Grid.SetRow(suche, schmal ? 1 : 0);
-            Grid.SetColumn(suche, 0);
-            Grid.SetColumnSpan(suche, schmal ? 2 : 1);
-            Grid.SetColumn(aktion, schmal ? 0 : 1);
-        };
+        raeder.SizeChanged += anzeige.ListengroesseGeaendert;
         raeder.Children.Add(new ScrollViewer { Content = liste });
         // Children[1] is the ScrollViewer added on the line above.
         Grid.SetRow(raeder.Children[1], 1);
@@ -266,13 +230,12 @@ public sealed partial class App : Application
         {
             if (raster.IsEffectivelyVisible != true || raster.ColumnDefinitions == null) return;
             var schmal = raster.Bounds.Width > 0 && raster.Bounds.Width < BreiteSchmal;
-            var offen = _desktopDetailsOffen && _desktopGeraet != null;
-            raster.ColumnDefinitions = schmal ? null
-                : new ColumnDefinitions(offen ? GeraeteMitDetails : Geraetebreite);
+            var offen = _desktopDetailsAn && _desktopAuswahl != null;
             // A narrow layout has no room for the details column, so open details are closed.
-            if (schmal && offen) _desktopDetailsOffen = false;
+            if (schmal && offen) { _desktopDetailsAn = false; anzeige.DetailsAnzeigen(); }
         };
-        DesktopGeraeteanzeigeAngleichen();
+        raster.SizeChanged += anzeige.RastergroesseGeaendert;
+        anzeige.Anzeigen();
         return raster;
     }
 
@@ -334,9 +297,9 @@ public sealed partial class App : Application
             text = kopf >= 0 ? text[(kopf + 1)..] : "";
         }
         var zeilen = text.Split('\n');
-        // Keeps at most HaltenMs lines, taken from the end. A trailing newline counts as one empty
-        // final element.
-        return string.Join('\n', zeilen.Length <= HaltenMs ? zeilen : zeilen[^HaltenMs..]);
+        // Keeps at most ProtokollZeilen lines, taken from the end. A trailing newline counts as one
+        // empty final element.
+        return string.Join('\n', zeilen.Length <= ProtokollZeilen ? zeilen : zeilen[^ProtokollZeilen..]);
     }
 
     /// <summary>Die Protokollseite am Desktop mit Knöpfen zum Neuladen und Kopieren über dem Protokolltext.</summary>
@@ -354,14 +317,10 @@ public sealed partial class App : Application
         var status = Werkzeugtext("");
         // The button gets no action here; its Click is wired further down.
         var laden = DesktopKnopf(DesktopText("T.Aktion.NeuLaden"), "Aktualisieren", () => { });
+        var ansicht = new Protokollansicht { text = text, status = status, laden = laden };
         var kopf = new DockPanel();
         DockPanel.SetDock(laden, Dock.Right); kopf.Children.Add(laden);
-        var kopieren = DesktopKnopf(Sprache.T("Kopieren"), "Protokoll", () =>
-        {
-            if (Uhr != null)
-                _ = Uhr.SetTextAsync(text.Text ?? "").ContinueWith(_ =>
-                    _tick.Post(() => Trage(Sprache.T("In die Zwischenablage kopiert."))), TaskScheduler.Default);
-        });
+        var kopieren = DesktopKnopf(Sprache.T("Kopieren"), "Protokoll", ansicht.Kopiere);
         DockPanel.SetDock(kopieren, Dock.Right); kopf.Children.Add(kopieren);
         kopf.Children.Add(Titel(DesktopText("T.Weitere.Protokoll")));
         var werkzeuge = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*"), RowSpacing = 12,
@@ -369,16 +328,11 @@ public sealed partial class App : Application
         werkzeuge.Children.Add(kopf);
         Grid.SetRow(status, 1); werkzeuge.Children.Add(status);
         Grid.SetRow(text, 2); werkzeuge.Children.Add(text);
-        CancellationTokenSource? lauf = null;
-        laden.Click += (_, _) => _ = NachladenAsync();
-        // Each attach starts a fresh loop with its own token; detaching cancels it, so the page
-        // does not keep reading after it leaves the tree.
-        werkzeuge.AttachedToVisualTree += (_, _) =>
-        {
-            lauf = new CancellationTokenSource();
-            _ = Laufschleife(lauf.Token);
-        };
-        werkzeuge.DetachedFromVisualTree += (_, _) => lauf?.Cancel();
+        laden.Click += ansicht.LadenClick;
+        // Each attach loads the log; detaching cancels a load still running, so the page does not
+        // keep reading after it leaves the tree.
+        werkzeuge.AttachedToVisualTree += ansicht.BeimAnhaengen;
+        werkzeuge.DetachedFromVisualTree += ansicht.BeimAbhaengen;
         return werkzeuge;
     }
 

@@ -41,13 +41,17 @@ public sealed partial class App
         var ansicht = new StackPanel { Spacing = 12 };
         ansicht.Children.Add(new StackPanel { Children = { titel, anzahl } });
         var standzeilen = new Dictionary<string, Hostupdatezeile>(StringComparer.OrdinalIgnoreCase);
-        ansicht.Children.Add(Hostaktualisierungen(kennung => standzeilen[kennung]));
+        // A device's update row, made on first use, so the run may ask for hosts the list lacks.
+        Hostupdatezeile Hostzeile(string hostId) => Standzeile(standzeilen, hostId);
+        ansicht.Children.Add(Hostaktualisierungen(Hostzeile));
 
         // Online zuerst, dann stabil nach Name.
         var sortiert = geraete
             .OrderByDescending(g => g.Online)
             .ThenBy(g => g.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToArray();
+
+        static TextBlock Text(string text, bool fett, IBrush? farbe) => vx(text, fett, farbe);
 
         // Symbol und Text nebeneinander, damit keine Angabe allein in Farbe oder Zeichnung steckt.
         Control MitSymbol(string pfad, IBrush farbe, TextBlock text) => new StackPanel
@@ -185,7 +189,7 @@ public sealed partial class App
             // gives Aktuell, Offline, Bereit nach Sitzungsende.
             int zähler = 0;
             foreach (var g in sortiert.Where(g => g.HostId.Length > 0))
-                Hostzeile(g.HostId).Setze(g.Online ? stände[zähler++ % 3] : "Offline", offen: null);
+                Hostzeile(g.HostId).Setze(g.Online ? stände[zähler++ % 3] : "Offline", details: null);
         }
 
         // Auf dem Smartphone steht die Überschrift im festen Kopf.

@@ -97,7 +97,7 @@ public sealed partial class App : Application
             () => verbinden?.Invoke(g), g.Online && verbinden is not null));
         menue.Items.Add(new Separator());
         var favorit = wd(Sprache.T("Favorit"), "M12,3.5 L14.6,8.8 L20.4,9.6 L16.2,13.7 L17.2,19.5 L12,16.8 L6.8,19.5 L7.8,13.7 L3.6,9.6 L9.4,8.8 Z",
-            () => _ = FavoritSetzenAsync(g, !g.Favorit), g.HostId.Length > 0 && _katalog is not null);
+            () => FavoritUmschalten(g), g.HostId.Length > 0 && _katalog is not null);
         favorit.ToggleType = MenuItemToggleType.CheckBox;
         favorit.IsChecked = g.Favorit;
         menue.Items.Add(favorit);
@@ -105,12 +105,12 @@ public sealed partial class App : Application
             menue.Items.Add(DesktopGruppenmenue(g));
         else
             menue.Items.Add(wd(g.Gruppe.Length > 0 ? Sprache.T("Gruppe") + ": " + g.Gruppe : Sprache.T("Gruppe"), SymGruppe,
-                () => BearbeitenAnzeigen(new GeraetBearbeitenAnsicht(this, g.Name, g.Reihe, g.Gruppe, g.HostId, g.DirectoryId, 0, Zeige)), true));
+                () => GeraetBearbeiten(g, anker), true));
         menue.Items.Add(wd(Sprache.T("Umbenennen …"), SymUmbenennen,
-            () => BearbeitenAnzeigen(new GeraetBearbeitenAnsicht(this, g.Name, g.Reihe, g.Gruppe, g.HostId, g.DirectoryId, 1, Zeige))));
+            () => GeraetBearbeiten(g, anker)));
         if (Desktop)
             menue.Items.Add(wd(Sprache.T("Details"), DesktopSymbole.Pfade["Hinweis"],
-                () => BearbeitenAnzeigen(new GeraetBearbeitenAnsicht(this, g.Name, g.Reihe, g.Gruppe, g.HostId, g.DirectoryId, 2, Zeige))));
+                () => DesktopDetailsZeigen(g)));
         menue.Items.Add(new Separator());
         menue.Items.Add(wd(Sprache.T("Aus meinem Konto entfernen"), SymEntfernen,
             () => GeraetEntfernenFragen(g), g.HostId.Length > 0, true));
@@ -119,10 +119,11 @@ public sealed partial class App : Application
 
     private static string SymUmbenennen => DesktopSymbole.Pfade["Stift"];
     private static string SymEntfernen => DesktopSymbole.Pfade["Papierkorb"];
+    private static string SymGruppe => DesktopSymbole.Pfade["Gruppe"];
 
     /// <summary>Trägt dem Profileintrag eines Geräts eine Änderung ein.</summary>
     private Task AendereProfilAsync(string hostId, Action<JsonObject> aendern) =>
-        AendereProfilWurzelAsync(w => aendern(Profileintrag(w, hostId)));
+        AendereProfilAsync(w => aendern(Profileintrag(w, hostId)));
 
     /// <summary>Findet den Profileintrag einer Verzeichnis-Kennung oder legt ihn an.</summary>
     private JsonObject Profileintrag(JsonObject wurzel, string hostId)
@@ -162,7 +163,7 @@ public sealed partial class App : Application
         var platz = neu.Select((id, i) => (id, i)).ToDictionary(x => x.id, x => x.i, StringComparer.OrdinalIgnoreCase);
         _geraete = _geraete?.Select(g => platz.TryGetValue(g.HostId, out var i) ? g with { Reihe = i } : g).ToArray();
         if (Vorschau || _katalog is null) return;
-        await AendereProfilWurzelAsync(wurzel =>
+        await AendereProfilAsync(wurzel =>
         {
             foreach (var hostId in neu)
                 Profileintrag(wurzel, hostId)["Order"] = platz[hostId];

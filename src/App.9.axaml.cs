@@ -151,7 +151,7 @@ public sealed partial class App : Application
             {
                 if (!Vorschau)
                 {
-                    await app.AendereProfilWurzelAsync(aenderung.ProfilAnpassen);
+                    await app.AendereProfilAsync(aenderung.ProfilAnpassen);
                 }
                 // The list is reloaded only if the catalog was not replaced while the profile was
                 // being saved.
@@ -577,5 +577,14 @@ public sealed partial class App : Application
         public string? text;
         public HostupdateAuftrag ble;
         public Action? blf;
+
+        internal void blg() => ble.ablauf.app.HostupdateZeileSetzen(ble.ct, ble.katalog!, ble.zeilen, g, text ?? "");
+    }
+
+    private sealed class hg
+    {
+        public TaskCompletionSource<string> antwort = null!;
+
+        internal void blh(string art, string roh) => HostupdateAntwortLesen(antwort, art, roh);
     }
 }

@@ -99,7 +99,8 @@ public sealed partial class App : global::Avalonia.Application
 
     private void Verbinde(Geraetezeile g) => _ = VerbindeAsync(g);
 
-    private Task TrenneAsync() => AbbrechenAsync();
+    // Ending a session for good also takes a device added only for it out of the account again.
+    private Task TrenneAsync() => AbbrechenAsync(einmalBeenden: true);
 
     // The rows of the phone settings overview open their number like the menu does.
     private void Grundseiten(int n) => OeffneEinstellungen(n);

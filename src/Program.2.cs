@@ -316,55 +316,19 @@ public sealed partial class App : global::Avalonia.Application
 
     private global::Avalonia.Controls.Control Hostaktualisierungen(Func<string, Hostupdatezeile>? zeileFuer = null)
     {
-        var oberflache = this;
         var wurzel = new global::Avalonia.Controls.StackPanel { Spacing = 8 };
         var los = Knopf(Sprache.T("Alle aktualisieren"));
         var ergebnisse = new global::Avalonia.Controls.StackPanel { Spacing = 6 };
         wurzel.Children.Add(los);
         wurzel.Children.Add(ergebnisse);
-        // One run is shared. A click while a run is still pending awaits it instead of starting
-        // another, and the finally block clears it for the next click.
-        global::System.Threading.Tasks.Task? lauf = null;
+        // One run at a time: the run asks every online device with an update service over the hub
+        // and fills its row, those zeileFuer supplies or its own under the button.
+        var lauf = new Hostupdatelauf { app = this, los = los, ergebnisse = ergebnisse, zeileFuer = zeileFuer };
         los.IsEnabled = _katalog is not null;
         // Results are dropped when the panel leaves the visual tree, so reopening starts empty.
         wurzel.DetachedFromVisualTree += (_, _) => ergebnisse.Children.Clear();
-        los.Click += async (_, _) =>
-        {
-            los.IsEnabled = false;
-            ergebnisse.Children.Clear();
-            lauf ??= oberflache.ListeAktualisierenAsync();
-            // Any failure adds a message line, and the device list below is still shown.
-            try { await lauf; }
-            catch
-            {
-                var zeile = new global::Avalonia.Controls.TextBlock { Text = Sprache.T("Die Suche konnte gerade nicht abgeschlossen werden.") };
-                global::Avalonia.Automation.AutomationProperties.SetName(zeile, zeile.Text);
-                ergebnisse.Children.Add(zeile);
-            }
-            finally { lauf = null; }
-            // The button is enabled again only when a catalog is present, as at creation.
-            los.IsEnabled = oberflache._katalog is not null;
-            if (oberflache._geraete.Count == 0)
-            {
-                ergebnisse.Children.Add(new global::Avalonia.Controls.TextBlock { Text = Sprache.T("Es ist noch kein Gerät bekannt. Mit Verbinden erscheint es hier; dann kann es selbst auf Updatesuche gehen.") });
-            }
-            foreach (var g in oberflache._geraete)
-            {
-                // The update button is enabled only for devices with a non-empty HostUpdatePath.
-                var knopf = Knopf(g.HostUpdatePath is { Length: > 0 }
-                    ? Sprache.T("Aktualisierung") : Sprache.T("Nicht bestätigt"));
-                knopf.IsEnabled = g.HostUpdatePath is { Length: > 0 };
-                global::Avalonia.Automation.AutomationProperties.SetHelpText(knopf, g.Name);
-                var kopf = Aufklappkopf(g.Name, knopf);
-                ergebnisse.Children.Add(kopf);
-                var leib = Inhalt(new global::Avalonia.Controls.TextBlock { Text = g.HostUpdatePath is { Length: > 0 }
-                    ? Sprache.T("Der Anstoß dreht sich um: Für dieses Gerät liegt eine neue Fassung bereit, oder das Gerät beginnt gerade selbst mit der Suche. So oder so soll diese Seite nicht gebraucht werden müssen.")
-                    : Sprache.T("Dieses Gerät kennt keine Aktualisierung.") });
-                ergebnisse.Children.Add(leib);
-                var trenner = new global::Avalonia.Controls.Border { Height = 1, Background = Skin.Rule };
-                ergebnisse.Children.Add(trenner);
-            }
-        };
+        wurzel.DetachedFromVisualTree += lauf.Abgehaengt;
+        los.Click += lauf.LosGeklickt;
         return wurzel;
     }
 

@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Entering number …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Only protocol-one sessions the device is reporting now",
+        ["Nur für diese Sitzung"] = "Only for this session",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Or scan the QR code in the computer's ID window – the device is added to your account.",
         ["Offline"] = "Offline",
         ["Online ansehen"] = "View online",

@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Enregistrement du numéro …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Uniquement les sessions en protocole 1 signalées actuellement par l’appareil",
+        ["Nur für diese Sitzung"] = "Seulement pour cette session",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Ou scannez le code QR dans la fenêtre d’identifiant de l’ordinateur – l’appareil est ajouté à votre compte.",
         ["Offline"] = "Hors ligne",
         ["Online ansehen"] = "Voir en ligne",

@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normale",
         ["Nummer wird eingetragen …"] = "Registrazione del numero …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Solo le sessioni con protocollo 1 segnalate ora dal dispositivo",
+        ["Nur für diese Sitzung"] = "Solo per questa sessione",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Oppure scansiona il codice QR nella finestra dell’ID del computer – il dispositivo viene aggiunto al tuo account.",
         ["Offline"] = "Offline",
         ["Online ansehen"] = "Vedi online",

@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normaal",
         ["Nummer wird eingetragen …"] = "Nummer wordt ingevoerd …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Alleen sessies met protocol 1 die het apparaat nu meldt",
+        ["Nur für diese Sitzung"] = "Alleen voor deze sessie",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Of scan de QR-code in het ID-venster van de computer – het apparaat komt in je account.",
         ["Offline"] = "Offline",
         ["Online ansehen"] = "Online bekijken",

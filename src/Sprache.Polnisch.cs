@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normalna",
         ["Nummer wird eingetragen …"] = "Wpisuję numer …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Tylko sesje z protokołem pierwszym, które urządzenie teraz zgłasza",
+        ["Nur für diese Sitzung"] = "Tylko na tę sesję",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Albo zeskanuj kod QR w oknie identyfikatora na komputerze – urządzenie trafi do twojego konta.",
         ["Offline"] = "Offline",
         ["Online ansehen"] = "Zobacz online",

@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Numret fylls i …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Endast sessioner med protokoll ett som enheten rapporterar nu",
+        ["Nur für diese Sitzung"] = "Bara för den här sessionen",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Eller skanna QR-koden i datorns ID-fönster – enheten läggs till i ditt konto.",
         ["Offline"] = "Offline",
         ["Online ansehen"] = "Visa online",

@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Introduciendo el número …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Solo sesiones con protocolo uno que el dispositivo indica ahora",
+        ["Nur für diese Sitzung"] = "Solo para esta sesión",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "O escanea el código QR en la ventana de ID del ordenador: el dispositivo se añade a tu cuenta.",
         ["Offline"] = "Sin conexión",
         ["Online ansehen"] = "Ver en línea",

@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Звичайна",
         ["Nummer wird eingetragen …"] = "Введення номера …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Лише сеанси з протоколом один, про які пристрій зараз повідомляє",
+        ["Nur für diese Sitzung"] = "Лише для цього сеансу",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Або відскануйте QR-код у вікні ID на комп’ютері – пристрій буде додано до вашого облікового запису.",
         ["Offline"] = "Офлайн",
         ["Online ansehen"] = "Переглянути онлайн",

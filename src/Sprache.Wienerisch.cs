@@ -321,6 +321,7 @@ public static partial class Sprache
         ["Normal"] = "Normal",
         ["Nummer wird eingetragen …"] = "Die Nummer wird eintragn …",
         ["Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet"] = "Nur Sitzungen mit Protokoll eins, die des Gerät jetzt meldet",
+        ["Nur für diese Sitzung"] = "Nur für de Sitzung",
         ["Oder den QR-Code im Kennungsfenster des Rechners scannen – das Gerät kommt in dein Konto."] = "Oder scann den QR-Code im Kennungsfenster vom Rechner – dann kummt des Gerät in dei Konto.",
         ["Offline"] = "Offline",
         ["Online ansehen"] = "Online anschaun",

@@ -320,7 +320,7 @@ public static class Uebersicht
     /// <summary>Leere Gruppen, angeheftete Gruppen und die Wahlsymbole der Gruppen – vom Anrufer gesetzt.</summary>
     public static IReadOnlyList<string> LeereGruppen { get; set; } = [];
     public static IReadOnlyList<string> AngehefteteGruppen { get; set; } = [];
-    public static IReadOnlyDictionary<string, string> Gruppensymbole { get; set; }
+    public static Dictionary<string, string> Gruppensymbole { get; set; }
         = new Dictionary<string, string>();
 
     /// <summary>Meldet eine neu gewählte Sortierung nach draußen.</summary>
