@@ -358,23 +358,12 @@ public sealed partial class App : Application
     {
         var aktionen = Leistenknopf("M12,3.5 V11.5 M7.2,6.6 A7.2,7.2 0 1 0 16.8,6.6", Sprache.T("System"));
         aktionen.Tag = 2;
-        aktionen.Click += (_, _) =>
-        {
-            var paar = _chatZeilen;
-            if (paar is not null) aktionen.Background = Skin.Surface;
-        };
+        // Sitzungsaktionsmenue fetches the actions, shows them as menu or ring and asks before
+        // running one; it also opens the chat.
+        var menue = new Sitzungsaktionsmenue { app = this, aktionen = aktionen, melde = melde };
+        aktionen.Click += menue.Aktionen_Click;
         ToolTip.SetTip(aktionen, W("T.Weitere.Aktionen.Hinweis"));
-        MeldeUnterpunkte(aktionen, async () =>
-        {
-            var liste = new List<Unterpunkt>();
-            var s = _sitzung;
-            // Without an open session the menu stays empty.
-            if (s is null || !s.IstOffen) return liste;
-            foreach (var aktion in await s.HoleAktionenAsync())
-                liste.Add(new Unterpunkt(Kurztitel(aktion.Id, aktion.Titel), SymbolFuer(aktion.Id, aktion.Titel),
-                    () => BestaetigeAktion(aktionen, s, aktion, melde)));
-            return liste;
-        });
+        MeldeUnterpunkte(aktionen, menue.HoleUnterpunkteAsync);
         raster.Children.Add(aktionen);
 
         if (Desktop)
@@ -388,30 +377,8 @@ public sealed partial class App : Application
                 var direkt = Leistenknopf(SymbolFuer(id, id), titel);
                 direkt.Name = kennung;
                 direkt.Tag = id == "neustarten" ? 2 : 10;
-                direkt.Click += async (_, _) =>
-                {
-                    if (_sitzung is null || !_sitzung.IstOffen) return;
-                    direkt.IsEnabled = false;
-                    try
-                    {
-                        // The actions are fetched again on each click. If the session no longer
-                        // offers this id, a "not available" result is reported and nothing runs.
-                        var aktion = (await _sitzung.HoleAktionenAsync()).FirstOrDefault(a => a.Id == id);
-                        var ergebnis = aktion is null
-                            ? new ElvaVik.Probe.Kern.Fernsitzung.Aktionantwort(false, Sprache.T("Die Aktion ist nicht mehr verfügbar."))
-                            : await _sitzung.FuehreSitzungsaktionAsync(aktion.Id);
-                        // Only a successful restart is passed on as a requested restart.
-                        if (id == "neustarten" && ergebnis.Gelungen) NeustartAngefordert();
-                        melde(ergebnis.Meldung);
-                    }
-                    catch (Exception ex) when (ex is TimeoutException or OperationCanceledException)
-                    {
-                        // After a timeout or cancellation the outcome on the device is unknown.
-                        // The message warns against triggering the action again.
-                        melde(Sprache.T("Ergebnis unbestätigt. Aktion nicht erneut auslösen, bevor der Zustand des Zielgeräts geprüft wurde."));
-                    }
-                    finally { direkt.IsEnabled = true; }
-                };
+                // fc asks for confirmation like the actions menu does.
+                direkt.Click += new fc { bdv = (id, (this, melde)), direkt = direkt }.AktionAusfuehren;
                 raster.Children.Add(direkt);
             }
             aktionen.Name = "SystemExtras";
@@ -419,11 +386,7 @@ public sealed partial class App : Application
 
         _chatKnopf = Leistenknopf("M3,4 H21 V17 H9 L4,21 V17 H3 Z M7,8 H17 M7,12 H14", W("T.Chat.Titel"));
         _chatKnopf.Name = "ChatButton";
-        _chatKnopf.Click += (_, _) =>
-        {
-            // The chat opens only once the chat lines have been set up.
-            if (_chatZeilen is not null) ZeigeChatfenster(_chatZeilen);
-        };
+        _chatKnopf.Click += menue.Chat_Click;
         raster.Children.Add(_chatKnopf);
     }
 

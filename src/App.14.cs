@@ -70,16 +70,13 @@ public sealed partial class App : Application
         senden.VerticalContentAlignment = VerticalAlignment.Center;
         senden.CornerRadius = new CornerRadius(10);
         AutomationProperties.SetName(senden, W("T.Chat.Senden"));
-        Action senden0 = () => Senden(s, eingabe);
-        senden.Click += (_, _) => senden0();
+        // fg sends the text of this chat and keeps its window.
+        var chat = new fg { s = s, app = this, eingabe = eingabe, melde = melde, senden = senden };
+        senden.Click += chat.SendenGeklickt;
         // Tunnel routing lets this handler see Enter before the TextBox, which accepts returns,
-        // inserts a newline. Plain Enter sends and is marked handled. Shift+Enter passes through
-        // and adds a line break.
-        eingabe.AddHandler(InputElement.KeyDownEvent, (_, r) =>
-        {
-            if (r.Key == Key.Enter && !r.KeyModifiers.HasFlag(KeyModifiers.Shift))
-            { r.Handled = true; senden0(); }
-        }, RoutingStrategies.Tunnel);
+        // inserts a newline. A bare Enter sends and is marked handled. Enter with a modifier, or
+        // on a phone while its keyboard is open, passes through and adds a line break.
+        eingabe.AddHandler(InputElement.KeyDownEvent, chat.TasteGedrueckt, RoutingStrategies.Tunnel);
 
         if (!Desktop)
         {
@@ -97,6 +94,8 @@ public sealed partial class App : Application
             Grid.SetRow(senden, 1); verfassen.Children.Add(senden);
 
             var mobil = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
+            // fh fits the sheet between the frame's top and the keyboard.
+            var lage = new fh { top = top!, pane = pane!, verfassen = verfassen, verlauf = verlauf, mobil = mobil, chat = chat };
             Flyout? blattRef = null;
             mobil.Children.Add(ChatKopf(() => blattRef?.Hide()));
             Grid.SetRow(verlauf, 1); mobil.Children.Add(verlauf);
@@ -111,6 +110,7 @@ public sealed partial class App : Application
                 PlacementGravity = PopupGravity.BottomRight,
             };
             blattRef = blatt;
+            lage.blatt = lage.blattRef = blatt;
             bool geschlossen = false;
             // Runs once per sheet. It unhooks the keyboard and frame handlers, so the closed sheet
             // is neither refitted nor kept alive by _rahmen or the input pane.
@@ -126,9 +126,9 @@ public sealed partial class App : Application
                 if (_chatFlyout == blatt) _chatFlyout = null;
             }
             // Posting at Background priority runs the fit after pending layout, so
-            // AnmeldungEinpassen sees settled bounds. Several triggers in one layout pass each
+            // fh.Anordnen sees settled bounds. Several triggers in one layout pass each
             // queue a separate fit.
-            void ergebnis() => Dispatcher.UIThread.Post(() => AnmeldungEinpassen(blatt), DispatcherPriority.Background);
+            void ergebnis() => Dispatcher.UIThread.Post(lage.Anordnen, DispatcherPriority.Background);
             void andererRahmen(object? _, AvaloniaPropertyChangedEventArgs args)
             {
                 if (geschlossen) return;
@@ -153,8 +153,7 @@ public sealed partial class App : Application
         else
         {
             var inhalt = new StackPanel { Spacing = 10 };
-            Window? fensterRef = null;
-            inhalt.Children.Add(ChatKopf(() => fensterRef?.Close()));
+            inhalt.Children.Add(ChatKopf(chat.FensterSchliessen));
             inhalt.Children.Add(new Border
             {
                 Background = Skin.Paper, BorderBrush = Skin.BorderSoft,
@@ -175,10 +174,11 @@ public sealed partial class App : Application
                 Background = Skin.Panel, WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Content = new Border { Padding = new Thickness(16, 12, 16, 16), Child = inhalt },
             };
-            fensterRef = fenster;
+            chat.fensterRef = chat.fenster = fenster;
             _chatFenster = fenster;
-            // Clearing both references makes the next ZeigeChat build a fresh window.
-            fenster.Closed += (_, _) => { _chatFenster = null; _chatFlyout = null; };
+            // Clearing the references makes the next ZeigeChat build a fresh window and lets new
+            // messages show their notice again.
+            fenster.Closed += chat.FensterGeschlossen;
             // With an owner, CenterOwner centres the chat on the main window. Without one it opens
             // unowned.
             if (TopLevel.GetTopLevel(_rahmen) is Window eltern) fenster.Show(eltern);
@@ -295,82 +295,26 @@ public sealed partial class App : Application
     {
         var ip = Leistenknopf(SymbolIp, Sprache.T("IP-Adresse"));
         ip.Name = "InfoMenue";
-        ip.Click += async (_, _) =>
-        {
-            var s = _sitzung; if (s is null || !s.IstOffen) return;
-            Action<Ringseite> ausgabeZeigen = _ringAntwort?.Invoke()!;
-            // The counter rises before the await and falls in finally, so it tracks jobs in flight
-            // even when they are cancelled or throw.
-            Interlocked.Increment(ref _werkzeugAuftraege);
-            melde(Sprache.T("IP-Adressen werden gelesen …"));
-            try
-            {
-                var liste = await s.FuehreWerkzeugAsync("ip");
-                // If the session changed during the await, the result is dropped so it never shows
-                // against the new session.
-                if (s != _sitzung) return;
-                if (!liste.Angenommen)
-                { melde(Sprache.T("Nicht möglich")); return; }
-                ZeigeAusgabe(ip, Sprache.T("IP-Adresse"),
-                    string.IsNullOrWhiteSpace(liste.Ausgabe) ? Sprache.T("Nicht möglich") : liste.Ausgabe, ausgabeZeigen);
-            }
-            catch (OperationCanceledException) { }
-            finally { Interlocked.Decrement(ref _werkzeugAuftraege); }
-        };
+        // fk reads the IP addresses and lists the device's tools for the ring.
+        var werkzeug = new fk { bey = this, ip = ip, melde = melde };
+        ip.Click += werkzeug.IpAnzeigen;
         raster.Children.Add(ip);
 
         if (Desktop)
         {
             var netz = Leistenknopf(SymbolNetzwerk, Sprache.T("Netzwerk"));
             netz.Name = "NetzwerkMenue";
-            // The submenu comes from Unterpunkte("netz"), whatever the tool returned. A rejection
-            // is only reported.
-            MeldeUnterpunkte(netz, async () =>
-            {
-                var s = _sitzung; if (s is null || !s.IstOffen) return (IReadOnlyList<Unterpunkt>)[];
-                var liste = await s.FuehreWerkzeugAsync("netz");
-                if (!liste.Angenommen) melde(Sprache.T("Nicht möglich"));
-                return Unterpunkte("netz");
-            });
-            netz.Click += async (_, _) =>
-            {
-                var s = _sitzung; if (s is null || !s.IstOffen) return;
-                melde(Sprache.T("Wird geöffnet: {0}", Sprache.T("Netzwerk")));
-                var liste = await s.FuehreWerkzeugAsync("netz");
-                // An accepted run with empty output is reported as unavailable. Any output itself
-                // is not shown here.
-                if (liste.Angenommen && string.IsNullOrWhiteSpace(liste.Ausgabe))
-                    melde(Sprache.T("Nicht verfügbar auf diesem Gerät"));
-            };
+            // The submenu lists the device's network tools; the button shows them as a menu.
+            MeldeUnterpunkte(netz, () => NetzRingAsync(netz, melde));
+            netz.Click += (_, _) => StarteNetzRingAsync(netz, melde);
             raster.Children.Add(netz);
         }
 
         var werkzeuge = Leistenknopf(SymbolWerkzeuge, Sprache.T("Werkzeuge"));
         werkzeuge.Name = "WerkzeugMenues";
-        MeldeUnterpunkte(werkzeuge, async () =>
-        {
-            var s = _sitzung; if (s is null || !s.IstOffen) return (IReadOnlyList<Unterpunkt>)[];
-            var liste = await s.FuehreWerkzeugAsync("menues");
-            if (!liste.Angenommen) melde(Sprache.T("Nicht möglich"));
-            return Unterpunkte("menues");
-        });
-        werkzeuge.Click += async (_, _) =>
-        {
-            var s = _sitzung; if (s is null || !s.IstOffen) return;
-            Action<Ringseite> ausgabeZeigen = _ringAntwort?.Invoke()!;
-            Interlocked.Increment(ref _werkzeugAuftraege);
-            melde(Sprache.T("Werkzeuge werden gelesen …"));
-            try
-            {
-                var liste = await s.FuehreWerkzeugAsync("menues");
-                if (s != _sitzung) return;
-                if (!liste.Angenommen) { melde(Sprache.T("Nicht möglich")); return; }
-                ZeigeAusgabe(werkzeuge, Sprache.T("Werkzeuge"),
-                    string.IsNullOrWhiteSpace(liste.Ausgabe) ? Sprache.T("Nicht verfügbar") : liste.Ausgabe, ausgabeZeigen);
-            }
-            catch (OperationCanceledException) { }
-            finally { Interlocked.Decrement(ref _werkzeugAuftraege); }
-        };
+        werkzeug.werkzeuge = werkzeuge;
+        MeldeUnterpunkte(werkzeuge, werkzeug.Unterpunkte);
+        werkzeuge.Click += (_, _) => StarteWerkzeugMenuAsync(werkzeuge, melde);
         raster.Children.Add(werkzeuge);
     }
 

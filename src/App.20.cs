@@ -11,7 +11,7 @@ using Avalonia.Threading;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Probe.Kern;
-using ElvaVik.Probe.Kern.Fernsitzung;
+using static ElvaVik.Probe.Kern.Fernsitzung;
 using QRCoder;
 
 namespace ElvaVik.Probe.Avalonia;

@@ -167,15 +167,10 @@ public sealed partial class App : Application
         // Eigene Werkzeuge des Servers bekommen ihren festen Platz in der Leiste.
         var eigene = Leistenknopf(SymbolWerkzeuge, Sprache.T("Eigene Werkzeuge"));
         eigene.Name = "CustomMenue";
-        MeldeUnterpunkte(eigene, async () => new[] { (await _anzeige.LadeEigeneWerkzeugeAsync()).Inhalt });
-        eigene.Click += async (_, _) =>
-        {
-            // The previous page is shown only after a confirmed command, and only if there is
-            // history to return to.
-            if (await BefehlMitBestaetigungAsync(Sprache.T("Eigene Werkzeuge"), Sprache.T("von diesem Arbeitsplatz"), async s => (await s.EigeneWerkzeugeAsync()).Inhalt)
-                && _verlauf.Count > 0)
-                Zeige(_verlauf.Pop());
-        };
+        // EigeneWerkzeugleiste lists the own path tools as a menu and fills the overflow.
+        var eigeneLeiste = new EigeneWerkzeugleiste { app = this, eigene = eigene };
+        MeldeUnterpunkte(eigene, eigeneLeiste.LadePunkteAsync);
+        eigene.Click += eigeneLeiste.EigeneClick;
         bisher.Children.Add(eigene);
 
         // Knöpfe holen und nach Rang ordnen — unbekannte Knöpfe fallen nach hinten statt vor die Systemstellen.
@@ -187,7 +182,7 @@ public sealed partial class App : Application
                 void Kuerze()
                 {
                     text.Text = Kurztitel(k.Name ?? String.Empty, text.Text ?? String.Empty);
-                    Barrierefreiheit.SetzeName(k, text.Text);
+                    global::Avalonia.Automation.AutomationProperties.SetName(k, text.Text);
                     // Was in den Überlauf läuft, bringt seinen eigenen Titel mit.
                     Func<Task<IReadOnlyList<Unterpunkt>>>? holen;
                     // Only buttons with a registered submenu get the short title in Tag.
@@ -216,12 +211,10 @@ public sealed partial class App : Application
             "M3.5,12 a1.8,1.8 0 1 0 3.6,0 a1.8,1.8 0 1 0 -3.6,0 Z M10.2,12 a1.8,1.8 0 1 0 3.6,0 a1.8,1.8 0 1 0 -3.6,0 Z M16.9,12 a1.8,1.8 0 1 0 3.6,0 a1.8,1.8 0 1 0 -3.6,0 Z",
             Sprache.T("Mehr"));
         var panel = new Werkzeugueberlauf(knoepfe, mehr);
-        mehr.Click += (_, _) =>
-        {
-            // Jeder Eintrag bringt seine Untermenüs mit.
-            var liste = BaueWerkzeugueberlauf(knoepfe);
-            liste.ShowAt(mehr);
-        };
+        // The overflow lists the buttons that did not fit, each with its submenus.
+        eigeneLeiste.panel = panel;
+        eigeneLeiste.mehr = mehr;
+        mehr.Click += eigeneLeiste.MehrClick;
         return panel;
     }
 

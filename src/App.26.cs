@@ -190,7 +190,7 @@ public sealed partial class App : global::Avalonia.Application {
         public App.bv asb;
 
         internal System.Threading.Tasks.Task<(global::System.Boolean pruefung, global::System.String datei)> asc() {
-            return this.asb.s.Dateien.HoleAsync(this.asb.e.Name, this.strom, this.asb.fortschritt, this.asb.lauf.Token);
+            return this.asb.s.PrimaerpfadFuer(Verbindung.Dateien).ErhalteAsync(this.asb.e.Name, this.strom, this.asb.fortschritt, this.asb.lauf.Token);
         }
     }
 

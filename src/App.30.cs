@@ -114,17 +114,19 @@ public sealed partial class App : Application
     private void ZeigeVorschauAusgabe(Button werkzeuge, string id)
         => ZeigeAusgabe(werkzeuge, Kurztitel(id, id), "192.0.2.10", null);
 
-    private Ringseite EigenerWerkzeugring(Control bezug, Fernsitzung sitzung, IReadOnlyList<Fernsitzung.Werkzeug> angeboten, Action<string> melde)
+    private Ringseite EigenerWerkzeugring(Control bezug, Fernsitzung? sitzung, IReadOnlyList<Fernsitzung.Werkzeug> angeboten, Action<string> melde)
     {
-        // Without the desktop, the system is taken as "windows".
-        var system = Desktop ? OsKennung() : "windows";
-        var vorschau = Desktop && BetriebsArtVollansicht;
+        // The tools hold paths on the device, so they follow the device's system. The preview
+        // without a session works on the in-memory list as a Windows target.
+        var vorschau = Vorschau && sitzung is null;
+        var system = vorschau ? "windows" : sitzung!.Zielsystem;
         var konto = _konto;
         // Every action checks this again at run time. Preview always passes. Otherwise the session
         // must still be current and open, the account unchanged, and own tools allowed.
         bool S() => vorschau || (ReferenceEquals(sitzung, _sitzung) && sitzung?.IstOffen == true && _konto == konto && sitzung.EigeneWerkzeugeErlaubt);
-        var datei = Desktop ? System.IO.Path.Combine(Verbindung.Profilordner, "eigenewerkzeuge.json") : "";
-        var liste = EigeneWerkzeuge.Laden(datei);
+        // One file per account on this device.
+        var datei = vorschau ? "" : EigeneWerkzeuge.KontoDatei(Vermittlung, konto);
+        var liste = vorschau ? _eigeneVorschau : EigeneWerkzeuge.Laden(datei);
         // Pairs each tool shown for this system with its index in the full list, so edits, moves
         // and removals write into the full list without dropping tools hidden for other systems.
         IReadOnlyList<(EigenesWerkzeug w, int idx)> SichtbareMitIndex() => liste.Select((w, n) => (w, n)).Where(x => EigeneWerkzeuge.Passt(x.w, system)).ToArray();
@@ -152,7 +154,7 @@ public sealed partial class App : Application
             var pfadGueltig = aktion is not null && EigeneWerkzeuge.PfadGueltig(w.Path, system);
 
             var gerufen = w.Listing;
-            punkte.Add(new Unterpunkt(Sprache.T(gerufen ? "Inhalt auflisten" : "Öffnen"), SymbolWerkzeuge, () => { if (!S() || aktion is null) return; if (vorschau) ZeigeAusgabe(bezug, w.Name, w.Path, null); else StarteWerkzeugAsync(bezug, sitzung, aktion with { Titel = w.Name }, melde, w.Path); },
+            punkte.Add(new Unterpunkt(Sprache.T(gerufen ? "Inhalt auflisten" : "Öffnen"), SymbolWerkzeuge, () => { if (!S() || aktion is null) return; if (vorschau) ZeigeAusgabe(bezug, w.Name, w.Path, null); else StarteWerkzeugAsync(bezug, sitzung!, aktion with { Titel = w.Name }, melde, w.Path); },
                 pfadGueltig, pfadGueltig ? w.Path : Sprache.T(EigeneNichtUnterstuetzt), null, gerufen));
             punkte.Add(new Unterpunkt(Sprache.T("Bearbeiten"), "M5,16 L16,5 L19,8 L8,19 H5 Z", () => EigenesWerkzeugFormular(bezug, system, w, S, neu => { var neuListe = liste.ToArray(); neuListe[index] = neu; return Speichern(neuListe); }, melde), true, null, null, true));
             Unterpunkt Rutsch(string t, string d, int delta, bool aktiv) => new(Sprache.T(t), d, () =>

@@ -236,7 +236,7 @@ public sealed partial class App : Application
         {
             menue.Items.Add(Eintrag(
                 vollbild ? Sprache.T("Vollbild beenden") : Sprache.T("Vollbild"),
-                () => fenster.WindowState = vollbild ? WindowState.Normal : WindowState.FullScreen,
+                () => SetzeVollbild(fenster, vollbild),
                 true));
         }
         menue.Items.Add(Eintrag(Sprache.T("Zoom zurücksetzen"), () => ZoomZuruecksetzen?.Invoke(), true));

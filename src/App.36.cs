@@ -154,7 +154,7 @@ public sealed partial class App : Application
             => ende.Cancel();
     }
 
-    private sealed class EigeneWerkzeuge {
+    private sealed class EigeneWerkzeugleiste {
         public App app;
         public Button? eigene;
         public Werkzeugueberlauf? panel;

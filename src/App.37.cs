@@ -9,7 +9,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Probe.Kern;
-using ElvaVik.Probe.Kern.Dateiweg;
 using System.Linq;
 using System.Net.Http.Json;
 using System.IO;
@@ -30,7 +29,7 @@ namespace ElvaVik.Probe.Avalonia;
 public sealed partial class App : Application
 {
 /// <summary>Eine empfangene Datei holen: in eine Teildatei streamen, dann im Ablageordner oder (Android) am gewählten Ort ablegen und melden.</summary>
-private async Task ErhalteAsyncLocal(Fernsitzung s, Eintrag e, Action<string> melde)
+private async Task ErhalteAsyncLocal(Fernsitzung s, Dateiweg.Eintrag e, Action<string> melde)
     {
         CancellationTokenSource? lauf = null;
         string? tempZiel = null;
@@ -73,7 +72,7 @@ private async Task ErhalteAsyncLocal(Fernsitzung s, Eintrag e, Action<string> me
                     await using var quelle = File.OpenRead(tempZiel);
                     var systemauswahl = Empfangsablage.Systemauswahl;
                     var gespeichert = systemauswahl is not null
-                        ? await Empfangsablage.SpeichereDokumentAsync(quelle, () => systemauswahl.SaveDocumentAsync(name, Sprache.T("Empfangene Datei")), lauf.Token)
+                        ? await Empfangsablage.SpeichereDokumentAsync(quelle, () => systemauswahl(name), lauf.Token)
                         : await Empfangsablage.SpeichereAsync(quelle, () => dateiauswahl.SaveFilePickerAsync(new FilePickerSaveOptions
                         {
                             Title = Sprache.T("Speichern"),

@@ -318,7 +318,7 @@ public sealed partial class App : Application
                 },
             },
         };
-        AblegenErlauben(flaeche, pfad => DateiUebertragen(pfad, Melde));
+        AblegenErlauben(flaeche, Melde);
         var schutzband = SchutzengelHinweis();
         sitzungsbild = new DockPanel();
         DockPanel.SetDock(schutzband, Dock.Top);

@@ -199,24 +199,12 @@ public sealed partial class App : Application
         if (!Desktop) return;
         var ansicht = Leistenknopf(DesktopSymbole.Pfade["Anpassen"], Sprache.T("Ansicht"));
         ansicht.Name = "DarstellungMenue";
-        ansicht.Click += async (_, _) =>
-        {
-            var fenster = (Window?)TopLevel.GetTopLevel(ansicht);
-            var antwort = await AnsichtLeisteDialog.ZeigeAsync(fenster!);
-            ApplyAppearancePref();
-            if (antwort is "Hell" or "Dunkel" or "NachSystem")
-                AppearancePickForSystem();
-            if (antwort == "Fullscreen" || antwort == "ShowTopbar" || antwort == "Auglo" || antwort == "TocanApps")
-                Zeige(_reiter);
-        };
+        // The view menu: full screen, zoom reset and screenshot.
+        ansicht.Click += (_, _) => AnsichtMenueZeigen(ansicht, melde);
         raster.Children.Add(ansicht);
         var voll = Leistenknopf(DesktopSymbole.Pfade["Vollbild"], Sprache.T("Vollbild"));
         voll.Name = "FullscreenButton";
-        voll.Click += (_, _) =>
-        {
-            var fenster = (Window?)TopLevel.GetTopLevel(voll);
-            if (fenster is not null) VollbildUmschalten(fenster);
-        };
+        voll.Click += (_, _) => VollbildWechseln(voll);
         raster.Children.Add(voll);
         var bild = Leistenknopf(DesktopSymbole.Pfade["Foto"], DesktopText("T.Ansicht.Foto"));
         bild.Name = "FotoButton";

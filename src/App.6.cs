@@ -74,10 +74,12 @@ public sealed partial class App : Application
             ? new WrapPanel { Margin = new Thickness(0), ItemWidth = 62, ItemHeight = 50, VerticalAlignment = VerticalAlignment.Center }
             : new WrapPanel { Margin = new Thickness(4, 0, 4, 4), ItemWidth = DesktopVerbindenRand, ItemHeight = 54 };
         leiste.Children.Add(tastatur);
+        // bg holds the toolbar's menus: keys, screens, files, clipboard and touch mode.
+        var menues = new bg { aqh = this, melde = melde };
 
         const string tastenSymbol = "M3.5,6.5 H20.5 V17.5 H3.5 Z M7.5,12 H15.5 M12.5,9 L15.5,12 L12.5,15";
         var tasten = Leistenknopf(tastenSymbol, Sprache.T("Tasten"));
-        MeldeRingmenue(tasten, tastenSymbol, () => TastenMenue(melde));
+        MeldeRingmenue(tasten, tastenSymbol, menues.aqk);
         leiste.Children.Add(tasten);
 
         var sae = Leistenknopf("M12,3 L19,6 V11 C19,15.5 16,19 12,21 C8,19 5,15.5 5,11 V6 Z M9.5,12 L11.3,13.8 L14.8,10.2", Sprache.T("Strg+Alt+Entf"));
@@ -85,35 +87,37 @@ public sealed partial class App : Application
         sae.Tag = 0;
         _saeBeschriftung = ((StackPanel)sae.Content!).Children[1] as TextBlock;
         BeschrifteSae(_sitzung?.Zielsystem);
-        sae.Click += (_, _) => SaeSenden(melde);
+        sae.Click += menues.aql;
         leiste.Children.Add(sae);
 
         const string bildschirmSymbol = "M2.5,4.5 H14 V12.5 H2.5 Z M10,9.5 H21.5 V17.5 H10 Z M13.5,20.5 H18";
         var bildschirm = Leistenknopf(bildschirmSymbol, Sprache.T(""));
         bildschirm.Name = "BildschirmKnoepfe";
         bildschirm.Tag = 4;
-        MeldeRingmenue(bildschirm, bildschirmSymbol, () => BildschirmMenue(melde));
+        MeldeRingmenue(bildschirm, bildschirmSymbol, menues.aqm);
         leiste.Children.Add(bildschirm);
         if (!Desktop)
-            MeldeUnterpunkte(bildschirm, () => BildschirmUnterpunkteAsync());
+            MeldeUnterpunkte(bildschirm, menues.aqn);
 
         const string dateienSymbol = "M6,3 H14 L19,8 V21 H6 Z M14,3 V8 H19 M9.5,14.5 L12,12 L14.5,14.5 M12,12 V18";
         var dateien = Leistenknopf(dateienSymbol, Sprache.T("Dateien"));
         dateien.Name = "FileTransferButton";
         dateien.Tag = 1;
-        MeldeRingmenue(dateien, dateienSymbol, () => DateienMenue(dateien, melde));
+        menues.dateien = dateien;
+        MeldeRingmenue(dateien, dateienSymbol, menues.aqo);
         leiste.Children.Add(dateien);
 
         const string ablageSymbol = "M8.5,4 H15.5 V7 H8.5 Z M8.5,5.5 H5.5 V21 H18.5 V5.5 H15.5 M8.5,12 H15.5 M8.5,16 H13";
         var ablage = Leistenknopf(ablageSymbol, Sprache.T("Ablage"));
         ablage.Name = "VollbildExtras";
         ablage.Tag = 3;
-        MeldeRingmenue(ablage, ablageSymbol, () => AblageMenue(ablage, melde));
+        menues.ablage = ablage;
+        MeldeRingmenue(ablage, ablageSymbol, menues.aqp);
         leiste.Children.Add(ablage);
 
         const string bedienungSymbol = "M4,4.5 H20 V19.5 H4 Z M4,15 H20 M12,15 V19.5";
         var bedienung = Leistenknopf(bedienungSymbol, Sprache.T("Bedienung"));
-        MeldeRingmenue(bedienung, bedienungSymbol, () => BedienungMenue(melde));
+        MeldeRingmenue(bedienung, bedienungSymbol, menues.aqq);
         leiste.Children.Add(bedienung);
 
         FuegeAnsichtHinzu(leiste, melde);
@@ -122,7 +126,9 @@ public sealed partial class App : Application
         return Desktop ? DesktopWerkzeugzeile(leiste) : leiste;
     }
 
-    public static string Ablageordner { get; set; } = "";
+    // Received files land here until a folder is chosen in the settings; on iOS this is
+    // "Dateien › Auf meinem iPhone › elvavik › Empfangen".
+    public static string Ablageordner { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Empfangen");
 
     private Border Uebertragungsleiste()
     {
@@ -303,44 +309,9 @@ public sealed partial class App : Application
         menü.ShowAt(bezug);
     }
 
-    private async Task DateiHolenAsync(Fernsitzung s, Dateiweg.Eintrag e, Action<string> melde)
-    {
-        var zuhause = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var ordner = Directory.CreateDirectory(Path.Combine(zuhause, "ElvaVik"));
-        var basis = LokalerDateiname(e.Name);
-        if (basis == null)
-        {
-            melde(Sprache.T("Holen fehlgeschlagen: ") + e.Name);
-            return;
-        }
-        var name = basis;
-        int ii = 0; while (File.Exists(Path.Combine(ordner.FullName, name)))
-            name = basis + " (" + ++ii + ")";
-        var ziel = Path.Combine(ordner.FullName, name);
-        var lauf = BeginneUebertragung(Sprache.T("Hole {0} ({1}) …", e.Name, Groesse(e.Groesse)), s);
-        var fortschritt = Fortschritt(Sprache.T("Hole {0}", e.Name), e.Groesse, lauf);
-        long geholt = 0;
-        try
-        {
-            await Task.Run(async () =>
-            {
-                await using var ausgabe = File.Create(ziel);
-                geholt = await s.Dateien.HoleAsync(e.Name, ausgabe, fortschritt, lauf.Token);
-            });
-            melde(geholt >= e.Groesse
-                ? "✓ " + Sprache.T("Gesendet: {0}", e.Name) + Sprache.T(" — nach {0}", ordner.FullName)
-                : Sprache.T("Abgebrochen.") + Sprache.T(" — erneut senden setzt fort"));
-            BeendeUebertragung(geholt >= e.Groesse
-                ? "✓ " + Sprache.T("Gesendet: {0}", e.Name) + Sprache.T(" — nach {0}", ordner.FullName)
-                : Sprache.T("Abgebrochen.") + Sprache.T(" — erneut senden setzt fort"), melde, lauf);
-        }
-        catch (OperationCanceledException)
-        {
-            MeldeDateifehler(s, lauf, Sprache.T("Die Sitzung oder Übertragung wurde beendet. Bitte die Datei erneut auswählen."), melde);
-        }
-        catch (Exception ex) { MeldeDateifehler(s, lauf, Sprache.T("Holen fehlgeschlagen: ") + ex.Message, melde); }
-        finally { lauf?.Dispose(); }
-    }
+    // The fetch itself is ErhalteAsyncLocal: partial file, received-files folder, "name (2).ext".
+    private Task DateiHolenAsync(Fernsitzung s, Dateiweg.Eintrag e, Action<string> melde)
+        => ErhalteAsyncLocal(s, e, melde);
 
     private static string? LokalerDateiname(string name)
     {

@@ -19,7 +19,7 @@ public sealed partial class App
     /// <summary>
     /// Maps vollbild true to Normal and false to FullScreen; vollbild itself is not changed here.
     /// </summary>
-    void SetzeVollbild() =>
+    static void SetzeVollbild(Window fenster, bool vollbild) =>
         fenster.WindowState = vollbild ? WindowState.Normal : WindowState.FullScreen;
 
     // Die mittlere Kachel ist der digitale Zeigefinger: an ihr steht, welcher Punkt wirklich ausgelöst wird.

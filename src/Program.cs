@@ -113,7 +113,9 @@ public sealed partial class App : Application
             // Eine Ablage ohne Schreibrecht (Loginschirm, Kiosk) blendet hier still aus.
         }
     }
-    private Ringseite EigenerWerkzeugring(Control bezug, Fernsitzung? s,
+    // The tool buttons use EigenerWerkzeugring (App.30.cs), whose pages also open, move and
+    // remove a tool; this form edits a tool on tap.
+    private Ringseite EigenerKontoWerkzeugring(Control bezug, Fernsitzung? s,
         System.Collections.Generic.IReadOnlyList<Fernsitzung.Werkzeug> angeboten,
         Action<string> melde)
     {
@@ -192,7 +194,7 @@ public sealed partial class App : Application
                             || !darunter)
                         {
                             melde(Sprache.T("Nicht möglich"));
-                            return EigenerWerkzeugring(bezug, s, angeboten, melde);
+                            return EigenerKontoWerkzeugring(bezug, s, angeboten, melde);
                         }
                         EigenesWerkzeugFormular(bezug, system, frisch[index],
                             () => vorschau
@@ -224,7 +226,7 @@ public sealed partial class App : Application
                             melde);
                         // The form only opens a flyout and returns at once, so this ring is
                         // rebuilt before any save happens.
-                        return EigenerWerkzeugring(bezug, s, angeboten, melde);
+                        return EigenerKontoWerkzeugring(bezug, s, angeboten, melde);
                     }, false));
             }
             return new Ringseite(
