@@ -22,7 +22,9 @@ public sealed partial class App : Application
                 // The running snap is disposed first so it cannot keep writing ringStand. Rounding
                 // before the step means a step taken mid-animation lands on a whole position.
                 ringStand = Math.Round(ringStand) + richtung;
-                boo();
+                RingHebe();
+                // An empty page (the placeholder while loading) has no tile to focus.
+                if (punkte.Count == 0) return;
                 // The double modulo wraps negative positions into range. With ringStand -1 and 5
                 // points, -1 % 5 is -1, plus 5 is 4, and 4 % 5 is 4, so the last tile gets focus.
                 var ringIndex = ((int)ringStand % punkte.Count + punkte.Count) % punkte.Count;
@@ -31,10 +33,10 @@ public sealed partial class App : Application
             }
             raste?.Dispose();
             stand = Math.Round(stand) + richtung;
-            boh();
+            SpurHebe();
             // The index wraps by n but is checked against kacheln.Count below, so a position
             // without a tile moves the wheel without changing focus.
-            var index = ((int)stand % n + n) % n;
+            var index = ((int)stand % anzahl + anzahl) % anzahl;
             if (index < kacheln.Count)
             {
                 kacheln[index].Focus(NavigationMethod.Tab, KeyModifiers.None);
@@ -59,7 +61,7 @@ public sealed partial class App : Application
             {
                 if (ringOffen)
                 {
-                    bou();
+                    RingRueckweg();
                 }
                 else
                 {
@@ -90,7 +92,7 @@ public sealed partial class App : Application
                 huelle.RenderTransform = null;
                 return;
             }
-            var inhaltHoehe = RadHoehe + Math.Max(bom(), 122);
+            var inhaltHoehe = RadHoehe + Math.Max(RingHoehe(), 122);
             // The scale fits the content plus 140 into the available height, limited to 0.62..1.
             // With 300 available and content 400, 300 / 540 is 0.56, which clamps to 0.62.
             var massstab = Math.Clamp(verfuegbar / (inhaltHoehe + 140), 0.62, 1);
@@ -152,7 +154,7 @@ public sealed partial class App : Application
         {
             if (istOffen)
             {
-                boi(1, 460, bob ??= FokussiereAktuelle);
+                Fliegeauf(1, 460, bob ??= FokussiereAktuelle);
             }
         }
 
@@ -171,10 +173,10 @@ public sealed partial class App : Application
             LascheOffen?.Invoke(false);
             // Focus moves to the tab before the wheel hides, so it does not stay on a tile that is
             // fading out.
-            _radLasche?.Focus(NavigationMethod.Tab, KeyModifiers.None);
+            bny._radLasche?.Focus(NavigationMethod.Tab, KeyModifiers.None);
             zu?.Dispose();
-            bos();
-            boi(0, 240, bod ??= VersteckeNachAusflug);
+            RingZurueck();
+            Fliegeauf(0, 240, bod ??= VersteckeNachAusflug);
         }
 
         internal void VersteckeNachAusflug()
@@ -195,13 +197,13 @@ public sealed partial class App : Application
             {
                 zeigeRad();
             }
-            boy();
+            RingUnterseite();
         }
 
         internal void SetzeStand(int i)
         {
             stand = i;
-            boh();
+            SpurHebe();
         }
 
         internal async Task ZeigeRingseiteAsync(string titel, Func<Task<Ringseite>> holen, bool unterseite)
@@ -221,7 +223,7 @@ public sealed partial class App : Application
                 rueckweg.Clear();
             }
             // A placeholder page with no points shows right away while loading.
-            bov(new Ringseite(titel, Array.Empty<Unterpunkt>(), Sprache.T("Werkzeuge werden geladen …")), 0);
+            RingZeige(new Ringseite(titel, Array.Empty<Unterpunkt>(), Sprache.T("Werkzeuge werden geladen …")), 0);
             var lauf = ladestand.Beginne();
             var sitzung = bny._sitzung;
             try
@@ -239,7 +241,7 @@ public sealed partial class App : Application
                 }
                 // An empty result keeps its own hint if it has one; otherwise it gets the default
                 // "nothing available" text.
-                bov(geladen.Punkte.Count != 0
+                RingZeige(geladen.Punkte.Count != 0
                     ? geladen
                     : geladen with { Hinweis = geladen.Hinweis ?? Sprache.T("Keine Auswahl verfügbar.") }, 0);
             }
@@ -247,7 +249,7 @@ public sealed partial class App : Application
             {
                 if (istOffen && ladestand.Gilt(lauf) && ReferenceEquals(sitzung, bny._sitzung))
                 {
-                    bov(new Ringseite(titel, Array.Empty<Unterpunkt>(), Sprache.T("Werkzeuge konnten nicht geladen werden. Bitte erneut versuchen.")), 0);
+                    RingZeige(new Ringseite(titel, Array.Empty<Unterpunkt>(), Sprache.T("Werkzeuge konnten nicht geladen werden. Bitte erneut versuchen.")), 0);
                 }
             }
         }
@@ -288,7 +290,7 @@ public sealed partial class App : Application
             // Only the fly-in duration is stretched by Zeitlupe.
             var anteil = Math.Min(1, uhr.ElapsedMilliseconds / (ms * Zeitlupe));
             rad.einflug = start + (ziel - start) * anteil;
-            rad.boh();
+            rad.SpurHebe();
             if (anteil >= 1)
             {
                 danach?.Invoke();
@@ -312,7 +314,7 @@ public sealed partial class App : Application
             var anteil = Math.Min(1, uhr.ElapsedMilliseconds / ms);
             // Ease-out cubic: at half the time, 1 - 0.5³ = 0.875 of the distance is covered.
             rad.stand = start + (ziel - start) * (1 - Math.Pow(1 - anteil, 3));
-            rad.boh();
+            rad.SpurHebe();
             return anteil < 1;
         }
     }
@@ -327,11 +329,11 @@ public sealed partial class App : Application
             // The pulse ramps from 0 to 1 over 240 ms, then resets to 0 and redraws before
             // stopping.
             rad.puls = Math.Min(1, pulsUhr.ElapsedMilliseconds / 240d);
-            rad.boh();
+            rad.SpurHebe();
             if (rad.puls >= 1)
             {
                 rad.puls = 0;
-                rad.boh();
+                rad.SpurHebe();
                 return false;
             }
             return true;
@@ -343,13 +345,13 @@ public sealed partial class App : Application
         public int index;
         public ih rad = null!;
 
-        internal void Auswaehlen() => rad.bpd(index);
+        internal void Auswaehlen() => rad.ZeigeRingunterpunkt(index);
 
         internal void BeiFokus(object? sender, FocusChangedEventArgs e)
         {
             // Focusing a tile jumps the ring straight to that index without a snap animation.
             rad.ringStand = index;
-            rad.boo();
+            rad.RingHebe();
         }
     }
 
@@ -366,7 +368,7 @@ public sealed partial class App : Application
         {
             var anteil = Math.Min(1, uhr.ElapsedMilliseconds / ms);
             rad.ringAuf = start + (ziel - start) * anteil;
-            rad.boo();
+            rad.RingHebe();
             if (anteil >= 1)
             {
                 danach?.Invoke();
@@ -386,7 +388,7 @@ public sealed partial class App : Application
         {
             var anteil = Math.Min(1, uhr.ElapsedMilliseconds / 220d);
             rad.ringStand = start + (ziel - start) * (1 - Math.Pow(1 - anteil, 3));
-            rad.boo();
+            rad.RingHebe();
             return anteil < 1;
         }
     }

@@ -45,69 +45,30 @@ public sealed partial class App : Application
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0),
             HorizontalContentAlignment = HorizontalAlignment.Center,
-            VerticalContentAlignment = VerticalAlignment.Center,
-            Content = ZeichneLaufband(false)
+            VerticalContentAlignment = VerticalAlignment.Center
         };
         AutomationProperties.SetName(lasche, Sprache.T("Werkzeuge"));
         _radLasche = lasche;
         var messung = new Empfangsraten();
         var takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        takt.Tick += (_, _) => HostlageAktualisieren();
+        // NetzlascheZustand draws the tab, refreshes the host state and follows the swipe.
+        var lage = new NetzlascheZustand { zustand = zustand, app = this, messung = messung, lasche = lasche, takt = takt };
+        lasche.Content = lage.ErstelleInhalt(false);
+        takt.Tick += lage.BeiTakt;
 
         LascheOffen = offen =>
         {
             // The one-second refresh of the host state runs only while the tab is open.
-            if (offen) takt!.Start(); else takt!.Stop();
-            zustand.IsVisible = offen;
+            lage.SetzeOffen(offen);
             // While open, the tab ignores hits, so it cannot be pressed again until closed.
             lasche.IsHitTestVisible = !offen;
-            // Posted, so the redraw reads the anchored state after the current change. Without an
-            // anchor, the requested state is used.
-            Dispatcher.UIThread.Post(
-                () => ZeichneLaufband(OffenVerankerung()?.offen ?? offen));
         };
 
-        Point? start = null; var stufe = 0;
         // Tunnel routing with handledEventsToo lets the tab see presses that the Button itself
         // would otherwise handle.
-        lasche.AddHandler(InputElement.PointerPressedEvent,
-            (_, e) => {
-                if (!ersterPunkt(e)) return;
-                start = e.GetPosition(Root);
-                // Capture keeps moves and the release arriving here when the pointer leaves the
-                // tab.
-                e.Pointer.Capture(lasche);
-                e.Handled = true;
-            }, RoutingStrategies.Tunnel, handledEventsToo: true);
-
-        lasche.AddHandler(InputElement.PointerMovedEvent,
-            (_, e) => {
-                if (!ersterPunkt(e) || start is null) return;
-                var hub = e.GetPosition(Root).Y - start.Value.Y;
-                var stufeAltVermerkt = stufe;
-                // Drag distance is measured upward as negative. Beyond Griffziehung upward gives
-                // level 2, beyond it downward gives -1, and anything in between is 0. The band is
-                // redrawn only when the level changes.
-                stufe = hub < -Griffziehung
-                    ? 2 : hub > Griffziehung ? -1 : 0;
-                if (stufe != stufeAltVermerkt)
-                    ZeichneLaufband();
-            }, RoutingStrategies.Tunnel, handledEventsToo: true);
-
-        lasche.AddHandler(InputElement.PointerReleasedEvent,
-            (_, e) => {
-                if (!ersterPunkt(e)) return;
-                var danach = stufe;
-                // Level 0 on release counts as a tap and toggles. Any other level opens to that
-                // level. Level and start are reset before acting, so the next press starts fresh.
-                var hatGezogen = danach != 0;
-                start = null; stufe = 0;
-                ZeichneLaufband();
-                e.Pointer.Capture(null);
-                if (hatGezogen)
-                    Dispatcher.UIThread.Post(
-                        () => bedienung.OeffneBis(danach)); else bedienung?.Umschalten();
-            }, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerPressedEvent, lage.BeiDruck, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerMovedEvent, lage.BeiBewegung, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerReleasedEvent, lage.BeiLoslassen, RoutingStrategies.Tunnel, handledEventsToo: true);
 
         return lasche;
     }

@@ -22,6 +22,60 @@ public sealed partial class App
     static void SetzeVollbild(Window fenster, bool vollbild) =>
         fenster.WindowState = vollbild ? WindowState.Normal : WindowState.FullScreen;
 
+    // The tool wheel: its state, and the drawing and gesture code that runs on it.
+    private sealed partial class ih
+    {
+    public App bny = null!;
+    public Border huelle = null!;
+    public Canvas flaeche = null!, ring = null!;
+    public Control beschriftung = null!;
+    public TextBlock ringTitel = null!, ringHinweis = null!;
+    public ScrollViewer ringLesen = null!;
+    public Control? grossLesen;
+    public global::Avalonia.Controls.Shapes.Path bogen = null!, trenner = null!;
+    public List<Border> kacheln = new(), ringKacheln = new();
+    public IReadOnlyList<Button> knoepfe = [];
+    public List<Unterpunkt> punkte = new();
+    public Ringseite? seite;
+    public Stack<(Ringseite, double)> rueckweg = new();
+    public Ringstand ladestand = new();
+    public int anzahl;
+    public string? mitteName;
+    public bool istOffen, ringOffen, oeffnend, gedreht, senkrecht, ringGedreht, ringSenkrecht;
+    public double stand, ringStand, einflug, ringAuf, puls, standBeiDruck, ringStandBeiDruck, tempo, letzteX;
+    public long letzteZeit;
+    public Point? druck, ringDruck;
+    public IDisposable? flug, raste, ringFlug, ringRaste, zu;
+    public Action schliessen = null!, zeigeRad = null!;
+    public Action? bob, boc, bod;
+    public EventHandler<SizeChangedEventArgs>? boa;
+    public Action<int>? werkzeugAuswahl, werkzeugFokus;
+
+    /// <summary>Hooks the gestures, keys and size changes and hands the ring pages to the app.</summary>
+    internal void Anschliessen()
+    {
+        flaeche.PointerPressed += FlaecheGedrueckt;
+        flaeche.PointerMoved += FlaecheBewegt;
+        flaeche.PointerReleased += FlaecheLosgelassen;
+        flaeche.PointerCaptureLost += FlaecheFangVerloren;
+        flaeche.SizeChanged += FlaecheGroesse;
+        ring.PointerPressed += RingGedrueckt;
+        ring.PointerMoved += RingBewegt;
+        ring.PointerReleased += RingLosgelassen;
+        ring.PointerCaptureLost += RingFangVerloren;
+        ring.SizeChanged += RingGroesse;
+        huelle.KeyDown += BeiTaste;
+        huelle.AttachedToVisualTree += BeiAngehaengt;
+        huelle.DetachedFromVisualTree += BeiAbgehaengt;
+        schliessen = Einklappen;
+        zeigeRad = Oeffne;
+        werkzeugAuswahl = ZeigeRing;
+        werkzeugFokus = SetzeStand;
+        bny._ringFortsetzen = RingAntwort;
+        bny._ringAktualisieren = AntwortAnkommen;
+        bny._ringAntwort = RingBeantwortung;
+    }
+
     // Die mittlere Kachel ist der digitale Zeigefinger: an ihr steht, welcher Punkt wirklich ausgelöst wird.
     void Fokushebe()
     {
@@ -29,7 +83,7 @@ public sealed partial class App
         {
             // Only a tile within half a step of stand is highlighted; at a half position such as
             // stand 0.5, no tile is.
-            kacheln[n].Background = BrushOf(Math.Abs(Verschiebung(n)) < 0.5);
+            kacheln[n].Background = we(Math.Abs(Verschiebung(n)) < 0.5);
         }
     }
 
@@ -48,7 +102,7 @@ public sealed partial class App
         return d;
     }
 
-    void SpurHebe()
+    internal void SpurHebe()
     {
         var mitte = flaeche.Bounds.Width / 2;
         for (var n = 0; n < kacheln.Count; n++)
@@ -65,7 +119,7 @@ public sealed partial class App
                 // Staggers the opening: the centre tile reaches 1 at einflug ≈ 0.76, tiles two
                 // steps out reach it at exactly 1 (1.32 - 0.32).
                 var offen = Math.Clamp(einflug * 1.32 - 0.16 * lage, 0, 1);
-                var s = oeffnend ? SpringAus(offen) : offen * offen;
+                var s = oeffnend ? wg(offen) : offen * offen;
                 var tuerx = mitte + abstand * RadAbstand - k.Width / 2;
                 // Arc: y is 26 at the centre, 18 one step out and -6 two steps out, so outer tiles
                 // sit higher.
@@ -113,7 +167,7 @@ public sealed partial class App
         flug = DispatcherTimer.Run(() =>
         {
             var t = Math.Min(1, uhr.Elapsed.TotalMilliseconds / ms);
-            einflug = start + (ziel - start) * SpringAus(t);
+            einflug = start + (ziel - start) * wg(t);
             SpurHebe();
             if (t < 1) { return true; }
             // The surface is hidden only when the menu ended up closed.
@@ -170,7 +224,7 @@ public sealed partial class App
         return d;
     }
 
-    void RingHebe()
+    internal void RingHebe()
     {
         // Falls back to the wheel width before the ring has been laid out.
         var mitte = (ring.Bounds.Width > 0 ? ring.Bounds.Width : flaeche.Bounds.Width) / 2;
@@ -201,24 +255,24 @@ public sealed partial class App
             if (k.IsVisible)
             {
                 Canvas.SetLeft(k, mitte + d * RingAbstand - k.Width / 2);
-                Canvas.SetTop(k, RingY(d) - 46 * RadMass * (1 - offen));
+                Canvas.SetTop(k, wh(d) - 46 * RadMass * (1 - offen));
                 var groesse = Math.Max(0.62, 1.04 - 0.20 * weg) * (0.5 + 0.5 * offen);
                 if (k.RenderTransform is ScaleTransform ss) { ss.ScaleX = groesse; ss.ScaleY = groesse; }
                 // punkte and ringKacheln are filled together in RingZeige, so index n matches.
                 // Inactive items are drawn at 55 %.
                 k.Opacity = (weg < 0.5 ? 1 : weg < 1.5 ? 0.90 : 0.42) * offen * (punkte[n].Aktiv ? 1 : 0.55);
-                k.Background = BrushOf(weg < 0.5);
+                k.Background = we(weg < 0.5);
             }
         }
         var bahn = new StreamGeometry();
         using (var ctx = bahn.Open())
         {
-            ctx.BeginFigure(new Point(mitte - 3.2 * RingAbstand, RingY(3.2) + 42 * RadMass), false);
+            ctx.BeginFigure(new Point(mitte - 3.2 * RingAbstand, wh(3.2) + 42 * RadMass), false);
             // The bound 3.21 absorbs the rounding of repeated 0.2 steps so the point at 3.2 is
             // still drawn.
             for (var d = -3.0; d <= 3.21; d += 0.2)
             {
-                ctx.LineTo(new Point(mitte + d * RingAbstand, RingY(d) + 42 * RadMass));
+                ctx.LineTo(new Point(mitte + d * RingAbstand, wh(d) + 42 * RadMass));
             }
             ctx.EndFigure(false);
         }
@@ -227,11 +281,11 @@ public sealed partial class App
         var trennung = new StreamGeometry();
         using (var ctx = trennung.Open())
         {
-            ctx.BeginFigure(new Point(mitte - 2.4 * RingAbstand, RingLinie(2.4)), false);
+            ctx.BeginFigure(new Point(mitte - 2.4 * RingAbstand, wi(2.4)), false);
             // Same tolerance for 0.1 steps up to 2.4.
             for (var d = -2.3; d <= 2.41; d += 0.1)
             {
-                ctx.LineTo(new Point(mitte + d * RingAbstand, RingLinie(d)));
+                ctx.LineTo(new Point(mitte + d * RingAbstand, wi(d)));
             }
             ctx.EndFigure(false);
         }
@@ -305,7 +359,7 @@ public sealed partial class App
         ringRaste = DispatcherTimer.Run(() =>
         {
             var t = Math.Min(1, uhr.Elapsed.TotalMilliseconds / ms);
-            ringStand = start + (ziel - start) * SpringAus(t);
+            ringStand = start + (ziel - start) * wg(t);
             RingHebe();
             return t < 1;
         }, TimeSpan.FromMilliseconds(16));
@@ -371,7 +425,7 @@ public sealed partial class App
         {
             // The title is the first TextBlock in the button; empty when there is none.
             var titel = ((knoepfe[index].Content as StackPanel)?.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault()?.Text ?? "");
-            _ = RingeNachUnten(titel, async () =>
+            _ = ZeigeRingseiteAsync(titel, async () =>
             {
                 var kinder = await holen();
                 return new Ringseite(titel, kinder, null);
@@ -407,7 +461,7 @@ public sealed partial class App
         {
             if (istOffen && ladestand.Gilt(anfrage))
             {
-                _ringFortsetzen?.Invoke(neu);
+                bny._ringFortsetzen?.Invoke(neu);
             }
         };
     }
@@ -420,7 +474,7 @@ public sealed partial class App
         else { knoepfe[i].RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
     }
 
-    void ZeigeRingunterpunkt(int j)
+    internal void ZeigeRingunterpunkt(int j)
     {
         if (!istOffen || !ringOffen || j < 0 || j >= punkte.Count)
         {
@@ -432,7 +486,7 @@ public sealed partial class App
             return;
         }
         ringRaste?.Dispose(); ringStand = j; RingHebe(); Pulsiere();
-        if (p.Kinder is { } holen) { RingeNachUnten(p.Titel, holen, true); return; }
+        if (p.Kinder is { } holen) { _ = ZeigeRingseiteAsync(p.Titel, holen, true); return; }
         // The request is begun before Tun so closing is skipped if Tun leaves it no longer
         // current.
         var anfrage = ladestand.Beginne();
@@ -600,4 +654,5 @@ public sealed partial class App
     /// Losing capture ends the gesture, so later moves and the release are ignored.
     /// </summary>
     void FlaecheFangVerloren(object? sender, PointerCaptureLostEventArgs e) => druck = null;
+    }
 }
