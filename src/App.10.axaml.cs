@@ -577,8 +577,9 @@ public sealed partial class App : Application
                 ? $"{bild.PixelSize.Width} × {bild.PixelSize.Height}"
                 : unbekannt;
             codec.Text = sitzung is not null && app._bitmap is not null ? "H.264" : unbekannt;
-            dauer.Text = sitzung?.VerbundenSeit is { } seit
-                ? (DateTimeOffset.UtcNow - seit).ToString(@"hh\:mm\:ss")
+            // Whole hours, so a session over a day does not start again at 00.
+            dauer.Text = sitzung?.VerbundenSeit is { } seit && DateTimeOffset.UtcNow - seit is var lauf
+                ? $"{(int)lauf.TotalHours:00}:{lauf:mm\\:ss}"
                 : unbekannt;
             // Lost packets show only once at least one packet has been counted.
             luecken.Text = messwerte is { Pakete: > 0L } empfang

@@ -46,69 +46,23 @@ public sealed partial class App : Application
             Margin = new Thickness(0),
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
-            Content = ZeichneLaufband(false)
         };
         AutomationProperties.SetName(lasche, Sprache.T("Werkzeuge"));
         _radLasche = lasche;
-        var messung = new Empfangsraten();
-        var takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        takt.Tick += (_, _) => HostlageAktualisieren();
-
-        LascheOffen = offen =>
+        var netz = new NetzlascheZustand
         {
-            // The one-second refresh of the host state runs only while the tab is open.
-            if (offen) takt!.Start(); else takt!.Stop();
-            zustand.IsVisible = offen;
-            // While open, the tab ignores hits, so it cannot be pressed again until closed.
-            lasche.IsHitTestVisible = !offen;
-            // Posted, so the redraw reads the anchored state after the current change. Without an
-            // anchor, the requested state is used.
-            Dispatcher.UIThread.Post(
-                () => ZeichneLaufband(OffenVerankerung()?.offen ?? offen));
+            zustand = zustand, app = this, lasche = lasche, messung = new Empfangsraten(),
+            takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
         };
-
-        Point? start = null; var stufe = 0;
+        lasche.Content = netz.ErstelleInhalt(false);
+        netz.takt.Tick += netz.BeiTakt;
+        // The tool wheel reports opening and closing; route and rates refresh every second while open.
+        LascheOffen = netz.SetzeOffen;
         // Tunnel routing with handledEventsToo lets the tab see presses that the Button itself
         // would otherwise handle.
-        lasche.AddHandler(InputElement.PointerPressedEvent,
-            (_, e) => {
-                if (!ersterPunkt(e)) return;
-                start = e.GetPosition(Root);
-                // Capture keeps moves and the release arriving here when the pointer leaves the
-                // tab.
-                e.Pointer.Capture(lasche);
-                e.Handled = true;
-            }, RoutingStrategies.Tunnel, handledEventsToo: true);
-
-        lasche.AddHandler(InputElement.PointerMovedEvent,
-            (_, e) => {
-                if (!ersterPunkt(e) || start is null) return;
-                var hub = e.GetPosition(Root).Y - start.Value.Y;
-                var stufeAltVermerkt = stufe;
-                // Drag distance is measured upward as negative. Beyond Griffziehung upward gives
-                // level 2, beyond it downward gives -1, and anything in between is 0. The band is
-                // redrawn only when the level changes.
-                stufe = hub < -Griffziehung
-                    ? 2 : hub > Griffziehung ? -1 : 0;
-                if (stufe != stufeAltVermerkt)
-                    ZeichneLaufband();
-            }, RoutingStrategies.Tunnel, handledEventsToo: true);
-
-        lasche.AddHandler(InputElement.PointerReleasedEvent,
-            (_, e) => {
-                if (!ersterPunkt(e)) return;
-                var danach = stufe;
-                // Level 0 on release counts as a tap and toggles. Any other level opens to that
-                // level. Level and start are reset before acting, so the next press starts fresh.
-                var hatGezogen = danach != 0;
-                start = null; stufe = 0;
-                ZeichneLaufband();
-                e.Pointer.Capture(null);
-                if (hatGezogen)
-                    Dispatcher.UIThread.Post(
-                        () => bedienung.OeffneBis(danach)); else bedienung?.Umschalten();
-            }, RoutingStrategies.Tunnel, handledEventsToo: true);
-
+        lasche.AddHandler(InputElement.PointerPressedEvent, netz.BeiDruck, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerMovedEvent, netz.BeiBewegung, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerReleasedEvent, netz.BeiLoslassen, RoutingStrategies.Tunnel, handledEventsToo: true);
         return lasche;
     }
 
@@ -192,8 +146,7 @@ public sealed partial class App : Application
                       && ReferenceEquals(_wiederverbinden, lauf),
                 async ct =>
                 {
-                    await VerbindeAsync(g with { Online = true },
-                                       geraetewechsel: true, ct);
+                    await VerbindeAsync(g with { Online = true }, ct, automatisch: true);
                     // A live session whose Sitzungsende is not cancelled counts as success;
                     // otherwise _aufbauWiederholbar decides between another attempt and giving up
                     // for good.
@@ -317,8 +270,7 @@ public sealed partial class App : Application
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     if (!abbruch.IsCancellationRequested)
-                        await VerbindeAsync(g with { Online = true },
-                            geraetewechsel: true, ct: abbruch);
+                        await VerbindeAsync(g with { Online = true }, abbruch, automatisch: true);
                 });
                 return;
             }

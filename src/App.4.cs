@@ -150,53 +150,31 @@ public sealed partial class App : Application
         var gehalt = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
         var fenster = DesktopNebenfenster(haupt, DesktopText("T.Details.Titel"), gehalt, 620);
         _desktopVerbindungsfenster = fenster;
-        gehalt.Children.Add(DesktopDialogkopf(DesktopText("T.Details.Titel"),
-            () => { MeldeVollbildzustand(false); _widerruf(); }));
         var inhalt = new StackPanel { Spacing = 14, Margin = new Thickness(24, 0, 24, 24) };
+        // The measurement state lives only as long as this window.
+        var d = new VerbindungsdetailsFenster { fenster = fenster, inhalt = inhalt, app = this, messung = new Empfangsraten() };
+        gehalt.Children.Add(DesktopDialogkopf(DesktopText("T.Details.Titel"), d.Schliesse));
 
         var scroll = new global::Avalonia.Controls.ScrollViewer { Content = inhalt,
             HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         Grid.SetRow(scroll, 1); gehalt.Children.Add(scroll);
-        var weg = DesktopTextzeile(DesktopText("T.Details.Anbindung"));
-        var kandidaten = DesktopTextzeile(Sprache.T("Netzwerkkandidaten"));
-        var rate = DesktopTextzeile(Sprache.T("Empfangsrate"));
-        var fps = DesktopTextzeile(Sprache.T("Empfangene Bilder"));
-        var aufloesung = DesktopTextzeile(DesktopText("T.Details.Aufloesung"));
-        var codec = DesktopTextzeile(Sprache.T("Bildformat"));
-        var dauer = DesktopTextzeile(DesktopText("T.Verlaufdetail.Dauer"));
-        var luecken = DesktopTextzeile(Sprache.T("Erkannte Paketlücken"));
+        d.weg = d.Zeile(DesktopText("T.Details.Anbindung"));
+        d.kandidaten = d.Zeile(Sprache.T("Netzwerkkandidaten"));
+        d.rate = d.Zeile(Sprache.T("Empfangsrate"));
+        d.fps = d.Zeile(Sprache.T("Empfangene Bilder"));
+        d.aufloesung = d.Zeile(DesktopText("T.Details.Aufloesung"));
+        d.codec = d.Zeile(Sprache.T("Bildformat"));
+        d.dauer = d.Zeile(DesktopText("T.Verlaufdetail.Dauer"));
+        d.luecken = d.Zeile(Sprache.T("Erkannte Paketlücken"));
         inhalt.Children.Add(Werkzeugtext(Sprache.T("Die Raten werden hier gemessen. Nicht verfügbare Werte bleiben offen.")));
-        // The measurement state lives only as long as this window.
-        var messung = new Empfangsraten();
-        void Aktualisiere()
-        {
-            // A vanished connection closes the window. Its Closed handler then stops the timer.
-            var v = _verbindung; if (v == null) { fenster.Close(); return; }
-            messung.Messe(v.KantenDatengramme, DateTimeOffset.UtcNow, v.GestarteteUtc,
-                v.GestarteteFrameKeys, v.DekodierteFrames, v.FehlendePakete);
-            weg.Text = $"{messung.Weg()}  ·  {Transportweg(v)}";
-            kandidaten.Text = v.LetzterEnde is { } ende ? $"{ende.Relay} → {ende.Remote}" : "";
-            rate.Text = Netzwerkzeiten.FormatiereRate(messung.DatagrammeProSekunde);
-            fps.Text = Netzwerkzeiten.FormatiereRate(messung.BilderProSekunde);
-            var bild = _stream.LetztesBild;
-            aufloesung.Text = bild == null ? "" : $"{bild.Width} × {bild.Height}px";
-            codec.Text = string.Join(", ", v.DekoderNamen);
-            dauer.Text = $"{Laufzeit(DateTimeOffset.UtcNow - v.Aufgebaut)}  ·  {Sprache.T("Nur Sitzungen mit Protokoll eins, die das Gerät jetzt meldet")}";
-            luecken.Text = v.AnzahlPaketluecken.ToString();
-        }
-        var takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        takt.Tick += (_, _) => Aktualisiere();
-        fenster.Closed += (_, _) =>
-        {
-            // Only clears the field if it still refers to this window.
-            if (ReferenceEquals(_desktopVerbindungsfenster, fenster)) _desktopVerbindungsfenster = null;
-            takt.Stop(); _verbindung?.VerbindungsdetailsOffen(false);
-        };
+        d.takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        d.takt.Tick += d.BeiTakt;
+        fenster.Closed += d.BeiGeschlossen;
         // Filled once before showing, so the window never appears with empty rows. The timer
         // starts only after Show.
-        Aktualisiere();
+        d.Aktualisiere();
         fenster.Show(haupt);
-        takt.Start();
+        d.takt.Start();
     }
 
     /// <summary>
