@@ -77,7 +77,7 @@ public sealed partial class App : global::Avalonia.Application
 
     private static Control Reiterkopf(TabItem item, INameScope namen)
     {
-        var kopf = new Reiterkopfzustand { item = item };
+        var kopf = new ReiterFlaeche { item = item };
         var titel = new ContentPresenter
         {
             Name = "PART_HeaderPresenter",
@@ -95,9 +95,9 @@ public sealed partial class App : global::Avalonia.Application
         };
         strich.Bind(Visual.IsVisibleProperty, kopf.item.GetObservable(TabItem.IsSelectedProperty));
         kopf.flaeche = new Border { Padding = new Thickness(2, 4), CornerRadius = new CornerRadius(5, 5, 0, 0), Child = titel };
-        kopf.item.PropertyChanged += kopf.BeiAenderung;
-        // Colours the header once at creation. BeiAenderung only reacts to later changes.
-        kopf.Faerbe();
+        kopf.item.PropertyChanged += kopf.EigenschaftGeaendert;
+        // Colours the header once at creation. EigenschaftGeaendert only reacts to later changes.
+        kopf.Auffrischen();
         return new Grid { Children = { kopf.flaeche, strich } };
     }
 

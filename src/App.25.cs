@@ -4,19 +4,19 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : Application
 {
-    private sealed partial class bd { internal void apv(object? a, PointerPressedEventArgs e) {
-        if (apk._sitzung is null) return; e.Handled = true; apk.ArbeitBemerkt();
-        if (apk._werkzeugSchliessen is { } schliessen) schliessen(); else if (apk._werkzeugUeberlage is { } _ws) _ws.IsVisible = false;
-        finger[e.Pointer.Id] = e.GetPosition(apo());
+    private sealed partial class Bildansicht { internal void apv(object? a, PointerPressedEventArgs e) {
+        if (app._sitzung is null) return; e.Handled = true; app.ArbeitBemerkt();
+        if (app._werkzeugSchliessen is { } schliessen) schliessen(); else if (app._werkzeugUeberlage is { } _ws) _ws.IsVisible = false;
+        finger[e.Pointer.Id] = e.GetPosition(Rahmen());
         if (finger.Count >= 2) {
             // zweiter Finger während eines Klicks oder einer Ziehentscheidung: der Klick verfällt
-            if (gezogen && (!Touchpad || tasteUnten)) apk._sitzung.Taste(0, false);
-            tasteUnten = zieheMitTaste = false; halteUhr?.Dispose(); apk.ZeigeZustand(null);
+            if (gezogen && (!Touchpad || tasteUnten)) app._sitzung.Taste(0, false);
+            tasteUnten = zieheMitTaste = false; halteUhr?.Dispose(); app.ZeigeZustand(null);
             zweiFinger.Restart(); start = null; gezogen = false;
-            var (abstand, mitte) = apt(); geste = (abstand, mitte, zoom, versatz); return;
+            var (abstand, mitte) = Fingergeste(); geste = (abstand, mitte, zoom, versatz); return;
         }
-        if (geste is not null || apu(e.GetPosition(apk._bild)) is not (var x, var y)) return;
-        e.Pointer.Capture(apk._bild!); start = e.GetPosition(apk._bild); startRahmen = letzte = e.GetPosition(apo()); gezogen = false;
+        if (geste is not null || Relativ(e.GetPosition(app._bild)) is not (var x, var y)) return;
+        e.Pointer.Capture(app._bild!); start = e.GetPosition(app._bild); startRahmen = letzte = e.GetPosition(Rahmen()); gezogen = false;
         if (Touchpad)
         {
             // Doppeltipp auf der Stelle: die zweite Berührung wird gehalten (der Klick gehört noch nicht zur Taste)
@@ -25,80 +25,80 @@ public sealed partial class App : Application
             halteUhr?.Dispose(); halteUhr = DispatcherTimer.RunOnce(apw, TimeSpan.FromMilliseconds(500));
             return;
         }
-        uhr.Restart(); apk._sitzung.Zeiger(x, y); apk.SetzeZeiger((x, y));
+        uhr.Restart(); app._sitzung.Zeiger(x, y); app.SetzeZeiger((x, y));
     } internal void apw() {
         if (start is not null && !gezogen && finger.Count == 1)
-            apk.ZeigeZustand(Sprache.T("Loslassen: Rechtsklick · Ziehen: Taste halten"));
+            app.ZeigeZustand(Sprache.T("Loslassen: Rechtsklick · Ziehen: Taste halten"));
         Vibrieren?.Invoke(0);
     } internal void apx(object? a, PointerEventArgs e) {
-        if (apk._sitzung is null) return;
-        if (finger.ContainsKey(e.Pointer.Id)) finger[e.Pointer.Id] = e.GetPosition(apo());
+        if (app._sitzung is null) return;
+        if (finger.ContainsKey(e.Pointer.Id)) finger[e.Pointer.Id] = e.GetPosition(Rahmen());
         if (geste is { } _g && finger.Count >= 2) {
             var (d, m, zoom0, v0) = _g;
             e.Handled = true;
-            var (abstand, mitte) = apt(); var z = zoom = Math.Clamp(zoom0 * abstand / d, 1, 5);
+            var (abstand, mitte) = Fingergeste(); var z = zoom = Math.Clamp(zoom0 * abstand / d, 1, 5);
             // Zoom um den Mittelpunkt der Finger
             var m0 = (m - v0) / zoom0;
             var v = (Vector)mitte - (Vector)m0 * z;
-            var frei = apk._bild!.Bounds;
+            var frei = app._bild!.Bounds;
             versatz = new Vector(Math.Clamp(v.X, frei.Width - frei.Width * z, 0), Math.Clamp(v.Y, frei.Height - frei.Height * z, 0));
-            apq();                                                  // die Mitte folgt den Fingern
+            Anwenden();                                                  // die Mitte folgt den Fingern
             return;
         }
-        if (start is not { } _s || apu(e.GetPosition(apk._bild)) is not (var x, var y)) return;
-        e.Handled = true; var p = e.GetPosition(apk._bild);
+        if (start is not { } _s || Relativ(e.GetPosition(app._bild)) is not (var x, var y)) return;
+        e.Handled = true; var p = e.GetPosition(app._bild);
         if (Touchpad) {
-            var pf = e.GetPosition(apo());                // Fingerweg in Rahmenkoordinaten
+            var pf = e.GetPosition(Rahmen());                // Fingerweg in Rahmenkoordinaten
             if (!gezogen && Math.Abs(pf.X - startRahmen.X) + Math.Abs(pf.Y - startRahmen.Y) > 8)
             {
                 gezogen = true; halteUhr?.Dispose();
                 // die Taste geht erst runter, wenn die Ziehabsicht klar ist: lange gehalten, oder Doppeltipp
-                if (zieheMitTaste || uhr!.ElapsedMilliseconds >= 500) { apk._sitzung.Taste(0, true); tasteUnten = true; apk.ZeigeZustand(Sprache.T("Taste gedrückt")); Vibrieren?.Invoke(0); }
-                else apk.ZeigeZustand(null);                // erst losgelaufen: der Hinweis gehörte zur Berührung, kein Nachhall
+                if (zieheMitTaste || uhr!.ElapsedMilliseconds >= 500) { app._sitzung.Taste(0, true); tasteUnten = true; app.ZeigeZustand(Sprache.T("Taste gedrückt")); Vibrieren?.Invoke(0); }
+                else app.ZeigeZustand(null);                // erst losgelaufen: der Hinweis gehörte zur Berührung, kein Nachhall
             }
             // Ziehen wie auf dem Trackpad: der Zeiger läuft vom letzten Stand aus
-            if (gezogen && apn() is (var sx, var sy)) {
-                var (zsx, zsy) = apk._zeigerstelle ?? (0.5, 0.5);
+            if (gezogen && Bildgroesse() is (var sx, var sy)) {
+                var (zsx, zsy) = app._zeigerstelle ?? (0.5, 0.5);
                 var q = (Math.Clamp(zsx + (pf.X - letzte.X) / zoom * Tempo / sx, 0, 1), Math.Clamp(zsy + (pf.Y - letzte.Y) / zoom * Tempo / sy, 0, 1));
-                apk._eigeneBewegungBis = DateTime.UtcNow.AddMilliseconds(600);
-                apk._sitzung.Zeiger(q.Item1, q.Item2); apk.SetzeZeiger(q); apm(q, (sx, sy)); }
+                app._eigeneBewegungBis = DateTime.UtcNow.AddMilliseconds(600);
+                app._sitzung.Zeiger(q.Item1, q.Item2); app.SetzeZeiger(q); HalteImBlick(q, (sx, sy)); }
             if (gezogen) letzte = pf;
             return;
         }
-        if (!gezogen && Math.Abs(p.X - _s.X) + Math.Abs(p.Y - _s.Y) > 8) { gezogen = true; apk._sitzung.Taste(0, true); }
-        if (gezogen) { apk._sitzung.Zeiger(x, y); apk.SetzeZeiger((x, y)); }
+        if (!gezogen && Math.Abs(p.X - _s.X) + Math.Abs(p.Y - _s.Y) > 8) { gezogen = true; app._sitzung.Taste(0, true); }
+        if (gezogen) { app._sitzung.Zeiger(x, y); app.SetzeZeiger((x, y)); }
     } internal void apy(object? a, PointerReleasedEventArgs e) {
         finger.Remove(e.Pointer.Id);
         halteUhr?.Dispose();
         if (geste is { } _g) {
             if (finger.Count == 0) {
                 geste = null;
-                if (apk._sitzung is { } _s && Touchpad && zweiFinger!.ElapsedMilliseconds < 350 && Math.Abs(zoom - _g.Item3) < 0.03 && (versatz - _g.Item4).Length < 6) { _s.Taste(1, true); _s.Taste(1, false); Vibrieren?.Invoke(1); }
+                if (app._sitzung is { } _s && Touchpad && zweiFinger!.ElapsedMilliseconds < 350 && Math.Abs(zoom - _g.Item3) < 0.03 && (versatz - _g.Item4).Length < 6) { _s.Taste(1, true); _s.Taste(1, false); Vibrieren?.Invoke(1); }
             }
             e.Pointer.Capture(null);
             return;
         }
-        if (apk._sitzung is null || start is not { } _startG) return;
+        if (app._sitzung is null || start is not { } _startG) return;
         e.Handled = true; var s = _startG; start = null; e.Pointer.Capture(null);
         if (Touchpad) {
-            if (tasteUnten) { apk._sitzung.Taste(0, false); tasteUnten = false; }     // gehaltene Taste loslassen, aber es gab keinen Klick zu senden
-            apk.ZeigeZustand(null); zieheMitTaste = false;
-            var ende = e.GetPosition(apo()); var weg = Math.Abs(ende.X - startRahmen.X) + Math.Abs(ende.Y - startRahmen.Y);
+            if (tasteUnten) { app._sitzung.Taste(0, false); tasteUnten = false; }     // gehaltene Taste loslassen, aber es gab keinen Klick zu senden
+            app.ZeigeZustand(null); zieheMitTaste = false;
+            var ende = e.GetPosition(Rahmen()); var weg = Math.Abs(ende.X - startRahmen.X) + Math.Abs(ende.Y - startRahmen.Y);
             Protokoll?.Invoke($"Touchpad: {uhr!.ElapsedMilliseconds} ms, Weg {weg:0} (Abschluss), bewegt {gezogen}");
             if (gezogen || weg > 8) { tippUhr!.Reset(); return; }   // Bewegung ist kein Tipp, auch wenn der Abschluss eng am Start liegt
             var l = uhr!.ElapsedMilliseconds >= 500 ? 1 : 0;
             if (l == 1) Vibrieren?.Invoke(1);                       // bestätigt die Rechtstaste
-            apk._sitzung.Taste(l, true); apk._sitzung.Taste(l, false);
+            app._sitzung.Taste(l, true); app._sitzung.Taste(l, false);
             tippOrt = s; tippUhr.Restart(); return;
         }
-        if (gezogen) { apk._sitzung.Taste(0, false); return; }
+        if (gezogen) { app._sitzung.Taste(0, false); return; }
         var n = uhr!.ElapsedMilliseconds >= 600 ? 1 : 0;             // lange Berührung = Rechtsklick
         if (n == 1) Vibrieren?.Invoke(1);
-        apk._sitzung.Taste(n, true); apk._sitzung.Taste(n, false);
+        app._sitzung.Taste(n, true); app._sitzung.Taste(n, false);
     } internal void apz(object? a, PointerCaptureLostEventArgs e) => finger.Remove(e.Pointer.Id);
-    internal void aqa() { zoom = 1; versatz = new Vector(0, 0); finger.Clear(); geste = null; apq(); } internal void aqb(object? a, PointerWheelEventArgs e) {
-        if (apk._sitzung is null) return; e.Handled = true;
-        apk._sitzung.Rad((int)Math.Round(e.Delta.Y * 120));
+    internal void aqa() { zoom = 1; versatz = new Vector(0, 0); finger.Clear(); geste = null; Anwenden(); } internal void aqb(object? a, PointerWheelEventArgs e) {
+        if (app._sitzung is null) return; e.Handled = true;
+        app._sitzung.Rad((int)Math.Round(e.Delta.Y * 120));
     } }   // Rad: 120 = eine Raste
     private sealed partial class bg { public App aqh; public Action<string> melde; public Button? dateien, ablage; public Action? aqi, aqj; internal MenuFlyout aqk() { var fly = new MenuFlyout();
         var s = aqh._sitzung; if (s is null && !Vorschau) return fly;

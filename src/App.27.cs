@@ -15,6 +15,20 @@ public sealed partial class App : global::Avalonia.Application
     /// </summary>
     private sealed partial class Sitzungsrahmen
     {
+        public App app = null!;
+        public Button trennen = null!;
+        public Geraetezeile g = null!;
+        public CancellationToken abbruch;
+        public Ringwartefeld wartefeld = null!;
+        public Border schutzband = null!;
+        public Border sperrband = null!;
+        // The view's status line (from any thread), end panel, first-picture step and the broker's
+        // hints while connecting.
+        public Action<string> ZeigeStand = null!;
+        public Action<string> ZeigeEnde = null!;
+        public Action<string> Verbindungshinweis = null!;
+        public Action ErstesBild = null!;
+
         internal async Task SchliessenAsync()
         {
             // When a desktop owner exists, it does the closing, and the local teardown below is

@@ -47,7 +47,7 @@ public sealed partial class App : Application
             return;
         }
         // Erst die alte Sitzung beenden.
-        await TrenneSitzungAsync(sagen: !automatisch);
+        await AbbrechenAsync();
         // Each call takes a new generation number. After every await the code compares it with
         // _verbindungsGeneration, so a newer call makes this one stop quietly. It must be
         // incremented only after the old session has been ended.
@@ -66,7 +66,6 @@ public sealed partial class App : Application
         TextBlock status = new() { Foreground = Skin.Subtle, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
         // Status updates must never break the connect flow, so errors are swallowed.
         void Melde(string m) { try { status.Text = m; } catch { } }
-        bool sitzungZu = false; // Endegrund festgelegt?
         string aufbaugrund = ""; // Grund der letzten Absage
         Ringwartefeld wartefeld = new(g.Name);
         Button trennen = new()
@@ -78,22 +77,15 @@ public sealed partial class App : Application
             VerticalAlignment = VerticalAlignment.Center
         };
         _trennenKnopf = trennen;
-        // The order is confirm, tear down the tools, accept, disconnect, then clear the image and
-        // the ring. A manual reconnect follows only when ZumLosNachTrennenAsync returns true.
-        trennen.Click += async (_, _) =>
+        // The frame's state for the disconnect button and for the session's companion below.
+        var rahmen = new Sitzungsrahmen
         {
-            if (await FrageTrennWennAssistenzAsync() != Fenster.TrennenAssistenz) return;
-            try { if (Vorschau) await Dispatcher.UIThread.InvokeAsync(() => WerkzeugeAbbauen()); else WerkzeugeAbbauen(); }
-            catch { }
-            var live = _sitzung;
-            try { live?.MelderAkzept(); } catch { }
-            TrennAufTastendruck(live);
-            BildAbbauen();
-            wartefeld.Verbergen();
-            if (await ZumLosNachTrennenAsync(live))
-                await HerstellenAsync(Geraetezeile.Manuell(), MarkeSitzung(Stille), erzwing: true);
-            try { _werkzeugSchliessen?.Invoke(); } catch { }
+            app = this, trennen = trennen, g = g, abbruch = abbruch, wartefeld = wartefeld,
+            ZeigeStand = m => Dispatcher.UIThread.Post(() => Melde(m)),
+            Verbindungshinweis = h => Dispatcher.UIThread.Post(() => Melde(aufbaugrund = h)),
+            ErstesBild = wartefeld.Fertig,
         };
+        trennen.Click += rahmen.TrennenGeklickt;
         _bild.Source = null;
         _bild.Opacity = 1;
         _bild.IsHitTestVisible = true;
@@ -157,8 +149,7 @@ public sealed partial class App : Application
             VerticalAlignment = VerticalAlignment.Top,
             IsVisible = false,
             Opacity = 0.97,
-            Child = Werkzeugleiste(Tastaturknopf(),
-                piep => { if (ton) Tastaturton.Piep(piep); PointerSeiteLuegt("Werkzeugleiste"); }),
+            Child = Werkzeugleiste(Tastaturknopf(), Melde),
         };
         schluessel = new Button
         {
@@ -179,7 +170,6 @@ public sealed partial class App : Application
         };
         zeigeWerkzeug = () =>
         {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
             werkzeug.IsVisible = true;
             // The open icon leaves out the first subpath of the closed icon, so the key's look
             // shows the toolbar state.
@@ -190,11 +180,9 @@ public sealed partial class App : Application
                 Skin.Action, 22, 1.7);
             if (App.Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_WERKZEUGRAD16MS") == "1")
                 WerkzeugradBilderfrischung();
-            PfadMessung("Anzeige.DrehschluesselZeigen", "schluessel.Click-Werkzeugleiste-aufgeklappt", sw.Elapsed.TotalMilliseconds, "menue");
         };
         versteckeWerkzeug = () =>
         {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
             werkzeug.IsVisible = false;
             schluessel.Content = Symbol.Zeichne(
                 "M14.7,6.3 A4.5,4.5 0 0 1 20.3,11.9 L17.6,9.2 L15,9.2 L14.8,6.4 Z " +
@@ -204,9 +192,6 @@ public sealed partial class App : Application
                 Skin.Action, 22, 1.7);
             if (App.Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_WERKZEUGRAD16MS") == "1")
                 WerkzeugradBilderfrischung();
-            PfadMessung("Anzeige.DrehschluesselZeigen",
-                "schluessel.Click-Werkzeugleiste-zugeklappt",
-                sw.Elapsed.TotalMilliseconds, "menue");
         };
         werkzeugOffen = () => werkzeug.IsVisible;
         // Außerhalb des Arbeitsfensters liegen die Werkzeuge im Laufband.
@@ -231,7 +216,6 @@ public sealed partial class App : Application
         // on its visibility.
         schluessel.Click += (_, _) =>
         {
-            PointerSeiteLuegt("Werkzeugleiste");
             if (!App.Desktop) _laufbandVorlaufSw = System.Diagnostics.Stopwatch.StartNew();
             if (werkzeug.IsVisible)
             {
@@ -256,11 +240,6 @@ public sealed partial class App : Application
             LascheGestreift = gestreift => schluessel.Background = gestreift ? Skin.Panel : Skin.Action;
         if (App.Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_LAUFBANDBILD") is "1" or "2")
             DispatcherTimer.RunOnce(() => zeigeWerkzeug(), TimeSpan.FromMilliseconds(600));
-        // Tunnel routing runs this before the toolbar's own children handle the press, so the beep
-        // and the notice fire even for buttons that mark the event handled.
-        werkzeug.AddHandler(InputElement.PointerPressedEvent,
-            (_, e) => { if (ton && e.GetCurrentPoint(werkzeug).Properties.IsLeftButtonPressed) Tastaturton.Piep("Hinweis"); PointerSeiteLuegt("Werkzeugleiste"); },
-            RoutingStrategies.Tunnel);
         _werkzeugUeberlage = werkzeug;
         // Im Arbeitsfenster liegt die Werkzeugleiste im Sitzungskopf statt über dem Bild.
         if (Desktop)
@@ -268,34 +247,25 @@ public sealed partial class App : Application
             // In the work window the toolbar lives in the session header. The floating border
             // stays in the surface but empty, and the round key is hidden.
             werkzeug.Child = null;
-            var kompaktleiste = Werkzeugleiste(Tastaturknopf(),
-                piep => { if (ton) Tastaturton.Piep(piep); PointerSeiteLuegt("Werkzeugleiste"); });
+            var kompaktleiste = Werkzeugleiste(Tastaturknopf(), Melde);
             leiste.Children.Clear();
             kopfzeile.Child = DesktopSitzungskopf(kompaktleiste, trennen);
             schluessel.IsVisible = false; // nur außerhalb des Arbeitsfensters: der schwebende Schalter
         }
-        var endfeld = BaueEndfeld(out var zeigeEndfeld,
-            async () => { await WiederlegenVomEndfeldAsync(); },
-            () =>
-            {
-                if (Desktop)
-                {
-                    try { (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown(); } catch { }
-                }
-                else { Zeige(1); }
-            });
+        // "Zur Geräteliste" closes the session's view; "Neu verbinden" connects to the same device again.
+        var endfeld = BaueEndfeld(out var zeigeEndfeld, rahmen.SchliessenAsync,
+            () => { WiederverbindenAbbrechen(); Verbinde(g); });
         void ZeigeEnde(string ende)
         {
             try
             {
-                Verdunkelt(false);
                 _werkzeugSchliessen?.Invoke();
-                zeigeEndfeld(ende, App.Vorschau);
+                zeigeEndfeld(ende);
                 if (Desktop) wartefeld.Verbergen();
             }
             catch { }
         }
-        _zeigeSitzungsende = ZeigeEnde;
+        _zeigeSitzungsende = rahmen.ZeigeEnde = ZeigeEnde;
 
         // Anzeigefläche: Bild, Zeiger, Warte-Ring, Leisten und Endfeld übereinander.
         var flaeche = new Border
@@ -318,12 +288,13 @@ public sealed partial class App : Application
                 },
             },
         };
-        AblegenErlauben(flaeche, pfad => DateiUebertragen(pfad, Melde));
-        var schutzband = SchutzengelHinweis();
+        AblegenErlauben(flaeche, Melde);
+        var schutzband = rahmen.schutzband = SchutzengelHinweis();
         sitzungsbild = new DockPanel();
         DockPanel.SetDock(schutzband, Dock.Top);
         sitzungsbild.Children.Add(schutzband);
-        var sperrband = Sperrschild(() => _bild.Source = null);
+        // The band's button sends Ctrl+Alt+Del so the user can sign in on the device.
+        var sperrband = rahmen.sperrband = Sperrschild(() => _sitzung?.StrgAltEntf());
         DockPanel.SetDock(sperrband, Dock.Top);
         sitzungsbild.Children.Add(sperrband);
         sitzungsbild.Children.Add(flaeche);
@@ -377,29 +348,9 @@ public sealed partial class App : Application
             Grid.SetRow(unten, 2);
             ansicht.Children.Add(unten);
         }
-        bool quer = false;
-        _rahmen.PropertyChanged += (_, e) =>
-        {
-            if (e.Property != Visual.BoundsProperty) return;
-            // This fires only when the orientation flips. Because quer starts as false, a first
-            // portrait layout does not trigger it.
-            bool jetztQuer = _rahmen.Bounds.Width > _rahmen.Bounds.Height;
-            if (jetztQuer == quer) return;
-            quer = jetztQuer;
-            QuerTasteFertig();
-        };
-        werkzeug.PropertyChanged += (_, e) =>
-        {
-            if (e.Property == Visual.BoundsProperty) WerkzeugBereitsFertig(false);
-        };
-        schutzband.PropertyChanged += (_, e) =>
-        {
-            if (!Desktop && e.Property == Visual.BoundsProperty) SchutzingenieurFensterFertig();
-        };
         // Bild in die Sitzungssicht, Kopfzeile darüber.
         Grid.SetRow(sitzungsbild, 1);
         ZeigeRahmen(ansicht);
-        EigenenZeigerAnsteuern();
         _meldeVerbindungsstand = s => { try { status.Text = s; } catch { } };
         if (schutzbilder)
         {
@@ -441,32 +392,25 @@ public sealed partial class App : Application
                 if (gen != _verbindungsGeneration) return;
                 Melde(Sprache.T("Verbinde über die Vermittlung …"));
                 wartefeld.Schritt(25);
-                int bilder = 0;
-                var uhr = System.Diagnostics.Stopwatch.StartNew();
-                var bildfortschritt = new Bildwachenstand();
-                _dekoder = LiveDekoder!((pixel, breite, hoehe) =>
+                // The session's companion: frame counting, watchdog and end handling for this session.
+                var b = new Sitzungsbegleiter
                 {
-                    // The frame callback runs outside the UI thread. The atomic count hides the
-                    // wait ring exactly once, on the first frame, and the watchdog reads the same
-                    // counter.
-                    if (Interlocked.Increment(ref bilder) == 1)
-                        Dispatcher.UIThread.Post(() => wartefeld.Verbergen());
-                    ZeigeBild(pixel, breite, hoehe);
-                });
+                    rahmen = rahmen, token = token, uhr = System.Diagnostics.Stopwatch.StartNew(),
+                    bildfortschritt = new Bildwachenstand(),
+                };
+                // The frame callback runs outside the UI thread; the companion stamps the output for
+                // the watchdog.
+                _dekoder = b.dekoder = LiveDekoder!(b.ZeigeBild);
                 var dekoder = _dekoder;
                 Protokoll?.Invoke(Bildstreckenwerte.Diagnose("AppAnzeige: StillMs=2500 ms, AbstandMs=3000 ms, TaktMs=500 ms",
                     typeof(App).Assembly.GetName().Version,
                     $"decoder={dekoder.GetType().Name}; stillMs={BildwacheStillMs}; abstandMs={BildwacheAbstandMs}; taktMs={HaltenMs}; verlustfreiesStandbild=false"));
-                int zwischenschritte = 0;
                 // Nur wenn Konto und Gerät noch dieselben sind, gilt das Standbild.
-                bool eigenesGeraetNoch = eigenesGeraet && _konto == konto && g.HostId != _einmalHostId
+                b.eigenesGeraet = eigenesGeraet && _konto == konto && g.HostId != _einmalHostId
                     && _geraete is not null && _geraete.Any(z => z.HostId == g.HostId);
-                // The session is built off the UI thread. Each progress callback advances the ring
-                // by 10 from 25, capped at 80: the first step gives 35, the third 55, and the
-                // sixth and later steps stay at 80.
-                var sitzung = await System.Threading.Tasks.Task.Run(() => SitzungAufbauenAsync(token, g, dekoder, eigenesGeraetNoch, abbruch,
-                    grund => aufbaugrund = grund,
-                    () => Dispatcher.UIThread.Post(() => wartefeld.Schritt(Math.Min(80, 25 + 10 * ++zwischenschritte)))));
+                // The session is built off the UI thread. The first progress step moves the ring to
+                // 55, every later one to 75.
+                var sitzung = await System.Threading.Tasks.Task.Run(b.OeffneAsync);
                 // A newer call or a cancellation arrived while the session was being built, so the
                 // session that was just built is disposed rather than left running unowned.
                 if (gen != _verbindungsGeneration || abbruch.IsCancellationRequested)
@@ -481,15 +425,13 @@ public sealed partial class App : Application
                     ZeigeEnde(aufbaugrund.Length > 0 ? aufbaugrund : Sprache.T("Getrennt"));
                     return;
                 }
-                _sitzung = sitzung;
-                IDisposable? begleitung = null;
+                _sitzung = b.sitzung = sitzung;
                 // If the companion cannot be started, the session continues, and the transfer bar
                 // shows a warning that the session may be interrupted in the background.
                 try
                 {
-                    begleitung = Sitzungsbegleitung?.Invoke(g.Name,
-                        () => Dispatcher.UIThread.Post(() => TrennAufTastendruck(sitzung)));
-                    _sitzungsbegleitung = begleitung;
+                    b.begleitung = Sitzungsbegleitung?.Invoke(g.Name, b.GetrenntMelden);
+                    _sitzungsbegleitung = b.begleitung;
                 }
                 catch (Exception ex)
                 {
@@ -499,48 +441,38 @@ public sealed partial class App : Application
                 }
                 // The companion is disposed when the session ends. If creating it failed, this
                 // does nothing.
-                sitzung.Sitzungsende.Register(() => { try { begleitung?.Dispose(); } catch { } });
+                sitzung.Sitzungsende.Register(b.BegleitungBeenden);
                 if (Desktop) _bild.Focus();
                 sitzung.DazuFrage = frage => FrageDazuAsync(g.Name, frage);
-                void SchutzstandZeigen(Schutzmeldung meldung) =>
-                    Dispatcher.UIThread.Post(() => SchutzengelAnzeigen(schutzband, meldung));
-                sitzung.SchutzstandGemeldet += SchutzstandZeigen;
-                sitzung.SperreGemeldet += gesperrt => Dispatcher.UIThread.Post(() => sperrband.IsVisible = gesperrt);
-                sitzung.Beendet += _ => Dispatcher.UIThread.Post(() => sperrband.IsVisible = false);
+                sitzung.SchutzstandGemeldet += b.SchutzAnzeigen;
+                sitzung.SperreGemeldet += b.SperreAnzeigen;
+                sitzung.Beendet += b.SperreAufgehoben;
+                sitzung.Beendet += b.SchutzAufgehoben;
                 // Until the session reports its own state, protection is shown with the reason
                 // "frei" and its flag off.
-                SchutzstandZeigen(sitzung.Schutzstand ?? new Schutzmeldung("frei", false, DateTime.UtcNow));
+                b.SchutzAnzeigen(sitzung.Schutzstand ?? new Schutzmeldung("frei", false, DateTime.UtcNow));
                 sitzung.Beendet += _ => BildschirmWach?.Invoke(false);
                 BildschirmWach?.Invoke(true);
-                int endeGemeldet = 0;
-                void EndeMelden(string grund)
-                {
-                    // Beendet and the check below can both report the end, possibly from different
-                    // threads. The exchange lets only the first one show the end screen.
-                    if (Interlocked.Exchange(ref endeGemeldet, 1) != 0) return;
-                    Dispatcher.UIThread.Post(() => { sitzungZu = true; ZeigeEnde(grund); });
-                }
-                sitzung.Beendet += EndeMelden;
+                sitzung.Beendet += b.Ende;
                 // The session may have ended before the handler was attached, so the end reason is
                 // read directly in that case.
                 if (sitzung.Sitzungsende.IsCancellationRequested)
-                    EndeMelden(sitzung.Endgrund ?? Sprache.T("Getrennt"));
-                var rueckmeldung = new ZeigerRueckmeldung(aktion => Dispatcher.UIThread.Post(aktion), SetzeZeiger,
-                    () => _sitzung == sitzung, () => DateTime.UtcNow, null);
+                    b.Ende(sitzung.Endgrund ?? Sprache.T("Getrennt"));
+                // The device's pointer echo waits while the own pointer moves, so it does not jump back.
+                var rueckmeldung = new ZeigerRueckmeldung(aktion => Dispatcher.UIThread.Post(aktion),
+                    stelle => { if (DateTime.UtcNow >= _eigeneBewegungBis) SetzeZeiger(stelle); },
+                    b.Laeuft, () => DateTime.UtcNow, null);
                 sitzung.ZielzeigerGemeldet += rueckmeldung.Empfange;
                 sitzung.ZielzeigerAnfordern();
-                sitzung.ZielzeigerformGemeldet += form => Dispatcher.UIThread.Post(() => SetzeZeigerform(form));
+                sitzung.ZielzeigerformGemeldet += b.Zeigerform;
                 _ = sitzung.SystemErfragenAsync();
                 WerkzeugeAnschliessen(sitzung, Melde);
                 // Any watchdog from an earlier session is disposed first. The new one ticks every
                 // HaltenMs and is disposed when this session ends.
                 _bildwacheTakt?.Dispose();
-                var wache = new System.Threading.Timer(
-                    _ => BildwachePruefen(sitzung, bildfortschritt, uhr, Volatile.Read(ref bilder)),
-                    null, HaltenMs, HaltenMs);
-                _bildwacheTakt = wache;
-                sitzung.Beendet += _ => wache.Dispose();
-                sitzung.Bild += bild => BildEmpfangen(bild, dekoder, bildfortschritt);
+                _bildwacheTakt = b.wache = new System.Threading.Timer(b.WacheTick, null, HaltenMs, HaltenMs);
+                sitzung.Beendet += b.WacheBeenden;
+                sitzung.Bild += b.BildEingang;
                 Melde(Sprache.T("Verbunden, warte auf das erste Bild …"));
                 wartefeld.Schritt(85);
             }

@@ -126,6 +126,12 @@ public sealed partial class App : Application
 
     private void SondertastenAnschliessen(TextBox feld)
     {
+        // The special-keys row shows while the field has the focus, just above the on-screen
+        // keyboard.
+        var leiste = new Sondertastenleiste { app = this, feld = feld };
+        feld.GotFocus += leiste.FokusErhalten;
+        feld.LostFocus += leiste.FokusVerloren;
+        feld.AttachedToVisualTree += leiste.Angehaengt;
         feld.GotFocus += (_, _) => { _tastatur = feld; Hosts.Wrapped = true; };
         // This only clears state if this field still owns it, so another field that already took
         // focus keeps it.

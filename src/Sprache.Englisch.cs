@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Last connected",
         ["Zur Geräteliste"] = "To the device list",
         ["Zurück zur Anmeldung"] = "Back to sign-in",
+        ["Zulassen"] = "Allow",
         ["Zurück"] = "Back",
         ["Zustand"] = "State",
         ["Zustimmen und Einstellungen öffnen"] = "Agree and open settings",

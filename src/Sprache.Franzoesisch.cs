@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Dernière connexion",
         ["Zur Geräteliste"] = "Vers la liste des appareils",
         ["Zurück zur Anmeldung"] = "Retour à la connexion",
+        ["Zulassen"] = "Autoriser",
         ["Zurück"] = "Retour",
         ["Zustand"] = "État",
         ["Zustimmen und Einstellungen öffnen"] = "Accepter et ouvrir les paramètres",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Ultima connessione",
         ["Zur Geräteliste"] = "All’elenco dispositivi",
         ["Zurück zur Anmeldung"] = "Torna all’accesso",
+        ["Zulassen"] = "Consenti",
         ["Zurück"] = "Indietro",
         ["Zustand"] = "Stato",
         ["Zustimmen und Einstellungen öffnen"] = "Accetta e apri impostazioni",

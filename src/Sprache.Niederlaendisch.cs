@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Laatst verbonden",
         ["Zur Geräteliste"] = "Naar de apparatenlijst",
         ["Zurück zur Anmeldung"] = "Terug naar aanmelden",
+        ["Zulassen"] = "Toestaan",
         ["Zurück"] = "Terug",
         ["Zustand"] = "Toestand",
         ["Zustimmen und Einstellungen öffnen"] = "Akkoord en instellingen openen",

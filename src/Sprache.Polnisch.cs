@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Ostatnie połączenie",
         ["Zur Geräteliste"] = "Do listy urządzeń",
         ["Zurück zur Anmeldung"] = "Powrót do logowania",
+        ["Zulassen"] = "Zezwól",
         ["Zurück"] = "Wstecz",
         ["Zustand"] = "Stan",
         ["Zustimmen und Einstellungen öffnen"] = "Zaakceptuj i otwórz ustawienia",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Senast ansluten",
         ["Zur Geräteliste"] = "Till enhetslistan",
         ["Zurück zur Anmeldung"] = "Tillbaka till inloggningen",
+        ["Zulassen"] = "Tillåt",
         ["Zurück"] = "Tillbaka",
         ["Zustand"] = "Tillstånd",
         ["Zustimmen und Einstellungen öffnen"] = "Godkänn och öppna inställningar",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Última conexión",
         ["Zur Geräteliste"] = "A la lista de dispositivos",
         ["Zurück zur Anmeldung"] = "Volver al inicio de sesión",
+        ["Zulassen"] = "Permitir",
         ["Zurück"] = "Atrás",
         ["Zustand"] = "Estado",
         ["Zustimmen und Einstellungen öffnen"] = "Aceptar y abrir ajustes",

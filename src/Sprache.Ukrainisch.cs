@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Останнє підключення",
         ["Zur Geräteliste"] = "До списку пристроїв",
         ["Zurück zur Anmeldung"] = "Назад до входу",
+        ["Zulassen"] = "Дозволити",
         ["Zurück"] = "Назад",
         ["Zustand"] = "Стан",
         ["Zustimmen und Einstellungen öffnen"] = "Погодитися й відкрити налаштування",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Zletzt verbundn",
         ["Zur Geräteliste"] = "Zur Geräteliste",
         ["Zurück zur Anmeldung"] = "Zruck zur Anmeldung",
+        ["Zulassen"] = "Zualassn",
         ["Zurück"] = "Zruck",
         ["Zustand"] = "Zustand",
         ["Zustimmen und Einstellungen öffnen"] = "Passt, Einstellungen aufmachn",
