@@ -459,9 +459,8 @@ public sealed partial class App : Application
                 if (sitzung.Sitzungsende.IsCancellationRequested)
                     b.Ende(sitzung.Endgrund ?? Sprache.T("Getrennt"));
                 // The device's pointer echo waits while the own pointer moves, so it does not jump back.
-                var rueckmeldung = new ZeigerRueckmeldung(aktion => Dispatcher.UIThread.Post(aktion),
-                    stelle => { if (DateTime.UtcNow >= _eigeneBewegungBis) SetzeZeiger(stelle); },
-                    b.Laeuft, () => DateTime.UtcNow, null);
+                var rueckmeldung = new ZeigerRueckmeldung(aktion => Dispatcher.UIThread.Post(aktion), SetzeZeiger,
+                    b.Laeuft, () => DateTime.UtcNow, () => _eigeneBewegungBis);
                 sitzung.ZielzeigerGemeldet += rueckmeldung.Empfange;
                 sitzung.ZielzeigerAnfordern();
                 sitzung.ZielzeigerformGemeldet += b.Zeigerform;
