@@ -104,7 +104,7 @@ public sealed partial class App : Application
         };
         _bild.PointerWheelChanged += (_, e) =>
         {
-            if (ziel(e.GetPosition(_bild)) is { } p) _sitzung?.Rad(p.X, p.Y, e.Delta);
+            if (ziel(e.GetPosition(_bild)) is { } p) _sitzung?.Rad((int)Math.Round(e.Delta.Y * 120));
         };
         if (Desktop) _bild.Cursor = new Cursor(StandardCursorType.None);
         // Without this the Focus calls on the picture have no effect.

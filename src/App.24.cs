@@ -18,7 +18,7 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using ElvaVik.DeviceDirectory.Client;
-using ElvaVik.Probe.Kern.Fernsitzung;
+using static ElvaVik.Probe.Kern.Fernsitzung;
 
 namespace ElvaVik.Probe.Avalonia;
 
