@@ -173,10 +173,10 @@ public sealed partial class App : global::Avalonia.Application
     }
 
     /// <summary>
-    /// A request from the device during the session: its question over the picture, with
-    /// "Zulassen" and "Ablehnen". Closing it, or no answer within 60 s, declines.
+    /// Someone (<paramref name="wer"/>) wants to join the session on this device: asked over the
+    /// picture with "Zulassen" and "Ablehnen". Closing it, or no answer within 60 s, declines.
     /// </summary>
-    private Task<bool> FrageDazuAsync(string geraet, string frage)
+    private Task<bool> FrageDazuAsync(string geraet, string wer)
     {
         var antwort = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         Dispatcher.UIThread.Post(() =>
@@ -191,7 +191,7 @@ public sealed partial class App : global::Avalonia.Application
                     Children =
                     {
                         new TextBlock { Text = geraet, FontSize = 18, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
-                        new TextBlock { Text = frage, TextWrapping = TextWrapping.Wrap },
+                        new TextBlock { Text = Sprache.T("{0} möchte der Sitzung beitreten.", wer), TextWrapping = TextWrapping.Wrap },
                         ja, nein,
                     },
                 },

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Last connected",
         ["Zur Geräteliste"] = "To the device list",
         ["Zurück zur Anmeldung"] = "Back to sign-in",
+        ["{0} möchte der Sitzung beitreten."] = "{0} would like to join the session.",
         ["Zulassen"] = "Allow",
         ["Zurück"] = "Back",
         ["Zustand"] = "State",

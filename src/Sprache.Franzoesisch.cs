@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Dernière connexion",
         ["Zur Geräteliste"] = "Vers la liste des appareils",
         ["Zurück zur Anmeldung"] = "Retour à la connexion",
+        ["{0} möchte der Sitzung beitreten."] = "{0} souhaite rejoindre la session.",
         ["Zulassen"] = "Autoriser",
         ["Zurück"] = "Retour",
         ["Zustand"] = "État",

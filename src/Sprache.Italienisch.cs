@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Ultima connessione",
         ["Zur Geräteliste"] = "All’elenco dispositivi",
         ["Zurück zur Anmeldung"] = "Torna all’accesso",
+        ["{0} möchte der Sitzung beitreten."] = "{0} vorrebbe partecipare alla sessione.",
         ["Zulassen"] = "Consenti",
         ["Zurück"] = "Indietro",
         ["Zustand"] = "Stato",

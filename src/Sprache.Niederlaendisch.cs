@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Laatst verbonden",
         ["Zur Geräteliste"] = "Naar de apparatenlijst",
         ["Zurück zur Anmeldung"] = "Terug naar aanmelden",
+        ["{0} möchte der Sitzung beitreten."] = "{0} wil deelnemen aan de sessie.",
         ["Zulassen"] = "Toestaan",
         ["Zurück"] = "Terug",
         ["Zustand"] = "Toestand",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Ostatnie połączenie",
         ["Zur Geräteliste"] = "Do listy urządzeń",
         ["Zurück zur Anmeldung"] = "Powrót do logowania",
+        ["{0} möchte der Sitzung beitreten."] = "{0} chce dołączyć do sesji.",
         ["Zulassen"] = "Zezwól",
         ["Zurück"] = "Wstecz",
         ["Zustand"] = "Stan",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Senast ansluten",
         ["Zur Geräteliste"] = "Till enhetslistan",
         ["Zurück zur Anmeldung"] = "Tillbaka till inloggningen",
+        ["{0} möchte der Sitzung beitreten."] = "{0} vill ansluta till sessionen.",
         ["Zulassen"] = "Tillåt",
         ["Zurück"] = "Tillbaka",
         ["Zustand"] = "Tillstånd",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Última conexión",
         ["Zur Geräteliste"] = "A la lista de dispositivos",
         ["Zurück zur Anmeldung"] = "Volver al inicio de sesión",
+        ["{0} möchte der Sitzung beitreten."] = "{0} quiere unirse a la sesión.",
         ["Zulassen"] = "Permitir",
         ["Zurück"] = "Atrás",
         ["Zustand"] = "Estado",

@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Останнє підключення",
         ["Zur Geräteliste"] = "До списку пристроїв",
         ["Zurück zur Anmeldung"] = "Назад до входу",
+        ["{0} möchte der Sitzung beitreten."] = "{0} хоче приєднатися до сеансу.",
         ["Zulassen"] = "Дозволити",
         ["Zurück"] = "Назад",
         ["Zustand"] = "Стан",

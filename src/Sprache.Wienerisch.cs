@@ -439,6 +439,7 @@ public static partial class Sprache
         ["Zuletzt verbunden"] = "Zletzt verbundn",
         ["Zur Geräteliste"] = "Zur Geräteliste",
         ["Zurück zur Anmeldung"] = "Zruck zur Anmeldung",
+        ["{0} möchte der Sitzung beitreten."] = "{0} mecht bei da Sitzung mitmochn.",
         ["Zulassen"] = "Zualassn",
         ["Zurück"] = "Zruck",
         ["Zustand"] = "Zustand",
