@@ -45,24 +45,31 @@ public sealed partial class App : Application
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0),
             HorizontalContentAlignment = HorizontalAlignment.Center,
-            VerticalContentAlignment = VerticalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center
         };
         AutomationProperties.SetName(lasche, Sprache.T("Werkzeuge"));
         _radLasche = lasche;
-        var netz = new NetzlascheZustand
+        var messung = new Empfangsraten();
+        var takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        // NetzlascheZustand draws the tab, refreshes the host state and follows the swipe.
+        var lage = new NetzlascheZustand { zustand = zustand, app = this, messung = messung, lasche = lasche, takt = takt };
+        lasche.Content = lage.ErstelleInhalt(false);
+        takt.Tick += lage.BeiTakt;
+
+        LascheOffen = offen =>
         {
-            zustand = zustand, app = this, lasche = lasche, messung = new Empfangsraten(),
-            takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
+            // The one-second refresh of the host state runs only while the tab is open.
+            lage.SetzeOffen(offen);
+            // While open, the tab ignores hits, so it cannot be pressed again until closed.
+            lasche.IsHitTestVisible = !offen;
         };
-        lasche.Content = netz.ErstelleInhalt(false);
-        netz.takt.Tick += netz.BeiTakt;
-        // The tool wheel reports opening and closing; route and rates refresh every second while open.
-        LascheOffen = netz.SetzeOffen;
+
         // Tunnel routing with handledEventsToo lets the tab see presses that the Button itself
         // would otherwise handle.
-        lasche.AddHandler(InputElement.PointerPressedEvent, netz.BeiDruck, RoutingStrategies.Tunnel, handledEventsToo: true);
-        lasche.AddHandler(InputElement.PointerMovedEvent, netz.BeiBewegung, RoutingStrategies.Tunnel, handledEventsToo: true);
-        lasche.AddHandler(InputElement.PointerReleasedEvent, netz.BeiLoslassen, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerPressedEvent, lage.BeiDruck, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerMovedEvent, lage.BeiBewegung, RoutingStrategies.Tunnel, handledEventsToo: true);
+        lasche.AddHandler(InputElement.PointerReleasedEvent, lage.BeiLoslassen, RoutingStrategies.Tunnel, handledEventsToo: true);
+
         return lasche;
     }
 

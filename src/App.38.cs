@@ -289,12 +289,13 @@ public sealed partial class App : Application
             },
         };
         AblegenErlauben(flaeche, Melde);
-        var schutzband = rahmen.schutzband = SchutzengelHinweis();
+        var schutzband = SchutzengelHinweis();
         sitzungsbild = new DockPanel();
         DockPanel.SetDock(schutzband, Dock.Top);
         sitzungsbild.Children.Add(schutzband);
         // The band's button sends Ctrl+Alt+Del so the user can sign in on the device.
         var sperrband = rahmen.sperrband = Sperrschild(() => _sitzung?.StrgAltEntf());
+        rahmen.schutzband = schutzband;
         DockPanel.SetDock(sperrband, Dock.Top);
         sitzungsbild.Children.Add(sperrband);
         sitzungsbild.Children.Add(flaeche);

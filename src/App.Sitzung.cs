@@ -61,12 +61,6 @@ public sealed partial class App : global::Avalonia.Application
     private Button? _sondertastenSchalter;
     private StackPanel? _sondertastenHalter;
 
-    // The phone's pull-down tab and the hooks the tool wheel and the tab share.
-    private Button? _radLasche;
-    private static Action<bool>? LascheOffen;
-    private static Action<bool>? LascheGestreift;
-    private static Action? LascheWeiter;
-
     /// <summary>
     /// Takes a decoded picture (BGRA rows, from the decoder's thread). Pictures that come before
     /// the screen has taken the last one replace it, so at most one is waiting.
