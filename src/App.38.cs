@@ -178,8 +178,6 @@ public sealed partial class App : Application
                 "M14.6,12.3 A4.5,4.5 0 0 0 20.3,11.9 " +
                 "M14.6,12.3 L5.3,20.4 L3.6,18.7 L12.7,9.4",
                 Skin.Action, 22, 1.7);
-            if (App.Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_WERKZEUGRAD16MS") == "1")
-                WerkzeugradBilderfrischung();
         };
         versteckeWerkzeug = () =>
         {
@@ -190,8 +188,6 @@ public sealed partial class App : Application
                 "M14.6,12.3 A4.5,4.5 0 0 0 20.3,11.9 " +
                 "M14.6,12.3 L5.3,20.4 L3.6,18.7 L12.7,9.4",
                 Skin.Action, 22, 1.7);
-            if (App.Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_WERKZEUGRAD16MS") == "1")
-                WerkzeugradBilderfrischung();
         };
         werkzeugOffen = () => werkzeug.IsVisible;
         // Außerhalb des Arbeitsfensters liegen die Werkzeuge im Laufband.

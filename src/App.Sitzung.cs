@@ -39,6 +39,8 @@ public sealed partial class App : global::Avalonia.Application
     private CancellationTokenSource? _wiederverbinden;
     private (string HostId, DateTime Zeit)? _neustartAngefordert;
     private Button? _trennenKnopf;
+    // Opens the phone's tool band (Ctrl+Alt+Shift+F6); null in the work window.
+    private Action? _werkzeugZeigen;
     private Action<string>? _zeigeSitzungsende;
     private Action<string>? _meldeVerbindungsstand;
     private Stopwatch _laufbandVorlaufSw = new();
