@@ -153,8 +153,7 @@ public sealed partial class App : Application
                       && ReferenceEquals(_wiederverbinden, lauf),
                 async ct =>
                 {
-                    await VerbindeAsync(g with { Online = true },
-                                       geraetewechsel: true, ct);
+                    await VerbindeAsync(g with { Online = true }, ct, automatisch: true);
                     // A live session whose Sitzungsende is not cancelled counts as success;
                     // otherwise _aufbauWiederholbar decides between another attempt and giving up
                     // for good.
@@ -278,8 +277,7 @@ public sealed partial class App : Application
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     if (!abbruch.IsCancellationRequested)
-                        await VerbindeAsync(g with { Online = true },
-                            geraetewechsel: true, ct: abbruch);
+                        await VerbindeAsync(g with { Online = true }, abbruch, automatisch: true);
                 });
                 return;
             }
