@@ -4,7 +4,7 @@
 // that screen, reports its system, pointer and pointer shape, protection and lock notices, and
 // ends or drops sessions. Start options: --pin NNNN (ask this PIN), --zustimmung ja|nein|frage
 // (consent for callers outside the accounts; "frage" asks here), --system windows|macos|linux.
-// Console commands: ja / nein (consent), ende GRUND, weg SEKUNDEN, schutz GRUND|frei, sperre an|aus.
+// Console commands: ja / nein (consent), ende GRUND, weg SEKUNDEN, schutz GRUND|frei, sperre an|aus (and Werkzeuge.cs's chat, ablage).
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
@@ -37,7 +37,8 @@ public sealed partial class Geraetedienst
     /// <summary>Whether the person here lets a caller outside the device's accounts in (its account given).</summary>
     public Func<string, Task<bool>> Zustimmung { get; set; } = _ => Task.FromResult(false);
     public string Betriebssystem { get; set; } = OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux";
-    public Geraetebild Bild { get; } = new("Testgerät");
+    /// <summary>The chosen screen (Werkzeuge.cs switches it).</summary>
+    public Geraetebild Bild { get; private set; } = new("Testgerät");
     public IEnumerable<Sitzung> OffeneSitzungen => _sitzungen.Values.Where(s => s.Offen);
 
     partial void SitzungAnmelden()
@@ -111,7 +112,9 @@ public sealed partial class Geraetedienst
                     case "weg": await UnterbrecheAsync(TimeSpan.FromSeconds(int.TryParse(rest, out var s) ? s : 10)); break;
                     case "schutz": await MeldeSchutzAsync(rest.Length > 0 ? rest : "frei"); break;
                     case "sperre": await MeldeSperreAsync(rest == "an"); break;
-                    default: Drucke("Befehle: ja, nein, ende GRUND, weg SEKUNDEN, schutz GRUND|frei, sperre an|aus"); break;
+                    case "chat": await SchreibeAsync(rest); break;
+                    case "ablage": await KopiereAsync(rest); break;
+                    default: Drucke("Befehle: ja, nein, ende GRUND, weg SEKUNDEN, schutz GRUND|frei, sperre an|aus, chat TEXT, ablage TEXT"); break;
                 }
             }
         });
@@ -231,7 +234,7 @@ public sealed partial class Geraetedienst
                 if (!OffeneSitzungen.Any() || Interlocked.Exchange(ref _bilderLaufen, 1) != 0) return;
             }
             byte[] rgba;
-            lock (Bild) rgba = Bild.Zeichne();
+            rgba = Bildschirmbild();
             var paket = kodierer.Kodiere(rgba, uhr.ElapsedMilliseconds, Interlocked.Exchange(ref _schluesselbild, 0) == 1 || n % 20 == 0);
             if (paket.Length == 0) continue;
             foreach (var s in OffeneSitzungen)
