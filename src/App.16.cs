@@ -90,6 +90,8 @@ public sealed partial class App : Application
         if (katalog == _katalog) _geraete = liste;
     }
 
+    private Button? _tastaturZu;
+
     /// <summary>Knopf zum Ausblenden der Bildschirmtastatur; auf dem Rechner bleibt er aus.</summary>
     private void TastaturhilfeAnschliessen(TopLevel top)
     {
@@ -103,12 +105,12 @@ public sealed partial class App : Application
             Content = Symbol.Zeichne("M5,8 H19 M7,12 H17 M9,16 L12,19 L15,16", Skin.Ink, 20, 1.7),
         };
         AutomationProperties.SetName(_tastaturZu, Sprache.T("Tastatur ausblenden"));
-        _tastaturZu.Click += (_, _) => TastaturSchliessen(top);
+        _tastaturZu.Click += (_, e) => TastaturZuGedrueckt(top, e);
         if (top.InputPane is { } scheibe)
-            scheibe.StateChanged += (_, e) => _tastaturZu!.IsVisible = e.NewState == InputPaneState.Open;
+            scheibe.StateChanged += (_, _) => TastaturZuSpaeterPlatzieren(top);
         // Focus changes re-read the pane state, so the button shows only while the keyboard is
         // open.
-        top.GotFocus += (_, _) => _tastaturZu!.IsVisible = top.InputPane?.State == InputPaneState.Open;
+        top.GotFocus += (_, _) => TastaturZuSpaeterPlatzieren(top);
         top.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
             // Escape is consumed only while the button is visible; otherwise it passes on
@@ -117,10 +119,11 @@ public sealed partial class App : Application
             e.Handled = true;
             TastaturSchliessen(top);
         }, RoutingStrategies.Bubble);
-        // Tunnel with handledEventsToo: every pointer release in the window clears focus, even one
-        // a control already handled.
-        top.AddHandler(InputElement.PointerReleasedEvent, (_, _) => FokusLoesen(top),
-            RoutingStrategies.Tunnel, true);
+        // Tunnel with handledEventsToo: every touch release in the window is seen, even one a
+        // control already handled; Return in a one-line field closes the keyboard.
+        var tasten = new gp { biv = this, top = top };
+        top.AddHandler(InputElement.PointerReleasedEvent, tasten.BeiZeigerLosgelassen, RoutingStrategies.Tunnel, true);
+        top.AddHandler(InputElement.KeyDownEvent, tasten.BeiTasteGedrueckt, RoutingStrategies.Bubble);
     }
 
     private void FokusLoesen(TopLevel top)

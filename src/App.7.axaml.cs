@@ -68,6 +68,9 @@ namespace ElvaVik.Probe.Avalonia
         /// <summary>
         /// Returns the stored spelling of a key matching ignoring case, else name unchanged.
         /// </summary>
+        /// <summary>The profile root <see cref="vr"/> looks keys up in.</summary>
+        private struct gm { public System.Text.Json.Nodes.JsonObject wurzel; }
+
         private static string vr(string name, ref gm a) => a.wurzel.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase))
             ?? name;
 

@@ -44,6 +44,9 @@ public sealed partial class App : Application
 {
     private sealed partial class gp
     {
+        public App biv = null!;
+        public TopLevel top = null!;
+        public Action? biw;
 
         internal void BeiTasteGedrueckt(object? a, KeyEventArgs e)
         {

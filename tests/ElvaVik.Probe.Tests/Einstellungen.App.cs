@@ -3,7 +3,6 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Headless;
 using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
@@ -11,7 +10,6 @@ using App = ElvaVik.Probe.Avalonia.App;
 
 namespace ElvaVik.Probe.Tests;
 
-// Joins the build when App compiles (see the test project's Compile Remove).
 [Collection("Sprache")]
 public sealed class EinstellungenApp
 {
@@ -57,8 +55,7 @@ public sealed class EinstellungenApp
     public async Task Startschalter_schreibt_und_zeigt_was_gilt()
     {
         var ordner = Directory.CreateTempSubdirectory("elvavik-startschalter").FullName;
-        using var sitzung = HeadlessUnitTestSession.StartNew(typeof(Application));
-        await sitzung.Dispatch(() =>
+        await Oberflaeche.Laufe(() =>
         {
             App.Desktop = true;
             var start = new DesktopStartEinstellungen(ordner, "", false, ["x"], true);
@@ -70,6 +67,6 @@ public sealed class EinstellungenApp
             schalter.IsChecked = false;
             Assert.False(new DesktopStartEinstellungen(ordner, "", false, ["x"], true).ImHintergrundWeiterlaufen);
             Assert.False(meldung.IsVisible);
-        }, CancellationToken.None);
+        });
     }
 }

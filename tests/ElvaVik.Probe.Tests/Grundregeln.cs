@@ -108,7 +108,7 @@ public class Grundregeln
     }
 
     [Fact]
-    public void Skin_faerbt_die_bestehenden_Pinsel_um()
+    public Task Skin_faerbt_die_bestehenden_Pinsel_um() => Oberflaeche.Laufe(() =>
     {
         var papier = Skin.Paper;
         Skin.Setze(Skin.Schema.Hell);
@@ -125,7 +125,7 @@ public class Grundregeln
         Assert.True(Skin.IstDunkel);
         Assert.Equal(Colors.Black, Skin.Paper.Color);
         Assert.Equal(Skin.BorderSoft.Color, Skin.Rule.Color);
-    }
+    });
 
     [Fact]
     public async Task Empfangsablage_loescht_die_halbe_Zieldatei_bei_Abbruch()

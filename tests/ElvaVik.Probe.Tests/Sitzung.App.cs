@@ -5,7 +5,6 @@ using App = ElvaVik.Probe.Avalonia.App;
 
 namespace ElvaVik.Probe.Tests;
 
-// Joins the build when App compiles (see the test project's Compile Remove).
 public sealed class SitzungApp
 {
     [Fact]

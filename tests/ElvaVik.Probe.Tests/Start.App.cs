@@ -5,11 +5,10 @@ using App = ElvaVik.Probe.Avalonia.App;
 
 namespace ElvaVik.Probe.Tests;
 
-// Joins the build when App compiles (see the test project's Compile Remove).
 public sealed class StartApp
 {
     [Fact]
-    public void Schema_wird_gespeichert_und_gelesen_Unbekanntes_gibt_System()
+    public Task Schema_wird_gespeichert_und_gelesen_Unbekanntes_gibt_System() => Oberflaeche.Laufe(() =>
     {
         App.Vorschau = true;
         App.Pruefdatenwurzel = Directory.CreateTempSubdirectory().FullName;
@@ -21,5 +20,5 @@ public sealed class StartApp
         Assert.Equal(Skin.Schema.Tuerkis, lies.Invoke(null, null));
         File.WriteAllText(datei, "Lila");
         Assert.Equal(Skin.Schema.System, lies.Invoke(null, null));
-    }
+    });
 }

@@ -7,7 +7,6 @@ using App = ElvaVik.Probe.Avalonia.App;
 
 namespace ElvaVik.Probe.Tests;
 
-// Joins the build when Sprache and App compile (see the test project's Compile Remove).
 [Collection("Sprache")]
 public sealed class TexteApp
 {
