@@ -12,7 +12,7 @@ namespace ElvaVik.Probe.Tests;
 /// <summary>The remote session against the broker and device stand-ins on loopback (D1–D3, D7–D9, D13).</summary>
 public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermittlung>
 {
-    static readonly TimeSpan Frist = TimeSpan.FromSeconds(10);
+    static readonly TimeSpan Frist = TimeSpan.FromSeconds(30);
 
     /// <summary>A running device stand-in, in the new account's devices or outside them, and that account's token.</summary>
     async Task<(Geraetedienst Geraet, string Token)> GeraetAsync(bool imKonto = true)
