@@ -335,6 +335,8 @@ public sealed partial class App : Application
             // Sofort nachladen, damit die Geräteliste das Gerät nicht mehr zeigt.
             var hosts = await _katalog.FetchAsync();
             _geraete = await GeraetelisteAsync(_katalog, hosts);
+            // A session tab's list is the one its owner shows.
+            if (_desktopBesitzer is { } besitzer) { besitzer._geraete = _geraete; besitzer.Zeige(besitzer._reiter); }
             Protokoll?.Invoke("Einmal geholfen — Gerät wieder aus dem Konto genommen");
         }
         catch (Exception ex)

@@ -68,6 +68,10 @@ public sealed partial class App : Application
                 if (neu != null && !namen.Any(x => NameGleich(x, neu))) namen.Add(neu);
                 wurzel[Schluessel("Gruppen")] = new JsonArray(namen.Select(x => (JsonNode?)JsonValue.Create(x)).ToArray());
             }
+            // A pinned group stays pinned under its new name; a deleted one leaves the (at most three) pins.
+            if (wurzel[Schluessel("AppAngehefteteGruppen")] is JsonArray an)
+                wurzel[Schluessel("AppAngehefteteGruppen")] = new JsonArray(an.Select(x => x?.GetValue<string>()).Select(x => NameGleich(x, alt) ? neu : x)
+                    .Where(x => x != null).Select(x => (JsonNode?)JsonValue.Create(x)).ToArray());
             if (wurzel[Schluessel("Gruppensymbole")] is JsonObject sym)
             {
                 // The symbol is moved under its actual key spelling; it is dropped if the group is

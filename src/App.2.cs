@@ -67,8 +67,11 @@ public sealed partial class App : global::Avalonia.Application
             yield return ("online", Sprache.T("Online"), "Bildschirm", g.Count(x => x.Online));
             yield return ("offline", Sprache.T("Offline"), "Bildschirm", g.Count(x => !x.Online));
             yield return ("favoriten", Sprache.T("Favoriten"), "Stern", g.Count(x => x.Favorit));
-            foreach (var gruppe in g.Where(x => x.Gruppe.Length > 0).GroupBy(x => x.Gruppe, StringComparer.CurrentCultureIgnoreCase).OrderBy(x => x.Key))
-                yield return ("gruppe:" + gruppe.Key, gruppe.Key, Uebersicht.Gruppensymbole.GetValueOrDefault(gruppe.Key, "Gruppe"), gruppe.Count());
+            // The account's groups as on the phone: empty ones too, pinned ones first.
+            foreach (var gruppe in g.Select(x => x.Gruppe).Concat(Uebersicht.LeereGruppen).Where(x => x.Length > 0).Distinct(StringComparer.CurrentCultureIgnoreCase)
+                .OrderByDescending(Uebersicht.AngehefteteGruppen.Contains).ThenBy(x => x, StringComparer.CurrentCultureIgnoreCase))
+                yield return ("gruppe:" + gruppe, gruppe, Uebersicht.Gruppensymbole.GetValueOrDefault(gruppe, "Gruppe"),
+                    g.Count(x => string.Equals(x.Gruppe, gruppe, StringComparison.CurrentCultureIgnoreCase)));
         }
         foreach (var (filter, text, symbol, anzahl) in Monitore())
         {

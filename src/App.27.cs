@@ -352,6 +352,8 @@ public sealed partial class App : global::Avalonia.Application
                     // current.
                     app._geraete = await GeraetelisteAsync(app._katalog, await app._katalog.FetchAsync());
                     kopplung.Text = "";
+                    // The desktop list beside the field shows the new device and its state.
+                    if (Desktop) app.Zeige(app._reiter);
                     var geraet = app._geraete.FirstOrDefault(g => g.Kennung.Replace(" ", "") == id);
                     // If the device is still missing, nothing more happens and the progress
                     // message stays.

@@ -260,7 +260,10 @@ public sealed partial class App : Application
                     // Without a top level there is no clipboard: nothing is copied and no status
                     // is shown.
                     if (zwischenablage is not null)
+                    {
                         await zwischenablage.SetTextAsync(text.Text ?? "");
+                        status.Text = Sprache.T("In die Zwischenablage kopiert.");
+                    }
                 }
                 catch (Exception)
                 {

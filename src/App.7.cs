@@ -389,9 +389,12 @@ public sealed partial class App : global::Avalonia.Application
         {
             Protokoll?.Invoke("Verlauf nicht gespeichert: " + fehler.Message);
         }
-        // Re-sorts the held list so the device just chosen moves to the front.
-        if (_geraete is { } geordnet)
-            _geraete = SortiereNachZuletzt(geordnet);
+        // Re-sorts the held list so the device just chosen moves to the front. A session tab's
+        // list is the one its owner shows.
+        var halter = _desktopBesitzer ?? this;
+        if (halter._geraete is { } geordnet)
+            halter._geraete = SortiereNachZuletzt(geordnet);
+        if (halter != this) halter.Zeige(halter._reiter);
     }
 
     /// <summary>
