@@ -133,7 +133,7 @@ public sealed partial class App : global::Avalonia.Application
         // data.
         var basis = Vorschau && Pruefdatenwurzel is { } wurzel
             ? wurzel
-            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         return Path.Combine(basis, name);
     }
 

@@ -12,7 +12,7 @@ public sealed class DesktopAusweisablage : IAusweisablage
 
     public DesktopAusweisablage()
     {
-        string basis = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "elvavik");
+        string basis = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "elvavik");
         Directory.CreateDirectory(basis);
         // On Unix, the folder is limited to its owner (0700).
         if (!OperatingSystem.IsWindows())

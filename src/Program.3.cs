@@ -16,7 +16,7 @@ public static class Programm
 	public static void Main(string[] args)
 	{
 		var protokolldatei = Path.Combine(Environment.GetFolderPath(
-			Environment.SpecialFolder.ApplicationData), "elvavik", "support.log");
+			Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "elvavik", "support.log");
 		// Preview runs discard log text and record no log file path.
 		var headlessvorschau = Environment.GetEnvironmentVariable("ELVAVIK_VORSCHAU") == "1";
 		App.Vorschau = headlessvorschau;
@@ -56,7 +56,7 @@ public static class Programm
 		if (App.Desktop && !App.Vorschau)
 		{
 			var bereich = Path.Combine(Environment.GetFolderPath(
-				Environment.SpecialFolder.ApplicationData), "elvavik");
+				Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "elvavik");
 			diagnose.Phase("Einzelinstanz");
 			einzelinstanz = DesktopEinzelinstanz.Oeffne(bereich,
 				verborgen ? null : familienlink ? "elvavik://familie" : schutzengel ? "schutzengel" : "zeigen");
