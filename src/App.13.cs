@@ -280,7 +280,7 @@ public sealed partial class App : Application
                 // A wrong code sends the user back to the number step with an empty code field.
                 zustand.Text = DesktopText("T.Ein.Telefon.Code.falsch");
                 nummer.IsEnabled = senden.IsEnabled = true;
-                code.IsVisible = bestaetigen.IsVisible = false;
+                code.IsVisible = bestaetigen.IsVisible = codeHinweis.IsVisible = false;
                 code.Text = "";
             }
             catch (Exception ex) when (ex is AnmeldungAbgelaufenException or AnmeldungWiderrufenException)
@@ -292,7 +292,7 @@ public sealed partial class App : Application
             {
                 zustand.Text = TelefonpruefungMeldung(ex);
                 nummer.IsEnabled = senden.IsEnabled = true;
-                code.IsVisible = bestaetigen.IsVisible = false;
+                code.IsVisible = bestaetigen.IsVisible = codeHinweis.IsVisible = false;
                 code.Text = "";
             }
             catch (TelefonpruefungProtokollException ex)
