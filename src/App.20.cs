@@ -262,7 +262,8 @@ public sealed partial class App : Application
                             {
                                 await katalog.Inbox.StartAsync(ende.Token);
                             }
-                            catch (OperationCanceledException)
+                            // A catalog replaced by the restored or a new sign-in is disposed, which ends its inbox too.
+                            catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException)
                             {
                             }
                             catch (Exception ex)
