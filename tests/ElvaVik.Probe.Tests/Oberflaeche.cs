@@ -10,5 +10,6 @@ internal static class Oberflaeche
 
     public static Task Laufe(Action tun) => Sitzung.Dispatch(tun, CancellationToken.None);
 
-    public static Task Laufe(Func<Task> tun) => Sitzung.Dispatch(tun, CancellationToken.None);
+    // Dispatch(tun) would take tun as a Func<TResult> and end once the body's task exists; this form runs it to its end.
+    public static Task Laufe(Func<Task> tun) => Sitzung.Dispatch(async () => { await tun(); return true; }, CancellationToken.None);
 }
