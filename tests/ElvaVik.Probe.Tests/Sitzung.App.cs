@@ -5,6 +5,7 @@ using App = ElvaVik.Probe.Avalonia.App;
 
 namespace ElvaVik.Probe.Tests;
 
+[Collection("Sprache")]
 public sealed class SitzungApp
 {
     [Fact]
