@@ -136,7 +136,8 @@ public sealed partial class App
             && Environment.GetEnvironmentVariable("ELVAVIK_ANDROIDBILD") == "1") ? AndroidFreigabebild() : null;
         if (androidBild != null) { wand.Children.Add(androidBild); }
         wand.Children.Add(stoppen);
-        wand.Children.Add(Hostschutz());
+        // The shell's own chat goes with its hold hooks; without it, the help request goes through the broker.
+        wand.Children.Add(HostChatSenden is null ? LokalerHostschutz() : Hostschutz());
         if (SteuerhilfeOeffnen != null)
         {
             wand.Children.Add(steuerStatus);

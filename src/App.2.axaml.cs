@@ -140,7 +140,7 @@ public sealed partial class App : Application
         }
 
         if (reiter == 3 && _katalog is not null)
-            c[3].Children.Add(Bereich());
+            c[3].Children.Add(Familienbereich());
 
         if (reiter == 2)
         {
@@ -222,7 +222,7 @@ public sealed partial class App : Application
         // When not signed in, tab 3 still shows the family section in preview mode, otherwise just
         // a "not signed in" note.
         if (reiter == 3 && _katalog is null)
-            c[3].Children.Add(Vorschau ? Bereich() : Einstellungskarte(Werkzeugtext(Sprache.T("nicht angemeldet"))));
+            c[3].Children.Add(Vorschau ? Familienbereich() : Einstellungskarte(Werkzeugtext(Sprache.T("nicht angemeldet"))));
 
         if (reiter == 4)
             c[4].Children.Add(InfoBereich0812());

@@ -103,9 +103,9 @@ public sealed partial class App : Application
             var text = eingabe.Text ?? "";
             // While host protection is active, the click only reports an input attempt. The typed
             // text stays in the box and nothing is sent.
-            if (HostSchutzstand is not null)
+            if (HostSchutzstand?.Invoke() is { } stand && stand.Blockiert())
             {
-                HostSchutzstand()?.EingabeVersuch();
+                stand.EingabeVersuch();
                 return;
             }
             // Empty or whitespace-only text is never sent.
@@ -509,6 +509,19 @@ public sealed partial class App : Application
                 arbeitet = false;
             }
         }
+
+        // The account's trusted contacts: a person for all its devices, invited by name and address.
+        var kontaktName = new TextBox { PlaceholderText = F("nameSchutzengel"), MinHeight = 52 };
+        var kontaktMail = new TextBox { PlaceholderText = F("email"), MinHeight = 52 };
+        var einladen = Knopf(F("sendenEinladung"));
+        einladen.Click += async (_, _) =>
+        {
+            (nameEingabe, email) = (kontaktName.Text ?? "", kontaktMail.Text?.Trim() ?? "");
+            await ErstellenAsync();
+            (kontaktName.Text, kontaktMail.Text) = (nameEingabe, email);
+        };
+        wurzel.Children.Add(Karte(new StackPanel { Spacing = 12, Children = { Titel(W("T.Schutz.Familie")), kontaktName, kontaktMail, einladen } }));
+        seite.Content = Bereich();
 
         wurzel.AttachedToVisualTree += (_, _) =>
         {

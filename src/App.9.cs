@@ -139,7 +139,7 @@ public sealed partial class App : Application
             6 when Desktop => DesktopProtokollseite(),
             7 => Geraeteverwaltungsseite(),
             4 when HostStarten is not null => Freigabeseite(),
-            5 when _katalog is not null || Vorschau => Bereich(),
+            5 when _katalog is not null || Vorschau => Familienbereich(),
             5 => Anmeldemaske(),
             _ => Mehrseite(),
         };

@@ -28,8 +28,8 @@ public sealed partial class App
     private static Schutzpruefstand? AktuellenSchutzstand() => HostSchutzstand?.Invoke();
 
     /// <summary>
-    /// The family page (page 5 and the family tab of the settings): the guardian assistant with alarms, open
-    /// invitations, cared-for devices and the guardians of the own devices.
+    /// The family page's content (Familienbereich, page 5 and the family tab of the settings): the guardian assistant
+    /// with alarms, open invitations, cared-for devices and the guardians of the own devices.
     /// </summary>
     private Control Bereich()
     {
@@ -79,6 +79,11 @@ public sealed partial class App
         s.panel.Children.Add(senden);
         return s.panel;
     }
+
+    /// <summary>Reports an account that took this device, for the shell's <see cref="KontoMelden"/>: through the device's
+    /// registration kept in <paramref name="ordner"/>; <paramref name="beenden"/> runs when the broker locks the account out.</summary>
+    internal static Task<Missbrauchsantwort> KontoMeldenAsync(string ordner, string name, long kontoId, Action beenden) =>
+        new KontoMeldung { ordner = ordner, name = name, kontoId = kontoId, beenden = beenden }.MeldenAsync();
 
     private sealed partial class Familienassistent
     {
