@@ -142,6 +142,8 @@ public sealed partial class App : Application
             // Den Avatar-Text aus seinem bisherigen Halter lösen, bevor der Kopf neu gebaut wird.
             if (_avatarText.Parent is ContentControl zi) zi.Content = null;
             Kopf();
+            // The main window behind the settings window follows the new language too.
+            if (_desktopEinstellungsfenster is not null) Zeige(_reiter);
             Zeige(3);
         };
         return DesktopKarte(Sprache.T("Sprache"), "Hinweis", new StackPanel { Spacing = 12, Children = { Werkzeugtext(DesktopText("T.Ein.Sprache.Erklaerung")), sprache } });

@@ -128,7 +128,7 @@ public sealed partial class App : Application
 
     // Received files land here until a folder is chosen in the settings; on iOS this is
     // "Dateien › Auf meinem iPhone › elvavik › Empfangen".
-    public static string Ablageordner { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Empfangen");
+    public static string Ablageordner { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "Empfangen");
 
     private Border Uebertragungsleiste()
     {

@@ -164,7 +164,8 @@ public sealed partial class App : global::Avalonia.Application
                 var kopfhost = new global::Avalonia.Controls.Presenters.ContentPresenter
                 {
                     Name = "PART_ContentPresenter",
-                    Content = tab.Header,
+                    // Bound, so a header set anew (the overview's after a language change) shows.
+                    [!global::Avalonia.Controls.Presenters.ContentPresenter.ContentProperty] = tab[!global::Avalonia.Controls.TabItem.HeaderProperty],
                     ContentTemplate = tab.HeaderTemplate,
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Left,
