@@ -7,6 +7,7 @@ using Xunit;
 namespace ElvaVik.Probe.Tests;
 
 /// <summary>The desktop update offer against the broker stand-in, which serves a package folder.</summary>
+[Collection("Pakete")]
 public sealed class AktualisierungTests : IAsyncLifetime
 {
     private readonly string _pakete = Directory.CreateTempSubdirectory("elvavik-pakete").FullName;

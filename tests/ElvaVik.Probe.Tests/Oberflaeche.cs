@@ -10,5 +10,7 @@ internal static class Oberflaeche
 
     public static Task Laufe(Action tun) => Sitzung.Dispatch(tun, CancellationToken.None);
 
-    public static Task Laufe(Func<Task> tun) => Sitzung.Dispatch(tun, CancellationToken.None);
+    // As a Func<Task<T>>, so the session pumps the UI thread until the body has ended: a Func<Task> would bind to
+    // Func<TResult> and end when the body returns its task.
+    public static Task Laufe(Func<Task> tun) => Sitzung.Dispatch(async () => { await tun(); return true; }, CancellationToken.None);
 }

@@ -5,6 +5,8 @@ using App = ElvaVik.Probe.Avalonia.App;
 
 namespace ElvaVik.Probe.Tests;
 
+// It sets App.Vorschau, which the family pages read: not beside them.
+[Collection("Sprache")]
 public sealed class StartApp
 {
     [Fact]
