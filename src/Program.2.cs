@@ -167,7 +167,7 @@ public sealed partial class App : global::Avalonia.Application
                     Content = tab.Header,
                     ContentTemplate = tab.HeaderTemplate,
                     VerticalAlignment = VerticalAlignment.Center,
-                    HorizontalAlignment = HorizontalAlignment.Left,
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
                 };
                 namen.Register(kopfhost.Name!, kopfhost);
                 rand.Child = kopfhost;

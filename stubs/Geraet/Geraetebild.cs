@@ -16,6 +16,8 @@ public sealed class Geraetebild(string titel, int breite = 640, int hoehe = 400)
     SKPoint _zeiger = new(breite / 2f, hoehe / 2f);
     int _rad;
     string _taste = "";
+    // Shift, Ctrl, Alt and the Win keys while held: they show before the next key.
+    readonly List<int> _gehalten = new();
 
     public string Text { get; private set; } = "";
     public bool Geschuetzt { get; set; }
@@ -37,8 +39,13 @@ public sealed class Geraetebild(string titel, int breite = 640, int hoehe = 400)
 
     public void Tastencode(int code, bool unten)
     {
-        if (!unten) return;
-        _taste = "Taste " + code;
+        if (!unten)
+        {
+            _gehalten.Remove(code);
+            return;
+        }
+        _taste = "Taste " + string.Join("+", _gehalten.Append(code));
+        if (code is >= 16 and <= 18 or 91 or 92 && !_gehalten.Contains(code)) _gehalten.Add(code);
         if (code == 8 && Text.Length > 0) Text = Text[..^1];
     }
 
