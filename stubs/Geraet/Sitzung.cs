@@ -155,8 +155,11 @@ public sealed partial class Geraetedienst
                 return;
             }
             var antwort = Videopaket.Antwort(new("offer", d.GetProperty("sdp").GetString()!));
+            // Open before the answer goes out, so that what the program sends or asks next already finds it open; the
+            // next picture after the answer is a keyframe.
+            s.Offen = true;
             await SendeAsync(s, "sitzung-antwort", new { sdp = antwort.Sdp, system = Betriebssystem, schutz = _schutz });
-            (s.Offen, _schluesselbild) = (true, 1);
+            _schluesselbild = 1;
             Drucke($"Sitzung von {konto} offen");
             if (Interlocked.Exchange(ref _bilderLaufen, 1) == 0) _ = BilderSendenAsync();
         }

@@ -1,15 +1,30 @@
 using Avalonia;
+using System.Runtime.CompilerServices;
 using Avalonia.Headless;
 
+[assembly: Xunit.TestFramework("ElvaVik.Probe.Tests.Oberflaechenstart", "ElvaVik.Probe.Tests")]
+
 namespace ElvaVik.Probe.Tests;
+
+/// <summary>Starts the headless session before any test runs, so that the program's shared brushes are made on its UI thread.</summary>
+public sealed class Oberflaechenstart : Xunit.Sdk.XunitTestFramework
+{
+    public Oberflaechenstart(Xunit.Abstractions.IMessageSink sink) : base(sink) => Oberflaeche.Laufe(() => { }).Wait();
+}
 
 /// <summary>One headless Avalonia session for all App-level tests; their bodies run on its UI thread.</summary>
 internal static class Oberflaeche
 {
     private static readonly HeadlessUnitTestSession Sitzung = HeadlessUnitTestSession.StartNew(typeof(Oberflaeche));
 
-    // The program's font (the session windows ask for it by name) on the headless platform.
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>().UseHeadless(new()).WithInterFont();
+    // The program's font (the session windows ask for it by name) and a theme, whose windows hold the layer flyouts open in.
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>().UseSkia().UseHeadless(new() { UseHeadlessDrawing = false }).WithInterFont()
+        .AfterSetup(b =>
+        {
+            b.Instance!.Styles.Add(new global::Avalonia.Themes.Fluent.FluentTheme());
+            // The program's shared brushes belong to the UI thread, as in the program.
+            RuntimeHelpers.RunClassConstructor(typeof(ElvaVik.Probe.Avalonia.App).TypeHandle);
+        });
 
     public static Task Laufe(Action tun) => Sitzung.Dispatch(tun, CancellationToken.None);
 

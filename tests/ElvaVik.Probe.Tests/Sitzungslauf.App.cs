@@ -20,6 +20,7 @@ namespace ElvaVik.Probe.Tests;
 /// The remote session's jobs (D1–D13) through the App as the work window joins them: a session tab per device,
 /// against the broker and device stand-ins on loopback, in a headless window.
 /// </summary>
+[Collection("Sprache")]
 public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVermittlung>
 {
     const BindingFlags Alle = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -79,6 +80,25 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
 
     static string Taste(Geraetedienst geraet) => Feld<string>(geraet.Bild, "_taste");
 
+    static Button Knopf(App app, string text) => Im<Button>(app).Single(k => Equals(k.Content, Sprache.T(text)));
+
+    static void Klicke(Button knopf) => knopf.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The protection band and the lock band above the picture.</summary>
+    static (Border Schutz, Border Sperre) Baender(App app)
+    {
+        var bild = (DockPanel)Feld<Image>(app, "_bild").Parent!.Parent!.Parent!;
+        return ((Border)bild.Children[0], (Border)bild.Children[1]);
+    }
+
+    /// <summary>Collects the buttons that appear from now on, also in the App's flyouts.</summary>
+    static List<Button> Knoepfe(out IDisposable ende)
+    {
+        var knoepfe = new List<Button>();
+        ende = Control.LoadedEvent.AddClassHandler<Button>((knopf, _) => knoepfe.Add(knopf));
+        return knoepfe;
+    }
+
     /// <summary>The point of the picture control at the remote screen's fractions, in window coordinates.</summary>
     static Point Stelle(App app, Window fenster, double x, double y)
     {
@@ -121,7 +141,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         fenster.MouseDown(p, MouseButton.Left);
         fenster.MouseUp(p, MouseButton.Left);
         fenster.MouseWheel(p, new Vector(0, -1));
-        Assert.True(await Bis(() => Farbe(app, 168, 308) is ( > 200, < 60, < 60)));
+        Assert.True(await Bis(() => Farbe(app, 168, 308) is ( > 200, < 60, < 60)), $"{geraet.Bild.Zeigerstelle} {Farbe(app, 168, 308)} {p} {Feld<Image>(app, "_bild").Bounds}");
         Assert.Equal(-1, Feld<int>(geraet.Bild, "_rad"));
         fenster.Close();
     });
@@ -165,9 +185,208 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         var kopf = (Grid)((TabItem)reiter.Items[1]!).Header!;
         Assert.Equal("Büro", kopf.Children.OfType<TextBlock>().Single().Text);
         kopf.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(await Bis(() => !buero.OffeneSitzungen.Any()));
-        Assert.Equal(zweite, Assert.Single(Sitzungen(besitzer))[0]);
+        Assert.True(await Bis(() => !buero.OffeneSitzungen.Any() && Sitzungen(besitzer).Count == 1));
+        Assert.Equal(zweite, Sitzungen(besitzer)[0][0]);
         Assert.True(mac.OffeneSitzungen.Any() && Sitzung(erste) is null);
+        fenster.Close();
+    });
+
+    [Fact]
+    public Task D2_Sitzungs_PIN_wird_erfragt_und_nach_falscher_noch_einmal() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (geraet, g) = await GeraetAsync(besitzer, "Büro");
+        await using var _ = geraet;
+        geraet.Pin = "4711";
+        var knoepfe = Knoepfe(out var ende);
+        using (ende)
+        {
+            Rufe(besitzer, "DesktopVerbinde", g);
+            foreach (var pin in new[] { "1234", "4711" })
+            {
+                Button? ja = null;
+                Assert.True(await Bis(() => (ja = knoepfe.LastOrDefault(k => Equals(k.Content, Sprache.T("Verbinden")) && k.IsEffectivelyVisible)) is not null));
+                knoepfe.Clear();
+                ((StackPanel)ja!.Parent!).Children.OfType<TextBox>().Single().Text = pin;
+                Klicke(ja);
+            }
+        }
+        var app = (App)Sitzungen(besitzer).Single()[0]!;
+        Assert.True(await Bis(() => Sitzung(app)?.IstOffen == true));
+        fenster.Close();
+    });
+
+    [Fact]
+    public async Task D3_Dekoder_zeigt_die_Bilder_und_laesst_bei_vollem_Puffer_die_aeltesten_fallen()
+    {
+        var pfad = (await ElvaVik.Codec.OpenH264.OpenH264Beschaffung.StelleSicherAsync()).Pfad!;
+        using var kodierer = new H264Kodierer(pfad, 64, 48);
+        // Grey levels 20, 21, … as keyframes; the picture's callback holds the decoder after the first one.
+        byte[] Paket(int i) => kodierer.Kodiere(Enumerable.Repeat((byte)(20 + i), 64 * 48 * 4).ToArray(), i * 100, true);
+        var grau = new List<int>();
+        var weiter = new ManualResetEventSlim();
+        using var dekoder = new DesktopDekoder((bgra, breite, hoehe) =>
+        {
+            lock (grau) grau.Add(bgra[(24 * breite + 32) * 4]);
+            weiter.Wait();
+        });
+        dekoder.Dekodiere(Paket(0), 0);
+        Assert.True(await Bis(() => { lock (grau) return grau.Count == 1; }));
+        // 200 more while it is held: the queue keeps the newest 120.
+        for (int i = 1; i <= 200; i++) dekoder.Dekodiere(Paket(i), i * 100_000);
+        weiter.Set();
+        Assert.True(await Bis(() => { lock (grau) return grau.Count == 121; }));
+        Assert.InRange(grau[0], 17, 23);
+        Assert.InRange(grau[1], 20 + 81 - 3, 20 + 81 + 3);
+        Assert.InRange(grau[^1], 220 - 3, 220 + 3);
+    }
+
+    [Fact]
+    public Task D6_Tastenkombinationen_nach_Zielsystem_und_Strg_Alt_Entf() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var ausgabe = new StringWriter();
+        var (geraet, g) = await GeraetAsync(besitzer, "Mac", ausgabe);
+        await using var _ = geraet;
+        geraet.Betriebssystem = "macos";
+        var app = await VerbindeAsync(besitzer, g);
+        Assert.True(await Bis(() => Sitzung(app)!.Zielsystem == "macos"));
+        // The toolbar's keys menu for a mac: the system helpers first, ⌘ goes as Ctrl.
+        var menues = Activator.CreateInstance(typeof(App).GetNestedType("bg", Alle)!)!;
+        var gemeldet = new List<string>();
+        menues.GetType().GetField("aqh")!.SetValue(menues, app);
+        menues.GetType().GetField("melde")!.SetValue(menues, new Action<string>(gemeldet.Add));
+        var punkte = ((MenuFlyout)Rufe(menues, "aqk")!).Items.OfType<MenuItem>().ToList();
+        punkte.Single(p => Equals(p.Header, Sprache.T("Terminal öffnen"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        punkte.Single(p => Equals(p.Header, Sprache.T("⌘ C (Kopieren)"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(await Bis(() => Taste(geraet) == "Taste 17+67" && ausgabe.ToString().Contains("Geöffnet: terminal")));
+        Rufe(menues, "aql", null, null);
+        Assert.True(await Bis(() => Taste(geraet) == "Strg+Alt+Entf"));
+        Assert.Equal(Sprache.T("Aktivitätsanzeige öffnen") + " …", gemeldet[^1]);
+        fenster.Close();
+    });
+
+    [Fact]
+    public Task D7_Zeigerecho_und_Zeigerform_des_Geraets_kommen_an() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (geraet, g) = await GeraetAsync(besitzer, "Büro");
+        await using var _ = geraet;
+        var app = await VerbindeAsync(besitzer, g);
+        // Moved without this App's mouse: the device's report places the drawn pointer, over its text field as a text cursor.
+        Sitzung(app)!.Zeiger(0.5, 0.3);
+        Assert.True(await Bis(() => Feld<(double, double)?>(app, "_zeigerstelle") is ( > 0.49 and < 0.51, > 0.29 and < 0.31)
+            && Feld<Point>(app, "_zeigerformHot") == new Point(6.4, 6.4)));
+        fenster.Close();
+    });
+
+    [Fact]
+    public Task D8_Endfeld_verbindet_neu_oder_kehrt_zur_Liste_zurueck() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (geraet, g) = await GeraetAsync(besitzer, "Büro");
+        await using var _ = geraet;
+        var app = await VerbindeAsync(besitzer, g);
+        var alt = Sitzung(app);
+        await geraet.BeendeSitzungenAsync("Wartung am Gerät.");
+        Assert.True(await Bis(() => Im<TextBlock>(app).Any(t => t.Text == "Wartung am Gerät." && t.IsEffectivelyVisible)));
+        Klicke(Knopf(app, "Neu verbinden"));
+        Assert.True(await Bis(() => Sitzung(app) != alt && Sitzung(app)?.IstOffen == true));
+        await geraet.BeendeSitzungenAsync("Wartung am Gerät.");
+        Assert.True(await Bis(() => Knopf(app, "Zur Geräteliste").IsEffectivelyVisible));
+        Klicke(Knopf(app, "Zur Geräteliste"));
+        Assert.True(await Bis(() => Sitzungen(besitzer).Count == 0));
+        fenster.Close();
+    });
+
+    [Fact]
+    public Task D9_Nach_einem_Netzabbruch_verbindet_die_Sitzung_von_selbst_neu() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (geraet, g) = await GeraetAsync(besitzer, "Büro");
+        await using var _ = geraet;
+        var app = await VerbindeAsync(besitzer, g);
+        var alt = Sitzung(app);
+        await geraet.UnterbrecheAsync(TimeSpan.FromMilliseconds(500));
+        Assert.True(await Bis(() => Sitzung(app) != alt && Sitzung(app)?.IstOffen == true));
+        fenster.Close();
+    });
+
+    [Fact]
+    public Task D11_Verbindungsdetails_zeigen_Weg_Aufloesung_und_Format_und_schliessen_sich() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (geraet, g) = await GeraetAsync(besitzer, "Büro");
+        await using var _ = geraet;
+        var app = await VerbindeAsync(besitzer, g);
+        Rufe(app, "DesktopVerbindungsdetails");
+        var details = Feld<Window>(app, "_desktopVerbindungsfenster");
+        var texte = details.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains((string)Rufe(app, "DesktopText", "T.Netzweg.Kurz.Relay")!, texte);
+        Assert.Contains("640 × 400", texte);
+        Assert.Contains("H.264", texte);
+        Klicke(details.GetLogicalDescendants().OfType<Button>().First(k => Equals(k.Content, "×")));
+        Assert.True(await Bis(() => Feld<Window?>(app, "_desktopVerbindungsfenster") is null));
+        fenster.Close();
+    });
+
+    sealed class StummerDekoder : ILiveDekoder
+    {
+        public int Neustarts;
+        public void Dekodiere(byte[] paket, long zeitUs) { }
+        public void Zuruecksetzen() => Neustarts++;
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public Task D12_Bildwache_setzt_den_Dekoder_zurueck_wenn_Bilder_kommen_aber_keins_erscheint() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (geraet, g) = await GeraetAsync(besitzer, "Büro");
+        await using var _ = geraet;
+        var dekoder = new StummerDekoder();
+        var vorher = App.LiveDekoder;
+        App.LiveDekoder = _ => dekoder;
+        try
+        {
+            Rufe(besitzer, "DesktopVerbinde", g);
+            var app = (App)Sitzungen(besitzer).Single()[0]!;
+            Assert.True(await Bis(() => dekoder.Neustarts == 1));
+            Assert.NotNull(Sitzung(app));
+        }
+        finally { App.LiveDekoder = vorher; }
+        fenster.Close();
+    });
+
+    [Fact]
+    public Task D13_Schutz_und_Sperre_des_Geraets_und_eine_Beitrittsfrage() => Oberflaeche.Laufe(async () =>
+    {
+        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (geraet, g) = await GeraetAsync(besitzer, "Büro");
+        await using var _ = geraet;
+        var app = await VerbindeAsync(besitzer, g);
+        var (schutz, sperre) = Baender(app);
+        var bild = Feld<Image>(app, "_bild");
+        await geraet.MeldeSchutzAsync("bankfenster");
+        Assert.True(await Bis(() => schutz.IsVisible && bild.Opacity == 0));
+        await geraet.MeldeSchutzAsync("frei");
+        await geraet.MeldeSperreAsync(true);
+        Assert.True(await Bis(() => !schutz.IsVisible && bild.Opacity == 1 && sperre.IsVisible));
+        // Someone from outside the account asks to join; the person in the session lets them in.
+        var (katalog, konto) = await v.NeuesKontoAsync();
+        geraet.Zustimmung = _ => Task.FromResult(true);
+        var knoepfe = Knoepfe(out var ende);
+        using (ende)
+        {
+            var dazu = Fernsitzung.OeffneAsync(v.Adresse, (await katalog.HoleTokenAsync())!, g.HostId, g.Kennung, konto, _ => { },
+                () => Task.FromResult<string?>(null), false, _ => { }, CancellationToken.None);
+            Button? zulassen = null;
+            Assert.True(await Bis(() => (zulassen = knoepfe.FirstOrDefault(k => Equals(k.Content, Sprache.T("Zulassen")))) is not null));
+            Assert.Contains(((StackPanel)zulassen!.Parent!).Children.OfType<TextBlock>(), t => t.Text == Sprache.T("{0} möchte der Sitzung beitreten.", konto));
+            Klicke(zulassen);
+            await using var zweite = await dazu;
+            Assert.True(zweite.IstOffen);
+        }
         fenster.Close();
     });
 }
