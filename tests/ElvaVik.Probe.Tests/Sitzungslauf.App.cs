@@ -129,7 +129,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     });
 
     [Fact]
-    public Task D4_Maus_zeigt_Klick_und_Rad_im_naechsten_Bild() => Oberflaeche.Laufe(async () =>
+    public Task D4_Maus_und_Beruehrung_zeigen_sich_im_naechsten_Bild_Zoom_und_zurueck() => Oberflaeche.Laufe(async () =>
     {
         var (besitzer, fenster) = await ArbeitsfensterAsync();
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
@@ -143,11 +143,23 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         fenster.MouseWheel(p, new Vector(0, -1));
         Assert.True(await Bis(() => Farbe(app, 168, 308) is ( > 200, < 60, < 60)), $"{geraet.Bild.Zeigerstelle} {Farbe(app, 168, 308)} {p} {Feld<Image>(app, "_bild").Bounds}");
         Assert.Equal(-1, Feld<int>(geraet.Bild, "_rad"));
+        // Touch: a tap clicks where it lands; two fingers moving apart zoom in, and the view menu's reset zooms out.
+        var (t, a, b, c) = (Stelle(app, fenster, 0.75, 0.75), Stelle(app, fenster, 0.4, 0.5), Stelle(app, fenster, 0.6, 0.5), Stelle(app, fenster, 0.8, 0.5));
+        fenster.TouchEnd(fenster.TouchBegin(t), t);
+        Assert.True(await Bis(() => Farbe(app, 488, 308) is ( > 200, < 60, < 60)));
+        var (links, rechts) = (fenster.TouchBegin(a), fenster.TouchBegin(b));
+        fenster.TouchMove(rechts, c);
+        var bild = Feld<Image>(app, "_bild");
+        Assert.Equal(2, bild.RenderTransform!.Value.M11, 2);
+        fenster.TouchEnd(links, a);
+        fenster.TouchEnd(rechts, c);
+        Feld<Action>(app, "ZoomZuruecksetzen")();
+        Assert.Equal(1, bild.RenderTransform!.Value.M11);
         fenster.Close();
     });
 
     [Fact]
-    public Task D5_Tastatur_tippt_Text_und_sendet_Tasten_mit_gehaltenem_Strg() => Oberflaeche.Laufe(async () =>
+    public Task D5_Tastatur_tippt_Text_und_sendet_Tasten_mit_gehaltenem_Strg_auch_aus_der_Sondertastenzeile() => Oberflaeche.Laufe(async () =>
     {
         var (besitzer, fenster) = await ArbeitsfensterAsync();
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
@@ -164,6 +176,10 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         fenster.KeyRelease(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
         fenster.KeyRelease(Key.LeftCtrl, RawInputModifiers.None, PhysicalKey.ControlLeft, null);
         Assert.True(await Bis(() => geraet.Bild.Text == "Hallo" && Taste(geraet) == "Taste 17+67"));
+        // The special-keys row's Ctrl holds once, for the next key typed in the on-screen keyboard's field.
+        Klicke(Knopf(app, "Strg"));
+        Feld<TextBox>(app, "_tastaturfeld").Text = "v";
+        Assert.True(await Bis(() => Taste(geraet) == "Taste 17+86" && geraet.Bild.Text == "Hallo"));
         fenster.Close();
     });
 
@@ -313,7 +329,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     });
 
     [Fact]
-    public Task D11_Verbindungsdetails_zeigen_Weg_Aufloesung_und_Format_und_schliessen_sich() => Oberflaeche.Laufe(async () =>
+    public Task D11_Verbindungsdetails_zeigen_Weg_Aufloesung_und_Format_und_schliessen_sich_die_Lasche_den_Weg() => Oberflaeche.Laufe(async () =>
     {
         var (besitzer, fenster) = await ArbeitsfensterAsync();
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
@@ -322,11 +338,16 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         Rufe(app, "DesktopVerbindungsdetails");
         var details = Feld<Window>(app, "_desktopVerbindungsfenster");
         var texte = details.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
-        Assert.Contains((string)Rufe(app, "DesktopText", "T.Netzweg.Kurz.Relay")!, texte);
+        var weg = (string)Rufe(app, "DesktopText", "T.Netzweg.Kurz.Relay")!;
+        Assert.Contains(weg, texte);
         Assert.Contains("640 × 400", texte);
         Assert.Contains("H.264", texte);
         Klicke(details.GetLogicalDescendants().OfType<Button>().First(k => Equals(k.Content, "×")));
         Assert.True(await Bis(() => Feld<Window?>(app, "_desktopVerbindungsfenster") is null));
+        // The phone's pull-down tab names the route once it is pulled open.
+        var lasche = (Button)Rufe(app, "LaufbandKnopf")!;
+        Feld<Action<bool>>(app, "LascheOffen")(true);
+        Assert.Contains(lasche.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith(weg) == true && t.IsVisible);
         fenster.Close();
     });
 
