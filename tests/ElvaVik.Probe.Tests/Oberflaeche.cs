@@ -10,5 +10,6 @@ internal static class Oberflaeche
 
     public static Task Laufe(Action tun) => Sitzung.Dispatch(tun, CancellationToken.None);
 
-    public static Task Laufe(Func<Task> tun) => Sitzung.Dispatch(tun, CancellationToken.None);
+    // Through the Func<Task<T>> form, so the session waits for the body's awaits too.
+    public static Task Laufe(Func<Task> tun) => Sitzung.Dispatch(async () => { await tun(); return true; }, CancellationToken.None);
 }
