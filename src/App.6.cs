@@ -127,8 +127,9 @@ public sealed partial class App : Application
     }
 
     // Received files land here until a folder is chosen in the settings; on iOS this is
-    // "Dateien › Auf meinem iPhone › elvavik › Empfangen".
-    public static string Ablageordner { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Empfangen");
+    // "Dateien › Auf meinem iPhone › elvavik › Empfangen". The documents folder may not exist
+    // yet: the fetch creates it.
+    public static string Ablageordner { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "Empfangen");
 
     private Border Uebertragungsleiste()
     {
