@@ -142,7 +142,8 @@ public sealed partial class App : Application
             var rand = huelle.Margin;
             huelle.Margin = new Thickness(rand.Left, Oberkante(), rand.Right, rand.Bottom);
             PasseGroesseAn();
-            huelle.IsVisible = true;
+            // The fly-out of the last close hid the surface too.
+            huelle.IsVisible = flaeche.IsVisible = true;
             huelle.Opacity = 1;
             LascheOffen?.Invoke(true);
             // Posting at Background lets the now-visible hull be laid out before the fly-in
