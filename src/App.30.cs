@@ -119,6 +119,9 @@ public sealed partial class App : Application
         // The tools hold paths on the device, so they follow the device's system. The preview
         // without a session works on the in-memory list as a Windows target.
         var vorschau = Vorschau && sitzung is null;
+        // Outside the account or on a system without path tools, the account ring says why.
+        if (!vorschau && (!sitzung!.EigeneWerkzeugeErlaubt || !EigeneWerkzeuge.BekanntesSystem(sitzung.Zielsystem)))
+            return EigenerKontoWerkzeugring(bezug, sitzung, angeboten, melde);
         var system = vorschau ? "windows" : sitzung!.Zielsystem;
         var konto = _konto;
         // Every action checks this again at run time. Preview always passes. Otherwise the session
@@ -183,7 +186,8 @@ public sealed partial class App : Application
             var stelle = platz;
             eintraege.Add(new Unterpunkt(w.Name, SymbolWerkzeuge, () => { }, true, w.Path, () => Task.FromResult(Seite(w, index, stelle)), false));
         }
-        eintraege.Add(new Unterpunkt(Sprache.T("Werkzeug anlegen"), "M12,5 V19 M5,12 H19", () => EigenesWerkzeugFormular(bezug, system, null, S, neu => Speichern([.. liste, neu]), melde), true, null, null, true));
+        eintraege.Add(new Unterpunkt(Sprache.T("Werkzeug anlegen"), "M12,5 V19 M5,12 H19", () => EigenesWerkzeugFormular(bezug, system, null, S, neu => Speichern([.. liste, neu]), melde),
+            liste.Count < 80, liste.Count < 80 ? null : Sprache.T("Höchstens 80 eigene Werkzeuge möglich."), null, true));
         return new Ringseite(Sprache.T("Eigene Werkzeuge"), eintraege, null);
     }
 

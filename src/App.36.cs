@@ -172,7 +172,10 @@ public sealed partial class App : Application
                 // The session changed during the await, so the old session's tools are dropped.
                 if (!ReferenceEquals(s, app._sitzung))
                     return [];
-                return app.EigenerWerkzeugring(eigene!, s!, werkzeuge, Melde).Punkte;
+                var seite = app.EigenerWerkzeugring(eigene!, s!, werkzeuge, Melde);
+                // A page without entries tells why, like every notice of the own tools.
+                if (seite.Punkte.Count == 0 && seite.Hinweis is { } hinweis) Melde(hinweis);
+                return seite.Punkte;
             }
         public void Melde(string t)
                 => app.ZeigeAusgabe(eigene!, Sprache.T("Eigene Werkzeuge"), t);

@@ -114,7 +114,7 @@ public sealed partial class App : Application
         }
     }
     // The tool buttons use EigenerWerkzeugring (App.30.cs), whose pages also open, move and
-    // remove a tool; this form edits a tool on tap.
+    // remove a tool; it hands over to this ring where a device has no own tools, to say why.
     private Ringseite EigenerKontoWerkzeugring(Control bezug, Fernsitzung? s,
         System.Collections.Generic.IReadOnlyList<Fernsitzung.Werkzeug> angeboten,
         Action<string> melde)
@@ -344,7 +344,8 @@ public sealed partial class App : Application
             }
         };
         abbruchKnopf.Click += (_, _) => anker.Hide();
-        anker.ShowAt(bezug);
+        // On a phone the toolbar's buttons live in the wheel, out of the visual tree.
+        anker.ShowAt(Desktop ? bezug : _rahmen);
         name.Focus();
     }
     private void AblageAutomatisch(Fernsitzung sitzung)
