@@ -205,6 +205,11 @@ public sealed partial class Fernsitzung : IAsyncDisposable
             await SendeAsync(art, daten, id);
             return await antwort.Task.WaitAsync(TimeSpan.FromSeconds(15), Sitzungsende);
         }
+        // An answer that came just before the session's end (a restart answers, then ends) still counts.
+        catch (OperationCanceledException) when (antwort.Task.IsCompletedSuccessfully)
+        {
+            return antwort.Task.Result;
+        }
         finally
         {
             _fragen.TryRemove(id, out _);
