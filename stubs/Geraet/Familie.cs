@@ -1,3 +1,4 @@
+// Part of the device stand-in (see Program.cs): its family side, the accounts that added it and the guardian's disconnect.
 namespace ElvaVik.Geraet;
 
 /// <summary>

@@ -1,3 +1,4 @@
+// Part of the device stand-in (see Program.cs): the generated screen it sends, drawn with SkiaSharp.
 using SkiaSharp;
 
 namespace ElvaVik.Geraet;

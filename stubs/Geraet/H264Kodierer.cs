@@ -1,3 +1,4 @@
+// Part of the device stand-in (see Program.cs): its H.264 encoder, Debian's libopenh264 through P/Invoke.
 using System.Runtime.InteropServices;
 
 namespace ElvaVik.Geraet;

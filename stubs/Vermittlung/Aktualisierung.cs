@@ -1,3 +1,4 @@
+// Part of the broker stand-in (see Program.cs): the desktop update offer from a folder of package files.
 using System.Text.RegularExpressions;
 
 namespace ElvaVik.Vermittlung;

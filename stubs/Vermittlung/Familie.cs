@@ -1,3 +1,4 @@
+// Part of the broker stand-in (see Program.cs): guardians, invitations, alarms, trusted contacts, help requests, abuse reports.
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.SignalR;
 

@@ -1,3 +1,4 @@
+// Part of the broker stand-in (see Program.cs): device registration, the account's devices, claims, profile and pictures.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

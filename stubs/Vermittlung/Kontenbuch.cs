@@ -1,3 +1,4 @@
+// Part of the broker stand-in (see Program.cs): accounts, sign-ins, codes and the human check, in memory.
 using System.Buffers.Text;
 using System.Numerics;
 using System.Security.Cryptography;

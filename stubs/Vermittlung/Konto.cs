@@ -1,3 +1,4 @@
+// Part of the broker stand-in (see Program.cs): the account routes.
 using System.Text.RegularExpressions;
 
 namespace ElvaVik.Vermittlung;

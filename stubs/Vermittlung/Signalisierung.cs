@@ -1,3 +1,4 @@
+// Part of the broker stand-in (see Program.cs): the SignalR hub that relays between programs and devices.
 using Microsoft.AspNetCore.SignalR;
 
 namespace ElvaVik.Vermittlung;
