@@ -68,7 +68,10 @@ public sealed partial class Geraetedienst : IAsyncDisposable
         geraet.WerkzeugeAnmelden();
         geraet.FamilieAnmelden();
         hub.SignalVomProgramm = (verbindung, art, json, imKonto) => geraet.EmpfangeAsync(new Signal(verbindung, art, json, imKonto));
-        await hub.StarteAsync();
+        // The broker may still be starting (the README starts both in the background): try again each second.
+        while (true)
+            try { await hub.StarteAsync(); break; }
+            catch (HttpRequestException) { await Task.Delay(1000); }
         geraet.Drucke($"Gerät {identitaet.Kennung}, Kopplungscode {identitaet.Kopplungscode}, online bei {vermittlung}");
         return geraet;
     }
