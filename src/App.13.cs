@@ -201,9 +201,17 @@ public sealed partial class App : Application
         var arbeitet = false;
         // The token is fetched once and reused by later clicks in this mask.
         string? token = null;
+        // Preview has neither broker nor catalog: there the mask's twin er takes the clicks and
+        // walks the steps without the network.
+        if (Vorschau)
+        {
+            var e = new er { app = this, katalog = katalog!, senden = senden, bestaetigen = bestaetigen, zustand = zustand, nummer = nummer, codeHinweis = codeHinweis, code = code };
+            senden.Click += e.CodeSenden_Click;
+            bestaetigen.Click += e.CodeBestaetigen_Click;
+        }
         senden.Click += async (_, _) =>
         {
-            if (arbeitet) return;
+            if (arbeitet || Vorschau) return;
             arbeitet = true;
             senden.IsEnabled = false;
             zustand.Text = Sprache.T("Nummer wird eingetragen …");
@@ -256,7 +264,7 @@ public sealed partial class App : Application
         };
         bestaetigen.Click += async (_, _) =>
         {
-            if (arbeitet) return;
+            if (arbeitet || Vorschau) return;
             arbeitet = true;
             bestaetigen.IsEnabled = senden.IsEnabled = false;
             zustand.Text = Sprache.T("Code wird geprüft …");
