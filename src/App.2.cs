@@ -36,7 +36,11 @@ public sealed partial class App : global::Avalonia.Application
         AutomationProperties.SetName(avatar, Sprache.T("Konto"));
         _kontoknopf = avatar;
         avatar.Click += (_, _) => DesktopKontomenue().ShowAt(avatar);
-        schemata.Children.Add(Familienhinweis());
+        // The header keeps its one family badge: each new one started another alarm timer and start check, which
+        // opened the alarm page again on every connect.
+        if (_familienhinweis?.Parent is Panel vorher) vorher.Children.Remove(_familienhinweis);
+        schemata.Children.Add(_familienhinweis ??= Familienhinweis());
+        ToolTip.SetTip(_familienhinweis, F("titel")); AutomationProperties.SetName(_familienhinweis, F("titel"));
         schemata.Children.Add(avatar);
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
         schemata.Name = "DesktopKopfAktionen";

@@ -87,6 +87,7 @@ public sealed partial class App : global::Avalonia.Application
     private (string Chip, string Code)? _wartenderLink;
     private bool _familienLinkWartet;
     private bool _desktopAlarmWartet;
+    private Button? _familienhinweis;
     private bool _gesperrt;
     // What the lock screen covers; the unlock and a closing edit overlay put it back.
     private Control? _vorSperre;
