@@ -233,7 +233,7 @@ public sealed partial class App : Application
             // ones.
             _familienAlarmeGesehen = DateTime.UtcNow;
             FamilienzahlGeaendert?.Invoke(0);
-            _ = Dispatcher.UIThread.InvokeAsync(() => Zeige(5));
+            _ = Dispatcher.UIThread.InvokeAsync(DesktopAlarmOeffnen);
         };
         var takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         takt.Tick += (_, _) => _ = FamilienstandLadenAsync();
@@ -343,6 +343,8 @@ public sealed partial class App : Application
         // An alarm is marked as waiting only when no catalog exists yet. FamilienstandLadenAsync
         // clears the mark once a connection succeeds.
         _desktopAlarmWartet = _katalog is null && !Vorschau;
+        // The page is built on the overview tab, so that tab comes to the front.
+        if (_desktopReiter is not null) _desktopReiter.SelectedIndex = 0;
         Zeige(5);
     }
 

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using ElvaVik.Probe.Avalonia;
+using ElvaVik.Probe.Kern;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
 
@@ -25,5 +26,17 @@ public sealed class NachleseApp
         Bedienung.Klick(maske, App.DesktopText("T.Ein.Telefon.Bestaetigen"));
         await Bedienung.Bis(() => Bedienung.Seite(app) != maske);
         Assert.False((bool)Bedienung.Feld(app, "_telefonFehlt")!);
+    });
+
+    [Fact]
+    public Task Familienhinweis_holt_den_Uebersichtsreiter_vor_die_Sitzung() => Oberflaeche.Laufe(async () =>
+    {
+        var (app, _) = Bedienung.NeueApp();
+        var reiter = (TabControl)Bedienung.Rufe(app, "DesktopArbeitsplatz")!;
+        var kopf = (Control)Bedienung.Rufe(app, "DesktopKopf", [null])!;
+        reiter.Items.Add(new TabItem());
+        reiter.SelectedIndex = 1;
+        Bedienung.Klick(kopf, Familientexte.Text(Sprache.Kuerzel, "titel"));
+        await Bedienung.Bis(() => reiter.SelectedIndex == 0);
     });
 }
