@@ -227,6 +227,7 @@ public sealed partial class App : Application
         AutomationProperties.SetName(knopf, F("titel"));
         var ende = new CancellationTokenSource();
         var laedt = false;
+        DirectoryCatalog? posteingang = null;
         knopf.Click += (_, _) =>
         {
             // Opening marks all current alarms as seen, so SetzeFamilienzahl counts only later
@@ -256,6 +257,23 @@ public sealed partial class App : Application
                     {
                         katalog = _katalog = await DirectoryCatalog.CreateAsync(new HttpClient(),
                             Vermittlung, nachber.Zugangstoken);
+                        // A successful connection clears the pending desktop alarm.
+                        _desktopAlarmWartet = false;
+                    }
+                    else if (_desktopAlarmWartet)
+                    {
+                        // Without a connection, the button still shows while a desktop alarm
+                        // waits.
+                        knopf.IsVisible = true;
+                    }
+                }
+                if (katalog is not null)
+                {
+                    // Each catalog the app takes, this badge's own, the restored or a new sign-in's, gets the
+                    // help-request inbox once.
+                    if (katalog != posteingang)
+                    {
+                        posteingang = katalog;
                         _ = Task.Run(async () =>
                         {
                             try
@@ -271,18 +289,7 @@ public sealed partial class App : Application
                                 Systemmeldung?.Invoke(F("titel"), ex.Message);
                             }
                         });
-                        // A successful connection clears the pending desktop alarm.
-                        _desktopAlarmWartet = false;
                     }
-                    else if (_desktopAlarmWartet)
-                    {
-                        // Without a connection, the button still shows while a desktop alarm
-                        // waits.
-                        knopf.IsVisible = true;
-                    }
-                }
-                if (katalog is not null)
-                {
                     var stand = (await katalog.FamilyStatusAsync()).Affiliation;
                     MeldeNeueAlarme(stand);
                     SetzeFamilienzahl(stand);

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
@@ -8,7 +9,7 @@ namespace ElvaVik.Probe.Tests;
 
 /// <summary>Faults the job runs left behind, through the App as the program joins it.</summary>
 [Collection("Sprache")]
-public sealed class NachleseApp
+public sealed class NachleseApp(KontoVermittlung v) : IClassFixture<KontoVermittlung>
 {
     [Fact]
     public Task Telefonpflicht_der_Vorschau_geht_ohne_Vermittlung_bis_zur_Liste() => Oberflaeche.Laufe(async () =>
@@ -39,4 +40,23 @@ public sealed class NachleseApp
         Bedienung.Klick(kopf, Familientexte.Text(Sprache.Kuerzel, "titel"));
         await Bedienung.Bis(() => reiter.SelectedIndex == 0);
     });
+
+    [Fact]
+    public async Task Hilfeeingang_laeuft_auf_dem_Katalog_der_wiederhergestellten_Anmeldung()
+    {
+        var (katalog, email) = await v.NeuesKontoAsync();
+        await katalog.HelpRequestSendAsync("Bitte hilf mir", CancellationToken.None);
+        await Oberflaeche.Laufe(async () =>
+        {
+            var (app, ablage) = Bedienung.NeueApp(v.Adresse);
+            App.Desktop = false;
+            ablage.Schreibe(email + "\n" + await katalog.HoleTokenAsync());
+            await (Task)Bedienung.Rufe(app, "AnmeldungWiederherstellenAsync")!;
+            App.Vorschau = false;
+            Bedienung.Rufe(app, "Familienhinweis");
+            new Window { Content = Bedienung.Feld(app, "_kopf") }.Show();
+            var neu = (DirectoryCatalog)Bedienung.Feld(app, "_katalog")!;
+            await Bedienung.Bis(() => neu.HelpRequest.History().Nachrichten.Count == 1);
+        });
+    }
 }
