@@ -227,13 +227,14 @@ public sealed partial class App : Application
         AutomationProperties.SetName(knopf, F("titel"));
         var ende = new CancellationTokenSource();
         var laedt = false;
+        DirectoryCatalog? posteingang = null;
         knopf.Click += (_, _) =>
         {
             // Opening marks all current alarms as seen, so SetzeFamilienzahl counts only later
             // ones.
             _familienAlarmeGesehen = DateTime.UtcNow;
             FamilienzahlGeaendert?.Invoke(0);
-            _ = Dispatcher.UIThread.InvokeAsync(() => Zeige(5));
+            _ = Dispatcher.UIThread.InvokeAsync(DesktopAlarmOeffnen);
         };
         var takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         takt.Tick += (_, _) => _ = FamilienstandLadenAsync();
@@ -256,6 +257,23 @@ public sealed partial class App : Application
                     {
                         katalog = _katalog = await DirectoryCatalog.CreateAsync(new HttpClient(),
                             Vermittlung, nachber.Zugangstoken);
+                        // A successful connection clears the pending desktop alarm.
+                        _desktopAlarmWartet = false;
+                    }
+                    else if (_desktopAlarmWartet)
+                    {
+                        // Without a connection, the button still shows while a desktop alarm
+                        // waits.
+                        knopf.IsVisible = true;
+                    }
+                }
+                if (katalog is not null)
+                {
+                    // Each catalog the app takes, this badge's own, the restored or a new sign-in's, gets the
+                    // help-request inbox once.
+                    if (katalog != posteingang)
+                    {
+                        posteingang = katalog;
                         _ = Task.Run(async () =>
                         {
                             try
@@ -271,18 +289,7 @@ public sealed partial class App : Application
                                 Systemmeldung?.Invoke(F("titel"), ex.Message);
                             }
                         });
-                        // A successful connection clears the pending desktop alarm.
-                        _desktopAlarmWartet = false;
                     }
-                    else if (_desktopAlarmWartet)
-                    {
-                        // Without a connection, the button still shows while a desktop alarm
-                        // waits.
-                        knopf.IsVisible = true;
-                    }
-                }
-                if (katalog is not null)
-                {
                     var stand = (await katalog.FamilyStatusAsync()).Affiliation;
                     MeldeNeueAlarme(stand);
                     SetzeFamilienzahl(stand);
@@ -343,6 +350,8 @@ public sealed partial class App : Application
         // An alarm is marked as waiting only when no catalog exists yet. FamilienstandLadenAsync
         // clears the mark once a connection succeeds.
         _desktopAlarmWartet = _katalog is null && !Vorschau;
+        // The page is built on the overview tab, so that tab comes to the front.
+        if (_desktopReiter is not null) _desktopReiter.SelectedIndex = 0;
         Zeige(5);
     }
 
