@@ -210,7 +210,8 @@ public sealed class KontoApp(KontoVermittlung v) : IClassFixture<KontoVermittlun
         var zustand = Bedienung.Alle<TextBlock>(bereich).ElementAt(3);
         await Bedienung.Bis(() => zustand.Text == App.DesktopText("T.Mailfrist.Zustand"));
         Bedienung.Klick(bereich, App.DesktopText("T.Mailpflicht.Senden"));
-        await Bedienung.Bis(() => v.Code("Mailcode", email) is not null);
+        // The request has ended in the App too (the next click would be ignored while it runs).
+        await Bedienung.Bis(() => v.Code("Mailcode", email) is not null && zustand.Text?.Contains(email) == true);
         Bedienung.Alle<TextBox>(bereich).Single().Text = v.Code("Mailcode", email);
         Bedienung.Klick(bereich, App.DesktopText("T.Ein.Telefon.Bestaetigen"));
         await Bedienung.Bis(() => zustand.Text?.EndsWith('✓') == true);
