@@ -67,6 +67,9 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         Rufe(besitzer, "DesktopVerbinde", g);
         var app = Sitzungen(besitzer).Select(s => (App)s[0]!).Last();
         Assert.True(await Bis(() => Bild(app) is not null && Sitzung(app)?.IstOffen == true));
+        // The tab settles its layout after the first picture; points on the picture are taken after that.
+        (Rect Vorher, int Gleich) lage = default;
+        Assert.True(await Bis(() => (lage = (Feld<Image>(app, "_bild").Bounds, Feld<Image>(app, "_bild").Bounds == lage.Vorher ? lage.Gleich + 1 : 0)).Gleich >= 5));
         return app;
     }
 
