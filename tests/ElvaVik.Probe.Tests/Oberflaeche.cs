@@ -12,10 +12,10 @@ public sealed class Oberflaechenstart : Xunit.Sdk.XunitTestFramework
     public Oberflaechenstart(Xunit.Abstractions.IMessageSink sink) : base(sink) => Oberflaeche.Laufe(() => { }).Wait();
 }
 
-/// <summary>One headless Avalonia session for all App-level tests; their bodies run on its UI thread.</summary>
+/// <summary>One headless Avalonia session and application for all App-level tests, as the program has one; their bodies run on its UI thread.</summary>
 internal static class Oberflaeche
 {
-    private static readonly HeadlessUnitTestSession Sitzung = HeadlessUnitTestSession.StartNew(typeof(Oberflaeche));
+    private static readonly HeadlessUnitTestSession Sitzung = HeadlessUnitTestSession.StartNew(typeof(Oberflaeche), AvaloniaTestIsolationLevel.PerAssembly);
 
     // The program's font (the session windows ask for it by name) and a theme, whose windows hold the layer flyouts open in.
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>().UseSkia().UseHeadless(new() { UseHeadlessDrawing = false }).WithInterFont()
