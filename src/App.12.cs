@@ -378,7 +378,7 @@ public sealed partial class App : Application
             }
             catch (Exception fehler)
             {
-                zustand.Text = Sprache.T("Konto nicht angelegt: ") + fehler.Message;
+                zustand.Text = Sprache.T("Konto nicht angelegt: ") + Sprache.T(fehler.Message);
             }
             // Reached after success and after any failure, but not after the early validation
             // returns. Both password fields are emptied and the button is re-enabled.

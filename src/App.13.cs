@@ -95,7 +95,7 @@ public sealed partial class App : Application
             }
             catch (Exception ex)
             {
-                zustand.Text = Sprache.T("Kennwort nicht gesetzt: ") + ex.Message;
+                zustand.Text = Sprache.T("Kennwort nicht gesetzt: ") + Sprache.T(ex.Message);
             }
             // Both password fields are cleared after every attempt, successful or not.
             neu.Text = wiederholt.Text = "";

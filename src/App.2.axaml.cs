@@ -356,7 +356,7 @@ public sealed partial class App : Application
             {
                 // Only these three exception types are shown in the error line; any other escapes
                 // the async handler.
-                Melde(zeile, ex.Message);
+                Melde(zeile, Sprache.T(ex.Message));
             }
             finally { los.IsEnabled = true; }
         };

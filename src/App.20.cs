@@ -123,7 +123,7 @@ public sealed partial class App : Application
             }
             catch (Exception ex)
             {
-                chat.Text = ex.Message;
+                chat.Text = Sprache.T(ex.Message);
                 chat.IsVisible = true;
             }
         };
@@ -286,7 +286,7 @@ public sealed partial class App : Application
                             }
                             catch (Exception ex)
                             {
-                                Systemmeldung?.Invoke(F("titel"), ex.Message);
+                                Systemmeldung?.Invoke(F("titel"), Sprache.T(ex.Message));
                             }
                         });
                     }
@@ -463,7 +463,7 @@ public sealed partial class App : Application
             }
             catch (Exception ex)
             {
-                meldung.Text = ex.Message;
+                meldung.Text = Sprache.T(ex.Message);
                 meldung.IsVisible = true;
             }
             finally
@@ -510,7 +510,7 @@ public sealed partial class App : Application
             }
             catch (Exception ex)
             {
-                meldung.Text = ex.Message;
+                meldung.Text = Sprache.T(ex.Message);
                 meldung.Foreground = gefahr;
                 meldung.IsVisible = true;
             }

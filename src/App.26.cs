@@ -308,7 +308,7 @@ public sealed partial class App : global::Avalonia.Application {
                 await this.atq.AnmeldungAbschliessenAsync(katalog, (this.email.Text ?? "").Trim(), "kennwort");
             }
             catch (Exception ex) {
-                this.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + ex.Message;
+                this.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + Sprache.T(ex.Message);
             }
             this.kennwort.Text = "";
             this.knopf.IsEnabled = true;

@@ -94,7 +94,7 @@ public sealed partial class App : global::Avalonia.Application
 
         internal void Fortschritt(string t)
         {
-            rahmen.ZeigeStand(t);
+            rahmen.ZeigeStand(Sprache.T(t));
             Dispatcher.UIThread.Post(() =>
             {
                 // The first intermediate step moves the wait bar to 55 and every later one to 75.
@@ -175,7 +175,7 @@ public sealed partial class App : global::Avalonia.Application
                 // This is checked again on the UI thread, because a newer session may have
                 // replaced this one before the post runs.
                 if (rahmen.app._sitzung != sitzung) return;
-                rahmen.ZeigeEnde(grund);
+                rahmen.ZeigeEnde(Sprache.T(grund));
                 rahmen.app.SitzungEndete(rahmen.g, sitzung, rahmen.app._meldeVerbindungsstand);
             });
             BildschirmWach?.Invoke(false);
@@ -217,7 +217,7 @@ public sealed partial class App : global::Avalonia.Application
             // text.
             if (bilder == 1 || bilder % 50 == 0)
                 rahmen.ZeigeStand(Sprache.T(bilder == 1 ? "Verbunden · {0} · {1} Bild in {2:0} s" : "Verbunden · {0} · {1} Bilder in {2:0} s",
-                                            sitzung.Netzweg, bilder, uhr.Elapsed.TotalSeconds));
+                                            Sprache.T(sitzung.Netzweg), bilder, uhr.Elapsed.TotalSeconds));
             if (bilder == 1)
                 Dispatcher.UIThread.Post(rahmen.ErstesBild);
             // The automatic pointer tour starts at most once per session, and only if the variable

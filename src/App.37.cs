@@ -86,7 +86,7 @@ private async Task ErhalteAsyncLocal(Fernsitzung s, Dateiweg.Eintrag e, Action<s
                 }
                 else { File.Move(tempZiel, ziel); BeendeUebertragung("✓ " + (OperatingSystem.IsIOS() ? Sprache.T("Gespeichert: {0} — Dateien › Auf meinem iPhone › elvavik › Empfangen", Path.GetFileName(ziel)) : Sprache.T("Gespeichert: {0}", ziel)), melde, lauf); }
             }
-            else { File.Delete(tempZiel); BeendeUebertragung(Sprache.T("Nicht geholt: {0}", meldung == "Abgebrochen." ? Sprache.T("Abgebrochen.") : meldung), melde, lauf); }
+            else { File.Delete(tempZiel); BeendeUebertragung(Sprache.T("Nicht geholt: {0}", Sprache.T(meldung)), melde, lauf); }
         }
         catch (OperationCanceledException) { MeldeDateifehler(s, lauf, Sprache.T("Die Sitzung oder Übertragung wurde beendet. Bitte die Datei erneut auswählen."), melde); }
         catch (Exception ex) { MeldeDateifehler(s, lauf, Sprache.T("Holen fehlgeschlagen: ") + ex.Message, melde); }

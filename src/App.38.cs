@@ -82,7 +82,7 @@ public sealed partial class App : Application
         {
             app = this, trennen = trennen, g = g, abbruch = abbruch, wartefeld = wartefeld,
             ZeigeStand = m => Dispatcher.UIThread.Post(() => Melde(m)),
-            Verbindungshinweis = h => Dispatcher.UIThread.Post(() => Melde(aufbaugrund = h)),
+            Verbindungshinweis = h => Dispatcher.UIThread.Post(() => Melde(aufbaugrund = Sprache.T(h))),
             ErstesBild = wartefeld.Fertig,
         };
         trennen.Click += rahmen.TrennenGeklickt;
@@ -479,7 +479,7 @@ public sealed partial class App : Application
                 // Only network errors make the attempt repeatable. Any other failure leaves it
                 // false, as set at the start.
                 _aufbauWiederholbar = Wiederanlauf.IstNetzfehler(ex);
-                ZeigeEnde(Sprache.T("Fehler: ") + ex.Message);
+                ZeigeEnde(Sprache.T("Fehler: ") + Sprache.T(ex.Message));
             }
         }
     }

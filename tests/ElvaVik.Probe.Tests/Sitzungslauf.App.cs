@@ -127,7 +127,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
         Assert.Equal(new PixelSize(640, 400), Bild(app)!.PixelSize);
-        Assert.True(await Bis(() => Im<TextBlock>(app).Any(t => t.Text?.Contains(Sitzung(app)!.Netzweg) == true)));
+        Assert.True(await Bis(() => Im<TextBlock>(app).Any(t => t.Text?.Contains(Sprache.T(Sitzung(app)!.Netzweg)) == true)));
         fenster.Close();
     });
 
