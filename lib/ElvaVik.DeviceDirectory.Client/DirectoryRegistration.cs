@@ -61,6 +61,9 @@ public sealed partial class DirectoryRegistration : IAsyncDisposable
         _hub.On<string, string, string, bool>("SignalFromClient", (verbindung, art, json, imKonto) =>
             SignalVomProgramm is { } empfang && (imKonto || _fremdeZulassen(verbindung)) ? empfang(verbindung, art, json, imKonto) : Task.CompletedTask);
         await _hub.StartAsync(ct);
+        // The broker takes a connection only after its handshake; a first call through it waits for that, so the
+        // device is online when this returns.
+        await _hub.InvokeAsync<bool>("SignalToClient", "", "", "", ct);
         if (_herzschlagSekunden > 0) _ = HerzschlagAsync();
     }
 

@@ -16,7 +16,12 @@ public sealed class BibliothekstexteApp(KontoVermittlung v) : IClassFixture<Kont
     {
         var vorher = Sprache.Kuerzel;
         var texte = new List<string?>();
-        using var mit = TextBlock.TextProperty.Changed.AddClassHandler<TextBlock>((t, _) => texte.Add(t.Text));
+        var wartet = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var mit = TextBlock.TextProperty.Changed.AddClassHandler<TextBlock>((t, _) =>
+        {
+            texte.Add(t.Text);
+            if (t.Text == "Waiting for the device …") wartet.TrySetResult();
+        });
         try
         {
             Sprache.Setze("en");
@@ -32,6 +37,7 @@ public sealed class BibliothekstexteApp(KontoVermittlung v) : IClassFixture<Kont
             // Outside the account the device asks its owner, who first declines, then lets it in.
             await using var geraet = await Geraetedienst.StarteAsync(App.Vermittlung, Directory.CreateTempSubdirectory("geraet").FullName,
                 null, null, "Büro", TextWriter.Null);
+            geraet.Zustimmung = async _ => { await wartet.Task.WaitAsync(TimeSpan.FromSeconds(10)); return false; };
             Bedienung.Rufe(besitzer, "DesktopVerbinde", new Geraetezeile("Büro", "", geraet.Kennung, "", "", true, false, "", false, false, geraet.Kennung));
             await Bedienung.Bis(() => texte.Contains("Error: Declined on the device."));
             Assert.Contains("Waiting for the device …", texte);
