@@ -9,6 +9,7 @@ using ElvaVik.Probe.Avalonia;
 using ElvaVik.Vermittlung;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
+using static ElvaVik.Probe.Tests.Bedienung;
 using static ElvaVik.Probe.Tests.FamilieApp;
 
 namespace ElvaVik.Probe.Tests;

@@ -13,6 +13,7 @@ using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
+using static ElvaVik.Probe.Tests.Bedienung;
 
 namespace ElvaVik.Probe.Tests;
 
@@ -24,10 +25,6 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
     static readonly CancellationToken Ct = CancellationToken.None;
 
     static string F(string key) => Familientexte.Text(Sprache.Kuerzel, key);
-
-    internal static object? Rufe(object app, string name, params object[] werte) => typeof(App).GetMethod(name, Alle)!.Invoke(app, werte);
-
-    internal static void Setze(App app, string feld, object? wert) => typeof(App).GetField(feld, Alle)!.SetValue(app, wert);
 
     /// <summary>A page of an App signed in with the catalog, in a window, with the theme the controls need to attach.</summary>
     internal static Control Zeige(DirectoryCatalog? katalog, string seite, params object[] werte)
@@ -43,8 +40,6 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
 
     internal static Button? Knopf(Control wo, string text) => wo.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible
         && (b.Content as string == text || AutomationProperties.GetName(b) == text));
-
-    internal static void Klick(Button knopf) => knopf.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     internal static async Task Bis(Func<Task<bool>> erfuellt)
     {
@@ -111,7 +106,7 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
             Setze(app, "_katalog", engel);
             Setze(app, "_geraete", Array.Empty<Geraetezeile>());
             app.DesktopAlarmOeffnen();
-            var inhalt = ((Border)typeof(App).GetField("_seite", Alle)!.GetValue(app)!).Child!;
+            var inhalt = Seite(app)!;
             Assert.Contains(inhalt.GetLogicalDescendants().OfType<TextBox>(), t => t.PlaceholderText == F("nameSchutzengel"));
         });
         Assert.Equal("Vom Schutzengel getrennt.", await ende.Task.WaitAsync(TimeSpan.FromSeconds(10)));

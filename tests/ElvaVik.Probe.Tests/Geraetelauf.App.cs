@@ -14,6 +14,7 @@ using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
+using static ElvaVik.Probe.Tests.Bedienung;
 
 namespace ElvaVik.Probe.Tests;
 
@@ -22,21 +23,12 @@ namespace ElvaVik.Probe.Tests;
 public sealed class GeraetelaufApp(KontoVermittlung v) : IClassFixture<KontoVermittlung>
 {
     private const BindingFlags A = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    private static object? Feld(App app, string name) => typeof(App).GetField(name, A)!.GetValue(app);
-    private static void Setze(App app, string name, object? wert) => typeof(App).GetField(name, A)!.SetValue(app, wert);
     private static object? Rufe(App? app, string name, params object?[] werte) =>
         typeof(App).GetMethod(name, A, werte.Select(w => w?.GetType() ?? typeof(string)).ToArray())!.Invoke(app, werte);
     private static IReadOnlyList<Geraetezeile> Liste(App app) => (IReadOnlyList<Geraetezeile>?)Feld(app, "_geraete") ?? [];
-    private static void Klick(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     private static IEnumerable<T> In<T>(object c) => ((ILogical)c).GetLogicalDescendants().OfType<T>();
     private static Geraetezeile Zeile(string name, bool online, string gruppe = "", bool favorit = false) =>
         new(name, "", name, "", "", online, false, "", false, favorit, name, gruppe);
-
-    private static async Task Bis(Func<bool> erfuellt)
-    {
-        for (var i = 0; i < 200 && !erfuellt(); i++) await Task.Delay(50);
-        Assert.True(erfuellt());
-    }
 
     /// <summary>A desktop App signed in with the catalog, its list loaded as the program loads it.</summary>
     private async Task<App> AngemeldetAsync(DirectoryCatalog katalog)

@@ -18,6 +18,8 @@ internal static class Bedienung
 
     public static object? Feld(object o, string name) => o.GetType().GetField(name, Jede)!.GetValue(o);
 
+    public static T Feld<T>(object o, string name) => (T)Feld(o, name)!;
+
     public static void Setze(object o, string name, object? wert) => o.GetType().GetField(name, Jede)!.SetValue(o, wert);
 
     public static object? Rufe(object o, string name, params object?[] a) => o.GetType().GetMethod(name, Jede)!.Invoke(o, a);
@@ -29,14 +31,19 @@ internal static class Bedienung
     public static TextBox Eingabe(Control wurzel, string hinweis) => Alle<TextBox>(wurzel).First(t => t.PlaceholderText == hinweis);
 
     /// <summary>Clicks the button with this text or accessible name.</summary>
-    public static void Klick(Control wurzel, string text) => Alle<Button>(wurzel)
-        .First(b => b.Content as string == text || AutomationProperties.GetName(b) == text)
-        .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    public static void Klick(Control wurzel, string text) =>
+        Klick(Alle<Button>(wurzel).First(b => b.Content as string == text || AutomationProperties.GetName(b) == text));
 
-    public static async Task Bis(Func<bool> gilt)
+    public static void Klick(Button knopf) => knopf.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static async Task Bis(Func<bool> gilt) => Assert.True(await Erreicht(gilt, 10));
+
+    /// <summary>Lets the UI thread run until <paramref name="gilt"/> holds or the seconds pass; says whether it held.</summary>
+    public static async Task<bool> Erreicht(Func<bool> gilt, int sekunden)
     {
-        for (var i = 0; i < 500 && !gilt(); i++) await Task.Delay(20);
-        Assert.True(gilt());
+        for (var uhr = System.Diagnostics.Stopwatch.StartNew(); !gilt(); await Task.Delay(20))
+            if (uhr.Elapsed > TimeSpan.FromSeconds(sekunden)) return false;
+        return true;
     }
 
     /// <summary>A new desktop App in preview, so its settings files go to a test folder; its sign-in store lies in a

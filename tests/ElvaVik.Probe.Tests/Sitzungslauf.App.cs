@@ -13,6 +13,7 @@ using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
+using static ElvaVik.Probe.Tests.Bedienung;
 
 namespace ElvaVik.Probe.Tests;
 
@@ -25,17 +26,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
 {
     const BindingFlags Alle = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-    static T Feld<T>(object ziel, string name) => (T)ziel.GetType().GetField(name, Alle)!.GetValue(ziel)!;
-
-    static object? Rufe(object ziel, string name, params object?[] werte) => ziel.GetType().GetMethod(name, Alle)!.Invoke(ziel, werte);
-
-    /// <summary>Lets the UI thread run until <paramref name="erfuellt"/> holds or ten seconds pass.</summary>
-    static async Task<bool> Bis(Func<bool> erfuellt)
-    {
-        for (var uhr = System.Diagnostics.Stopwatch.StartNew(); !erfuellt(); await Task.Delay(20))
-            if (uhr.Elapsed > TimeSpan.FromSeconds(10)) return false;
-        return true;
-    }
+    static Task<bool> Bis(Func<bool> erfuellt) => Erreicht(erfuellt, 10);
 
     /// <summary>The work window of a new account, signed in, in a headless window.</summary>
     async Task<(App Besitzer, Window Fenster)> ArbeitsfensterAsync()
@@ -45,8 +36,8 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         App.LiveDekoder ??= bild => new DesktopDekoder(bild);
         var (katalog, konto) = await v.NeuesKontoAsync();
         var besitzer = new App();
-        typeof(App).GetField("_katalog", Alle)!.SetValue(besitzer, katalog);
-        typeof(App).GetField("_konto", Alle)!.SetValue(besitzer, konto);
+        Setze(besitzer, "_katalog", katalog);
+        Setze(besitzer, "_konto", konto);
         var fenster = new Window { Width = 900, Height = 700, Content = Rufe(besitzer, "DesktopArbeitsplatz") };
         fenster.Show();
         return (besitzer, fenster);
@@ -85,7 +76,6 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
 
     static Button Knopf(App app, string text) => Im<Button>(app).Single(k => Equals(k.Content, Sprache.T(text)));
 
-    static void Klicke(Button knopf) => knopf.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>The protection band and the lock band above the picture.</summary>
     static (Border Schutz, Border Sperre) Baender(App app)
@@ -180,7 +170,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         fenster.KeyRelease(Key.LeftCtrl, RawInputModifiers.None, PhysicalKey.ControlLeft, null);
         Assert.True(await Bis(() => geraet.Bild.Text == "Hallo" && Taste(geraet) == "Taste 17+67"));
         // The special-keys row's Ctrl holds once, for the next key typed in the on-screen keyboard's field.
-        Klicke(Knopf(app, "Strg"));
+        Klick(Knopf(app, "Strg"));
         Feld<TextBox>(app, "_tastaturfeld").Text = "v";
         Assert.True(await Bis(() => Taste(geraet) == "Taste 17+86" && geraet.Bild.Text == "Hallo"));
         fenster.Close();
@@ -227,7 +217,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
                 Assert.True(await Bis(() => (ja = knoepfe.LastOrDefault(k => Equals(k.Content, Sprache.T("Verbinden")) && k.IsEffectivelyVisible)) is not null));
                 knoepfe.Clear();
                 ((StackPanel)ja!.Parent!).Children.OfType<TextBox>().Single().Text = pin;
-                Klicke(ja);
+                Klick(ja);
             }
         }
         var app = (App)Sitzungen(besitzer).Single()[0]!;
@@ -309,11 +299,11 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         var alt = Sitzung(app);
         await geraet.BeendeSitzungenAsync("Wartung am Gerät.");
         Assert.True(await Bis(() => Im<TextBlock>(app).Any(t => t.Text == "Wartung am Gerät." && t.IsEffectivelyVisible)));
-        Klicke(Knopf(app, "Neu verbinden"));
+        Klick(Knopf(app, "Neu verbinden"));
         Assert.True(await Bis(() => Sitzung(app) != alt && Sitzung(app)?.IstOffen == true));
         await geraet.BeendeSitzungenAsync("Wartung am Gerät.");
         Assert.True(await Bis(() => Knopf(app, "Zur Geräteliste").IsEffectivelyVisible));
-        Klicke(Knopf(app, "Zur Geräteliste"));
+        Klick(Knopf(app, "Zur Geräteliste"));
         Assert.True(await Bis(() => Sitzungen(besitzer).Count == 0));
         fenster.Close();
     });
@@ -345,7 +335,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         Assert.Contains(weg, texte);
         Assert.Contains("640 × 400", texte);
         Assert.Contains("H.264", texte);
-        Klicke(details.GetLogicalDescendants().OfType<Button>().First(k => Equals(k.Content, "×")));
+        Klick(details.GetLogicalDescendants().OfType<Button>().First(k => Equals(k.Content, "×")));
         Assert.True(await Bis(() => Feld<Window?>(app, "_desktopVerbindungsfenster") is null));
         // The phone's pull-down tab names the route once it is pulled open.
         var lasche = (Button)Rufe(app, "LaufbandKnopf")!;
@@ -407,7 +397,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
             Button? zulassen = null;
             Assert.True(await Bis(() => (zulassen = knoepfe.FirstOrDefault(k => Equals(k.Content, Sprache.T("Zulassen")))) is not null));
             Assert.Contains(((StackPanel)zulassen!.Parent!).Children.OfType<TextBlock>(), t => t.Text == Sprache.T("{0} möchte der Sitzung beitreten.", konto));
-            Klicke(zulassen);
+            Klick(zulassen);
             await using var zweite = await dazu;
             Assert.True(zweite.IstOffen);
         }

@@ -16,6 +16,7 @@ using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
+using static ElvaVik.Probe.Tests.Bedienung;
 
 namespace ElvaVik.Probe.Tests;
 
@@ -28,16 +29,7 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
 {
     const BindingFlags Alle = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-    static T Feld<T>(object ziel, string name) => (T)ziel.GetType().GetField(name, Alle)!.GetValue(ziel)!;
-
-    static object? Rufe(object ziel, string name, params object?[] werte) => ziel.GetType().GetMethod(name, Alle)!.Invoke(ziel, werte);
-
-    static async Task<bool> Bis(Func<bool> erfuellt)
-    {
-        for (var uhr = System.Diagnostics.Stopwatch.StartNew(); !erfuellt(); await Task.Delay(20))
-            if (uhr.Elapsed > TimeSpan.FromSeconds(20)) return false;
-        return true;
-    }
+    static Task<bool> Bis(Func<bool> erfuellt) => Erreicht(erfuellt, 20);
 
     sealed record Lauf(Geraetedienst Geraet, StringWriter Druck, Fernsitzung Sitzung, App App, Panel Leiste, Window Fenster, List<string> Meldungen,
         string Konto);
@@ -57,8 +49,8 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
         var sitzung = await Fernsitzung.OeffneAsync(v.Adresse, (await katalog.HoleTokenAsync())!, geraet.Kennung, geraet.Kennung, konto,
             _ => { }, () => Task.FromResult<string?>(null), imKonto, _ => { }, CancellationToken.None);
         var app = new App();
-        typeof(App).GetField("_sitzung", Alle)!.SetValue(app, sitzung);
-        typeof(App).GetField("_konto", Alle)!.SetValue(app, konto);
+        Setze(app, "_sitzung", sitzung);
+        Setze(app, "_konto", konto);
         var meldungen = new List<string>();
         Action<string> melde = meldungen.Add;
         var leiste = (Panel)Rufe(app, "Werkzeugleiste", Rufe(app, "Tastaturknopf"), melde)!;
@@ -87,7 +79,6 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
 
     static App.Unterpunkt Punkt(IReadOnlyList<App.Unterpunkt> punkte, string text) => punkte.Single(p => p.Titel.Contains(Sprache.T(text)));
 
-    static void Klicke(Button knopf) => knopf.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     static List<Window> Ausgaben(Lauf l) => Feld<List<Window>>(l.App, "_ausgabefenster");
 
@@ -145,7 +136,7 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
         Action<string> melde = l.Meldungen.Add;
         var senden = (Task)Rufe(l.App, "SendeEineDateiAsync", Datei(), l.Sitzung, melde)!;
         Assert.True(await Bis(() => Feld<ProgressBar>(l.App, "_uebBalken").Value > 0));
-        Klicke(Feld<Button>(l.App, "_uebKnopf"));
+        Klick(Feld<Button>(l.App, "_uebKnopf"));
         await senden;
         Assert.Equal(Sprache.T("Nicht gesendet: {0}", Sprache.T("Abgebrochen.")), l.Meldungen[^1]);
         await (Task)Rufe(l.App, "SendeEineDateiAsync", Datei(), l.Sitzung, melde)!;
@@ -188,10 +179,10 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
         var l = await VerbindeAsync();
         await l.Geraet.SchreibeAsync("Servus");
         Assert.True(await Bis(() => l.Meldungen.Contains(Sprache.T("Neue Nachricht: {0}", "Servus"))));
-        Klicke(Knopf(l, "ChatButton"));
+        Klick(Knopf(l, "ChatButton"));
         var chat = Feld<Window>(l.App, "_chatFenster");
         chat.GetLogicalDescendants().OfType<TextBox>().Single().Text = "Hallo";
-        Klicke(chat.GetLogicalDescendants().OfType<Button>().Single(k => k.Content is string));
+        Klick(chat.GetLogicalDescendants().OfType<Button>().Single(k => k.Content is string));
         Assert.True(await Bis(() => Gedruckt(l, "Chat: Hallo")));
         Assert.True(await Bis(() => chat.GetLogicalDescendants().OfType<TextBlock>().Count(t => t.Text is "Servus" or "Hallo") == 2));
         chat.Close();
@@ -222,7 +213,7 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
         var ip = Knopf(l, "InfoMenue");
         for (var i = 0; i < 8; i++)
         {
-            Klicke(ip);
+            Klick(ip);
             Assert.True(await Bis(() => ip.IsEnabled));
         }
         Assert.Equal(8, Ausgaben(l).Count);
@@ -258,7 +249,7 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
             }
             felder.OfType<TextBox>().First().Text = tausch.Name;
             felder.OfType<TextBox>().Last().Text = tausch.Path;
-            Klicke(felder.OfType<Button>().Single(k => Equals(k.Content, Sprache.T("Speichern"))));
+            Klick(felder.OfType<Button>().Single(k => Equals(k.Content, Sprache.T("Speichern"))));
             Assert.Equal([ordner, tausch], EigeneWerkzeuge.Lesen(datei));
             Punkt((await (await Punkte(eigene))[1].Kinder!()).Punkte, "Nach oben").Tun();
             Assert.Equal([tausch, ordner], EigeneWerkzeuge.Lesen(datei));
@@ -315,13 +306,13 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
     {
         var l = await VerbindeAsync();
         var voll = Knopf(l, "FullscreenButton");
-        Klicke(voll);
+        Klick(voll);
         Assert.Equal(WindowState.FullScreen, l.Fenster.WindowState);
-        Klicke(voll);
+        Klick(voll);
         Assert.Equal(WindowState.Normal, l.Fenster.WindowState);
         Feld<Image>(l.App, "_bild").Source = new WriteableBitmap(new PixelSize(64, 40), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Premul);
-        Klicke(Knopf(l, "FotoButton"));
+        Klick(Knopf(l, "FotoButton"));
         var pfad = l.Meldungen[^1][(Sprache.T("Bildschirmfoto gespeichert: {0}", "").Length)..];
         Assert.True(File.Exists(pfad));
         File.Delete(pfad);
