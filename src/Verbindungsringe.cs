@@ -27,6 +27,9 @@ public sealed class Verbindungsringe : Control
         _takt.Start();
     }
 
+    /// <summary>Stops the animation where it is; the next <see cref="Fortschritt"/> goes on from there.</summary>
+    public void Anhalten() => _takt?.Stop();
+
     /// <summary>A still picture: progress in percent, the running arc's turn (1 = once round) and
     /// the pulse's radius (0..1; outside that range no pulse).</summary>
     public void Standbild(double prozent, double drehung, double puls)
@@ -133,5 +136,9 @@ public sealed class Ringwartefeld
         DispatcherTimer.RunOnce(Verbergen, TimeSpan.FromMilliseconds(500));
     }
 
-    public void Verbergen() => Ansicht.IsVisible = false;
+    public void Verbergen()
+    {
+        Ansicht.IsVisible = false;
+        _ringe.Anhalten();
+    }
 }
