@@ -182,7 +182,7 @@ public sealed partial class App : Application
                 void Kuerze()
                 {
                     text.Text = Kurztitel(k.Name ?? String.Empty, text.Text ?? String.Empty);
-                    global::Avalonia.Automation.AutomationProperties.SetName(k, text.Text);
+                    Barrierefreiheit.SetzeName(k, text.Text);
                     // Was in den Überlauf läuft, bringt seinen eigenen Titel mit.
                     Func<Task<IReadOnlyList<Unterpunkt>>>? holen;
                     // Only buttons with a registered submenu get the short title in Tag.

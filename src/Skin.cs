@@ -46,12 +46,6 @@ public static class Skin
     /// <summary>Die Navigationsleiste.</summary>
     public static readonly SolidColorBrush Leiste       = B("#060C18");
 
-    /// <summary>Trennlinien; folgt <see cref="BorderSoft"/>.</summary>
-    public static SolidColorBrush Rule => BorderSoft;
-
-    /// <summary>Hervorgehobene Flächen; folgt <see cref="Panel"/>.</summary>
-    public static SolidColorBrush Surface => Panel;
-
     /// <summary>
     /// Each row has 15 colours in the order of the pinsel array in Setze. ControlBorder, Danger and
     /// OnDanger are not in the table. Schema.System has no row and takes the Dunkel colours.

@@ -124,7 +124,6 @@ public class Grundregeln
         Skin.Setze(Skin.Schema.HochkontrastDunkel);
         Assert.True(Skin.IstDunkel);
         Assert.Equal(Colors.Black, Skin.Paper.Color);
-        Assert.Equal(Skin.BorderSoft.Color, Skin.Rule.Color);
     });
 
     [Fact]
