@@ -85,11 +85,8 @@ public sealed partial class DirectoryCatalog
         ?? throw new InvalidOperationException("Die Vermittlung hat keinen Familienstand geschickt.");
 
     /// <summary>A family call: the broker's own error codes become <see cref="FamilienfehlerException"/>.</summary>
-    private async Task<JsonElement> FamilienaufrufAsync(HttpMethod methode, string pfad, object? inhalt, CancellationToken ct) =>
-        await Vermittlungsaufruf.SendeAsync(_http, methode, pfad,
-            await HoleTokenAsync(ct) is { Length: > 0 } token ? token : throw new AnmeldungAbgelaufenException(), inhalt, ct,
-            (fehler, meldung) => fehler.Length == 0 || fehler.StartsWith("anmeldung-", StringComparison.Ordinal)
-                ? null : new FamilienfehlerException(fehler, meldung));
+    private Task<JsonElement> FamilienaufrufAsync(HttpMethod methode, string pfad, object? inhalt, CancellationToken ct) =>
+        SendeAsync(methode, pfad, inhalt, ct, Vermittlungsaufruf.Eigene((fehler, meldung) => new FamilienfehlerException(fehler, meldung)));
 }
 
 /// <summary>Holt die Hilfeanfrage des Kontos alle fünf Sekunden, bis der Aufrufer abbricht.</summary>

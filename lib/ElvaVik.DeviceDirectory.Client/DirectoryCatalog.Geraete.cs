@@ -42,8 +42,7 @@ public sealed partial class DirectoryCatalog
     private async Task<(JsonElement, HttpResponseHeaders)> ProfilAsync(HttpRequestMessage anfrage, CancellationToken ct)
     {
         using (anfrage)
-            return await Vermittlungsaufruf.SendeAsync(_http, anfrage,
-                await HoleTokenAsync(ct) is { Length: > 0 } token ? token : throw new AnmeldungAbgelaufenException(), ct,
+            return await Vermittlungsaufruf.SendeAsync(_http, anfrage, await KontotokenAsync(ct), ct,
                 (fehler, meldung) => fehler == "konflikt" ? new ProfilKonfliktException(meldung ?? "") : null);
     }
 }

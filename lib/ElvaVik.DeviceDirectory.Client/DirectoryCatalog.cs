@@ -43,9 +43,13 @@ public sealed partial class DirectoryCatalog : IDisposable
         (await SendeAsync(HttpMethod.Get, "api/hosts", null, ct)).Deserialize<List<DirectoryHost>>(Vermittlungsaufruf.Json) ?? [];
 
     /// <summary>A call with the account's token.</summary>
-    private async Task<JsonElement> SendeAsync(HttpMethod methode, string pfad, object? inhalt, CancellationToken ct) =>
-        await Vermittlungsaufruf.SendeAsync(_http, methode, pfad,
-            await HoleTokenAsync(ct) is { Length: > 0 } token ? token : throw new AnmeldungAbgelaufenException(), inhalt, ct);
+    private async Task<JsonElement> SendeAsync(HttpMethod methode, string pfad, object? inhalt, CancellationToken ct,
+        Func<string, string?, Exception?>? eigene = null) =>
+        await Vermittlungsaufruf.SendeAsync(_http, methode, pfad, await KontotokenAsync(ct), inhalt, ct, eigene);
+
+    /// <summary>The account's token; without one the sign-in has run out.</summary>
+    private async Task<string> KontotokenAsync(CancellationToken ct) =>
+        await HoleTokenAsync(ct) is { Length: > 0 } token ? token : throw new AnmeldungAbgelaufenException();
 
     /// <summary>A call before sign-in.</summary>
     private Task<JsonElement> AnonymAsync(HttpMethod methode, string pfad, object inhalt, CancellationToken ct) =>

@@ -21,6 +21,10 @@ internal static class Vermittlungsaufruf
         Timeout = TimeSpan.FromSeconds(30),
     };
 
+    /// <summary>Makes the broker's own error codes the caller's exception; sign-in errors keep the common mapping.</summary>
+    internal static Func<string, string?, Exception?> Eigene(Func<string, string?, Exception> neu) =>
+        (fehler, meldung) => fehler.Length == 0 || fehler.StartsWith("anmeldung-", StringComparison.Ordinal) ? null : neu(fehler, meldung);
+
     /// <param name="eigene">Maps an error code before the common mapping; null leaves it to that.</param>
     internal static async Task<JsonElement> SendeAsync(HttpClient http, HttpMethod methode, string pfad, string? token,
         object? inhalt, CancellationToken ct, Func<string, string?, Exception?>? eigene = null)

@@ -23,8 +23,7 @@ public sealed class Telefonpruefung(string vermittlung, string token) : IDisposa
 
     private async Task<Telefonstand> StandAsync(HttpMethod methode, string pfad, object? inhalt, CancellationToken ct) =>
         (await Vermittlungsaufruf.SendeAsync(_http, methode, pfad, token, inhalt, ct,
-            (fehler, meldung) => fehler.Length == 0 || fehler.StartsWith("anmeldung-", StringComparison.Ordinal)
-                ? null : new TelefonpruefungProtokollException(fehler, meldung)))
+            Vermittlungsaufruf.Eigene((fehler, meldung) => new TelefonpruefungProtokollException(fehler, meldung))))
         .Deserialize<Telefonstand>(Vermittlungsaufruf.Json) ?? new Telefonstand(false, false);
 
     public void Dispose() => _http.Dispose();
