@@ -38,7 +38,7 @@ public sealed partial class App : global::Avalonia.Application
         avatar.Click += (_, _) => DesktopKontomenue().ShowAt(avatar);
         // The header keeps its one family badge: each new one started another alarm timer and start check, which
         // opened the alarm page again on every connect.
-        if (_familienhinweis?.Parent is Panel vorher) vorher.Children.Remove(_familienhinweis);
+        if (_familienhinweis != null) Aushaengen(_familienhinweis);
         schemata.Children.Add(_familienhinweis ??= Familienhinweis());
         ToolTip.SetTip(_familienhinweis, F("titel")); AutomationProperties.SetName(_familienhinweis, F("titel"));
         schemata.Children.Add(avatar);
@@ -72,10 +72,8 @@ public sealed partial class App : global::Avalonia.Application
             yield return ("offline", Sprache.T("Offline"), "Bildschirm", g.Count(x => !x.Online));
             yield return ("favoriten", Sprache.T("Favoriten"), "Stern", g.Count(x => x.Favorit));
             // The account's groups as on the phone: empty ones too, pinned ones first.
-            foreach (var gruppe in g.Select(x => x.Gruppe).Concat(Uebersicht.LeereGruppen).Where(x => x.Length > 0).Distinct(StringComparer.CurrentCultureIgnoreCase)
-                .OrderByDescending(Uebersicht.AngehefteteGruppen.Contains).ThenBy(x => x, StringComparer.CurrentCultureIgnoreCase))
-                yield return ("gruppe:" + gruppe, gruppe, Uebersicht.Gruppensymbole.GetValueOrDefault(gruppe, "Gruppe"),
-                    g.Count(x => string.Equals(x.Gruppe, gruppe, StringComparison.CurrentCultureIgnoreCase)));
+            foreach (var (gruppe, anzahl) in Uebersicht.Gruppen(g))
+                yield return ("gruppe:" + gruppe, gruppe, Uebersicht.Gruppensymbole.GetValueOrDefault(gruppe, "Gruppe"), anzahl);
         }
         foreach (var (filter, text, symbol, anzahl) in Monitore())
         {

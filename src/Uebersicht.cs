@@ -197,13 +197,8 @@ public static class Uebersicht
         Chip("online", Sprache.T("Online"), geraete.Count(g => g.Online));
         Chip("offline", Sprache.T("Offline"), geraete.Count(g => !g.Online));
         Chip("favoriten", Sprache.T("Favoriten"), geraete.Count(g => g.Favorit));
-        // Groups come from the devices plus LeereGruppen. Empty names are skipped, duplicates are
-        // merged ignoring case, and pinned groups come first, then alphabetical.
-        foreach (string gruppe in geraete.Select(g => g.Gruppe)
-            .Concat(LeereGruppen).Where(g => g.Length > 0)
-            .Distinct(StringComparer.CurrentCultureIgnoreCase)
-            .OrderByDescending(g => AngehefteteGruppen.Contains(g)).ThenBy(g => g, StringComparer.CurrentCultureIgnoreCase))
-            Chip("gruppe:" + gruppe, gruppe, geraete.Count(g => string.Equals(g.Gruppe, gruppe, StringComparison.CurrentCultureIgnoreCase)));
+        foreach (var (gruppe, anzahl) in Gruppen(geraete))
+            Chip("gruppe:" + gruppe, gruppe, anzahl);
         // This runs only after every chip has been added, because Markiere colours the entries in
         // chipListe.
         Markiere();
@@ -319,6 +314,15 @@ public static class Uebersicht
 
     /// <summary>Leere Gruppen, angeheftete Gruppen und die Wahlsymbole der Gruppen – vom Anrufer gesetzt.</summary>
     public static IReadOnlyList<string> LeereGruppen { get; set; } = [];
+
+    /// <summary>The groups with their device counts. Groups come from the devices plus LeereGruppen. Empty names are
+    /// skipped, duplicates are merged ignoring case, and pinned groups come first, then alphabetical.</summary>
+    internal static IEnumerable<(string Gruppe, int Anzahl)> Gruppen(IReadOnlyList<Geraetezeile> geraete) =>
+        geraete.Select(g => g.Gruppe)
+            .Concat(LeereGruppen).Where(g => g.Length > 0)
+            .Distinct(StringComparer.CurrentCultureIgnoreCase)
+            .OrderByDescending(g => AngehefteteGruppen.Contains(g)).ThenBy(g => g, StringComparer.CurrentCultureIgnoreCase)
+            .Select(gruppe => (gruppe, geraete.Count(g => string.Equals(g.Gruppe, gruppe, StringComparison.CurrentCultureIgnoreCase))));
     public static IReadOnlyList<string> AngehefteteGruppen { get; set; } = [];
     public static Dictionary<string, string> Gruppensymbole { get; set; }
         = new Dictionary<string, string>();
