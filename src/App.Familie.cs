@@ -145,11 +145,10 @@ public sealed partial class App
     /// <summary>The guardian mark, Assets/schutzengel.png.</summary>
     private static class SchutzengelZeichen
     {
-        internal static Control Erzeuge(double groesse) => new Image
-        {
-            Width = groesse, Height = groesse,
-            Source = new Bitmap(AssetLoader.Open(new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/schutzengel.png"))),
-        };
+        private static readonly Lazy<Bitmap> Bild =
+            new(() => new Bitmap(AssetLoader.Open(new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/schutzengel.png"))));
+
+        internal static Control Erzeuge(double groesse) => new Image { Width = groesse, Height = groesse, Source = Bild.Value };
     }
 
     private static class FamilienSchlupf
