@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using ElvaVik.Geraet;
 using ElvaVik.Probe.Avalonia;
 using Xunit;
 using App = ElvaVik.Probe.Avalonia.App;
@@ -25,20 +24,11 @@ public sealed class BibliothekstexteApp(KontoVermittlung v) : IClassFixture<Kont
         try
         {
             Sprache.Setze("en");
-            App.Desktop = true;
-            App.Vermittlung = v.Adresse;
-            App.LiveDekoder ??= bild => new DesktopDekoder(bild);
-            var (katalog, konto) = await v.NeuesKontoAsync();
-            var besitzer = new App();
-            Bedienung.Setze(besitzer, "_katalog", katalog);
-            Bedienung.Setze(besitzer, "_konto", konto);
-            var fenster = new Window { Width = 900, Height = 700, Content = Bedienung.Rufe(besitzer, "DesktopArbeitsplatz") };
-            fenster.Show();
+            var (besitzer, fenster) = await Bedienung.ArbeitsfensterAsync(v);
             // Outside the account the device asks its owner, who first declines, then lets it in.
-            await using var geraet = await Geraetedienst.StarteAsync(App.Vermittlung, Directory.CreateTempSubdirectory("geraet").FullName,
-                null, null, "Büro", TextWriter.Null);
+            await using var geraet = await v.StarteGeraetAsync("Büro");
             geraet.Zustimmung = async _ => { await wartet.Task.WaitAsync(TimeSpan.FromSeconds(10)); return false; };
-            Bedienung.Rufe(besitzer, "DesktopVerbinde", new Geraetezeile("Büro", "", geraet.Kennung, "", "", true, false, "", false, false, geraet.Kennung));
+            Bedienung.Rufe(besitzer, "DesktopVerbinde", Bedienung.Zeile(geraet, "Büro"));
             await Bedienung.Bis(() => texte.Contains("Error: Declined on the device."));
             Assert.Contains("Waiting for the device …", texte);
             Assert.Contains("Declined on the device.", texte);

@@ -1,14 +1,10 @@
-using System.Reflection;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Themes.Fluent;
 using ElvaVik.DeviceDirectory.Client;
-using ElvaVik.Geraet;
 using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
@@ -21,7 +17,6 @@ namespace ElvaVik.Probe.Tests;
 [Collection("Sprache")]
 public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittlung>
 {
-    const BindingFlags Alle = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
     static readonly CancellationToken Ct = CancellationToken.None;
 
     static string F(string key) => Familientexte.Text(Sprache.Kuerzel, key);
@@ -29,7 +24,6 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
     /// <summary>A page of an App signed in with the catalog, in a window, with the theme the controls need to attach.</summary>
     internal static Control Zeige(DirectoryCatalog? katalog, string seite, params object[] werte)
     {
-        if (!Application.Current!.Styles.OfType<FluentTheme>().Any()) Application.Current.Styles.Add(new FluentTheme());
         App.Vorschau = false;
         var app = new App();
         Setze(app, "_katalog", katalog);
@@ -53,19 +47,10 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
         return Knopf(wo, text)!;
     }
 
-    async Task<(DirectoryCatalog Besitzer, Geraetedienst Geraet)> GeraetAsync()
-    {
-        var (katalog, _) = await v.NeuesKontoAsync();
-        var geraet = await Geraetedienst.StarteAsync(v.Adresse, Path.Combine(Path.GetTempPath(), "geraet-" + Guid.NewGuid().ToString("N")),
-            null, null, "Laptop Oma", TextWriter.Null);
-        await katalog.ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
-        return (katalog, geraet);
-    }
-
     [Fact]
     public async Task Schutzengel_auf_der_Seite_einladen_und_annehmen()
     {
-        var (besitzer, geraet) = await GeraetAsync();
+        var (besitzer, _, geraet) = await v.KontoMitGeraetAsync("Laptop Oma");
         await using var _ = geraet;
         var (engel, engelMail) = await v.NeuesKontoAsync();
         await Oberflaeche.Laufe(async () =>
@@ -84,13 +69,12 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
     [Fact]
     public async Task Alarm_auf_der_Seite_trennt_die_Sitzung_und_Seite_5_ist_der_Familienbereich()
     {
-        var (besitzer, geraet) = await GeraetAsync();
+        var (besitzer, _, geraet) = await v.KontoMitGeraetAsync("Laptop Oma");
         await using var _ = geraet;
         var (engel, engelMail) = await v.NeuesKontoAsync();
         await besitzer.FamilieEinladenAsync([geraet.Kennung], engelMail, "Sam", "de", Ct);
         await engel.FamilieAnnehmenAsync(Assert.Single((await engel.FamilieAsync(Ct)).Kontakte).Id, "de", Ct);
-        await using var sitzung = await Fernsitzung.OeffneAsync(v.Adresse, (await besitzer.HoleTokenAsync())!, geraet.Kennung, geraet.Kennung,
-            "oma@example.invalid", _ => { }, () => Task.FromResult<string?>(null), true, _ => { }, Ct);
+        await using var sitzung = await v.OeffneAsync((await besitzer.HoleTokenAsync())!, geraet, "oma@example.invalid");
         var ende = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         sitzung.Beendet += grund => ende.TrySetResult(grund);
         await geraet.MeldeSchutzAsync("bankfenster");
@@ -164,7 +148,7 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
             Setze(app, "_katalog", katalog);
             Setze(app, "_geraete", Array.Empty<Geraetezeile>());
             Rufe(app, "Zeige", 0);
-            Assert.Equal((3, 3), ((int)typeof(App).GetField("_reiter", Alle)!.GetValue(app)!, (int)typeof(App).GetField("_einstellungenReiter", Alle)!.GetValue(app)!));
+            Assert.Equal((3, 3), (Feld<int>(app, "_reiter"), Feld<int>(app, "_einstellungenReiter")));
         });
     }
 
@@ -192,7 +176,7 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
     [Fact]
     public async Task Konto_melden_und_Bild_mit_dem_Halteknopf_freigeben()
     {
-        var (katalog, geraet) = await GeraetAsync();
+        var (katalog, _, geraet) = await v.KontoMitGeraetAsync("Laptop Oma");
         await using var _ = geraet;
         var zugang = Assert.Single(await geraet.Hub.KontenAsync());
         var beendet = false;

@@ -1,5 +1,4 @@
 using ElvaVik.DeviceDirectory.Client;
-using ElvaVik.Geraet;
 using ElvaVik.Probe.Kern;
 using Xunit;
 
@@ -9,16 +8,6 @@ namespace ElvaVik.Probe.Tests;
 public sealed class FamilieTests(KontoVermittlung v) : IClassFixture<KontoVermittlung>
 {
     static readonly CancellationToken Ct = CancellationToken.None;
-
-    /// <summary>A new account with a running device stand-in in its devices.</summary>
-    async Task<(DirectoryCatalog Besitzer, Geraetedienst Geraet)> GeraetAsync(string? ordner = null)
-    {
-        var (katalog, _) = await v.NeuesKontoAsync();
-        var geraet = await Geraetedienst.StarteAsync(v.Adresse, ordner ?? Path.Combine(Path.GetTempPath(), "geraet-" + Guid.NewGuid().ToString("N")),
-            null, null, "Laptop Oma", TextWriter.Null);
-        await katalog.ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
-        return (katalog, geraet);
-    }
 
     static async Task<Familienmeldung> AlarmAsync(DirectoryCatalog katalog, Func<Familienmeldung, bool> passt)
     {
@@ -30,15 +19,14 @@ public sealed class FamilieTests(KontoVermittlung v) : IClassFixture<KontoVermit
     [Fact]
     public async Task Einladung_Annahme_Alarm_und_Trennen_aus_dem_Alarm()
     {
-        var (besitzer, geraet) = await GeraetAsync();
+        var (besitzer, _, geraet) = await v.KontoMitGeraetAsync("Laptop Oma");
         await using var _ = geraet;
         var (engel, engelMail) = await v.NeuesKontoAsync();
         Assert.Empty((await besitzer.FamilieEinladenAsync([geraet.Kennung], engelMail, "Sam", "de", Ct)).Abgelehnt);
 
         var einladung = Assert.Single((await engel.FamilieAsync(Ct)).Kontakte);
         Assert.True(einladung is { Eingehend: true, Bestaetigt: false, Geraet: "Laptop Oma", Name: "Sam" });
-        await using var sitzung = await Fernsitzung.OeffneAsync(v.Adresse, (await besitzer.HoleTokenAsync())!, geraet.Kennung, geraet.Kennung,
-            "alex@example.invalid", _ => { }, () => Task.FromResult<string?>(null), true, _ => { }, Ct);
+        await using var sitzung = await v.OeffneAsync((await besitzer.HoleTokenAsync())!, geraet);
         // Before the guardian accepts, a sensitive window raises no alarm for them.
         await geraet.MeldeSchutzAsync("bankfenster");
         await geraet.MeldeSchutzAsync("frei");
@@ -63,7 +51,7 @@ public sealed class FamilieTests(KontoVermittlung v) : IClassFixture<KontoVermit
     [Fact]
     public async Task Hoechstens_drei_Schutzengel_je_Geraet_ein_abgelehnter_macht_Platz()
     {
-        var (besitzer, geraet) = await GeraetAsync();
+        var (besitzer, _, geraet) = await v.KontoMitGeraetAsync("Laptop Oma");
         await using var _ = geraet;
         var (engel, engelMail) = await v.NeuesKontoAsync();
         foreach (var mail in new[] { engelMail, "b@example.invalid", "c@example.invalid" })
@@ -97,7 +85,7 @@ public sealed class FamilieTests(KontoVermittlung v) : IClassFixture<KontoVermit
     [Fact]
     public async Task Missbrauchsmeldung_nimmt_dem_Konto_das_Geraet_und_hat_ein_Tageslimit()
     {
-        var (katalog, geraet) = await GeraetAsync();
+        var (katalog, _, geraet) = await v.KontoMitGeraetAsync("Laptop Oma");
         await using var _ = geraet;
         var gesperrt = new List<long>();
         geraet.Hub.KontoVorOrtSperren = id => { gesperrt.Add(id); return Task.CompletedTask; };
@@ -120,7 +108,7 @@ public sealed class FamilieTests(KontoVermittlung v) : IClassFixture<KontoVermit
     public async Task Kopplungscode_erneuert_aus_dem_Geraetegeheimnis()
     {
         var ordner = Path.Combine(Path.GetTempPath(), "geraet-" + Guid.NewGuid().ToString("N"));
-        var (_, geraet) = await GeraetAsync(ordner);
+        var (_, _, geraet) = await v.KontoMitGeraetAsync("Laptop Oma", ordner: ordner);
         await using var _ = geraet;
         var (fremd, _) = await v.NeuesKontoAsync();
         var alt = geraet.Identitaet.Kopplungscode;

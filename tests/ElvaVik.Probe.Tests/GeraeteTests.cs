@@ -26,8 +26,7 @@ public sealed class GeraeteTests(KontoVermittlung v) : IClassFixture<KontoVermit
     public async Task Geraetestandin_ist_online_und_beantwortet_update_suchen_ueber_den_Hub()
     {
         var (katalog, _) = await v.NeuesKontoAsync();
-        var ordner = Path.Combine(Path.GetTempPath(), "geraet-" + Guid.NewGuid().ToString("N"));
-        var geraet = await Geraetedienst.StarteAsync(v.Adresse, ordner, null, null, "Küche", TextWriter.Null);
+        var geraet = await v.StarteGeraetAsync("Küche");
         await katalog.ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
         var host = Assert.Single(await katalog.FetchAsync());
         Assert.True(host.IsOnline);

@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform;
 using ElvaVik.DeviceDirectory.Client;
@@ -143,7 +142,7 @@ public sealed class GeraetelaufApp(KontoVermittlung v) : IClassFixture<KontoVerm
         {
             var app = await AngemeldetAsync(katalog);
             Assert.True((bool)Rufe(app, "NimmLinkAn", Hinzufuegelink.Baue(geraet.Geraet.Kennung, geraet.Geraet.Kopplungscode))!);
-            Klick(In<Button>(((Border)Feld(app, "_seite")!).Child!).First());
+            Klick(In<Button>(Seite(app)!).First());
             await Bis(() => Liste(app).Count == 1);
             Assert.Equal(geraet.Geraet.Kennung, Assert.Single(await katalog.FetchAsync()).HostId);
         });
@@ -218,7 +217,7 @@ public sealed class GeraetelaufApp(KontoVermittlung v) : IClassFixture<KontoVerm
     {
         var (katalog, _) = await v.NeuesKontoAsync();
         await using var aus = await GeraetAsync();
-        await using var an = await Geraetedienst.StarteAsync(v.Adresse, Directory.CreateTempSubdirectory("geraet").FullName, null, null, "Stube", TextWriter.Null);
+        await using var an = await v.StarteGeraetAsync("Stube");
         await katalog.ClaimAsync(aus.Geraet.Kennung, aus.Geraet.Kopplungscode);
         await katalog.ClaimAsync(an.Kennung, an.Identitaet.Kopplungscode);
         await Oberflaeche.Laufe(async () =>

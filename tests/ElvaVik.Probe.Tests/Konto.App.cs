@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Geraet;
 using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
 using Xunit;
@@ -45,6 +46,25 @@ internal static class Bedienung
             if (uhr.Elapsed > TimeSpan.FromSeconds(sekunden)) return false;
         return true;
     }
+
+    /// <summary>The work window of a new account, signed in, in a headless window.</summary>
+    public static async Task<(App Besitzer, Window Fenster)> ArbeitsfensterAsync(KontoVermittlung v)
+    {
+        App.Desktop = true;
+        App.Vermittlung = v.Adresse;
+        App.LiveDekoder ??= bild => new DesktopDekoder(bild);
+        var (katalog, konto) = await v.NeuesKontoAsync();
+        var besitzer = new App();
+        Setze(besitzer, "_katalog", katalog);
+        Setze(besitzer, "_konto", konto);
+        var fenster = new Window { Width = 900, Height = 700, Content = Rufe(besitzer, "DesktopArbeitsplatz") };
+        fenster.Show();
+        return (besitzer, fenster);
+    }
+
+    /// <summary>The device stand-in's row as the device list shows it, online.</summary>
+    public static Geraetezeile Zeile(Geraetedienst geraet, string name) =>
+        new(name, "", geraet.Kennung, "", "", true, false, "", false, false, geraet.Kennung);
 
     /// <summary>A new desktop App in preview, so its settings files go to a test folder; its sign-in store lies in a
     /// config folder that does not exist yet, as for a new user.</summary>

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Geraet;
 using ElvaVik.Probe.Kern;
 using ElvaVik.Vermittlung;
 using Microsoft.AspNetCore.Builder;
@@ -51,4 +52,25 @@ public sealed class KontoVermittlung : IAsyncLifetime
         await katalog.RegisterAccountAsync("Alex Muster", default, await new Menschpruefer().NimmAsync(Adresse));
         return (katalog, email);
     }
+
+    /// <summary>A running device stand-in, in a new folder unless one is given.</summary>
+    public Task<Geraetedienst> StarteGeraetAsync(string name, TextWriter? druck = null, string? ordner = null) =>
+        Geraetedienst.StarteAsync(Adresse, ordner ?? Directory.CreateTempSubdirectory("geraet").FullName, null, null, name, druck ?? TextWriter.Null);
+
+    /// <summary>A new account and a running device stand-in, claimed into the account's devices unless imKonto is false.</summary>
+    public async Task<(DirectoryCatalog Katalog, string Konto, Geraetedienst Geraet)> KontoMitGeraetAsync(string name = "Testgerät",
+        bool imKonto = true, TextWriter? druck = null, string? ordner = null)
+    {
+        var (katalog, konto) = await NeuesKontoAsync();
+        var geraet = await StarteGeraetAsync(name, druck, ordner);
+        if (imKonto) await katalog.ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
+        return (katalog, konto, geraet);
+    }
+
+    /// <summary>Opens a session to the device stand-in as the program does: with this PIN (none by default), its steps
+    /// and notices into <paramref name="texte"/>.</summary>
+    public Task<Fernsitzung> OeffneAsync(string token, Geraetedienst geraet, string konto = "alex@example.invalid", bool eigenes = true,
+        string? pin = null, List<string>? texte = null) =>
+        Fernsitzung.OeffneAsync(Adresse, token, geraet.Kennung, geraet.Kennung, konto, t => texte?.Add(t), () => Task.FromResult(pin), eigenes,
+            t => texte?.Add(t), CancellationToken.None);
 }

@@ -1,7 +1,6 @@
 using System.Threading.Channels;
 using ElvaVik.Codec.Abstractions;
 using ElvaVik.Codec.OpenH264;
-using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Geraet;
 using ElvaVik.Probe.Avalonia;
 using ElvaVik.Probe.Kern;
@@ -17,16 +16,9 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
     /// <summary>A running device stand-in, in the new account's devices or outside them, and that account's token.</summary>
     async Task<(Geraetedienst Geraet, string Token)> GeraetAsync(bool imKonto = true)
     {
-        var (katalog, _) = await v.NeuesKontoAsync();
-        var geraet = await Geraetedienst.StarteAsync(v.Adresse, Path.Combine(Path.GetTempPath(), "geraet-" + Guid.NewGuid().ToString("N")),
-            null, null, "Testgerät", TextWriter.Null);
-        if (imKonto) await katalog.ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
+        var (katalog, _, geraet) = await v.KontoMitGeraetAsync(imKonto: imKonto);
         return (geraet, (await katalog.HoleTokenAsync())!);
     }
-
-    Task<Fernsitzung> OeffneAsync(string token, Geraetedienst geraet, string? pin = null, List<string>? texte = null) =>
-        Fernsitzung.OeffneAsync(v.Adresse, token, geraet.Kennung, geraet.Kennung, "alex@example.invalid", t => texte?.Add(t),
-            () => Task.FromResult(pin), true, t => texte?.Add(t), CancellationToken.None);
 
     static async Task<T> Erwarte<T>(Action<Action<T>> anmelden)
     {
@@ -40,7 +32,7 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
     {
         var (geraet, token) = await GeraetAsync();
         await using var _ = geraet;
-        await using var sitzung = await OeffneAsync(token, geraet);
+        await using var sitzung = await v.OeffneAsync(token, geraet);
         Assert.True(sitzung.IstOffen);
         var bilder = Channel.CreateUnbounded<EncodedFrame>();
         sitzung.Bild += bild => bilder.Writer.TryWrite(bild);
@@ -78,7 +70,7 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
         var (geraet, token) = await GeraetAsync();
         await using var _ = geraet;
         geraet.Betriebssystem = "macos";
-        await using var sitzung = await OeffneAsync(token, geraet);
+        await using var sitzung = await v.OeffneAsync(token, geraet);
         Assert.Equal("macos", sitzung.Zielsystem);
 
         var stelle = Erwarte<(double, double)>(f => sitzung.ZielzeigerGemeldet += (x, y) => f((x, y)));
@@ -108,10 +100,10 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
         // A second caller needs the running session's consent.
         string? gefragt = null;
         sitzung.DazuFrage = wer => { gefragt = wer; return Task.FromResult(false); };
-        var absage = await Assert.ThrowsAsync<InvalidOperationException>(() => OeffneAsync(token, geraet));
+        var absage = await Assert.ThrowsAsync<InvalidOperationException>(() => v.OeffneAsync(token, geraet));
         Assert.Equal(("alex@example.invalid", "Die laufende Sitzung lässt niemanden dazu."), (gefragt, absage.Message));
         sitzung.DazuFrage = _ => Task.FromResult(true);
-        await using var zweite = await OeffneAsync(token, geraet);
+        await using var zweite = await v.OeffneAsync(token, geraet);
         Assert.True(zweite.IstOffen);
     }
 
@@ -122,15 +114,15 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
         await using var _ = geraet;
         geraet.Pin = "4711";
         var texte = new List<string>();
-        var falsch = await Assert.ThrowsAsync<InvalidOperationException>(() => OeffneAsync(token, geraet, "0000", texte));
+        var falsch = await Assert.ThrowsAsync<InvalidOperationException>(() => v.OeffneAsync(token, geraet, pin: "0000", texte: texte));
         Assert.Equal("Die PIN war dreimal falsch.", falsch.Message);
         Assert.Equal(2, texte.Count(t => t == "Die PIN stimmt nicht."));
-        Assert.Equal("Keine PIN eingegeben.", (await Assert.ThrowsAsync<InvalidOperationException>(() => OeffneAsync(token, geraet))).Message);
+        Assert.Equal("Keine PIN eingegeben.", (await Assert.ThrowsAsync<InvalidOperationException>(() => v.OeffneAsync(token, geraet))).Message);
         // With the right PIN the person here decides, since the device is outside the account.
-        Assert.Equal("Am Gerät abgelehnt.", (await Assert.ThrowsAsync<InvalidOperationException>(() => OeffneAsync(token, geraet, "4711"))).Message);
+        Assert.Equal("Am Gerät abgelehnt.", (await Assert.ThrowsAsync<InvalidOperationException>(() => v.OeffneAsync(token, geraet, pin: "4711"))).Message);
         geraet.Zustimmung = konto => Task.FromResult(konto == "alex@example.invalid");
         texte.Clear();
-        await using var sitzung = await OeffneAsync(token, geraet, "4711", texte);
+        await using var sitzung = await v.OeffneAsync(token, geraet, pin: "4711", texte: texte);
         Assert.True(sitzung.IstOffen);
         Assert.Contains("Warte auf Bestätigung am Gerät …", texte);
     }
@@ -140,7 +132,7 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
     {
         var (geraet, token) = await GeraetAsync();
         await using var _ = geraet;
-        await using var sitzung = await OeffneAsync(token, geraet);
+        await using var sitzung = await v.OeffneAsync(token, geraet);
         var ende = Erwarte<string>(f => sitzung.Beendet += f);
         await geraet.BeendeSitzungenAsync("Wartung am Gerät.");
         Assert.Equal("Wartung am Gerät.", await ende);
@@ -157,7 +149,7 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
     {
         var (geraet, token) = await GeraetAsync();
         await using var _ = geraet;
-        var sitzung = await OeffneAsync(token, geraet);
+        var sitzung = await v.OeffneAsync(token, geraet);
         var ende = Erwarte<string>(f => sitzung.Beendet += f);
         var zurueck = geraet.UnterbrecheAsync(TimeSpan.FromMilliseconds(300));
         await ende;
@@ -169,7 +161,7 @@ public sealed class SitzungTests(KontoVermittlung v) : IClassFixture<KontoVermit
         int pausen = 0;
         Assert.True(await Wiederanlauf.VersucheAsync(() => !sitzung.VomBesitzerGetrennt, async _ =>
             {
-                try { neu = await OeffneAsync(token, geraet); return Wiederanlauf.Ergebnis.Bestanden; }
+                try { neu = await v.OeffneAsync(token, geraet); return Wiederanlauf.Ergebnis.Bestanden; }
                 catch (Exception ex) { fehler.Add(ex); return Wiederanlauf.IstNetzfehler(ex) ? Wiederanlauf.Ergebnis.Wiederholen : Wiederanlauf.Ergebnis.Beenden; }
             }, (_, _, _) => { }, CancellationToken.None, (_, _) => pausen++ == 0 ? Task.CompletedTask : zurueck));
         Assert.IsType<HttpRequestException>(Assert.Single(fehler));

@@ -26,30 +26,12 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
 {
     const BindingFlags Alle = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-    static Task<bool> Bis(Func<bool> erfuellt) => Erreicht(erfuellt, 10);
-
-    /// <summary>The work window of a new account, signed in, in a headless window.</summary>
-    async Task<(App Besitzer, Window Fenster)> ArbeitsfensterAsync()
-    {
-        App.Desktop = true;
-        App.Vermittlung = v.Adresse;
-        App.LiveDekoder ??= bild => new DesktopDekoder(bild);
-        var (katalog, konto) = await v.NeuesKontoAsync();
-        var besitzer = new App();
-        Setze(besitzer, "_katalog", katalog);
-        Setze(besitzer, "_konto", konto);
-        var fenster = new Window { Width = 900, Height = 700, Content = Rufe(besitzer, "DesktopArbeitsplatz") };
-        fenster.Show();
-        return (besitzer, fenster);
-    }
-
     /// <summary>A device stand-in in the account, and its row as the device list shows it.</summary>
-    static async Task<(Geraetedienst, Geraetezeile)> GeraetAsync(App besitzer, string name, StringWriter? ausgabe = null)
+    async Task<(Geraetedienst, Geraetezeile)> GeraetAsync(App besitzer, string name, StringWriter? ausgabe = null)
     {
-        var geraet = await Geraetedienst.StarteAsync(App.Vermittlung, Directory.CreateTempSubdirectory("geraet").FullName, null, null, name,
-            ausgabe ?? TextWriter.Null);
+        var geraet = await v.StarteGeraetAsync(name, ausgabe);
         await Feld<ElvaVik.DeviceDirectory.Client.DirectoryCatalog>(besitzer, "_katalog").ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
-        return (geraet, new Geraetezeile(name, "", geraet.Kennung, "", "", true, false, "", false, false, geraet.Kennung));
+        return (geraet, Zeile(geraet, name));
     }
 
     /// <summary>Opens the device's session tab as "Verbinden" does and waits for its first picture.</summary>
@@ -57,10 +39,10 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     {
         Rufe(besitzer, "DesktopVerbinde", g);
         var app = Sitzungen(besitzer).Select(s => (App)s[0]!).Last();
-        Assert.True(await Bis(() => Bild(app) is not null && Sitzung(app)?.IstOffen == true));
+        await Bis(() => Bild(app) is not null && Sitzung(app)?.IstOffen == true);
         // The tab settles its layout after the first picture; points on the picture are taken after that.
         (Rect Vorher, int Gleich) lage = default;
-        Assert.True(await Bis(() => (lage = (Feld<Image>(app, "_bild").Bounds, Feld<Image>(app, "_bild").Bounds == lage.Vorher ? lage.Gleich + 1 : 0)).Gleich >= 5));
+        await Bis(() => (lage = (Feld<Image>(app, "_bild").Bounds, Feld<Image>(app, "_bild").Bounds == lage.Vorher ? lage.Gleich + 1 : 0)).Gleich >= 5);
         return app;
     }
 
@@ -112,19 +94,19 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     [Fact]
     public Task D1_Verbinden_zeigt_das_erste_Bild_und_den_Weg_im_Stand() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
         Assert.Equal(new PixelSize(640, 400), Bild(app)!.PixelSize);
-        Assert.True(await Bis(() => Im<TextBlock>(app).Any(t => t.Text?.Contains(Sprache.T(Sitzung(app)!.Netzweg)) == true)));
+        await Bis(() => Im<TextBlock>(app).Any(t => t.Text?.Contains(Sprache.T(Sitzung(app)!.Netzweg)) == true));
         fenster.Close();
     });
 
     [Fact]
     public Task D4_Maus_und_Beruehrung_zeigen_sich_im_naechsten_Bild_Zoom_und_zurueck() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
@@ -134,12 +116,12 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         fenster.MouseDown(p, MouseButton.Left);
         fenster.MouseUp(p, MouseButton.Left);
         fenster.MouseWheel(p, new Vector(0, -1));
-        Assert.True(await Bis(() => Farbe(app, 168, 308) is ( > 200, < 60, < 60)), $"{geraet.Bild.Zeigerstelle} {Farbe(app, 168, 308)} {p} {Feld<Image>(app, "_bild").Bounds}");
+        Assert.True(await Erreicht(() => Farbe(app, 168, 308) is ( > 200, < 60, < 60), 10), $"{geraet.Bild.Zeigerstelle} {Farbe(app, 168, 308)} {p} {Feld<Image>(app, "_bild").Bounds}");
         Assert.Equal(-1, Feld<int>(geraet.Bild, "_rad"));
         // Touch: a tap clicks where it lands; two fingers moving apart zoom in, and the view menu's reset zooms out.
         var (t, a, b, c) = (Stelle(app, fenster, 0.75, 0.75), Stelle(app, fenster, 0.4, 0.5), Stelle(app, fenster, 0.6, 0.5), Stelle(app, fenster, 0.8, 0.5));
         fenster.TouchEnd(fenster.TouchBegin(t), t);
-        Assert.True(await Bis(() => Farbe(app, 488, 308) is ( > 200, < 60, < 60)));
+        await Bis(() => Farbe(app, 488, 308) is ( > 200, < 60, < 60));
         var (links, rechts) = (fenster.TouchBegin(a), fenster.TouchBegin(b));
         fenster.TouchMove(rechts, c);
         var bild = Feld<Image>(app, "_bild");
@@ -154,7 +136,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     [Fact]
     public Task D5_Tastatur_tippt_Text_und_sendet_Tasten_mit_gehaltenem_Strg_auch_aus_der_Sondertastenzeile() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
@@ -168,18 +150,18 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         fenster.KeyPress(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
         fenster.KeyRelease(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
         fenster.KeyRelease(Key.LeftCtrl, RawInputModifiers.None, PhysicalKey.ControlLeft, null);
-        Assert.True(await Bis(() => geraet.Bild.Text == "Hallo" && Taste(geraet) == "Taste 17+67"));
+        await Bis(() => geraet.Bild.Text == "Hallo" && Taste(geraet) == "Taste 17+67");
         // The special-keys row's Ctrl holds once, for the next key typed in the on-screen keyboard's field.
         Klick(Knopf(app, "Strg"));
         Feld<TextBox>(app, "_tastaturfeld").Text = "v";
-        Assert.True(await Bis(() => Taste(geraet) == "Taste 17+86" && geraet.Bild.Text == "Hallo"));
+        await Bis(() => Taste(geraet) == "Taste 17+86" && geraet.Bild.Text == "Hallo");
         fenster.Close();
     });
 
     [Fact]
     public Task D10_Zwei_Sitzungen_in_Reitern_Schliessen_beendet_nur_die_eine() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (buero, b) = await GeraetAsync(besitzer, "Büro");
         await using var _ = buero;
         var (mac, m) = await GeraetAsync(besitzer, "Mac");
@@ -193,8 +175,8 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         // The tab shows the device's name and closes with its cross.
         var kopf = (Grid)((TabItem)reiter.Items[1]!).Header!;
         Assert.Equal("Büro", kopf.Children.OfType<TextBlock>().Single().Text);
-        kopf.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(await Bis(() => !buero.OffeneSitzungen.Any() && Sitzungen(besitzer).Count == 1));
+        Klick(kopf.Children.OfType<Button>().Single());
+        await Bis(() => !buero.OffeneSitzungen.Any() && Sitzungen(besitzer).Count == 1);
         Assert.Equal(zweite, Sitzungen(besitzer)[0][0]);
         Assert.True(mac.OffeneSitzungen.Any() && Sitzung(erste) is null);
         fenster.Close();
@@ -203,7 +185,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     [Fact]
     public Task D2_Sitzungs_PIN_wird_erfragt_und_nach_falscher_noch_einmal() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         geraet.Pin = "4711";
@@ -214,14 +196,14 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
             foreach (var pin in new[] { "1234", "4711" })
             {
                 Button? ja = null;
-                Assert.True(await Bis(() => (ja = knoepfe.LastOrDefault(k => Equals(k.Content, Sprache.T("Verbinden")) && k.IsEffectivelyVisible)) is not null));
+                await Bis(() => (ja = knoepfe.LastOrDefault(k => Equals(k.Content, Sprache.T("Verbinden")) && k.IsEffectivelyVisible)) is not null);
                 knoepfe.Clear();
                 ((StackPanel)ja!.Parent!).Children.OfType<TextBox>().Single().Text = pin;
                 Klick(ja);
             }
         }
         var app = (App)Sitzungen(besitzer).Single()[0]!;
-        Assert.True(await Bis(() => Sitzung(app)?.IstOffen == true));
+        await Bis(() => Sitzung(app)?.IstOffen == true);
         fenster.Close();
     });
 
@@ -240,11 +222,11 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
             weiter.Wait();
         });
         dekoder.Dekodiere(Paket(0), 0);
-        Assert.True(await Bis(() => { lock (grau) return grau.Count == 1; }));
+        await Bis(() => { lock (grau) return grau.Count == 1; });
         // 200 more while it is held: the queue keeps the newest 120.
         for (int i = 1; i <= 200; i++) dekoder.Dekodiere(Paket(i), i * 100_000);
         weiter.Set();
-        Assert.True(await Bis(() => { lock (grau) return grau.Count == 121; }));
+        await Bis(() => { lock (grau) return grau.Count == 121; });
         Assert.InRange(grau[0], 17, 23);
         Assert.InRange(grau[1], 20 + 81 - 3, 20 + 81 + 3);
         Assert.InRange(grau[^1], 220 - 3, 220 + 3);
@@ -253,24 +235,24 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     [Fact]
     public Task D6_Tastenkombinationen_nach_Zielsystem_und_Strg_Alt_Entf() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var ausgabe = new StringWriter();
         var (geraet, g) = await GeraetAsync(besitzer, "Mac", ausgabe);
         await using var _ = geraet;
         geraet.Betriebssystem = "macos";
         var app = await VerbindeAsync(besitzer, g);
-        Assert.True(await Bis(() => Sitzung(app)!.Zielsystem == "macos"));
+        await Bis(() => Sitzung(app)!.Zielsystem == "macos");
         // The toolbar's keys menu for a mac: the system helpers first, ⌘ goes as Ctrl.
         var menues = Activator.CreateInstance(typeof(App).GetNestedType("bg", Alle)!)!;
         var gemeldet = new List<string>();
-        menues.GetType().GetField("aqh")!.SetValue(menues, app);
-        menues.GetType().GetField("melde")!.SetValue(menues, new Action<string>(gemeldet.Add));
+        Setze(menues, "aqh", app);
+        Setze(menues, "melde", new Action<string>(gemeldet.Add));
         var punkte = ((MenuFlyout)Rufe(menues, "aqk")!).Items.OfType<MenuItem>().ToList();
         punkte.Single(p => Equals(p.Header, Sprache.T("Terminal öffnen"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         punkte.Single(p => Equals(p.Header, Sprache.T("⌘ C (Kopieren)"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Assert.True(await Bis(() => Taste(geraet) == "Taste 17+67" && ausgabe.ToString().Contains("Geöffnet: terminal")));
+        await Bis(() => Taste(geraet) == "Taste 17+67" && ausgabe.ToString().Contains("Geöffnet: terminal"));
         Rufe(menues, "aql", null, null);
-        Assert.True(await Bis(() => Taste(geraet) == "Strg+Alt+Entf"));
+        await Bis(() => Taste(geraet) == "Strg+Alt+Entf");
         Assert.Equal(Sprache.T("Aktivitätsanzeige öffnen") + " …", gemeldet[^1]);
         fenster.Close();
     });
@@ -278,53 +260,53 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     [Fact]
     public Task D7_Zeigerecho_und_Zeigerform_des_Geraets_kommen_an() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
         // Moved without this App's mouse: the device's report places the drawn pointer, over its text field as a text cursor.
         Sitzung(app)!.Zeiger(0.5, 0.3);
-        Assert.True(await Bis(() => Feld<(double, double)?>(app, "_zeigerstelle") is ( > 0.49 and < 0.51, > 0.29 and < 0.31)
-            && Feld<Point>(app, "_zeigerformHot") == new Point(6.4, 6.4)));
+        await Bis(() => Feld<(double, double)?>(app, "_zeigerstelle") is ( > 0.49 and < 0.51, > 0.29 and < 0.31)
+            && Feld<Point>(app, "_zeigerformHot") == new Point(6.4, 6.4));
         fenster.Close();
     });
 
     [Fact]
     public Task D8_Endfeld_verbindet_neu_oder_kehrt_zur_Liste_zurueck() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
         var alt = Sitzung(app);
         await geraet.BeendeSitzungenAsync("Wartung am Gerät.");
-        Assert.True(await Bis(() => Im<TextBlock>(app).Any(t => t.Text == "Wartung am Gerät." && t.IsEffectivelyVisible)));
+        await Bis(() => Im<TextBlock>(app).Any(t => t.Text == "Wartung am Gerät." && t.IsEffectivelyVisible));
         Klick(Knopf(app, "Neu verbinden"));
-        Assert.True(await Bis(() => Sitzung(app) != alt && Sitzung(app)?.IstOffen == true));
+        await Bis(() => Sitzung(app) != alt && Sitzung(app)?.IstOffen == true);
         await geraet.BeendeSitzungenAsync("Wartung am Gerät.");
-        Assert.True(await Bis(() => Knopf(app, "Zur Geräteliste").IsEffectivelyVisible));
+        await Bis(() => Knopf(app, "Zur Geräteliste").IsEffectivelyVisible);
         Klick(Knopf(app, "Zur Geräteliste"));
-        Assert.True(await Bis(() => Sitzungen(besitzer).Count == 0));
+        await Bis(() => Sitzungen(besitzer).Count == 0);
         fenster.Close();
     });
 
     [Fact]
     public Task D9_Nach_einem_Netzabbruch_verbindet_die_Sitzung_von_selbst_neu() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
         var alt = Sitzung(app);
         await geraet.UnterbrecheAsync(TimeSpan.FromMilliseconds(500));
-        Assert.True(await Bis(() => Sitzung(app) != alt && Sitzung(app)?.IstOffen == true));
+        await Bis(() => Sitzung(app) != alt && Sitzung(app)?.IstOffen == true);
         fenster.Close();
     });
 
     [Fact]
     public Task D11_Verbindungsdetails_zeigen_Weg_Aufloesung_und_Format_und_schliessen_sich_die_Lasche_den_Weg() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
@@ -336,7 +318,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         Assert.Contains("640 × 400", texte);
         Assert.Contains("H.264", texte);
         Klick(details.GetLogicalDescendants().OfType<Button>().First(k => Equals(k.Content, "×")));
-        Assert.True(await Bis(() => Feld<Window?>(app, "_desktopVerbindungsfenster") is null));
+        await Bis(() => Feld<Window?>(app, "_desktopVerbindungsfenster") is null);
         // The phone's pull-down tab names the route once it is pulled open.
         var lasche = (Button)Rufe(app, "LaufbandKnopf")!;
         Feld<Action<bool>>(app, "LascheOffen")(true);
@@ -355,7 +337,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     [Fact]
     public Task D12_Bildwache_setzt_den_Dekoder_zurueck_wenn_Bilder_kommen_aber_keins_erscheint() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var dekoder = new StummerDekoder();
@@ -365,7 +347,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         {
             Rufe(besitzer, "DesktopVerbinde", g);
             var app = (App)Sitzungen(besitzer).Single()[0]!;
-            Assert.True(await Bis(() => dekoder.Neustarts == 1));
+            await Bis(() => dekoder.Neustarts == 1);
             Assert.NotNull(Sitzung(app));
         }
         finally { App.LiveDekoder = vorher; }
@@ -375,17 +357,17 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
     [Fact]
     public Task D13_Schutz_und_Sperre_des_Geraets_und_eine_Beitrittsfrage() => Oberflaeche.Laufe(async () =>
     {
-        var (besitzer, fenster) = await ArbeitsfensterAsync();
+        var (besitzer, fenster) = await ArbeitsfensterAsync(v);
         var (geraet, g) = await GeraetAsync(besitzer, "Büro");
         await using var _ = geraet;
         var app = await VerbindeAsync(besitzer, g);
         var (schutz, sperre) = Baender(app);
         var bild = Feld<Image>(app, "_bild");
         await geraet.MeldeSchutzAsync("bankfenster");
-        Assert.True(await Bis(() => schutz.IsVisible && bild.Opacity == 0));
+        await Bis(() => schutz.IsVisible && bild.Opacity == 0);
         await geraet.MeldeSchutzAsync("frei");
         await geraet.MeldeSperreAsync(true);
-        Assert.True(await Bis(() => !schutz.IsVisible && bild.Opacity == 1 && sperre.IsVisible));
+        await Bis(() => !schutz.IsVisible && bild.Opacity == 1 && sperre.IsVisible);
         // Someone from outside the account asks to join; the person in the session lets them in.
         var (katalog, konto) = await v.NeuesKontoAsync();
         geraet.Zustimmung = _ => Task.FromResult(true);
@@ -395,7 +377,7 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
             var dazu = Fernsitzung.OeffneAsync(v.Adresse, (await katalog.HoleTokenAsync())!, g.HostId, g.Kennung, konto, _ => { },
                 () => Task.FromResult<string?>(null), false, _ => { }, CancellationToken.None);
             Button? zulassen = null;
-            Assert.True(await Bis(() => (zulassen = knoepfe.FirstOrDefault(k => Equals(k.Content, Sprache.T("Zulassen")))) is not null));
+            await Bis(() => (zulassen = knoepfe.FirstOrDefault(k => Equals(k.Content, Sprache.T("Zulassen")))) is not null);
             Assert.Contains(((StackPanel)zulassen!.Parent!).Children.OfType<TextBlock>(), t => t.Text == Sprache.T("{0} möchte der Sitzung beitreten.", konto));
             Klick(zulassen);
             await using var zweite = await dazu;

@@ -5,7 +5,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -40,14 +39,10 @@ public sealed class WerkzeugeApp(KontoVermittlung v) : IClassFixture<KontoVermit
     {
         App.Desktop = true;
         App.Vermittlung = v.Adresse;
-        var (katalog, konto) = await v.NeuesKontoAsync();
         var druck = new StringWriter();
-        var geraet = await Geraetedienst.StarteAsync(v.Adresse, Directory.CreateTempSubdirectory("geraet").FullName, null, null,
-            "Testgerät", druck);
+        var (katalog, konto, geraet) = await v.KontoMitGeraetAsync(imKonto: imKonto, druck: druck);
         geraet.Zustimmung = _ => Task.FromResult(true);
-        if (imKonto) await katalog.ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
-        var sitzung = await Fernsitzung.OeffneAsync(v.Adresse, (await katalog.HoleTokenAsync())!, geraet.Kennung, geraet.Kennung, konto,
-            _ => { }, () => Task.FromResult<string?>(null), imKonto, _ => { }, CancellationToken.None);
+        var sitzung = await v.OeffneAsync((await katalog.HoleTokenAsync())!, geraet, konto, imKonto);
         var app = new App();
         Setze(app, "_sitzung", sitzung);
         Setze(app, "_konto", konto);

@@ -19,16 +19,10 @@ public sealed class WerkzeugeTests(KontoVermittlung v) : IClassFixture<KontoVerm
     /// <summary>A device stand-in and an open session to it, from an account it is in or (with consent) from outside.</summary>
     async Task<(Geraetedienst, Fernsitzung)> VerbindeAsync(bool imKonto = true, TextWriter? druck = null)
     {
-        var (katalog, _) = await v.NeuesKontoAsync();
-        var geraet = await Geraetedienst.StarteAsync(v.Adresse, Directory.CreateTempSubdirectory("geraet").FullName, null, null,
-            "Testgerät", druck ?? TextWriter.Null);
+        var (katalog, _, geraet) = await v.KontoMitGeraetAsync(imKonto: imKonto, druck: druck);
         geraet.Zustimmung = _ => Task.FromResult(true);
-        if (imKonto) await katalog.ClaimAsync(geraet.Kennung, geraet.Identitaet.Kopplungscode);
-        return (geraet, await OeffneAsync(geraet, (await katalog.HoleTokenAsync())!));
+        return (geraet, await v.OeffneAsync((await katalog.HoleTokenAsync())!, geraet));
     }
-
-    Task<Fernsitzung> OeffneAsync(Geraetedienst geraet, string token) => Fernsitzung.OeffneAsync(v.Adresse, token, geraet.Kennung,
-        geraet.Kennung, "alex@example.invalid", _ => { }, () => Task.FromResult<string?>(null), true, _ => { }, CancellationToken.None);
 
     static Task<T> Erste<T>(Action<Action<T>> anmelden)
     {
@@ -153,7 +147,7 @@ public sealed class WerkzeugeTests(KontoVermittlung v) : IClassFixture<KontoVerm
         for (var bis = DateTime.UtcNow + Frist; ; await Task.Delay(200))
             try
             {
-                await using var wieder = await OeffneAsync(geraet, token);
+                await using var wieder = await v.OeffneAsync(token, geraet);
                 break;
             }
             catch (HttpRequestException) when (DateTime.UtcNow < bis) { }
