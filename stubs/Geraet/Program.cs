@@ -22,7 +22,7 @@ public sealed record Signal(string Verbindung, string Art, string Json, bool ImK
 /// </summary>
 public sealed partial class Geraetedienst : IAsyncDisposable
 {
-    public required DeviceIdentity Identitaet { get; init; }
+    public DeviceIdentity Identitaet => Hub.Geraet;
     public required string Ordner { get; init; }
     /// <summary>The registration with the broker; it holds the hub connection.</summary>
     public required DirectoryRegistration Hub { get; init; }
@@ -62,7 +62,7 @@ public sealed partial class Geraetedienst : IAsyncDisposable
         // Programs outside the device's accounts may ask too; the session asks the person here for consent.
         var hub = new DirectoryRegistration(vermittlung, identitaet, name, await File.ReadAllTextAsync(geheimnisDatei), 30, fassung, 5,
             fassung, _ => true);
-        var geraet = new Geraetedienst { Identitaet = identitaet, Ordner = ordner, Hub = hub, Ausgabe = ausgabe };
+        var geraet = new Geraetedienst { Ordner = ordner, Hub = hub, Ausgabe = ausgabe };
         geraet.Antworten["update-suchen"] = geraet.UpdateSuchenAsync;
         geraet.SitzungAnmelden();
         geraet.WerkzeugeAnmelden();
@@ -88,13 +88,13 @@ public sealed partial class Geraetedienst : IAsyncDisposable
         else Drucke($"Unbekanntes Signal \"{signal.Art}\" von {signal.Verbindung}");
     }
 
-    /// <summary>Answers the program that sent <paramref name="signal"/>; false when it is gone.</summary>
-    public Task<bool> AntworteAsync(Signal signal, string art, object inhalt) =>
-        Hub.SignalZumProgrammAsync(signal.Verbindung, art, JsonSerializer.Serialize(inhalt));
+    /// <summary>Sends a message to the program on this hub connection; false when it is gone.</summary>
+    Task<bool> SendeAsync(string verbindung, string art, object inhalt) =>
+        Hub.SignalZumProgrammAsync(verbindung, art, JsonSerializer.Serialize(inhalt));
 
     /// <summary>This stand-in has no newer version to fetch: it always answers that it is current.</summary>
     private Task UpdateSuchenAsync(Signal signal) =>
-        AntworteAsync(signal, "update-ergebnis", new { text = "Alles aktuell — es liegt nichts Neueres für dieses Gerät bereit." });
+        SendeAsync(signal.Verbindung, "update-ergebnis", new { text = "Alles aktuell — es liegt nichts Neueres für dieses Gerät bereit." });
 
     public void Drucke(string zeile)
     {

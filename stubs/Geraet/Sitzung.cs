@@ -68,8 +68,7 @@ public sealed partial class Geraetedienst
             if (_fragen.TryGetValue(d.GetProperty("id").GetInt32(), out var frage)) frage.TrySetResult(d);
             return Task.CompletedTask;
         };
-        Antworten["system"] = signal => Offen(signal) is { } s
-            ? SendeAsync(s, "antwort", new { id = Lies(signal).GetProperty("id").GetInt32(), system = Betriebssystem }) : Task.CompletedTask;
+        Antworten["system"] = signal => Beantworte(signal, _ => new { system = Betriebssystem });
         Antworten["zielzeiger"] = signal =>
         {
             if (Offen(signal) is not { } s) return Task.CompletedTask;
@@ -124,8 +123,7 @@ public sealed partial class Geraetedienst
 
     Sitzung? Offen(Signal signal) => _sitzungen.TryGetValue(signal.Verbindung, out var s) && s.Offen ? s : null;
 
-    Task<bool> SendeAsync(Sitzung s, string art, object inhalt) =>
-        Hub.SignalZumProgrammAsync(s.Verbindung, art, JsonSerializer.Serialize(inhalt));
+    Task<bool> SendeAsync(Sitzung s, string art, object inhalt) => SendeAsync(s.Verbindung, art, inhalt);
 
     Task MeldeAllenAsync(string art, object inhalt) => Task.WhenAll(OffeneSitzungen.Select(s => SendeAsync(s, art, inhalt)));
 
@@ -189,7 +187,7 @@ public sealed partial class Geraetedienst
         {
             var json = JsonSerializer.SerializeToNode(inhalt)!.AsObject();
             json["id"] = id;
-            await Hub.SignalZumProgrammAsync(s.Verbindung, art, json.ToJsonString());
+            await SendeAsync(s, art, json);
             return await antwort.Task.WaitAsync(TimeSpan.FromMinutes(1), s.Ende.Token);
         }
         finally
@@ -246,7 +244,7 @@ public sealed partial class Geraetedienst
                     var teile = Videopaket.Zerlege(s.Paket, n, uhr.ElapsedMilliseconds * 1000, paket).ToList();
                     s.Paket += teile.Count;
                     foreach (var teil in teile)
-                        if (!await Hub.SignalZumProgrammAsync(s.Verbindung, Videopaket.Art, JsonSerializer.Serialize(teil)))
+                        if (!await SendeAsync(s, Videopaket.Art, teil))
                             throw new InvalidOperationException("Das Programm ist fort.");
                 }
                 catch (Exception)
@@ -281,7 +279,8 @@ public sealed partial class Geraetedienst
     public Task MeldeSchutzAsync(string grund)
     {
         bool gesperrt = grund is not "frei" and not "nicht-verfuegbar";
-        lock (Bild) Bild.Geschuetzt = gesperrt;
+        // Protection and lock hold for every screen.
+        foreach (var b in _bildschirme) lock (b) b.Geschuetzt = gesperrt;
         _schutz = new { grund, gesperrt, seitUtc = DateTime.UtcNow };
         Drucke($"Schutz: {grund}");
         return Task.WhenAll(MeldeAllenAsync("schutz", _schutz), FamilieMeldeSchutzAsync(grund));
@@ -290,7 +289,7 @@ public sealed partial class Geraetedienst
     /// <summary>The lock notice: the device's screen is locked or unlocked.</summary>
     public Task MeldeSperreAsync(bool gesperrt)
     {
-        lock (Bild) Bild.Gesperrt = gesperrt;
+        foreach (var b in _bildschirme) lock (b) b.Gesperrt = gesperrt;
         Drucke(gesperrt ? "Gesperrt" : "Entsperrt");
         return MeldeAllenAsync("sperre", new { gesperrt });
     }

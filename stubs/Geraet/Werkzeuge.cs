@@ -220,12 +220,6 @@ public sealed partial class Geraetedienst
     byte[] Bildschirmbild()
     {
         var bild = Bild;
-        // Protection and lock hold for every screen.
-        foreach (var b in _bildschirme)
-        {
-            b.Geschuetzt = bild.Geschuetzt;
-            b.Gesperrt = bild.Gesperrt;
-        }
         if (_gewaehlt != 99) lock (bild) return bild.Zeichne();
         int w = bild.Breite, h = bild.Hoehe;
         var alle = new byte[w * h * 4];
