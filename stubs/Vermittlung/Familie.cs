@@ -52,8 +52,7 @@ public static partial class Vermittlungsdienst
         app.MapPost("api/familie/gesehen", (HttpContext c) => Angemeldet(c, buch, (konto, _) =>
         {
             // Contacts the other side ended go once they are seen.
-            foreach (var k in buch.Kontakte.Where(k => Seite(k, konto) && !k.Besteht)) (k.BesitzerFort, k.EngelFort) = (true, true);
-            buch.Kontakte.RemoveAll(k => k.BesitzerFort && k.EngelFort);
+            buch.Kontakte.RemoveAll(k => Seite(k, konto) && !k.Besteht);
             return Familienstand(buch, konto);
         }));
         app.MapPost("api/familie/einladen", (HttpContext c, Familieneingabe e) => Angemeldet(c, buch, (konto, _) =>

@@ -143,9 +143,8 @@ public static partial class Vermittlungsdienst
     /// <summary>Runs <paramref name="tun"/> for the device whose credential came along.</summary>
     static IResult AlsGeraet(HttpContext c, Kontenbuch buch, Func<Geraet, IResult> tun)
     {
-        var kopf = c.Request.Headers.Authorization.ToString();
         lock (buch)
-            return buch.GeraetMitAusweis(kopf.StartsWith("Bearer ", StringComparison.Ordinal) ? kopf[7..] : null) is { } g
+            return buch.GeraetMitAusweis(Traeger(c.Request)) is { } g
                 ? tun(g) : Fehler(401, "geraet-unbekannt", "Das Gerät ist nicht angemeldet.");
     }
 }

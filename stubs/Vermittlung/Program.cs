@@ -42,13 +42,15 @@ public static partial class Vermittlungsdienst
     static IResult Fehler(int status, string fehler, string meldung) =>
         Results.Json(new { fehler, meldung }, statusCode: status);
 
+    /// <summary>The bearer token in the request's Authorization header, or null.</summary>
+    internal static string? Traeger(HttpRequest anfrage) =>
+        anfrage.Headers.Authorization.ToString() is var kopf && kopf.StartsWith("Bearer ", StringComparison.Ordinal) ? kopf[7..] : null;
+
     /// <summary>Runs <paramref name="tun"/> for the account whose bearer token came along.</summary>
     static IResult Angemeldet(HttpContext anfrage, Kontenbuch buch, Func<Konto, string, IResult> tun)
     {
-        var kopf = anfrage.Request.Headers.Authorization.ToString();
-        var token = kopf.StartsWith("Bearer ", StringComparison.Ordinal) ? kopf[7..] : null;
         lock (buch)
-            return buch.Pruefe(token, out var konto, out var sitzung) is { } fehler
+            return buch.Pruefe(Traeger(anfrage.Request), out var konto, out var sitzung) is { } fehler
                 ? Fehler(401, fehler, fehler == "anmeldung-widerrufen"
                     ? "Die Anmeldung wurde widerrufen. Bitte neu anmelden." : "Die Anmeldung ist abgelaufen. Bitte neu anmelden.")
                 : tun(konto!, sitzung);

@@ -13,8 +13,7 @@ sealed class Signalisierung(Kontenbuch buch) : Hub
     public override Task OnConnectedAsync()
     {
         var anfrage = Context.GetHttpContext()!.Request;
-        var kopf = anfrage.Headers.Authorization.ToString();
-        var token = kopf.StartsWith("Bearer ", StringComparison.Ordinal) ? kopf[7..] : anfrage.Query["access_token"].ToString();
+        var token = Vermittlungsdienst.Traeger(anfrage) ?? anfrage.Query["access_token"].ToString();
         lock (buch)
         {
             if (buch.GeraetMitAusweis(token) is { } g)
