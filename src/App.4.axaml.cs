@@ -146,7 +146,9 @@ public sealed partial class App : Application
 
     private List<Sitzungseintrag> Verlauf()
     {
-        // The history is read from disk once and then served from memory.
+        // The history is read from disk once and then served from memory. A session tab uses its
+        // owner's list, so every tab records into the one the overview shows.
+        if (_desktopBesitzer is { } besitzer) return besitzer.Verlauf();
         if (_verlauf != null) return _verlauf;
         try
         {
@@ -191,6 +193,8 @@ public sealed partial class App : Application
             File.WriteAllText(Einstellungsdatei("elvavik-verlauf.json"), JsonSerializer.Serialize(verlauf));
         }
         catch (IOException e) { Protokoll?.Invoke($"Verlauf nicht gespeichert: {e.Message}"); }
+        // The overview's History page, when shown, is drawn again with the entry.
+        if (_desktopBesitzer is { _reiter: 2 } besitzer) besitzer.Zeige(2);
     }
 
     private Control Verlaufseite()

@@ -239,9 +239,15 @@ public sealed class GeraetelaufApp(KontoVermittlung v) : IClassFixture<KontoVerm
         var app = new App();
         var stube = Zeile("Stube", true);
         Setze(app, "_geraete", new List<Geraetezeile> { stube });
-        Rufe(app, "MerkeVerbunden", stube);
-        Rufe(app, "VerlaufBeenden");
-        var karte = ((Panel)Rufe(app, "Verlaufseite")!).Children.OfType<Border>().Single();
+        Setze(app, "_reiter", 2);
+        // The session ends in a tab owned by the overview (as DesktopVerbinde makes it); the overview's
+        // History page shows it at once.
+        var reiter = new App();
+        Setze(reiter, "_desktopBesitzer", app);
+        Setze(reiter, "_geraete", Feld(app, "_geraete"));
+        Rufe(reiter, "MerkeVerbunden", stube);
+        Rufe(reiter, "VerlaufBeenden");
+        var karte = ((Panel)Feld<Border>(app, "_seite").Child!).Children.OfType<Border>().Single();
         var verbinden = In<Button>(karte).Single();
         Assert.True(In<TextBlock>(karte).Any(t => t.Text == "Stube") && !verbinden.IsVisible);
         karte.RaiseEvent(new TappedEventArgs(InputElement.TappedEvent, null!));
