@@ -122,9 +122,11 @@ public sealed partial class App : Application
 
         internal void BeiAbgehaengt(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            // Detaching stops all four animations, invalidates any pending load and drops the
-            // session callbacks held by the app.
+            // Detaching stops all four animations, lets go of the parent's size, invalidates any
+            // pending load and drops the session callbacks held by the app.
             istOffen = false;
+            // BeiAngehaengt subscribes again on the next attach.
+            if (huelle.Parent is Control eltern) eltern.SizeChanged -= boa;
             ladestand.Verwerfe();
             flug?.Dispose();
             raste?.Dispose();

@@ -45,6 +45,13 @@ public sealed partial class App : Application
         _chatFlyout?.Hide();
         _chatKnopf.Background = Brushes.Transparent;
         _chatZeilen = new StackPanel { Spacing = 8 };
+        // ZeichneChat below runs before the panel has its ScrollViewer, so the newest messages are
+        // scrolled into view once the panel is shown.
+        _chatZeilen.AttachedToVisualTree += (z, _) =>
+        {
+            if (((Control)z!).Parent is ScrollViewer sv)
+                Dispatcher.UIThread.Post(() => sv.ScrollToEnd(), DispatcherPriority.Background);
+        };
         // ZeichneChat fills only _chatZeilen, so the fresh panel must be assigned before this
         // call.
         ZeichneChat(s);

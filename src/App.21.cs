@@ -244,7 +244,7 @@ public sealed partial class App : Application
                 : (knopf.Content?.ToString() ?? Sprache.T("Mehr"));
             var eintrag = new MenuItem { Header = titel, IsEnabled = knopf.IsEnabled };
             // Mehrzeilige Umbrüche trägt Avalonias Menü-Eintrag nicht - auf eine Zeile bringen.
-            eintrag.Header = titel.Replace("\n", "");
+            eintrag.Header = titel.Replace("\n", " ");
             if (Untermenues.TryGetValue(knopf, out var holen))
             {
                 // The page has no hint, so an empty result falls back to the default text.

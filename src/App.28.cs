@@ -129,6 +129,14 @@ public sealed partial class App : Application
                 tastatur.StateChanged += _tastaturGeaendert ??= TastaturGeaendert;
         }
 
+        /// <summary>Lets go of the keyboard again, so a reattached field adds its handler only once.</summary>
+        internal void Abgehaengt(object? sender, VisualTreeAttachmentEventArgs e)
+        {
+            var tastatur = TopLevel.GetTopLevel(e.RootVisual)?.InputPane;
+            if (tastatur != null)
+                tastatur.StateChanged -= _tastaturGeaendert;
+        }
+
         internal void TastaturGeaendert(object? sender, InputPaneStateEventArgs e) => Anpassen();
     }
 

@@ -132,6 +132,7 @@ public sealed partial class App : Application
         feld.GotFocus += leiste.FokusErhalten;
         feld.LostFocus += leiste.FokusVerloren;
         feld.AttachedToVisualTree += leiste.Angehaengt;
+        feld.DetachedFromVisualTree += leiste.Abgehaengt;
         feld.GotFocus += (_, _) => { _tastatur = feld; Hosts.Wrapped = true; };
         // This only clears state if this field still owns it, so another field that already took
         // focus keeps it.
@@ -339,7 +340,10 @@ public sealed partial class App : Application
             // For example, at dpi 192 the factor is 96/192·0.8 = 0.4, so a 32×32 shape becomes
             // 12.8×12.8. The hot spot is scaled the same way.
             var skala = 96.0 / form.Dpi * 0.8;
+            // The shape it replaces is released, so the session does not gather old bitmaps.
+            var alt = _zeigerform.Source as IDisposable;
             _zeigerform.Source = bild;
+            alt?.Dispose();
             _zeigerform.Width = form.Breite * skala;
             _zeigerform.Height = form.Hoehe * skala;
             _zeigerformHot = new Point(form.HotX * skala, form.HotY * skala);

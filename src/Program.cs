@@ -78,12 +78,19 @@ public sealed partial class App : Application
         fenster.Closed += (_, _) => _ausgabefenster.Remove(fenster);
         kopieren.Click += async (_, _) =>
         {
-            var zwischenablage = TopLevel.GetTopLevel(bezug)?.Clipboard;
-            if (zwischenablage != null)
+            try
             {
-                await zwischenablage.SetTextAsync(ausgabe);
+                var zwischenablage = TopLevel.GetTopLevel(bezug)?.Clipboard;
+                if (zwischenablage != null)
+                {
+                    await zwischenablage.SetTextAsync(ausgabe);
+                }
+                kopieren.Content = Sprache.T("Kopiert") + " ✓";
             }
-            kopieren.Content = Sprache.T("Kopiert");
+            catch (Exception)
+            {
+                // A clipboard that refuses writes (lock screen, kiosk) leaves the label as it was.
+            }
         };
         zu.Click += (_, _) => fenster.Close();
         // An owner lets CenterOwner center the window over the main window. Without one it opens
@@ -159,7 +166,13 @@ public sealed partial class App : Application
                 new(Sprache.T("Hinzufügen"), "M12,4 V20 M4,12 H20",
                     () => EigenesWerkzeugFormular(bezug, system, null,
                         () => vorschau || s == _sitzung && s?.IstOffen == true,
-                        werkzeug => EigeneWerkzeuge.Anhaengen(datei, werkzeug),
+                        werkzeug =>
+                        {
+                            // Preview adds to the in-memory list, as App.30's ring does.
+                            if (!vorschau) return EigeneWerkzeuge.Anhaengen(datei, werkzeug);
+                            _eigeneVorschau = [.. _eigeneVorschau, werkzeug];
+                            return true;
+                        },
                         melde),
                     alle.Count < 80,
                     alle.Count >= 80
