@@ -233,6 +233,7 @@ public sealed partial class App : Application
             // Opening marks all current alarms as seen, so SetzeFamilienzahl counts only later
             // ones.
             _familienAlarmeGesehen = DateTime.UtcNow;
+            Offen = 0;
             FamilienzahlGeaendert?.Invoke(0);
             _ = Dispatcher.UIThread.InvokeAsync(DesktopAlarmOeffnen);
         };
@@ -270,7 +271,7 @@ public sealed partial class App : Application
                 if (katalog is not null)
                 {
                     // Each catalog the app takes, this badge's own, the restored or a new sign-in's, gets the
-                    // help-request inbox once.
+                    // help-request inbox once, and again after the header was detached.
                     if (katalog != posteingang)
                     {
                         posteingang = katalog;
@@ -332,6 +333,12 @@ public sealed partial class App : Application
         {
             _kopf.AttachedToVisualTree += (_, _) =>
             {
+                // A detach cancelled ende and the inbox with it: a new one starts the inbox again.
+                if (ende.IsCancellationRequested)
+                {
+                    ende = new CancellationTokenSource();
+                    posteingang = null;
+                }
                 _ = FamilienstandLadenAsync();
                 takt.Start();
             };
@@ -459,7 +466,10 @@ public sealed partial class App : Application
                 meldung.IsVisible = true;
                 email = "";
                 nameEingabe = "";
+                // The refresh runs only while no other work is marked, and keeps the invite's message.
+                arbeitet = false;
                 await AktualisierenAsync();
+                meldung.IsVisible = true;
             }
             catch (Exception ex)
             {

@@ -188,6 +188,7 @@ public sealed partial class App : Application
             {
                 // After any failure both buttons stay disabled until an update succeeds.
                 zustand.Text = Sprache.T("Fehler: ") + ex.GetType().Name;
+                zustand.IsVisible = true;
                 starten.IsEnabled = false;
                 stoppen.IsEnabled = false;
             }
@@ -525,6 +526,11 @@ public sealed partial class App : Application
 
         internal async void Angehaengt(object sender, VisualTreeAttachmentEventArgs e)
         {
+            // A detach cancelled ende: a new one lets the loads run again.
+            if (ende.IsCancellationRequested)
+            {
+                ende = new CancellationTokenSource();
+            }
             takt.Start();
             await LadenAsync();
         }

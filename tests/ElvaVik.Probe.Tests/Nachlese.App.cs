@@ -57,6 +57,14 @@ public sealed class NachleseApp(KontoVermittlung v) : IClassFixture<KontoVermitt
             new Window { Content = Bedienung.Feld(app, "_kopf") }.Show();
             var neu = (DirectoryCatalog)Bedienung.Feld(app, "_katalog")!;
             await Bedienung.Bis(() => neu.HelpRequest.History().Nachrichten.Count == 1);
+            // The header is detached and attached again (the phone app paused and resumed): the inbox runs on.
+            var kopf = (Control)Bedienung.Feld(app, "_kopf")!;
+            var fenster = (Window)TopLevel.GetTopLevel(kopf)!;
+            fenster.Content = null;
+            await Bedienung.Bis(() => TopLevel.GetTopLevel(kopf) is null);
+            await katalog.HelpRequestSendAsync("Noch da?", CancellationToken.None);
+            fenster.Content = kopf;
+            await Bedienung.Bis(() => neu.HelpRequest.History().Nachrichten.Count == 2);
         });
     }
 }
