@@ -111,7 +111,6 @@ public sealed partial class App : Application
             spalte.Children.Add(reihe);
         }
         if (abmelden is not null && !m.Nebeneinander) spalte.Children.Add(abmelden);
-        version.IsVisible = false;
         return spalte;
     }
 

@@ -21,7 +21,8 @@ public sealed partial class App : Application
         if (Desktop) return DesktopKopf();
         // The asset URI is built from the assembly name, so the logo resolves in whichever
         // assembly embeds it.
-        Image grafik = new() { Source = new Bitmap(AssetFile.Open(new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/logo.png"))), Height = 34, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.Uniform };
+        using Stream logo = AssetFile.Open(new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/logo.png"));
+        Image grafik = new() { Source = new Bitmap(logo), Height = 34, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.Uniform };
         // A corner radius of 22 is half the 44-pixel size, which makes the button a circle.
         Button avatar = new() { Name = "Kontoknopf", Width = 44, Height = 44, Padding = new Thickness(0), CornerRadius = new CornerRadius(22), Background = Skin.Selected, BorderBrush = Skin.Action, BorderThickness = new Thickness(1.5), VerticalAlignment = VerticalAlignment.Center, Content = _avatarText };
         AutomationProperties.SetName(avatar, Sprache.T("Konto"));

@@ -88,9 +88,8 @@ internal static class Barrierefreiheit
         Textfaktor = GueltigerFaktor(grund);
         if (wurzel is null && Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lebenszeit) wurzel = lebenszeit.MainWindow;
         if (wurzel is null && Application.Current?.ApplicationLifetime is ISingleViewApplicationLifetime mobil) wurzel = mobil.MainView;
-        if (wurzel is null) return;
         // Prepend includes the root itself.
-        foreach (var c in wurzel.GetVisualDescendants().OfType<Control>().Prepend(wurzel)) Vorbereiten(c);
+        if (wurzel is not null) foreach (var c in wurzel.GetVisualDescendants().OfType<Control>().Prepend(wurzel)) Vorbereiten(c);
         // The event fires only on a real change, beyond rounding noise.
         if (Math.Abs(alt - Textfaktor) > .001) TextgroesseGeaendert?.Invoke();
     }

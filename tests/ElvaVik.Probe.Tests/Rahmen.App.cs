@@ -116,6 +116,9 @@ public sealed class RahmenApp
         Assert.Equal(einstellungen, Seite(4).GetType());
         Assert.Equal(einstellungen, Seite(6).GetType());
         Assert.Contains(Bedienung.Alle<TextBlock>(Seite(0)), t => t.Text == Uebersicht.Beispiel[0].Name);
+        // The settings overview shows the version beside its title.
+        var uebersicht = (Control)Bedienung.Rufe(app, "Uebersichtsseite", new Size(400, 2000))!;
+        Assert.Contains(Bedienung.Alle<TextBlock>(uebersicht), t => t.Text == (string)Bedienung.Rufe(app, "Fassungsnummer")! && t.IsVisible);
         Assert.Equal(5, new[] { 0, 1, 2, 5, 7 }.Select(Seite).Distinct().Count());
     });
 
