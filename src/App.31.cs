@@ -175,8 +175,9 @@ public sealed partial class App : Application
             _geraete = await GeraetelisteAsync(katalog, hosts);
             Zeige(_reiter);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            ZeigeAusgabe(_rahmen, Sprache.T("Favorit"), Sprache.T("Nicht gespeichert: {0}", e.Message), null);
         }
     }
 

@@ -292,8 +292,11 @@ public sealed partial class App : Application
                         ? DesktopText("T.Protokoll.Leer")
                         : "";
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException exc)
                 {
+                    // A read past the five seconds says so; after a detach the next attach loads again.
+                    status.Text = string.Format(Sprache.Kultur,
+                        DesktopText("T.Ein.ProtokollFehler"), exc.Message);
                 }
                 catch (Exception exc) when (exc is IOException or UnauthorizedAccessException)
                 {

@@ -178,11 +178,12 @@ public sealed partial class App : Application
             HostProfileDocument? datei;
             try { datei = await _katalog!.GetProfileAsync(); }
             catch (ProfileException ex) when (ex.Code == 404) { datei = null; }
-            var wurzel = datei is null ? [] : JsonNode.Parse(Encoding.UTF8.GetString(datei.Document))?.AsObject()
+            var wurzel = datei is null || datei.Document.Length == 0 ? [] : JsonNode.Parse(Encoding.UTF8.GetString(datei.Document))?.AsObject()
                 ?? throw new InvalidOperationException(Sprache.T("Die Profil-Datei ist nicht lesbar."));
             var feld = wurzel.Select(p => p.Key).FirstOrDefault(k =>
                 string.Equals(k, "Hosts", StringComparison.OrdinalIgnoreCase)) ?? "Hosts";
-            if (wurzel[feld] is not JsonArray)
+            // A new profile has no list yet; Profileintrag adds it.
+            if (wurzel[feld] is not (null or JsonArray))
                 throw new InvalidOperationException(Sprache.T("Die Profil-Datei ist nicht lesbar."));
             aendern(wurzel);
             await _katalog.PutProfileAsync(JsonSerializer.SerializeToUtf8Bytes(wurzel), datei?.ETag);
@@ -191,6 +192,7 @@ public sealed partial class App : Application
         catch (Exception ex) when (ex is ProfileException or HttpRequestException or InvalidOperationException or JsonException)
         {
             Trace.TraceError("Profil: {0}", ex.Message);
+            throw;
         }
     }
 

@@ -22,7 +22,8 @@ internal static class Geraeteplattformbild
 		if (!Bilder.TryGetValue(art, out var bild))
 		{
 			var adresse = new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/Geraete/{art}.png");
-			Bilder[art] = bild = new Bitmap(AssetLoader.Open(adresse));
+			using var strom = AssetLoader.Open(adresse);
+			Bilder[art] = bild = new Bitmap(strom);
 		}
 		return bild;
 	}

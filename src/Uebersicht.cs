@@ -522,7 +522,7 @@ public static class Uebersicht
         if (_zeichenGesucht) return _zeichen;
         _zeichenGesucht = true;
         var name = typeof(Uebersicht).Assembly.GetName().Name;
-        try { _zeichen = new Bitmap(AssetLoader.Open(new Uri($"avares://{name}/Assets/zeichen.png"))); }
+        try { using var strom = AssetLoader.Open(new Uri($"avares://{name}/Assets/zeichen.png")); _zeichen = new Bitmap(strom); }
         catch (Exception e) when (e is FileNotFoundException or InvalidOperationException) { }
         return _zeichen;
     }
