@@ -361,10 +361,11 @@ public sealed partial class App : Application
             }
             // Disabled during the request so repeated clicks can't start a second registration.
             knopf.IsEnabled = false;
+            DirectoryCatalog? katalog = null;
             try
             {
                 zustand.Text = Sprache.T("Lege das Konto an …");
-                var katalog = new DirectoryCatalog(Vermittlung, adresse, kennwort.Text ?? "");
+                katalog = new DirectoryCatalog(Vermittlung, adresse, kennwort.Text ?? "");
                 // A blank name is sent as null.
                 await katalog.RegisterAccountAsync(string.IsNullOrWhiteSpace(name.Text) ? null : name.Text.Trim(), default, await mensch.NimmAsync());
                 await AnmeldungAbschliessenAsync(katalog, adresse, "kennwort");
@@ -380,6 +381,8 @@ public sealed partial class App : Application
             {
                 zustand.Text = Sprache.T("Konto nicht angelegt: ") + Sprache.T(fehler.Message);
             }
+            // A catalog the sign-in did not take over is released.
+            if (katalog != _katalog) katalog?.Dispose();
             // Reached after success and after any failure, but not after the early validation
             // returns. Both password fields are emptied and the button is re-enabled.
             kennwort.Text = wiederholt.Text = "";

@@ -84,12 +84,13 @@ public sealed partial class App : Application
                 zustand.Text = Sprache.T("Die beiden Kennwörter stimmen nicht überein."); return;
             }
             setzen.IsEnabled = false;
+            DirectoryCatalog? katalog = null;
             try
             {
                 zustand.Text = Sprache.T("Setze das neue Kennwort …");
                 // The catalog carries the new password, so the sign-in that follows the reset uses
                 // it.
-                var katalog = new DirectoryCatalog(Vermittlung, posteingang, neu.Text ?? "");
+                katalog = new DirectoryCatalog(Vermittlung, posteingang, neu.Text ?? "");
                 await katalog.SetzeKennwortMitCodeAsync((code.Text ?? "").Trim(), CancellationToken.None);
                 await AnmeldungAbschliessenAsync(katalog, posteingang, "kennwort");
             }
@@ -97,6 +98,8 @@ public sealed partial class App : Application
             {
                 zustand.Text = Sprache.T("Kennwort nicht gesetzt: ") + Sprache.T(ex.Message);
             }
+            // A catalog the sign-in did not take over is released.
+            if (katalog != _katalog) katalog?.Dispose();
             // Both password fields are cleared after every attempt, successful or not.
             neu.Text = wiederholt.Text = "";
             setzen.IsEnabled = true;

@@ -596,7 +596,7 @@ public sealed partial class App : Application
         neu.MinHeight = 52;
         neu.HorizontalAlignment = HorizontalAlignment.Left;
         wurzel.Children.Add(neu);
-        // kj keeps the state and makes the calls: it loads the mail state on the first attach,
+        // kj keeps the state and makes the calls: it loads the mail state on each attach,
         // and "Aktualisieren" reloads it in place.
         var k = new kj
         {

@@ -302,14 +302,17 @@ public sealed partial class App : global::Avalonia.Application {
 
         internal async void atr(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
             this.knopf.IsEnabled = false;
+            ElvaVik.DeviceDirectory.Client.DirectoryCatalog? katalog = null;
             try {
                 this.zustand.Text = Sprache.T("Melde an …");
-                ElvaVik.DeviceDirectory.Client.DirectoryCatalog katalog = new ElvaVik.DeviceDirectory.Client.DirectoryCatalog(Vermittlung, (this.email.Text ?? "").Trim(), (this.kennwort.Text ?? ""));
+                katalog = new ElvaVik.DeviceDirectory.Client.DirectoryCatalog(Vermittlung, (this.email.Text ?? "").Trim(), (this.kennwort.Text ?? ""));
                 await this.atq.AnmeldungAbschliessenAsync(katalog, (this.email.Text ?? "").Trim(), "kennwort");
             }
             catch (Exception ex) {
                 this.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + Sprache.T(ex.Message);
             }
+            // A catalog the sign-in did not take over is released.
+            if (katalog != this.atq._katalog) katalog?.Dispose();
             this.kennwort.Text = "";
             this.knopf.IsEnabled = true;
         }

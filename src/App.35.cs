@@ -93,7 +93,10 @@ public sealed partial class App : global::Avalonia.Application
 
 		public async void bwd(object avaloniaObject, VisualTreeAttachmentEventArgs args)
 		{
-			if (this.geladen)
+			// A detach cancelled ende: a new one lets the loads and actions run again.
+			if (this.ende.IsCancellationRequested)
+				this.ende = new CancellationTokenSource();
+			else if (this.geladen)
 				return;
 			if (!Vorschau)
 				this.takt.Start();
@@ -123,7 +126,7 @@ public sealed partial class App : global::Avalonia.Application
 		{
 			// Re-entrancy guard: a timer tick during a running load is skipped. Outside preview
 			// there is nothing to load without a catalog, and once `ende` is cancelled every later
-			// call returns at once.
+			// call returns at once, until an attach replaces it.
 			if (this.arbeitet || this.ende.IsCancellationRequested
 				|| (!Vorschau && this.katalog == null))
 				return;

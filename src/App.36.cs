@@ -145,8 +145,10 @@ public sealed partial class App : Application
         internal async void AktualisierenClick(object? a, global::Avalonia.Interactivity.RoutedEventArgs b) => await FuehreAusAsync(LadeMailstandAsync);
         internal async void BeimAnhaengen(object? a, global::Avalonia.VisualTreeAttachmentEventArgs b)
             {
-                // Only the first attach loads the state. Later re-attachments do not reload.
-                if (gestartet) return;
+                // The first attach loads the state. A later one follows a detach, which cancelled
+                // ende, so it takes a fresh ende and loads the state again.
+                if (ende.IsCancellationRequested) ende = new System.Threading.CancellationTokenSource();
+                else if (gestartet) return;
                 gestartet = true;
                 await FuehreAusAsync(LadeMailstandAsync);
             }

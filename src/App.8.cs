@@ -343,10 +343,11 @@ public sealed partial class App : Application
         }
         string konto = teile[0];
         string token = teile[1];
+        DirectoryCatalog? katalog = null;
         try
         {
             token = await ErneuereWennNoetigAsync(token);
-            var katalog = new DirectoryCatalog(Vermittlung, token);
+            katalog = new DirectoryCatalog(Vermittlung, token);
             IReadOnlyList<DirectoryHost> hosts = await katalog.FetchAsync(default);
             // The possibly renewed token is stored only after the catalog fetch with it succeeded,
             // so an unusable token never replaces the saved one.
@@ -387,6 +388,8 @@ public sealed partial class App : Application
         {
             Protokoll?.Invoke("Gemerkte Anmeldung nicht prüfbar: " + ex.Message);
         }
+        // A catalog the restore did not take over is released.
+        if (katalog != _katalog) katalog?.Dispose();
     }
 
     private static async Task<string> ErneuereWennNoetigAsync(string token)

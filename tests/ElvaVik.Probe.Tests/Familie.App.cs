@@ -56,12 +56,19 @@ public sealed class FamilieApp(KontoVermittlung v) : IClassFixture<KontoVermittl
         await Oberflaeche.Laufe(async () =>
         {
             var seite = Zeige(besitzer, "Bereich");
+            // The guardian's page is taken out (as a tab switch does) before the invitation and put back after it.
+            var engelSeite = Zeige(engel, "Bereich");
+            await KnopfAsync(engelSeite, F("hinzufuegen"));
+            var engelFenster = (Window)TopLevel.GetTopLevel(engelSeite)!;
+            engelFenster.Content = null;
             Klick(await KnopfAsync(seite, F("hinzufuegen")));
             seite.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "Familie_nameSchutzengel").Text = "Sam";
             seite.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "Familie_email").Text = engelMail;
             Klick(await KnopfAsync(seite, F("sendenEinladung")));
+            await Bis(async () => (await engel.FamilieAsync(Ct)).Kontakte.Any(k => k.Eingehend));
+            engelFenster.Content = engelSeite;
             // The guardian's overview shows the open invitation; accepting it there confirms it.
-            Klick(await KnopfAsync(Zeige(engel, "Bereich"), F("annehmen")));
+            Klick(await KnopfAsync(engelSeite, F("annehmen")));
             await Bis(async () => (await besitzer.FamilieAsync(Ct)).Kontakte is [{ Bestaetigt: true, Name: "Sam" }]);
         });
     }

@@ -236,6 +236,11 @@ public sealed class KontoApp(KontoVermittlung v) : IClassFixture<KontoVermittlun
         fenster.Show();
         var zustand = Bedienung.Alle<TextBlock>(bereich).ElementAt(3);
         await Bedienung.Bis(() => zustand.Text == App.DesktopText("T.Mailfrist.Zustand"));
+        // Taken out and put back, as a tab switch does, the panel loads its state again.
+        fenster.Content = null;
+        zustand.Text = "";
+        fenster.Content = bereich;
+        await Bedienung.Bis(() => zustand.Text == App.DesktopText("T.Mailfrist.Zustand") && Bedienung.Alle<Button>(bereich).First().IsEnabled);
         Bedienung.Klick(bereich, App.DesktopText("T.Mailpflicht.Senden"));
         // The request has ended in the App too (the next click would be ignored while it runs).
         await Bedienung.Bis(() => v.Code("Mailcode", email) is not null && zustand.Text?.Contains(email) == true);
