@@ -466,7 +466,8 @@ public sealed partial class App : Application
                 meldung.IsVisible = true;
                 email = "";
                 nameEingabe = "";
-                // The refresh runs only while no other work is marked, and keeps the invite's message.
+                // AktualisierenAsync skips while arbeitet is set, so it is cleared first; the
+                // invite's message stays shown after the refresh.
                 arbeitet = false;
                 await AktualisierenAsync();
                 meldung.IsVisible = true;
