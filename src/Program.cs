@@ -76,21 +76,11 @@ public sealed partial class App : Application
         // Das Fenster bis zum Schließen halten.
         _ausgabefenster.Add(fenster);
         fenster.Closed += (_, _) => _ausgabefenster.Remove(fenster);
+        // KopiereStillAsync passes over a clipboard that refuses writes (lock screen, kiosk).
         kopieren.Click += async (_, _) =>
         {
-            try
-            {
-                var zwischenablage = TopLevel.GetTopLevel(bezug)?.Clipboard;
-                if (zwischenablage != null)
-                {
-                    await zwischenablage.SetTextAsync(ausgabe);
-                }
-                kopieren.Content = Sprache.T("Kopiert") + " ✓";
-            }
-            catch (Exception)
-            {
-                // A clipboard that refuses writes (lock screen, kiosk) leaves the label as it was.
-            }
+            await KopiereStillAsync(bezug, ausgabe);
+            kopieren.Content = Sprache.T("Kopiert") + " ✓";
         };
         zu.Click += (_, _) => fenster.Close();
         // An owner lets CenterOwner center the window over the main window. Without one it opens
