@@ -17,18 +17,18 @@ public sealed class H264Kodierer : IDisposable
     record struct Grundparameter(int Art, int Breite, int Hoehe, int Bitrate, int Regelung, float Bildrate);
     record struct Quellbild(int Format, int Z0, int Z1, int Z2, int Z3, IntPtr E0, IntPtr E1, IntPtr E2, IntPtr E3, int Breite, int Hoehe, long Zeit);
 
-    readonly int _b, _h;
-    readonly IntPtr _bib, _kod, _tafel, _yuv, _info;
+    readonly int _breite, _hoehe;
+    readonly IntPtr _bibliothek, _kodierer, _tafel, _yuv, _info;
     readonly byte[] _ebenen;
 
     public H264Kodierer(string bibliothek, int breite, int hoehe, int bildrate = 30)
     {
-        (_b, _h) = (breite, hoehe);
-        _bib = NativeLibrary.Load(bibliothek);
-        Fn<Erzeuge>(NativeLibrary.GetExport(_bib, "WelsCreateSVCEncoder"))(out _kod);
-        _tafel = Marshal.ReadIntPtr(_kod);
+        (_breite, _hoehe) = (breite, hoehe);
+        _bibliothek = NativeLibrary.Load(bibliothek);
+        Fn<Erzeuge>(NativeLibrary.GetExport(_bibliothek, "WelsCreateSVCEncoder"))(out _kodierer);
+        _tafel = Marshal.ReadIntPtr(_kodierer);
         var grund = new Grundparameter(0, breite, hoehe, 4_000_000, 0, bildrate);
-        if (Fn<Starte>(Marshal.ReadIntPtr(_tafel, 0))(_kod, ref grund) != 0)
+        if (Fn<Starte>(Marshal.ReadIntPtr(_tafel, 0))(_kodierer, ref grund) != 0)
             throw new InvalidOperationException("OpenH264: Kodierer lässt sich nicht starten.");
         _ebenen = new byte[breite * hoehe * 3 / 2];
         _yuv = Marshal.AllocHGlobal(_ebenen.Length);
@@ -41,7 +41,7 @@ public sealed class H264Kodierer : IDisposable
     public byte[] Kodiere(ReadOnlySpan<byte> rgba, long zeitMs, bool schluesselbild = false)
     {
         // RGB to I420, BT.601 limited range; chroma from the top-left pixel of each 2×2 block.
-        int b = _b, h = _h;
+        int b = _breite, h = _hoehe;
         for (int y = 0; y < h; y++)
             for (int x = 0; x < b; x++)
             {
@@ -53,10 +53,10 @@ public sealed class H264Kodierer : IDisposable
                 _ebenen[c + b * h / 4] = (byte)(((112 * r - 94 * g - 18 * bl + 128) >> 8) + 128);
             }
         Marshal.Copy(_ebenen, 0, _yuv, _ebenen.Length);
-        if (schluesselbild) Fn<Schluesselbild>(Marshal.ReadIntPtr(_tafel, 6 * 8))(_kod, true, -1);
+        if (schluesselbild) Fn<Schluesselbild>(Marshal.ReadIntPtr(_tafel, 6 * 8))(_kodierer, true, -1);
         var quelle = new Quellbild(23 /* videoFormatI420 */, b, b / 2, b / 2, 0,
             _yuv, _yuv + b * h, _yuv + b * h * 5 / 4, 0, b, h, zeitMs);
-        if (Fn<Kodierung>(Marshal.ReadIntPtr(_tafel, 4 * 8))(_kod, ref quelle, _info) != 0)
+        if (Fn<Kodierung>(Marshal.ReadIntPtr(_tafel, 4 * 8))(_kodierer, ref quelle, _info) != 0)
             throw new InvalidOperationException("OpenH264: Bild lässt sich nicht kodieren.");
         // Layers follow at offset 8, 40 bytes each: NAL count at 16, NAL lengths at 24, bytes at 32.
         var paket = new List<byte>();
@@ -74,9 +74,9 @@ public sealed class H264Kodierer : IDisposable
 
     public void Dispose()
     {
-        Fn<Zerstoere>(NativeLibrary.GetExport(_bib, "WelsDestroySVCEncoder"))(_kod);
+        Fn<Zerstoere>(NativeLibrary.GetExport(_bibliothek, "WelsDestroySVCEncoder"))(_kodierer);
         Marshal.FreeHGlobal(_yuv);
         Marshal.FreeHGlobal(_info);
-        NativeLibrary.Free(_bib);
+        NativeLibrary.Free(_bibliothek);
     }
 }

@@ -234,8 +234,7 @@ public sealed partial class Geraetedienst
                 Volatile.Write(ref _bilderLaufen, 0);
                 if (!OffeneSitzungen.Any() || Interlocked.Exchange(ref _bilderLaufen, 1) != 0) return;
             }
-            byte[] rgba;
-            rgba = Bildschirmbild();
+            byte[] rgba = Bildschirmbild();
             var paket = kodierer.Kodiere(rgba, uhr.ElapsedMilliseconds, Interlocked.Exchange(ref _schluesselbild, 0) == 1 || n % 20 == 0);
             if (paket.Length == 0) continue;
             foreach (var s in OffeneSitzungen)
