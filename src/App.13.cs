@@ -39,8 +39,8 @@ public sealed partial class App : Application
         anfordern.Click += async (_, _) =>
         {
             // The address is trimmed. Input made only of spaces counts as empty.
-            var posteingang = (email.Text ?? "").Trim();
-            if (posteingang.Length == 0) { zustand.Text = Sprache.T("Bitte die E-Mail-Adresse angeben."); return; }
+            var adresse = (email.Text ?? "").Trim();
+            if (adresse.Length == 0) { zustand.Text = Sprache.T("Bitte die E-Mail-Adresse angeben."); return; }
             if (!mensch.Angehakt)
             {
                 zustand.Text = Sprache.T("Bitte „Ich bin ein Mensch“ anhaken."); return;
@@ -49,7 +49,7 @@ public sealed partial class App : Application
             try
             {
                 // Requesting a code needs no password, so an empty one is passed.
-                using var katalog = new DirectoryCatalog(Vermittlung, posteingang, "");
+                using var katalog = new DirectoryCatalog(Vermittlung, adresse, "");
                 // The human check is only taken once the address and the checkbox have passed.
                 await katalog.FordereKennwortcodeAnAsync(CancellationToken.None, await mensch.NimmAsync());
                 // The wording is the same whether or not an account exists, so the reply does not
@@ -71,7 +71,7 @@ public sealed partial class App : Application
         };
         setzen.Click += async (_, _) =>
         {
-            var posteingang = (email.Text ?? "").Trim();
+            var adresse = (email.Text ?? "").Trim();
             // The code is trimmed but the password is not. Leading and trailing spaces stay part
             // of the new password.
             if ((code.Text ?? "").Trim().Length == 0 || (neu.Text ?? "").Length == 0)
@@ -90,9 +90,9 @@ public sealed partial class App : Application
                 zustand.Text = Sprache.T("Setze das neue Kennwort …");
                 // The catalog carries the new password, so the sign-in that follows the reset uses
                 // it.
-                katalog = new DirectoryCatalog(Vermittlung, posteingang, neu.Text ?? "");
+                katalog = new DirectoryCatalog(Vermittlung, adresse, neu.Text ?? "");
                 await katalog.SetzeKennwortMitCodeAsync((code.Text ?? "").Trim(), CancellationToken.None);
-                await AnmeldungAbschliessenAsync(katalog, posteingang, "kennwort");
+                await AnmeldungAbschliessenAsync(katalog, adresse, "kennwort");
             }
             catch (Exception ex)
             {
@@ -208,9 +208,9 @@ public sealed partial class App : Application
         // walks the steps without the network.
         if (Vorschau)
         {
-            var e = new er { app = this, katalog = katalog!, senden = senden, bestaetigen = bestaetigen, zustand = zustand, nummer = nummer, codeHinweis = codeHinweis, code = code };
-            senden.Click += e.CodeSenden_Click;
-            bestaetigen.Click += e.CodeBestaetigen_Click;
+            var zwilling = new er { app = this, katalog = katalog!, senden = senden, bestaetigen = bestaetigen, zustand = zustand, nummer = nummer, codeHinweis = codeHinweis, code = code };
+            senden.Click += zwilling.CodeSenden_Click;
+            bestaetigen.Click += zwilling.CodeBestaetigen_Click;
         }
         senden.Click += async (_, _) =>
         {

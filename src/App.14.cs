@@ -135,25 +135,25 @@ public sealed partial class App : Application
             // Posting at Background priority runs the fit after pending layout, so
             // fh.Anordnen sees settled bounds. Several triggers in one layout pass each
             // queue a separate fit.
-            void ergebnis() => Dispatcher.UIThread.Post(lage.Anordnen, DispatcherPriority.Background);
+            void einpassen() => Dispatcher.UIThread.Post(lage.Anordnen, DispatcherPriority.Background);
             void andererRahmen(object? _, AvaloniaPropertyChangedEventArgs args)
             {
                 if (geschlossen) return;
                 // Only size and margin changes of the frame move the sheet. Other property changes
                 // are ignored.
-                if (args.Property == Visual.BoundsProperty || args.Property == Layoutable.MarginProperty) ergebnis();
+                if (args.Property == Visual.BoundsProperty || args.Property == Layoutable.MarginProperty) einpassen();
             }
             void andereTastatur(object? _, InputPaneStateEventArgs _2)
             {
                 if (geschlossen) return;
-                ergebnis();
+                einpassen();
             }
             if (pane is not null) pane.StateChanged += andereTastatur;
             _rahmen.PropertyChanged += andererRahmen;
             blatt.Closed += frei;
             _chatFlyout = blatt;
             // Queued before ShowAt, so this first fit runs once the sheet is already shown.
-            ergebnis(); // erste Position einmal einpassen
+            einpassen(); // erste Position einmal einpassen
             blatt.ShowAt(_rahmen);
             eingabe.Focus();
         }
@@ -339,16 +339,16 @@ public sealed partial class App : Application
         else melde(Sprache.T("Wird geöffnet: {0}", w.Titel));
         try
         {
-            var liste = await s.FuehreWerkzeugAsync(w.Id, pfad);
+            var antwort = await s.FuehreWerkzeugAsync(w.Id, pfad);
             if (!ReferenceEquals(s, _sitzung)) return;
-            if (!liste.Angenommen) { melde(Sprache.T("Nicht möglich")); return; }
+            if (!antwort.Angenommen) { melde(Sprache.T("Nicht möglich")); return; }
             // Output is shown on success or whenever there is text, so text returned with a
             // failure stays visible. "Nicht möglich" appears only for a failure with empty output.
             if (w.MitAusgabe)
                 ZeigeAusgabe(bezug, w.Titel,
-                    liste.Gelungen || liste.Ausgabe.Length > 0 ? liste.Ausgabe : Sprache.T("Nicht möglich"),
+                    antwort.Gelungen || antwort.Ausgabe.Length > 0 ? antwort.Ausgabe : Sprache.T("Nicht möglich"),
                     ausgabeZeigen);
-            else melde(liste.Gelungen ? Sprache.T("Geöffnet: {0}", w.Titel) : Sprache.T("Nicht möglich"));
+            else melde(antwort.Gelungen ? Sprache.T("Geöffnet: {0}", w.Titel) : Sprache.T("Nicht möglich"));
         }
         catch (OperationCanceledException) { }
         finally { Interlocked.Decrement(ref _werkzeugAuftraege); }

@@ -176,7 +176,7 @@ public sealed partial class App : Application
         var bearbeitung = new GruppenBearbeitung { app = this, alt = alt, name = name, pin = pin, symbol = symbol, symbole = motive, speichern = speichern, fehler = fehler };
         // Tapping the label toggles the box like tapping the box itself.
         pinText.PointerPressed += bearbeitung.PinAngetippt;
-        foreach (var (sym, token) in GruppensymbolVorschlaege)
+        foreach (var (sym, titelSchluessel) in GruppensymbolVorschlaege)
         {
             var b = new Button
             {
@@ -184,8 +184,8 @@ public sealed partial class App : Application
                 HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
                 Content = Symbol.Zeichne(DesktopSymbole.Pfade[sym], Skin.Ink, 23, 1.5),
             };
-            AutomationProperties.SetName(b, DesktopText(token));
-            ToolTip.SetTip(b, DesktopText(token));
+            AutomationProperties.SetName(b, DesktopText(titelSchluessel));
+            ToolTip.SetTip(b, DesktopText(titelSchluessel));
             b.Click += new SymbolWahl { sym = sym, bearbeitung = bearbeitung }.Gewaehlt;
             motive.Add((b, sym));
             symbole.Children.Add(b);

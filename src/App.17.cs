@@ -124,7 +124,7 @@ public sealed partial class App : Application
         }
         return "";
     }
-    Control Sprachkarte(int spalten, double zeile)
+    Control Sprachkarte(int spalten, double zeilenhoehe)
     {
         var raster = new Grid { RowSpacing = 2, ColumnSpacing = 8 };
         for (var i = 0; i < spalten; i++)
@@ -141,11 +141,11 @@ public sealed partial class App : Application
         for (var nr = 0; nr < sprachen.Length; nr++)
         {
             var (kuerzel, name) = sprachen[nr];
-            var verzeichnis = kuerzel.Length > 0 ? Sprachname(kuerzel) : "";
+            var uebersetzterName = kuerzel.Length > 0 ? Sprachname(kuerzel) : "";
             object eintrag;
             // The localized name is shown as a second line only when it adds something, meaning it
             // differs from the native name ignoring case.
-            if (verzeichnis.Length > 0 && !string.Equals(verzeichnis, name, StringComparison.CurrentCultureIgnoreCase))
+            if (uebersetzterName.Length > 0 && !string.Equals(uebersetzterName, name, StringComparison.CurrentCultureIgnoreCase))
             {
                 eintrag = new StackPanel
                 {
@@ -153,7 +153,7 @@ public sealed partial class App : Application
                     Children =
                     {
                         new TextBlock { Text = name, FontSize = 16, Foreground = Skin.Ink },
-                        new TextBlock { Text = verzeichnis, FontSize = 13, Foreground = Skin.Subtle }
+                        new TextBlock { Text = uebersetzterName, FontSize = 13, Foreground = Skin.Subtle }
                     }
                 };
             }
@@ -162,8 +162,8 @@ public sealed partial class App : Application
                 eintrag = name;
             }
             var wahl = new RadioButton { Content = eintrag, GroupName = "Sprache", IsChecked = gewaehlt == kuerzel,
-                Foreground = Skin.Ink, FontSize = 16, MinHeight = zeile, VerticalContentAlignment = VerticalAlignment.Center };
-            AutomationProperties.SetName(wahl, verzeichnis.Length > 0 ? $"{name}, {verzeichnis}" : name);
+                Foreground = Skin.Ink, FontSize = 16, MinHeight = zeilenhoehe, VerticalContentAlignment = VerticalAlignment.Center };
+            AutomationProperties.SetName(wahl, uebersetzterName.Length > 0 ? $"{name}, {uebersetzterName}" : name);
             wahl.IsCheckedChanged += (_, _) =>
             {
                 // The unchecked side of the group switch also raises this event, and so does

@@ -338,7 +338,7 @@ public sealed partial class App : Application
                 break;
             default:
                 // The real stages, in their order.
-                var schritte = new (int Tempo, double Prozent, string Text)[]
+                var schritte = new (int Millisekunden, double Prozent, string Text)[]
                 {
                     (1,    10, Sprache.T("Hole Anmeldung …")),
                     (700,  25, Sprache.T("Verbinde über die Vermittlung …")),

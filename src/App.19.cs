@@ -55,14 +55,14 @@ public sealed partial class App
 
     Control Hostfreigabebereich()
     {
-        var a = new HostAnsicht { app = this };
-        var zustand = a.zustand = new TextBlock { Foreground = Skin.Ink, TextWrapping = TextWrapping.Wrap };
-        var starten = a.starten = Knopf(Sprache.T(""));
-        var stoppen = a.stoppen = Knopf(Sprache.T("Freigabe beenden"));
-        var bildStatus = a.bildStatus = Werkzeugtext("");
-        var steuerStatus = a.steuerStatus = Werkzeugtext("");
-        var steuerung = a.steuerung = Knopf(Sprache.T("Steuerung erlauben"));
-        var offenlegung = a.offenlegung = SteuerhilfeOffenlegung(() => SteuerhilfeOeffnen?.Invoke());
+        var ansicht = new HostAnsicht { app = this };
+        var zustand = ansicht.zustand = new TextBlock { Foreground = Skin.Ink, TextWrapping = TextWrapping.Wrap };
+        var starten = ansicht.starten = Knopf(Sprache.T(""));
+        var stoppen = ansicht.stoppen = Knopf(Sprache.T("Freigabe beenden"));
+        var bildStatus = ansicht.bildStatus = Werkzeugtext("");
+        var steuerStatus = ansicht.steuerStatus = Werkzeugtext("");
+        var steuerung = ansicht.steuerung = Knopf(Sprache.T("Steuerung erlauben"));
+        var offenlegung = ansicht.offenlegung = SteuerhilfeOffenlegung(() => SteuerhilfeOeffnen?.Invoke());
         TextBox Wert()
             => new() { IsReadOnly = true, FontSize = 20, FontWeight = FontWeight.SemiBold, MinHeight = 52,
                 Padding = new Thickness(8, 8), FontFamily = new FontFamily("Menlo, Consolas, DejaVu Sans Mono, monospace"),
@@ -76,11 +76,11 @@ public sealed partial class App
                 IsVisible = false, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             kopieren.Click += async (_, _) => await wo(wert.Text ?? "", kopieren, hinweis);
             DockPanel.SetDock(kopieren, Dock.Right);
-            var rechts = new StackPanel { Orientation = Orientation.Horizontal };
-            rechts.Children.Add(new TextBlock { Text = titel, Foreground = Skin.Subtle, FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
-            rechts.Children.Add(hinweis);
+            var kopfzeile = new StackPanel { Orientation = Orientation.Horizontal };
+            kopfzeile.Children.Add(new TextBlock { Text = titel, Foreground = Skin.Subtle, FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
+            kopfzeile.Children.Add(hinweis);
             var zeile = new StackPanel { Spacing = 6, Children = {
-                rechts,
+                kopfzeile,
                 new DockPanel { Children = { kopieren, wert } },
             } };
             return zeile;
@@ -97,30 +97,30 @@ public sealed partial class App
             bahn.Children.Add(text);
             return bahn;
         }
-        steuerung.Click += a.OffenlegungZeigen;
-        var kennungFeld = a.kennungFeld = Wert();
-        var codeFeld = a.codeFeld = Wert();
+        steuerung.Click += ansicht.OffenlegungZeigen;
+        var kennungFeld = ansicht.kennungFeld = Wert();
+        var codeFeld = ansicht.codeFeld = Wert();
         codeFeld.Foreground = Skin.Action;
-        var beides = a.beides = Knopf(Sprache.T("Kennung und Code kopieren"));
-        beides.Click += a.BeidesUebernehmen;
-        var anzeige = a.anzeige = new StackPanel { Spacing = 12, IsVisible = false };
+        var beides = ansicht.beides = Knopf(Sprache.T("Kennung und Code kopieren"));
+        beides.Click += ansicht.BeidesUebernehmen;
+        var anzeige = ansicht.anzeige = new StackPanel { Spacing = 12, IsVisible = false };
         anzeige.Children.Add(Zeile(Sprache.T("Kennung"), kennungFeld));
         anzeige.Children.Add(Zeile(Sprache.T("Code"), codeFeld));
-        var qrRahmen = a.qrRahmen = new Border { Background = Brushes.White, Padding = new Thickness(12), CornerRadius = new CornerRadius(12),
+        var qrRahmen = ansicht.qrRahmen = new Border { Background = Brushes.White, Padding = new Thickness(12), CornerRadius = new CornerRadius(12),
             HorizontalAlignment = HorizontalAlignment.Center };
-        var qrBlock = a.qrBlock = new StackPanel { Spacing = 6, Children = {
+        var qrBlock = ansicht.qrBlock = new StackPanel { Spacing = 6, Children = {
             new TextBlock { Text = Sprache.T("Mit dem Handy hinzufügen"), HorizontalAlignment = HorizontalAlignment.Stretch,
                 Foreground = Skin.Ink, FontSize = 16, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center },
             qrRahmen,
         } };
-        var aufgenommen = a.aufgenommen = Werkzeugtext("");
+        var aufgenommen = ansicht.aufgenommen = Werkzeugtext("");
         aufgenommen.TextAlignment = TextAlignment.Left;
         aufgenommen.HorizontalAlignment = HorizontalAlignment.Stretch;
-        var meldebereich = a.meldebereich = new StackPanel { Spacing = 8 };
-        a.aufnahmebereich = new StackPanel { Spacing = 8, Children = { aufgenommen, meldebereich } };
-        qrBlock.Children.Add(a.aufnahmebereich);
-        a.meldestand = "";
+        var meldebereich = ansicht.meldebereich = new StackPanel { Spacing = 8 };
+        ansicht.aufnahmebereich = new StackPanel { Spacing = 8, Children = { aufgenommen, meldebereich } };
+        qrBlock.Children.Add(ansicht.aufnahmebereich);
+        ansicht.meldestand = "";
         qrBlock.Margin = new Thickness(0, 8, 0, 4);
         var wand = new StackPanel { Spacing = 12, Children = { anzeige, beides, qrBlock, zustand } };
         foreach (var bildzeile in new[] { bildStatus, steuerStatus })
@@ -132,7 +132,7 @@ public sealed partial class App
         stoppen.MinHeight = starten.MinHeight = steuerung.MinHeight = 52;
         wand.Children.Add(bildStatus);
         wand.Children.Add(starten);
-        var androidBild = a.androidBild = OperatingSystem.IsAndroid() || (Vorschau
+        var androidBild = ansicht.androidBild = OperatingSystem.IsAndroid() || (Vorschau
             && Environment.GetEnvironmentVariable("ELVAVIK_ANDROIDBILD") == "1") ? AndroidFreigabebild() : null;
         if (androidBild != null) { wand.Children.Add(androidBild); }
         wand.Children.Add(stoppen);
@@ -144,18 +144,18 @@ public sealed partial class App
             wand.Children.Add(steuerung);
             wand.Children.Add(offenlegung);
         }
-        a.setzeDauer = DauerzugangSetzen;
-        if (a.setzeDauer != null && DauerzugangAn != null)
+        ansicht.setzeDauer = DauerzugangSetzen;
+        if (ansicht.setzeDauer != null && DauerzugangAn != null)
         {
-            wand.Children.Add(Schalterzeile(Sprache.T("Dauerzugang"), "", DauerzugangAn(), a.FreigabeUmschalten));
+            wand.Children.Add(Schalterzeile(Sprache.T("Dauerzugang"), "", DauerzugangAn(), ansicht.FreigabeUmschalten));
         }
         if (FremdanfragenAn != null)
         {
-            a.setzeFremde = FremdanfragenSetzen;
-            if (a.setzeFremde != null)
+            ansicht.setzeFremde = FremdanfragenSetzen;
+            if (ansicht.setzeFremde != null)
             {
                 wand.Children.Add(Schalterzeile(Sprache.T("Anfragen von Fremden zulassen"), "",
-                    FremdanfragenAn(), a.FremdeSetzen));
+                    FremdanfragenAn(), ansicht.FremdeSetzen));
             }
         }
         var warnung = new StackPanel { Spacing = 10, Children = {
@@ -182,26 +182,26 @@ public sealed partial class App
                 TextAlignment = TextAlignment.Left }, Skin.Warning,
                 "M12,3 L19,6 V11 C19,15.5 16,19 12,21 C8,19 5,15.5 5,11 V6 Z M9.5,12 L11.3,13.8 L14.8,10.2"),
         } };
-        foreach (var (zeile, codeTeil) in new[] { (Sprache.T("elvavik ruft dich nie von sich aus an."), Sprache.T(" Microsoft, Bank und Polizei brauchen deine Kennung nicht.")),
+        foreach (var (zeile, normalerText) in new[] { (Sprache.T("elvavik ruft dich nie von sich aus an."), Sprache.T(" Microsoft, Bank und Polizei brauchen deine Kennung nicht.")),
             ("", Sprache.T(" Wer die Kennung hat, kann nur anfragen — mehr nicht.").Trim()) })
         {
             var text = Werkzeugtext("");
             text.TextAlignment = TextAlignment.Left;
             if (zeile.Length > 0) { text.Inlines!.Add(new Run(zeile) { FontWeight = FontWeight.SemiBold }); }
-            text.Inlines!.Add(new Run(codeTeil));
+            text.Inlines!.Add(new Run(normalerText));
             warnung.Children.Add(MitWarnung(text, zeile.Length > 0 ? Skin.Warning : Skin.Success,
                 zeile.Length > 0 ? "M12,3.5 V11.5 M7.2,6.6 A7.2,7.2 0 1 0 16.8,6.6" : "M3.5,6.5 H20.5 V17.5 H3.5 Z M7.5,12 H15.5 M12.5,9 L15.5,12 L12.5,15"));
         }
         wand.Children.Add(new Border { Background = Skin.Selected, BorderBrush = Skin.Success, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 12), Child = warnung });
-        starten.Click += a.StartenKlick;
-        stoppen.Click += a.StoppenKlick;
-        a.takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        a.takt.Tick += a.TaktTick;
-        a.codeTakt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-        a.codeTakt.Tick += a.CodeTaktTick;
-        wand.AttachedToVisualTree += a.Angehaengt;
-        wand.DetachedFromVisualTree += a.Abgehaengt;
+        starten.Click += ansicht.StartenKlick;
+        stoppen.Click += ansicht.StoppenKlick;
+        ansicht.takt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        ansicht.takt.Tick += ansicht.TaktTick;
+        ansicht.codeTakt = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        ansicht.codeTakt.Tick += ansicht.CodeTaktTick;
+        wand.AttachedToVisualTree += ansicht.Angehaengt;
+        wand.DetachedFromVisualTree += ansicht.Abgehaengt;
         return Karte(wand);
     }
 
@@ -242,9 +242,9 @@ public sealed partial class App
             var token = await File.ReadAllTextAsync(geheimnisPfad);
             if (token.Length == 0) { return; }
             var geraet = ElvaVik.DeviceDirectory.Client.DeviceIdentity.LoadOrCreate(ordner, null);
-            var vermittlung = new ElvaVik.DeviceDirectory.Client.DirectoryRegistration(Vermittlung, geraet, name, token, 0, null, 0, null, _ => false);
-            try { await vermittlung.AktualisiereKopplungAsync(); }
-            finally { await vermittlung.DisposeAsync(); }
+            var registrierung = new ElvaVik.DeviceDirectory.Client.DirectoryRegistration(Vermittlung, geraet, name, token, 0, null, 0, null, _ => false);
+            try { await registrierung.AktualisiereKopplungAsync(); }
+            finally { await registrierung.DisposeAsync(); }
         });
     }
 }

@@ -253,11 +253,11 @@ public sealed partial class App : Application
                 var katalog = _katalog;
                 if (katalog is null)
                 {
-                    var nachber = await KatalogVerbindung.VerbindeAsync();
-                    if (nachber is not null)
+                    var verbindung = await KatalogVerbindung.VerbindeAsync();
+                    if (verbindung is not null)
                     {
                         katalog = _katalog = await DirectoryCatalog.CreateAsync(new HttpClient(),
-                            Vermittlung, nachber.Zugangstoken);
+                            Vermittlung, verbindung.Zugangstoken);
                         // A successful connection clears the pending desktop alarm.
                         _desktopAlarmWartet = false;
                     }

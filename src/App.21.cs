@@ -233,7 +233,7 @@ public sealed partial class App : Application
     /// <summary>Der Überlauf als Avalonia-Flyout: jeder Eintrag trägt seine Untermenüs.</summary>
     internal MenuFlyout BaueWerkzeugueberlauf(IReadOnlyList<Button> knoepfe)
     {
-        var liste = new MenuFlyout();
+        var menue = new MenuFlyout();
         // This captures the session when the flyout is built. A click from a flyout left over from
         // an earlier session then does nothing.
         var sitzung = _sitzung;
@@ -258,9 +258,9 @@ public sealed partial class App : Application
                         knopf.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 };
             }
-            liste.Items.Add(eintrag);
+            menue.Items.Add(eintrag);
         }
-        return liste;
+        return menue;
     }
 
     /// <summary>Die Werkzeugliste kommt aus dem Gerät — beim ersten Öffnen trägt sie kurz den Platzhalter, dann erscheint sie.</summary>
