@@ -28,7 +28,7 @@ public sealed partial class App : Application
                 Background = Skin.Action, CornerRadius = new CornerRadius(18), Padding = new Thickness(16, _scannerErsatzweg ? 12 : 22), BorderThickness = new Thickness(0) };
             var inhalt = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, Orientation = _scannerErsatzweg ? Orientation.Horizontal : Orientation.Vertical };
             inhalt.Children.Add(Symbol.Zeichne("M4,4 H10 V10 H4 Z M14,4 H20 V10 H14 Z M4,14 H10 V20 H4 Z M14,14 H16.5 V16.5 H14 Z M17.5,17.5 H20 V20 H17.5 Z M14,19.5 H15.5 M19.5,14 V15.5", Skin.OnAction, _scannerErsatzweg ? 24 : 54, 2.2));
-            inhalt.Children.Add(new TextBlock { Text = Sprache.T("QR-Code scannen"), FontSize = _scannerErsatzweg ? Umschalt : 20, FontWeight = FontWeight.SemiBold, Foreground = Skin.OnAction,
+            inhalt.Children.Add(new TextBlock { Text = Sprache.T("QR-Code scannen"), FontSize = _scannerErsatzweg ? 16 : 20, FontWeight = FontWeight.SemiBold, Foreground = Skin.OnAction,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
             inhalt.Children.Add(new TextBlock { IsVisible = !_scannerErsatzweg, Text = Sprache.T("Den Code zeigt der Rechner unter „Kennung anzeigen“."), FontSize = 13, Foreground = Skin.OnAction, TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center });
@@ -138,12 +138,11 @@ public sealed partial class App : Application
                         TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 84 })
             };
             AutomationProperties.SetName(knopf, titel);
-            var symbol = wert;
             knopf.Click += async (_, _) => {
                 // The whole grid is disabled while saving so a second click cannot start a
                 // parallel save. The finally block re-enables it even after a failure.
                 raster.IsEnabled = false;
-                try { await GruppensymbolSetzenAsync(name, symbol); _bearbeitungsfensterZu?.Invoke(); Zeige(0); }
+                try { await GruppensymbolSetzenAsync(name, wert); _bearbeitungsfensterZu?.Invoke(); Zeige(0); }
                 catch (Exception ex) { fehler.Text = Sprache.T("Nicht gespeichert: {0}", ex.Message); }
                 finally { raster.IsEnabled = true; }
             };
@@ -210,7 +209,7 @@ public sealed partial class App : Application
             return;
         }
 
-        _seite.Child = new Border { Margin = new Thickness(Desktop ? 24 : Umschalt), MaxWidth = 640, Child = spalte };
+        _seite.Child = new Border { Margin = new Thickness(Desktop ? 24 : 16), MaxWidth = 640, Child = spalte };
     }
 }
 /// <summary>

@@ -287,7 +287,7 @@ public sealed partial class App : Application
         // Überlagerung nicht nur ersetzen: ein altes Handle schließt sonst später den neuen Inhalt.
         _bearbeitungsfensterZu?.Invoke();
         if (DesktopBearbeitungsfenster(inhalt, titel ?? Sprache.T("Geräte"))) return;
-        Vibrieren?.Invoke(5);
+        Vibrieren?.Invoke(Spuerbar.Hinweis);
         var hintergrund = _rahmen.Child;
         // Remembered so closing restores the background's own enabled state, not simply true.
         var hintergrundAktiv = hintergrund?.IsEnabled ?? false;

@@ -437,16 +437,12 @@ public sealed partial class App : Application
 
         var ende = new CancellationTokenSource();
         var stand = new Familienstand(false, [], []);
-        var geraete = (_geraete ?? [])
-            .Where(g => g.HostId.Length > 0).Select(g => (g.HostId, g.Name)).ToList();
         var schritt = 0;
         var standNr = 0;
         var arbeitet = false;
-        var geladen = false;
         var email = "";
         var nameEingabe = "";
         (int Schritt, int Ansicht, int Nr)? gewaehlt = null;
-        var mailVorschau = false;
         var gefahr = new SolidColorBrush(Color.Parse(Skin.IstDunkel ? "#FB7185" : "#C64B5D"));
 
         async Task ErstellenAsync()
@@ -494,7 +490,6 @@ public sealed partial class App : Application
             {
                 stand = (await (bestaetigen ? katalog.AcknowledgeFamilyEntriesAsync() : katalog.FamilyStatusAsync())).Affiliation;
                 standNr++;
-                geladen = true;
                 var alt = schritt;
                 // Order decides: inactive or the FamilienSchlupf check beats a running alarm,
                 // which beats contacts. Example: two contacts with one unconfirmed gives step 1,
@@ -515,7 +510,6 @@ public sealed partial class App : Application
                 // unchanged page and its inputs.
                 if (alt != schritt)
                 {
-                    mailVorschau = false;
                     seite.Content = Bereich();
                 }
             }

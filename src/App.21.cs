@@ -87,7 +87,7 @@ public sealed partial class App : Application
 
     /// <summary>Der Anker für ein Werkzeug: sichtbar der Knopf selbst, sonst der Überlauf-Knopf.</summary>
     private static Control WerkzeugAnker(Button knopf)
-        => knopf.IsVisible ? (Control)knopf : knopf.FindAncestorOfType<Werkzeugueberlauf>()?.Mehr ?? knopf;
+        => knopf.IsVisible ? knopf : knopf.FindAncestorOfType<Werkzeugueberlauf>()?.Mehr ?? knopf;
 
     // ─── Seite: Datei holen ───────────
     private async Task<Ringseite> DateiRingAsync(Fernsitzung? sitzung, Action<string> melde)
@@ -184,9 +184,8 @@ public sealed partial class App : Application
                     text.Text = Kurztitel(k.Name ?? String.Empty, text.Text ?? String.Empty);
                     Barrierefreiheit.SetzeName(k, text.Text);
                     // Was in den Überlauf läuft, bringt seinen eigenen Titel mit.
-                    Func<Task<IReadOnlyList<Unterpunkt>>>? holen;
                     // Only buttons with a registered submenu get the short title in Tag.
-                    if (Untermenues.TryGetValue(k, out holen)) k.Tag = text.Text;
+                    if (Untermenues.TryGetValue(k, out _)) k.Tag = text.Text;
                 }
                 Kuerze();
                 // Setting Text inside Kuerze raises this handler once more. It settles because

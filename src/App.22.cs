@@ -63,12 +63,11 @@ public sealed partial class App : Application
             // the embedded layout.
             _stand.FontSize = 14;
             _stand.VerticalAlignment = VerticalAlignment.Center;
-            Control zelle = new StackPanel
+            Ansicht = new StackPanel
             {
                 Name = "Aktualisierungsstand", Orientation = Orientation.Horizontal, Spacing = 8, IsVisible = false,
                 Children = { _symbol, _stand }
             };
-            Ansicht = zelle;
         }
 
         /// <summary>Baut die Zeile mit dem Namen als Titel und dem Stand rechts daneben.</summary>
@@ -116,9 +115,9 @@ public sealed partial class App : Application
                 "Nicht bestätigt" => ZeichenInfo,
                 _ => "M12,3.5 A8.5,8.5 0 1 1 11.99,3.5 Z M12,7.5 V12 L15,14"
             };
-            // The embedded row draws at Umschalt size with a thinner stroke; the named row draws
+            // The embedded row draws at size 16 with a thinner stroke; the named row draws
             // at 20 with stroke 2.
-            _symbol.Child = Symbol.Zeichne(pfad, farbe, Eingebettet ? Umschalt : 20, Eingebettet ? 1.5 : 2);
+            _symbol.Child = Symbol.Zeichne(pfad, farbe, Eingebettet ? 16 : 20, Eingebettet ? 1.5 : 2);
         }
     }
 
