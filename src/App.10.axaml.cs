@@ -12,7 +12,7 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : Application
 {
-    private sealed partial class ih
+    private sealed partial class Werkzeugrad
     {
         internal void Schritt(int richtung)
         {
@@ -113,7 +113,7 @@ public sealed partial class App : Application
         {
             if (huelle.Parent is Control eltern)
             {
-                eltern.SizeChanged += boa ??= BeiGroessenwechsel;
+                eltern.SizeChanged += beiGroessenwechsel ??= BeiGroessenwechsel;
             }
             PasseGroesseAn();
         }
@@ -126,15 +126,15 @@ public sealed partial class App : Application
             // pending load and drops the session callbacks held by the app.
             istOffen = false;
             // BeiAngehaengt subscribes again on the next attach.
-            if (huelle.Parent is Control eltern) eltern.SizeChanged -= boa;
+            if (huelle.Parent is Control eltern) eltern.SizeChanged -= beiGroessenwechsel;
             ladestand.Verwerfe();
             flug?.Dispose();
             raste?.Dispose();
             ringFlug?.Dispose();
             ringRaste?.Dispose();
-            bny._ringFortsetzen = null;
-            bny._ringAktualisieren = null;
-            bny._ringAntwort = null;
+            app._ringFortsetzen = null;
+            app._ringAktualisieren = null;
+            app._ringAntwort = null;
         }
 
         internal void Oeffne()
@@ -150,14 +150,14 @@ public sealed partial class App : Application
             LascheOffen?.Invoke(true);
             // Posting at Background lets the now-visible hull be laid out before the fly-in
             // starts. StarteEinflug checks istOffen again because the wheel may close in between.
-            Dispatcher.UIThread.Post(boc ??= StarteEinflug, DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(starteEinflug ??= StarteEinflug, DispatcherPriority.Background);
         }
 
         internal void StarteEinflug()
         {
             if (istOffen)
             {
-                Fliegeauf(1, 460, bob ??= FokussiereAktuelle);
+                Fliegeauf(1, 460, fokussiereAktuelle ??= FokussiereAktuelle);
             }
         }
 
@@ -176,10 +176,10 @@ public sealed partial class App : Application
             LascheOffen?.Invoke(false);
             // Focus moves to the tab before the wheel hides, so it does not stay on a tile that is
             // fading out.
-            bny._radLasche?.Focus(NavigationMethod.Tab, KeyModifiers.None);
+            app._radLasche?.Focus(NavigationMethod.Tab, KeyModifiers.None);
             zu?.Dispose();
             RingZurueck();
-            Fliegeauf(0, 240, bod ??= VersteckeNachAusflug);
+            Fliegeauf(0, 240, versteckeNachAusflug ??= VersteckeNachAusflug);
         }
 
         internal void VersteckeNachAusflug()
@@ -228,7 +228,7 @@ public sealed partial class App : Application
             // A placeholder page with no points shows right away while loading.
             RingZeige(new Ringseite(titel, Array.Empty<Unterpunkt>(), Sprache.T("Werkzeuge werden geladen …")), 0);
             var lauf = ladestand.Beginne();
-            var sitzung = bny._sitzung;
+            var sitzung = app._sitzung;
             try
             {
                 // WaitAsync stops waiting after 10 seconds but does not cancel the task from
@@ -238,7 +238,7 @@ public sealed partial class App : Application
                 // The result is dropped if the wheel closed, a newer load started, or the session
                 // object changed while waiting. Otherwise a slow response could overwrite a newer
                 // page or one from another session.
-                if (!istOffen || !ladestand.Gilt(lauf) || !ReferenceEquals(sitzung, bny._sitzung))
+                if (!istOffen || !ladestand.Gilt(lauf) || !ReferenceEquals(sitzung, app._sitzung))
                 {
                     return;
                 }
@@ -250,7 +250,7 @@ public sealed partial class App : Application
             }
             catch (Exception)
             {
-                if (istOffen && ladestand.Gilt(lauf) && ReferenceEquals(sitzung, bny._sitzung))
+                if (istOffen && ladestand.Gilt(lauf) && ReferenceEquals(sitzung, app._sitzung))
                 {
                     RingZeige(new Ringseite(titel, Array.Empty<Unterpunkt>(), Sprache.T("Werkzeuge konnten nicht geladen werden. Bitte erneut versuchen.")), 0);
                 }
@@ -263,7 +263,7 @@ public sealed partial class App : Application
         public Button knopf = null!;
         public int indexWerkzeug;
         public Aktionsflaeche kachel = null!;
-        public ih rad = null!;
+        public Werkzeugrad rad = null!;
 
         internal void Auswaehlen() => rad.werkzeugAuswahl?.Invoke(indexWerkzeug);
 
@@ -286,7 +286,7 @@ public sealed partial class App : Application
         public double start;
         public double ziel;
         public Action? danach;
-        public ih rad = null!;
+        public Werkzeugrad rad = null!;
 
         internal bool Schritt()
         {
@@ -310,7 +310,7 @@ public sealed partial class App : Application
         public double ms;
         public double start;
         public double ziel;
-        public ih rad = null!;
+        public Werkzeugrad rad = null!;
 
         internal bool Schritt()
         {
@@ -325,7 +325,7 @@ public sealed partial class App : Application
     private sealed class RadPuls
     {
         public Stopwatch pulsUhr = null!;
-        public ih rad = null!;
+        public Werkzeugrad rad = null!;
 
         internal bool Schritt()
         {
@@ -346,7 +346,7 @@ public sealed partial class App : Application
     private sealed class RingkachelBindung
     {
         public int index;
-        public ih rad = null!;
+        public Werkzeugrad rad = null!;
 
         internal void Auswaehlen() => rad.ZeigeRingunterpunkt(index);
 
@@ -365,7 +365,7 @@ public sealed partial class App : Application
         public double start;
         public double ziel;
         public Action? danach;
-        public ih rad = null!;
+        public Werkzeugrad rad = null!;
 
         internal bool Schritt()
         {
@@ -385,7 +385,7 @@ public sealed partial class App : Application
         public Stopwatch uhr = null!;
         public double start;
         public double ziel;
-        public ih rad = null!;
+        public Werkzeugrad rad = null!;
 
         internal bool Schritt()
         {
@@ -606,10 +606,10 @@ public sealed partial class App : Application
         }
     }
 
-    private sealed partial class jf
+    private sealed partial class Geraetelistenanzeige
     {
         public List<(Geraetezeile, Aktionsflaeche)> zeilen = null!;
-        public App bsm = null!;
+        public App app = null!;
         public Border details = null!;
         public StackPanel liste = null!;
         public TextBox suche = null!;

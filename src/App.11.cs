@@ -281,9 +281,9 @@ public sealed partial class App : Application
             // Below 720 px height the glow box shrinks from 320 to 200 and margins tighten. The
             // 148 ring stays fixed. Growing taller restores the larger values.
             var knapp = e.NewSize.Height < 720;
-            var pkt = knapp ? 200 : 320;
+            var kastenmass = knapp ? 200 : 320;
             // Box and glow must stay the same size, otherwise the glow is clipped or off centre.
-            mitte.Width = schein.Width = schein.Height = mitte.Height = pkt;
+            mitte.Width = schein.Width = schein.Height = mitte.Height = kastenmass;
             // Replaces the initial DesktopVerbindenRand top margin on the first size change.
             oben.Margin = new Thickness(24, knapp ? 20 : 64, 24, knapp ? 4 : 12);
             unten.Margin = new Thickness(0, knapp ? 6 : 12, 0, knapp ? 12 : 34);

@@ -134,22 +134,22 @@ public sealed partial class App : Application
                 if (!_rahmen.IsEffectivelyVisible) return;
                 // F11, or Escape while in full screen, toggles full screen locally. Held keys are
                 // released first so none stay pressed on the remote side across the switch.
-                if (Desktop && global::Avalonia.Controls.TopLevel.GetTopLevel(fenster) is Window F
+                if (Desktop && global::Avalonia.Controls.TopLevel.GetTopLevel(fenster) is Window vollbildfenster
                     && e.KeyModifiers == KeyModifiers.None)
                 {
-                    if (e.Key == Key.F11 || (e.Key == Key.Escape && F.WindowState == WindowState.FullScreen))
+                    if (e.Key == Key.F11 || (e.Key == Key.Escape && vollbildfenster.WindowState == WindowState.FullScreen))
                     {
                         LasseTastenLos();
-                        F.WindowState = F.WindowState == WindowState.FullScreen
+                        vollbildfenster.WindowState = vollbildfenster.WindowState == WindowState.FullScreen
                             ? WindowState.Normal : WindowState.FullScreen;
                         e.Handled = true;
                         return;
                     }
                 }
-                var T = TopLevel.GetTopLevel(fenster);
-                if (T != null && LokalerFokuswechsel(e, T)) return;
-                var S = _sitzung;
-                if (S == null || !_bild.IsFocused) return;
+                var top = TopLevel.GetTopLevel(fenster);
+                if (top != null && LokalerFokuswechsel(e, top)) return;
+                var sitzung = _sitzung;
+                if (sitzung == null || !_bild.IsFocused) return;
                 var code = Tastencode(e.Key);
                 if (code == 0) return;
                 // Druckbare Tasten laufen als TEXT-EINGANG (char-Zweig unten) – ihr KeyDown an das Ziel
@@ -162,7 +162,7 @@ public sealed partial class App : Application
                 // their first press, so auto-repeat never re-sends them. All other keys send every
                 // repeat. HashSet.Add returns false while the code is already held.
                 if (_gedrueckteTasten.Add(code) || !IstHaltetaste(code))
-                    S.Tastencode(code, true);
+                    sitzung.Tastencode(code, true);
             }, RoutingStrategies.Tunnel, handledEventsToo: false);
         fenster.AddHandler(InputElement.KeyUpEvent,
             (_, e) =>
@@ -179,17 +179,17 @@ public sealed partial class App : Application
         fenster.AddHandler(InputElement.TextInputEvent,
             (_, e) =>
             {
-                if (_sitzung is not { } S || !_bild.IsFocused || string.IsNullOrEmpty(e.Text)) return;
+                if (_sitzung is not { } sitzung || !_bild.IsFocused || string.IsNullOrEmpty(e.Text)) return;
                 // Kombinationen mit Strg/Alt/Cmd sind keine Schreibarbeit.
                 if (_gedrueckteTasten.Overlaps([Strg, Alt, Win, 0x5C])) return;
                 e.Handled = true;
-                S.Tippe(e.Text);
+                sitzung.Tippe(e.Text);
             }, RoutingStrategies.Tunnel, handledEventsToo: false);
-        if (fenster is WindowBase W)
+        if (fenster is WindowBase basisfenster)
         {
             // Deactivating the window releases held keys for the same reason.
-            W.Deactivated += (_, _) => LasseTastenLos();
-            W.Activated += async (_, _) =>
+            basisfenster.Deactivated += (_, _) => LasseTastenLos();
+            basisfenster.Activated += async (_, _) =>
             {
                 // System accessibility settings are refreshed first when a provider is set, then
                 // applied to this window.
@@ -216,7 +216,7 @@ public sealed partial class App : Application
             LasseTastenLos();
             _werkzeugZeigen?.Invoke();
             // Focus goes to the disconnect button only if it can actually take it.
-            if (_trennenKnopf is { IsEffectivelyVisible: true, IsEffectivelyEnabled: true } Knopf) Knopf.Focus(NavigationMethod.Tab);
+            if (_trennenKnopf is { IsEffectivelyVisible: true, IsEffectivelyEnabled: true } knopf) knopf.Focus(NavigationMethod.Tab);
             e.Handled = true;
             return true;
         }
@@ -341,10 +341,10 @@ public sealed partial class App : Application
                 zustand.Text = Sprache.T("Bitte E-Mail und Kennwort angeben.");
                 return;
             }
-            int monkey = adresse.IndexOf('@');
+            int atStelle = adresse.IndexOf('@');
             // Only a '+' before the '@' is rejected. Addresses starting with '@' or lacking one
             // skip this check.
-            if (monkey > 0 && adresse.AsSpan(0, monkey).Contains('+'))
+            if (atStelle > 0 && adresse.AsSpan(0, atStelle).Contains('+'))
             {
                 zustand.Text = Sprache.T("Bitte eine echte E-Mail-Adresse ohne Zusatz verwenden. Adressen mit „+“ vor dem @ sind nicht möglich.");
                 return;

@@ -390,8 +390,8 @@ public sealed partial class App : Application
                 var direkt = Leistenknopf(SymbolFuer(id, id), titel);
                 direkt.Name = kennung;
                 direkt.Tag = id == "neustarten" ? 2 : 10;
-                // fc asks for confirmation like the actions menu does.
-                direkt.Click += new fc { bdv = (id, (this, melde)), direkt = direkt }.AktionAusfuehren;
+                // Direktaktion asks for confirmation like the actions menu does.
+                direkt.Click += new Direktaktion { auftrag = (id, (this, melde)), direkt = direkt }.AktionAusfuehren;
                 raster.Children.Add(direkt);
             }
             aktionen.Name = "SystemExtras";

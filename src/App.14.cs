@@ -77,8 +77,8 @@ public sealed partial class App : Application
         senden.VerticalContentAlignment = VerticalAlignment.Center;
         senden.CornerRadius = new CornerRadius(10);
         AutomationProperties.SetName(senden, W("T.Chat.Senden"));
-        // fg sends the text of this chat and keeps its window.
-        var chat = new fg { s = s, app = this, eingabe = eingabe, melde = melde, senden = senden };
+        // Chateingabe sends the text of this chat and keeps its window.
+        var chat = new Chateingabe { s = s, app = this, eingabe = eingabe, melde = melde, senden = senden };
         senden.Click += chat.SendenGeklickt;
         // Tunnel routing lets this handler see Enter before the TextBox, which accepts returns,
         // inserts a newline. A bare Enter sends and is marked handled. Enter with a modifier, or
@@ -101,8 +101,8 @@ public sealed partial class App : Application
             Grid.SetRow(senden, 1); verfassen.Children.Add(senden);
 
             var mobil = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
-            // fh fits the sheet between the frame's top and the keyboard.
-            var lage = new fh { top = top!, pane = pane!, verfassen = verfassen, verlauf = verlauf, mobil = mobil, chat = chat };
+            // Chatblatt fits the sheet between the frame's top and the keyboard.
+            var lage = new Chatblatt { top = top!, pane = pane!, verfassen = verfassen, verlauf = verlauf, mobil = mobil, chat = chat };
             Flyout? blattRef = null;
             mobil.Children.Add(ChatKopf(() => blattRef?.Hide()));
             Grid.SetRow(verlauf, 1); mobil.Children.Add(verlauf);
@@ -133,7 +133,7 @@ public sealed partial class App : Application
                 if (_chatFlyout == blatt) _chatFlyout = null;
             }
             // Posting at Background priority runs the fit after pending layout, so
-            // fh.Anordnen sees settled bounds. Several triggers in one layout pass each
+            // Chatblatt.Anordnen sees settled bounds. Several triggers in one layout pass each
             // queue a separate fit.
             void einpassen() => Dispatcher.UIThread.Post(lage.Anordnen, DispatcherPriority.Background);
             void andererRahmen(object? _, AvaloniaPropertyChangedEventArgs args)
@@ -302,8 +302,8 @@ public sealed partial class App : Application
     {
         var ip = Leistenknopf(SymbolIp, Sprache.T("IP-Adresse"));
         ip.Name = "InfoMenue";
-        // fk reads the IP addresses and lists the device's tools for the ring.
-        var werkzeug = new fk { bey = this, ip = ip, melde = melde };
+        // Schnellwerkzeug reads the IP addresses and lists the device's tools for the ring.
+        var werkzeug = new Schnellwerkzeug { app = this, ip = ip, melde = melde };
         ip.Click += werkzeug.IpAnzeigen;
         raster.Children.Add(ip);
 

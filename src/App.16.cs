@@ -125,7 +125,7 @@ public sealed partial class App : Application
         }, RoutingStrategies.Bubble);
         // Tunnel with handledEventsToo: every touch release in the window is seen, even one a
         // control already handled; Return in a one-line field closes the keyboard.
-        var tasten = new gp { biv = this, top = top };
+        var tasten = new Tastaturwache { app = this, top = top };
         top.AddHandler(InputElement.PointerReleasedEvent, tasten.BeiZeigerLosgelassen, RoutingStrategies.Tunnel, true);
         top.AddHandler(InputElement.KeyDownEvent, tasten.BeiTasteGedrueckt, RoutingStrategies.Bubble);
     }

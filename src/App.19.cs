@@ -17,7 +17,7 @@ public sealed partial class App
 {
     Border SteuerhilfeOffenlegung(Action zustimmen)
     {
-        var titel = wm("Steuerung über die Android-Bedienungshilfe", 16.5);
+        var titel = UebersetzterText("Steuerung über die Android-Bedienungshilfe", 16.5);
         titel.FontWeight = FontWeight.SemiBold;
         var zustimmenKnopf = Knopf(Sprache.T("Zustimmen und Einstellungen öffnen"));
         zustimmenKnopf.MinHeight = 52;
@@ -38,8 +38,8 @@ public sealed partial class App
             Background = Skin.Panel,
             Child = new StackPanel { Spacing = 10, Children = {
                 titel,
-                wm("Damit jemand dieses Gerät aus der Ferne bedienen kann, nutzt elvavik die Android-Bedienungshilfe „elvavik“. Sie führt Tippen, Wischen und Texteingaben aus, die von der verbundenen Gegenstelle kommen. Außerdem erkennt sie Kennwortfelder und Banking-Apps, damit diese Bildschirme für die Gegenstelle verdeckt werden.", 14.5),
-                wm("Es werden keine Eingaben aufgezeichnet und keine Feldinhalte gespeichert oder übertragen. Die Bedienungshilfe arbeitet nur, während du deinen Bildschirm freigibst, und lässt sich in den Android-Einstellungen jederzeit abschalten.", 14.5),
+                UebersetzterText("Damit jemand dieses Gerät aus der Ferne bedienen kann, nutzt elvavik die Android-Bedienungshilfe „elvavik“. Sie führt Tippen, Wischen und Texteingaben aus, die von der verbundenen Gegenstelle kommen. Außerdem erkennt sie Kennwortfelder und Banking-Apps, damit diese Bildschirme für die Gegenstelle verdeckt werden.", 14.5),
+                UebersetzterText("Es werden keine Eingaben aufgezeichnet und keine Feldinhalte gespeichert oder übertragen. Die Bedienungshilfe arbeitet nur, während du deinen Bildschirm freigibst, und lässt sich in den Android-Einstellungen jederzeit abschalten.", 14.5),
                 zustimmenKnopf,
                 ablehnen,
             } },
@@ -74,7 +74,7 @@ public sealed partial class App
             AutomationProperties.SetName(kopieren, Sprache.T("Kopieren") + ": " + titel);
             var hinweis = new TextBlock { Text = Sprache.T("Kopiert") + " ✓", Foreground = Skin.Success, FontSize = 15, FontWeight = FontWeight.SemiBold,
                 IsVisible = false, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-            kopieren.Click += async (_, _) => await wo(wert.Text ?? "", kopieren, hinweis);
+            kopieren.Click += async (_, _) => await KopierenAsync(wert.Text ?? "", kopieren, hinweis);
             DockPanel.SetDock(kopieren, Dock.Right);
             var kopfzeile = new StackPanel { Orientation = Orientation.Horizontal };
             kopfzeile.Children.Add(new TextBlock { Text = titel, Foreground = Skin.Subtle, FontSize = 13, VerticalAlignment = VerticalAlignment.Center });

@@ -14,14 +14,14 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : Application
 {
-    private sealed partial class jf
+    private sealed partial class Geraetelistenanzeige
     {
         internal void DetailsAnzeigen()
         {
             // With no match, FirstOrDefault yields the default tuple, whose Item1 is null. The
             // selection counts only if it is among the currently filtered rows.
-            var g = zeilen.FirstOrDefault(x => x.Item1.Kennung == bsm._desktopAuswahl).Item1;
-            details.IsVisible = bsm._desktopDetailsAn && g != null;
+            var g = zeilen.FirstOrDefault(x => x.Item1.Kennung == app._desktopAuswahl).Item1;
+            details.IsVisible = app._desktopDetailsAn && g != null;
             // Dropping the child keeps no stale device panel once the selection has been filtered
             // out.
             if (g == null) { details.Child = null; return; }
@@ -30,7 +30,7 @@ public sealed partial class App : Application
             {
                 // Clearing the flag and re-rendering hides the panel. The selection itself is
                 // kept.
-                bsm._desktopDetailsAn = false;
+                app._desktopDetailsAn = false;
                 DetailsAnzeigen();
             }, true, null, 20, 44);
             var kopf = new DockPanel();
@@ -81,7 +81,7 @@ public sealed partial class App : Application
 
         internal void Auswaehlen(Geraetezeile g)
         {
-            bsm._desktopAuswahl = g.Kennung;
+            app._desktopAuswahl = g.Kennung;
             // Selection only recolors existing rows and never rebuilds the list.
             foreach (var (x, feld) in zeilen)
                 feld.Background = x.Kennung == g.Kennung ? Skin.Selected : Skin.Panel;
@@ -95,7 +95,7 @@ public sealed partial class App : Application
             liste.Children.Clear();
             zeilen.Clear();
             // A null device list is treated as empty.
-            foreach (var gefunden in DesktopGefiltert(bsm._geraete ?? Array.Empty<Geraetezeile>(), bsm._desktopFilter, bsm._desktopSuche))
+            foreach (var gefunden in DesktopGefiltert(app._geraete ?? Array.Empty<Geraetezeile>(), app._desktopFilter, app._desktopSuche))
             {
                 var geraet = new Listengeraet { anzeige = this, g = gefunden };
                 var zeile = new Listenzeile { geraet = geraet };
@@ -146,7 +146,7 @@ public sealed partial class App : Application
                 // The selected background is set at build time so a rebuild keeps the highlight.
                 var rahmen = new Aktionsflaeche
                 {
-                    Background = bsm._desktopAuswahl == g.Kennung ? Skin.Selected : Skin.Panel,
+                    Background = app._desktopAuswahl == g.Kennung ? Skin.Selected : Skin.Panel,
                     BorderBrush = Skin.BorderSoft,
                     BorderThickness = new Thickness(0, 0, 0, 1),
                     Child = inhalt,
@@ -179,7 +179,7 @@ public sealed partial class App : Application
         internal void SucheGeaendert(object? sender, TextChangedEventArgs e)
         {
             // Null text becomes empty. Every change rebuilds the whole list.
-            bsm._desktopSuche = suche.Text?.Trim() ?? "";
+            app._desktopSuche = suche.Text?.Trim() ?? "";
             Anzeigen();
         }
 
@@ -218,33 +218,33 @@ public sealed partial class App : Application
     private sealed class Detailgeraet
     {
         public Geraetezeile g;
-        public App.jf anzeige;
+        public App.Geraetelistenanzeige anzeige;
         public Detailgeraet()
         {
         }
 
         internal void VerbindenGeklickt(object? sender, RoutedEventArgs e)
         {
-            anzeige.bsm.Verbinde(g);
+            anzeige.app.Verbinde(g);
         }
 
         internal void Bearbeiten()
         {
-            anzeige.bsm.GeraetBearbeiten(g, anzeige.details);
+            anzeige.app.GeraetBearbeiten(g, anzeige.details);
         }
     }
 
     private sealed class Listengeraet
     {
         public Geraetezeile g;
-        public App.jf anzeige;
+        public App.Geraetelistenanzeige anzeige;
         public Listengeraet()
         {
         }
 
         internal void Verbinden()
         {
-            anzeige.bsm.Verbinde(g);
+            anzeige.app.Verbinde(g);
         }
 
         internal void Auswaehlen()
@@ -262,7 +262,7 @@ public sealed partial class App : Application
             if ((e.Source is Control q && !IstKnopf(q)) && g.Online)
             {
                 e.Handled = true;
-                anzeige.bsm.Verbinde(g);
+                anzeige.app.Verbinde(g);
             }
         }
 
@@ -272,7 +272,7 @@ public sealed partial class App : Application
                 if (e.Source is Control q && !IstKnopf(q))
                 {
                     e.Handled = true;
-                    anzeige.bsm.Verbinde(g);
+                    anzeige.app.Verbinde(g);
                 }
         }
     }
@@ -292,7 +292,7 @@ public sealed partial class App : Application
         internal void MehrGeklickt(object? sender, RoutedEventArgs e)
         {
             e.Handled = true;
-            geraet.anzeige.bsm.GeraeteMenue(geraet.g, mehr, geraet.anzeige.bsm.Verbinde);
+            geraet.anzeige.app.GeraeteMenue(geraet.g, mehr, geraet.anzeige.app.Verbinde);
         }
 
         internal void GroesseGeaendert(object? sender, SizeChangedEventArgs e)
@@ -320,7 +320,7 @@ public sealed partial class App : Application
 
         internal void KontextGefordert(object? sender, ContextRequestedEventArgs e)
         {
-            geraet.anzeige.bsm.GeraeteMenue(geraet.g, rahmen, geraet.anzeige.bsm.Verbinde);
+            geraet.anzeige.app.GeraeteMenue(geraet.g, rahmen, geraet.anzeige.app.Verbinde);
             e.Handled = true;
         }
     }
@@ -328,7 +328,7 @@ public sealed partial class App : Application
     private sealed class Breitenwechsel
     {
         public SizeChangedEventArgs e;
-        public App.jf anzeige;
+        public App.Geraetelistenanzeige anzeige;
         public Breitenwechsel()
         {
         }
@@ -379,7 +379,7 @@ public sealed partial class App : Application
 
         internal async void BeidesUebernehmen(object? sender, RoutedEventArgs e)
         {
-            await wo(Sprache.T("elvavik – Kennung: {0} · Code: {1}",
+            await KopierenAsync(Sprache.T("elvavik – Kennung: {0} · Code: {1}",
                 (kennungFeld.Text ?? ""), (codeFeld.Text ?? "")), beides, null);
         }
 

@@ -598,7 +598,7 @@ public sealed partial class App : Application
             AutomationProperties.SetName(knopf, text);
             knopf.MinHeight = 52;
             knopf.HorizontalAlignment = HorizontalAlignment.Stretch;
-            knopf.Content = ws(text, false);
+            knopf.Content = Kartentext(text, false);
             ((TextBlock)knopf.Content).Foreground = primaer ? Skin.OnAction : Skin.Ink;
             knopf.Background = primaer ? Skin.Action : Skin.Panel;
             knopf.BorderBrush = Skin.Subtle;

@@ -99,7 +99,7 @@ public sealed partial class App
             schritt = 4;
             ContentControl aktuell = seite;
             StackPanel k = new() { Spacing = 16 };
-            k.Children.Add(ws(text, true));
+            k.Children.Add(Kartentext(text, true));
             k.Children.Add(Schaltflaeche(F("weiter"), ja, true));
             k.Children.Add(Schaltflaeche(F("abbrechen"), () => { schritt = 0; Uebersicht(); }, false));
             aktuell.Content = k;
@@ -129,24 +129,24 @@ public sealed partial class App
             };
             Grid kopf = new() { ColumnDefinitions = new ColumnDefinitions("64,*"), MinHeight = 52 };
             kopf.Children.Add(kreis);
-            TextBlock beschriftung = ws(name, false);
+            TextBlock beschriftung = Kartentext(name, false);
             Grid.SetColumn(beschriftung, 1);
             kopf.Children.Add(beschriftung);
             s.Children.Add(kopf);
-            if (k.VomGegenueberBeendet) s.Children.Add(wt(F("beendetAndere"), Skin.Subtle));
+            if (k.VomGegenueberBeendet) s.Children.Add(Statusmarke(F("beendetAndere"), Skin.Subtle));
             else
             {
-                s.Children.Add(wt(F(k.Bestaetigt ? "aktiv" : "wartet"), k.Bestaetigt ? Skin.Success : Skin.Subtle));
-                if (k.Bestaetigt && k.SeitUtc is { } seit) s.Children.Add(ws(F("seit", seit.ToLocalTime().ToString("d", Sprache.Kultur)), false));
-                if (k.Bestaetigt && k.SeitUtc is null) s.Children.Add(ws(F("seitUnbekannt"), false));
+                s.Children.Add(Statusmarke(F(k.Bestaetigt ? "aktiv" : "wartet"), k.Bestaetigt ? Skin.Success : Skin.Subtle));
+                if (k.Bestaetigt && k.SeitUtc is { } seit) s.Children.Add(Kartentext(F("seit", seit.ToLocalTime().ToString("d", Sprache.Kultur)), false));
+                if (k.Bestaetigt && k.SeitUtc is null) s.Children.Add(Kartentext(F("seitUnbekannt"), false));
                 if (!k.Bestaetigt)
                 {
                     // Only "gesendet" and "fehler" produce a mail notice. Any other status shows
                     // none.
                     if (k.Einladungsmail is "gesendet" or "fehler")
-                        s.Children.Add(wt(F(k.Einladungsmail is "gesendet" ? "mailOk" : "mailFehler"), k.Einladungsmail is "fehler" ? gefahr : Skin.Subtle));
-                    if (k.Einladungsmail is "fehler") s.Children.Add(ws(F("versandGrund"), false));
-                    s.Children.Add(ws(F("keinAlarm"), false));
+                        s.Children.Add(Statusmarke(F(k.Einladungsmail is "gesendet" ? "mailOk" : "mailFehler"), k.Einladungsmail is "fehler" ? gefahr : Skin.Subtle));
+                    if (k.Einladungsmail is "fehler") s.Children.Add(Kartentext(F("versandGrund"), false));
+                    s.Children.Add(Kartentext(F("keinAlarm"), false));
                     if (k.Eingehend)
                     {
                         Button annehmen = Schaltflaeche(F("annehmen"), () => Annehmen(k), true);
@@ -178,7 +178,7 @@ public sealed partial class App
                                  Sprache.T("Betrugsverdacht? Trennen und die **Polizei** selbst kontaktieren.")];
             foreach (string hinweis in hinweise)
             {
-                TextBlock t = ws("", false);
+                TextBlock t = Kartentext("", false);
                 // Text between "**" pairs is bold. Odd segment indexes lie inside a pair. For "die
                 // **Polizei** selbst", segment 1, "Polizei", is bold. A leading "**" yields an
                 // empty segment 0, which keeps the count right. Translations must keep the markers
@@ -199,23 +199,23 @@ public sealed partial class App
                 if (MeldungenFreigeben is { } freigeben)
                 {
                     StackPanel erlauben = new() { Spacing = 12 };
-                    erlauben.Children.Add(wt(F("meldungenErlauben"), Skin.Warning));
-                    erlauben.Children.Add(ws(F("meldungenAus"), false));
+                    erlauben.Children.Add(Statusmarke(F("meldungenErlauben"), Skin.Warning));
+                    erlauben.Children.Add(Kartentext(F("meldungenAus"), false));
                     erlauben.Children.Add(Schaltflaeche(F("meldungenErlauben"), new kd { freigeben = freigeben, bxj = this }.bxk, true));
                     k.Children.Add(Einstellungskarte(erlauben));
                 }
             }
             if (!stand.MailBereit)
                 k.Children.Add(Schaltflaeche(DesktopText("T.Mailpflicht.Titel"), MailbestaetigungZeigen, false));
-            StackPanel alarme = wu(F("alarme7"));
+            StackPanel alarme = Kartenspalte(F("alarme7"));
             // Alarms older than seven days are hidden. Both sides of the comparison are in UTC.
             DateTime grenze = DateTime.UtcNow.AddDays(-7);
             Familienmeldung[] gezeigt = [.. stand.Alarme.Where(new kd { grenze = grenze }.bxl)];
             foreach (Familienmeldung meldung in gezeigt)
             {
-                StackPanel z = wu(meldung.Geraet);
-                z.Children.Add(ws(meldung.ZeitpunktUtc.ToLocalTime().ToString("g", Sprache.Kultur), false));
-                z.Children.Add(wt(F(meldung.Beendet ? "beendet" : meldung.TrennenAngefordert ? "angefordert" : "alarm"), meldung.Beendet ? Skin.Subtle : Skin.Warning));
+                StackPanel z = Kartenspalte(meldung.Geraet);
+                z.Children.Add(Kartentext(meldung.ZeitpunktUtc.ToLocalTime().ToString("g", Sprache.Kultur), false));
+                z.Children.Add(Statusmarke(F(meldung.Beendet ? "beendet" : meldung.TrennenAngefordert ? "angefordert" : "alarm"), meldung.Beendet ? Skin.Subtle : Skin.Warning));
                 Button trennen = Schaltflaeche(F("trennen"), () => Trennen(meldung), false);
                 // DarfTrennen is checked once, when the page is drawn. The button keeps that state
                 // until the next redraw.
@@ -223,7 +223,7 @@ public sealed partial class App
                 z.Children.Add(trennen);
                 alarme.Children.Add(Einstellungskarte(z));
             }
-            if (gezeigt.Length == 0) alarme.Children.Add(ws(F("leerAlarme"), false));
+            if (gezeigt.Length == 0) alarme.Children.Add(Kartentext(F("leerAlarme"), false));
             Button aktualisieren = Schaltflaeche(F("aktualisieren"), () => _ = Neuladen(), false);
             aktualisieren.HorizontalAlignment = HorizontalAlignment.Center;
             aktualisieren.MinWidth = 180;
@@ -232,28 +232,28 @@ public sealed partial class App
             Vertrauenskontakt[] offen = Schutzengelliste.OffeneEinladungen(stand);
             if (offen.Length != 0)
             {
-                StackPanel offeneKarte = wu(F("offeneEinladungen"));
+                StackPanel offeneKarte = Kartenspalte(F("offeneEinladungen"));
                 foreach (Vertrauenskontakt kontakt in offen)
                 {
-                    StackPanel t = wu(kontakt.Geraet);
+                    StackPanel t = Kartenspalte(kontakt.Geraet);
                     t.Children.Add(Kontaktkarte(kontakt));
                     offeneKarte.Children.Add(Einstellungskarte(t));
                 }
                 k.Children.Add(offeneKarte);
             }
-            StackPanel betreuung = wu(F("betreue"));
+            StackPanel betreuung = Kartenspalte(F("betreue"));
             Vertrauenskontakt[] betreut = Schutzengelliste.Betreut(stand);
             // The delivery choice appears only when at least one cared-for contact allows
             // delivery.
             if (betreut.Any(ZustellungMoeglich))
             {
-                betreuung.Children.Add(ws(F("zustellung"), false));
+                betreuung.Children.Add(Kartentext(F("zustellung"), false));
                 ComboBox zustellung = new()
                 {
                     Name = "FamilienZustellung",
                     MinHeight = 52,
                     HorizontalAlignment = HorizontalAlignment.Left,
-                    ItemsSource = Schutzengelliste.Zustellungen.Select(z => ws(z.Name, false)).ToArray(),
+                    ItemsSource = Schutzengelliste.Zustellungen.Select(z => Kartentext(z.Name, false)).ToArray(),
                     SelectedIndex = Schutzengelliste.ZustellungsIndex(Schutzengelliste.AktuelleZustellung(stand)),
                 };
                 AutomationProperties.SetName(zustellung, F("zustellung"));
@@ -262,28 +262,28 @@ public sealed partial class App
                 // showing the current delivery mode does not call ZustellungGewaehlt.
                 zustellung.SelectionChanged += new kf { wahl = zustellung, bxs = new kd { bxj = this } }.bxt;
                 betreuung.Children.Add(zustellung);
-                if (!Desktop) betreuung.Children.Add(ws(F("mitteilungenLaufend"), false));
+                if (!Desktop) betreuung.Children.Add(Kartentext(F("mitteilungenLaufend"), false));
             }
             foreach (Vertrauenskontakt kontakt in betreut)
             {
-                StackPanel karte = wu(kontakt.Geraet);
+                StackPanel karte = Kartenspalte(kontakt.Geraet);
                 karte.Children.Add(Kontaktkarte(kontakt));
                 betreuung.Children.Add(Einstellungskarte(karte));
             }
-            if (betreut.Length == 0) betreuung.Children.Add(ws(F("leerAufpassen"), false));
+            if (betreut.Length == 0) betreuung.Children.Add(Kartentext(F("leerAufpassen"), false));
             k.Children.Add(betreuung);
             // Nur Geräte, zu denen ein eigener ausgehender Kontakt besteht.
             (string, string)[] ziele = [.. geraete.Where(g => stand.Kontakte.Any(new ki { g = g }.bxy))];
-            StackPanel vertraeger = wu(F("meine"));
+            StackPanel vertraeger = Kartenspalte(F("meine"));
             foreach ((string, string) g in ziele)
             {
-                StackPanel gast = wu(g.Item2);
+                StackPanel gast = Kartenspalte(g.Item2);
                 foreach (Vertrauenskontakt kontakt in stand.Kontakte.Where(new ki { g = g }.bxy))
                     gast.Children.Add(Kontaktkarte(kontakt));
                 vertraeger.Children.Add(Einstellungskarte(gast));
             }
             vertraeger.Children.Add(Schaltflaeche(F("hinzufuegen"), () => { schritt = 1; bvz(); }, true));
-            vertraeger.Children.Add(ws(F("nurAmGeraet"), false));
+            vertraeger.Children.Add(Kartentext(F("nurAmGeraet"), false));
             k.Children.Add(vertraeger);
             seite.Content = k;
         }

@@ -42,12 +42,12 @@ public sealed partial class App : global::Avalonia.Application
 			// first open every device is selected.
 			page.auswahl = this.gewaehlt ??= new HashSet<string>(this.geraete.Select(g => g.Id), StringComparer.Ordinal);
 			// `p` must exist before `Feld`, which adds its label and box to it.
-			page.p = App.wu(F("hinzufuegen"));
+			page.p = App.Kartenspalte(F("hinzufuegen"));
 			page.name = page.Feld("nameSchutzengel", this.nameEingabe, 80);
 			page.name.PropertyChanged += page.NameGeaendert;
 				page.adresse = page.Feld("email", this.email, 254);
 				page.adresse.PropertyChanged += page.AdresseGeaendert;
-				page.p.Children.Add(App.ws(F("geraeteWahl")));
+				page.p.Children.Add(App.Kartentext(F("geraeteWahl")));
 				// Created before the checkboxes, whose handlers refresh the preview.
 				page.vorschau = new();
 				foreach (var (id, name) in this.geraete)
@@ -59,7 +59,7 @@ public sealed partial class App : global::Avalonia.Application
 						IsChecked = selected,
 						MinHeight = 52,
 						HorizontalAlignment = HorizontalAlignment.Stretch,
-						Content = App.ws(name)
+						Content = App.Kartentext(name)
 					};
 					AutomationProperties.SetName(item, name);
 					item.IsCheckedChanged +=  (avaloniaObject, _) =>
@@ -73,7 +73,7 @@ public sealed partial class App : global::Avalonia.Application
 		            };
 					page.p.Children.Add(item);
 				}
-				if (this.geraete.Count == 0) page.p.Children.Add(App.ws(F("keingeraet")));
+				if (this.geraete.Count == 0) page.p.Children.Add(App.Kartentext(F("keingeraet")));
             page.p.Children.Add(Schaltflaeche(F("sendenEinladung"), page.Senden));
             page.p.Children.Add(Schaltflaeche(F("vorschauMail"), page.VorschauUmschalten, false));
             page.p.Children.Add(page.vorschau);
@@ -196,7 +196,7 @@ public sealed partial class App : global::Avalonia.Application
 
 		public TextBox Feld(string key, string wert, int max)
 		{
-			this.p.Children.Add(App.ws(F(key)));
+			this.p.Children.Add(App.Kartentext(F(key)));
 			var b = new TextBox
 			{
 				Name = "Familie_" + key,
@@ -231,7 +231,7 @@ public sealed partial class App : global::Avalonia.Application
 
 		public void VorschauAktualisieren()
 		{
-			this.vorschau.Content = this.besitzer.mailVorschau ? Einstellungskarte(App.ws(F("einladungMail", besitzer.app._konto,
+			this.vorschau.Content = this.besitzer.mailVorschau ? Einstellungskarte(App.Kartentext(F("einladungMail", besitzer.app._konto,
 				string.Join(", ", besitzer.geraete.Where(g => this.auswahl.Contains(g.Id)).Select(g => g.Name)),
 				"elvavik://familie"), false)) : null;
 		}

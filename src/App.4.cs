@@ -186,7 +186,7 @@ public sealed partial class App : Application
         var raster = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 16 };
         var zeilen = new List<(Geraetezeile g, Aktionsflaeche a)>();
         var aktion = VerbindenMitKennung(suche);
-        var anzeige = new jf { bsm = this, zeilen = zeilen, liste = liste, details = details, suche = suche, aktion = aktion, raster = raster };
+        var anzeige = new Geraetelistenanzeige { app = this, zeilen = zeilen, liste = liste, details = details, suche = suche, aktion = aktion, raster = raster };
         // The search text is kept in _desktopSuche so a rebuilt list starts with the same query.
         suche.TextChanged += anzeige.SucheGeaendert;
         aktion.VerticalAlignment = VerticalAlignment.Top;

@@ -51,7 +51,7 @@ public sealed partial class App
             .ThenBy(g => g.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToArray();
 
-        static TextBlock Text(string text, bool fett, IBrush? farbe) => vx(text, fett, farbe);
+        static TextBlock Text(string text, bool fett, IBrush? farbe) => Listentext(text, fett, farbe);
 
         // Symbol und Text nebeneinander, damit keine Angabe allein in Farbe oder Zeichnung steckt.
         Control MitSymbol(string pfad, IBrush farbe, TextBlock text) => new StackPanel

@@ -35,8 +35,8 @@ public sealed partial class App : Application
         if (!Vorschau && (_katalog is null || g.HostId.Length == 0)) return;
         string meldung = Sprache.T("Gerät {0} aus der Liste entfernen?", g.Name);
         var fehler = new TextBlock { Foreground = Skin.Warning, FontSize = 13, TextWrapping = TextWrapping.Wrap, IsVisible = false };
-        var nein = wc(Sprache.T("Abbrechen"), Skin.Panel, Skin.Ink, Skin.BorderSoft);
-        var ja = wc(Sprache.T("Ja, entfernen"), Skin.Danger, Skin.OnDanger, null);
+        var nein = Dialogknopf(Sprache.T("Abbrechen"), Skin.Panel, Skin.Ink, Skin.BorderSoft);
+        var ja = Dialogknopf(Sprache.T("Ja, entfernen"), Skin.Danger, Skin.OnDanger, null);
         AutomationProperties.SetName(nein, Sprache.T("Abbrechen"));
         AutomationProperties.SetName(ja, Sprache.T("Ja, entfernen"));
         nein.Click += (_, _) => _bearbeitungsfensterZu?.Invoke();
@@ -92,11 +92,11 @@ public sealed partial class App : Application
     private void GeraeteMenue(Geraetezeile g, Control anker, Action<Geraetezeile>? verbinden)
     {
         var menue = new MenuFlyout();
-        menue.Items.Add(wd(Sprache.T("Verbinden"),
+        menue.Items.Add(Symboleintrag(Sprache.T("Verbinden"),
             "M3,4.5 H21 V16 H3 Z M8.5,20 H15.5 M12,16 V20",
             () => verbinden?.Invoke(g), g.Online && verbinden is not null));
         menue.Items.Add(new Separator());
-        var favorit = wd(Sprache.T("Favorit"), "M12,3.5 L14.6,8.8 L20.4,9.6 L16.2,13.7 L17.2,19.5 L12,16.8 L6.8,19.5 L7.8,13.7 L3.6,9.6 L9.4,8.8 Z",
+        var favorit = Symboleintrag(Sprache.T("Favorit"), "M12,3.5 L14.6,8.8 L20.4,9.6 L16.2,13.7 L17.2,19.5 L12,16.8 L6.8,19.5 L7.8,13.7 L3.6,9.6 L9.4,8.8 Z",
             () => FavoritUmschalten(g), g.HostId.Length > 0 && _katalog is not null);
         favorit.ToggleType = MenuItemToggleType.CheckBox;
         favorit.IsChecked = g.Favorit;
@@ -104,15 +104,15 @@ public sealed partial class App : Application
         if (Desktop)
             menue.Items.Add(DesktopGruppenmenue(g));
         else
-            menue.Items.Add(wd(g.Gruppe.Length > 0 ? Sprache.T("Gruppe") + ": " + g.Gruppe : Sprache.T("Gruppe"), SymGruppe,
+            menue.Items.Add(Symboleintrag(g.Gruppe.Length > 0 ? Sprache.T("Gruppe") + ": " + g.Gruppe : Sprache.T("Gruppe"), SymGruppe,
                 () => GeraetBearbeiten(g, anker), true));
-        menue.Items.Add(wd(Sprache.T("Umbenennen …"), SymUmbenennen,
+        menue.Items.Add(Symboleintrag(Sprache.T("Umbenennen …"), SymUmbenennen,
             () => GeraetBearbeiten(g, anker)));
         if (Desktop)
-            menue.Items.Add(wd(Sprache.T("Details"), DesktopSymbole.Pfade["Hinweis"],
+            menue.Items.Add(Symboleintrag(Sprache.T("Details"), DesktopSymbole.Pfade["Hinweis"],
                 () => DesktopDetailsZeigen(g)));
         menue.Items.Add(new Separator());
-        menue.Items.Add(wd(Sprache.T("Aus meinem Konto entfernen"), SymEntfernen,
+        menue.Items.Add(Symboleintrag(Sprache.T("Aus meinem Konto entfernen"), SymEntfernen,
             () => GeraetEntfernenFragen(g), g.HostId.Length > 0, true));
         menue.ShowAt(anker, true);
     }

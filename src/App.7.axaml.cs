@@ -24,7 +24,7 @@ namespace ElvaVik.Probe.Avalonia
 {
     public sealed partial class App : Application
     {
-        internal static JsonElement? vf(JsonElement e, string name)
+        internal static JsonElement? JsonEigenschaft(JsonElement e, string name)
         {
             // Non-objects, including arrays, give null instead of throwing.
             if (e.ValueKind != JsonValueKind.Object)
@@ -43,7 +43,7 @@ namespace ElvaVik.Probe.Avalonia
             return null;
         }
 
-        internal static int vl(Av.Input.PointerUpdateKind art)
+        internal static int Maustastennummer(Av.Input.PointerUpdateKind art)
         {
             switch (art)
             {
@@ -61,25 +61,25 @@ namespace ElvaVik.Probe.Avalonia
 
         /// <summary>
         /// Both sides are trimmed; null equals only null, so null and "" differ. Compares by
-        /// current culture, unlike vs.
+        /// current culture, unlike TextGleich.
         /// </summary>
-        internal static bool vq(string? a, string? b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.CurrentCultureIgnoreCase);
+        internal static bool TextGleichKultur(string? a, string? b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.CurrentCultureIgnoreCase);
 
         /// <summary>
         /// Returns the stored spelling of a key matching ignoring case, else name unchanged.
         /// </summary>
-        /// <summary>The profile root <see cref="vr"/> looks keys up in.</summary>
-        private struct gm { public System.Text.Json.Nodes.JsonObject wurzel; }
+        /// <summary>The profile root <see cref="ProfilSchluessel"/> looks keys up in.</summary>
+        private struct Profilwurzel { public System.Text.Json.Nodes.JsonObject wurzel; }
 
-        private static string vr(string name, ref gm a) => a.wurzel.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase))
+        private static string ProfilSchluessel(string name, ref Profilwurzel a) => a.wurzel.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase))
             ?? name;
 
         /// <summary>
-        /// Like vq, but with a culture-independent ordinal comparison.
+        /// Like TextGleichKultur, but with a culture-independent ordinal comparison.
         /// </summary>
-        internal static bool vs(string? a, string? b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
+        internal static bool TextGleich(string? a, string? b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
 
-        internal static TextBlock vx(string text, bool fett = false, IBrush? farbe = null) => new TextBlock
+        internal static TextBlock Listentext(string text, bool fett = false, IBrush? farbe = null) => new TextBlock
         {
             Text = text,
             FontSize = 14,
@@ -89,7 +89,7 @@ namespace ElvaVik.Probe.Avalonia
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        internal static Button wc(string text, IBrush? grund, IBrush? schrift, IBrush? rand)
+        internal static Button Dialogknopf(string text, IBrush? grund, IBrush? schrift, IBrush? rand)
         {
             // Border width is 0 without a border brush, so borderless buttons reserve no 1-pixel
             // edge.
@@ -110,7 +110,7 @@ namespace ElvaVik.Probe.Avalonia
             };
         }
 
-        internal static Av.Controls.MenuItem wd(string text, string symbol, Action tun, bool an = true, bool gefahr = false)
+        internal static Av.Controls.MenuItem Symboleintrag(string text, string symbol, Action tun, bool an = true, bool gefahr = false)
         {
             // Menüeintrag mit Zeichen und je nach Lage freischaltbar
             Av.Controls.MenuItem eintrag = new Av.Controls.MenuItem
@@ -125,7 +125,7 @@ namespace ElvaVik.Probe.Avalonia
         }
 
         // Hintergrundgrafik
-        internal static IBrush we(bool mitte)
+        internal static IBrush Kachelgrund(bool mitte)
         {
             Color dunkel = Color.Parse("#0B1220");
             Color blau = Color.Parse("#22D3EE");
@@ -134,17 +134,17 @@ namespace ElvaVik.Probe.Avalonia
             return new RadialGradientBrush
             {
                 GradientStops = mitte
-                    ? new GradientStops { new GradientStop(wf(dunkel, 255), 0), new GradientStop(wf(dunkel, 245), 0.70), new GradientStop(wf(blau, 72), 0.86), new GradientStop(wf(blau, 0), 1.00) }
-                    : new GradientStops { new GradientStop(wf(dunkel, 255), 0), new GradientStop(wf(dunkel, 245), 0.70), new GradientStop(wf(dunkel, 80), 0.86), new GradientStop(wf(dunkel, 0), 1.00) }
+                    ? new GradientStops { new GradientStop(MitAlpha(dunkel, 255), 0), new GradientStop(MitAlpha(dunkel, 245), 0.70), new GradientStop(MitAlpha(blau, 72), 0.86), new GradientStop(MitAlpha(blau, 0), 1.00) }
+                    : new GradientStops { new GradientStop(MitAlpha(dunkel, 255), 0), new GradientStop(MitAlpha(dunkel, 245), 0.70), new GradientStop(MitAlpha(dunkel, 80), 0.86), new GradientStop(MitAlpha(dunkel, 0), 1.00) }
             };
         }
 
         /// <summary>
         /// Keeps RGB and replaces only alpha.
         /// </summary>
-        internal static Color wf(Color c, byte a) => Color.FromArgb(a, c.R, c.G, c.B);
+        internal static Color MitAlpha(Color c, byte a) => Color.FromArgb(a, c.R, c.G, c.B);
 
-        internal static double wg(double t)
+        internal static double Federkurve(double t)
         {
             double x = t - 1;
             // At t = 1 this gives 1 with zero slope. At t = 0 it gives Tempo − 1.4, so the curve
@@ -155,31 +155,31 @@ namespace ElvaVik.Probe.Avalonia
         /// <summary>
         /// d = 0 gives 30·RadMass, d = 1 gives 24·RadMass.
         /// </summary>
-        internal static double wh(double d) => (30 - 6 * d * d) * RadMass;
+        internal static double RingY(double d) => (30 - 6 * d * d) * RadMass;
 
         /// <summary>
         /// Equals ((148 − 14·d²)·RadMass − RadHoehe) / 2; for d = 0 that is (148·RadMass −
         /// RadHoehe) / 2.
         /// </summary>
-        internal static double wi(double d) => ((26 - 8 * d * d + 92) * RadMass - RadHoehe + wh(d)) / 2;
+        internal static double TrennerY(double d) => ((26 - 8 * d * d + 92) * RadMass - RadHoehe + RingY(d)) / 2;
 
         // Wert aus den Assembly-Metadaten; null, wenn der Schlüssel fehlt
-        internal static string? wk(string n) => typeof(App).Assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false).OfType<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == n)?.Value;
+        internal static string? Metadatenwert(string n) => typeof(App).Assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false).OfType<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == n)?.Value;
 
-        internal static TextBlock wl(string text, double groesse, IBrush farbe, FontWeight gewicht = FontWeight.Normal)
+        internal static TextBlock Fliesstext(string text, double groesse, IBrush farbe, FontWeight gewicht = FontWeight.Normal)
         {
             return new TextBlock { Text = text, FontSize = groesse, Foreground = farbe, FontWeight = gewicht, TextWrapping = TextWrapping.Wrap };
         }
 
         /// <summary>
-        /// Unlike ws, the text goes through Sprache.T first.
+        /// Unlike Kartentext, the text goes through Sprache.T first.
         /// </summary>
-        internal static TextBlock wm(string t, double groesse = 14.5)
+        internal static TextBlock UebersetzterText(string t, double groesse = 14.5)
         {
             return new TextBlock { Text = Sprache.T(t), Foreground = Skin.Ink, FontSize = groesse, TextWrapping = TextWrapping.Wrap };
         }
 
-        internal static async Task wo(string text, Button knopf, TextBlock? hinweis)
+        internal static async Task KopierenAsync(string text, Button knopf, TextBlock? hinweis)
         {
             // Without a top level the copy is skipped, but the feedback still shows.
             IClipboard zwischenablage = TopLevel.GetTopLevel(knopf)?.Clipboard!;
@@ -209,20 +209,20 @@ namespace ElvaVik.Probe.Avalonia
             }, TimeSpan.FromSeconds(2));
         }
 
-        internal static TextBlock ws(string text, bool titel = false)
+        internal static TextBlock Kartentext(string text, bool titel = false)
         {
             return new TextBlock { Text = text, Foreground = Skin.Ink, FontSize = titel ? 21 : 15, FontWeight = titel ? FontWeight.SemiBold : FontWeight.Normal, TextWrapping = TextWrapping.Wrap };
         }
 
-        internal static Control wt(string text, IBrush farbe)
+        internal static Control Statusmarke(string text, IBrush farbe)
         {
             return new Border { BorderBrush = farbe, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Padding = new Thickness(10, 6), HorizontalAlignment = HorizontalAlignment.Left, Child = new TextBlock { Text = text, Foreground = farbe, FontSize = 13, TextWrapping = TextWrapping.Wrap } };
         }
 
-        internal static StackPanel wu(string titel)
+        internal static StackPanel Kartenspalte(string titel)
         {
             StackPanel p = new StackPanel { Spacing = 12 };
-            p.Children.Add(ws(titel, titel: true));
+            p.Children.Add(Kartentext(titel, titel: true));
             return p;
         }
 
@@ -303,7 +303,7 @@ namespace ElvaVik.Probe.Avalonia
         {
             public double[] Anteile { get; init; } = Array.Empty<double>();
 
-            private static double L(double klein, double gross, double u) => klein + (gross - klein) * u;
+            private static double Zwischenwert(double klein, double gross, double u) => klein + (gross - klein) * u;
 
             /// <summary>
             /// u runs from 0 to 1. Schrift is 0.4 × Zeile clamped to 17..28, so at u = 0 it is 17.6
@@ -312,17 +312,17 @@ namespace ElvaVik.Probe.Avalonia
             /// </summary>
             private static Uebersichtsmass Liste(double u, bool nebeneinander = false) => new Uebersichtsmass(
                 nebeneinander,
-                Math.Round(L(44, 108, u)),
-                Math.Round(Math.Clamp(L(44, 108, u) * 0.4, 17, 28) * 1.6),
-                Math.Clamp(L(44, 108, u) * 0.4, 17, 28),
-                Math.Round(L(4, 16, u)),
-                L(20, 28, u),
-                Math.Round(L(34, 66, u)),
-                Math.Round(L(6, 16, u)),
-                L(15, 21, u),
-                L(12, 15, u),
-                Math.Round(L(48, 66, u)),
-                L(16, 21, u));
+                Math.Round(Zwischenwert(44, 108, u)),
+                Math.Round(Math.Clamp(Zwischenwert(44, 108, u) * 0.4, 17, 28) * 1.6),
+                Math.Clamp(Zwischenwert(44, 108, u) * 0.4, 17, 28),
+                Math.Round(Zwischenwert(4, 16, u)),
+                Zwischenwert(20, 28, u),
+                Math.Round(Zwischenwert(34, 66, u)),
+                Math.Round(Zwischenwert(6, 16, u)),
+                Zwischenwert(15, 21, u),
+                Zwischenwert(12, 15, u),
+                Math.Round(Zwischenwert(48, 66, u)),
+                Zwischenwert(16, 21, u));
 
             private double Hoehe(Einstellungspunkt[][] gruppen, bool abmelden)
             {
@@ -333,13 +333,13 @@ namespace ElvaVik.Probe.Avalonia
                     // no groups.
                     return Math.Max(0, Math.Max(Abmelden, Math.Ceiling(1.3 * TitelSchrift) + 22))
                         + Abstand
-                        + gruppen.Max(g => zj(g));
+                        + gruppen.Max(g => Gruppenzeilenhoehe(g));
                 }
                 // Stacked: the title line, then every group with its gap, then the sign-out button
                 // if shown.
                 return Math.Ceiling(1.3 * TitelSchrift)
                     + 0
-                    + gruppen.Sum(g => Abstand + zj(g))
+                    + gruppen.Sum(g => Abstand + Gruppenzeilenhoehe(g))
                     + (abmelden ? Abstand + Abmelden : 0);
             }
 

@@ -125,10 +125,10 @@ public sealed partial class App : Application
         {
             Schutzraender();
             Barrierefreiheit.Aktualisieren(_rahmen);
-            if (TopLevel.GetTopLevel(_rahmen) is { } reiter)
+            if (TopLevel.GetTopLevel(_rahmen) is { } top)
             {
-                TastaturAnschliessen(reiter);
-                TastaturhilfeAnschliessen(reiter);
+                TastaturAnschliessen(top);
+                TastaturhilfeAnschliessen(top);
             }
         };
         Barrierefreiheit.TextgroesseGeaendert += () =>
@@ -185,11 +185,11 @@ public sealed partial class App : Application
         {
             einzelansicht.MainView = _rahmen;
         }
-        else if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime fenster)
+        else if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime leben)
         {
             if (!Desktop)
             {
-                fenster.MainWindow = new Window
+                leben.MainWindow = new Window
                 {
                     Title = "elvavik",
                     Width = 420,
@@ -200,7 +200,7 @@ public sealed partial class App : Application
             }
             else
             {
-                fenster.MainWindow = new Window
+                leben.MainWindow = new Window
                 {
                     Title = "elvavik Support",
                     Width = 1280,
@@ -215,7 +215,7 @@ public sealed partial class App : Application
             if (Desktop)
             {
                 bool schliesst = false;
-                fenster.MainWindow.Closing += async (_, e) =>
+                leben.MainWindow.Closing += async (_, e) =>
                 {
                     if (schliesst || Vorschau)
                     {
@@ -232,10 +232,10 @@ public sealed partial class App : Application
                     }
                     finally
                     {
-                        fenster.MainWindow.Close();
+                        leben.MainWindow.Close();
                     }
                 };
-                DesktopNativeMenue(fenster.MainWindow);
+                DesktopNativeMenue(leben.MainWindow);
                 if (!Vorschau)
                 {
                     // Der gespeicherte Ablageordner überlebt den Programmstart;
@@ -245,10 +245,10 @@ public sealed partial class App : Application
                         var gemerkt = Einstellungsdatei("elvavik-ablageordner");
                         if (File.Exists(gemerkt))
                         {
-                            string datei = File.ReadAllText(gemerkt).Trim();
-                            if (datei.Length > 0 && Path.IsPathFullyQualified(datei))
+                            string ordner = File.ReadAllText(gemerkt).Trim();
+                            if (ordner.Length > 0 && Path.IsPathFullyQualified(ordner))
                             {
-                                Ablageordner = datei;
+                                Ablageordner = ordner;
                             }
                         }
                     }
@@ -262,34 +262,34 @@ public sealed partial class App : Application
                 _seite.MaxWidth = double.PositiveInfinity;
                 _seite.HorizontalAlignment = HorizontalAlignment.Stretch;
                 _seite.Width = double.NaN;
-                TastaturAnschliessen(fenster.MainWindow);
+                TastaturAnschliessen(leben.MainWindow);
                 try
                 {
                     // A missing or unreadable icon asset is ignored, and the window keeps the
                     // default icon.
-                    fenster.MainWindow.Icon = new WindowIcon(AssetLoader.Open(new Uri(
+                    leben.MainWindow.Icon = new WindowIcon(AssetLoader.Open(new Uri(
                         "avares://" + typeof(App).Assembly.GetName().Name + "/Assets/symbol.png")));
                 }
                 catch (Exception)
                 {
                 }
             }
-            Selbstbild(fenster.MainWindow);
+            Selbstbild(leben.MainWindow);
             if (Vorschau && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ELVAVIK_SELBSTBILD")))
             {
                 if (int.TryParse(Environment.GetEnvironmentVariable("ELVAVIK_BILDBREITE"), out int breite))
                 {
                     // Screenshot sizes are clamped to 320..1920 wide and 240..1200 high.
-                    fenster.MainWindow.Width = Math.Clamp(breite, 320, 1920);
+                    leben.MainWindow.Width = Math.Clamp(breite, 320, 1920);
                 }
                 if (int.TryParse(Environment.GetEnvironmentVariable("ELVAVIK_BILDHOEHE"), out int hoehe))
                 {
-                    fenster.MainWindow.Height = Math.Clamp(hoehe, 240, 1200);
+                    leben.MainWindow.Height = Math.Clamp(hoehe, 240, 1200);
                 }
             }
             if (Desktop)
             {
-                FensterBereit?.Invoke(fenster.MainWindow);
+                FensterBereit?.Invoke(leben.MainWindow);
             }
         }
         LoescheAlteBildschirmfotos();

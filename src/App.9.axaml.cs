@@ -42,11 +42,11 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : Application
 {
-    private sealed partial class gp
+    private sealed partial class Tastaturwache
     {
-        public App biv = null!;
+        public App app = null!;
         public TopLevel top = null!;
-        public Action? biw;
+        public Action? schliesseTastatur;
 
         internal void BeiTasteGedrueckt(object? a, KeyEventArgs e)
         {
@@ -54,13 +54,13 @@ public sealed partial class App : Application
             {
                 // Posting defers closing until the Return press is fully processed. Fields that
                 // accept Return keep the keyboard for line breaks.
-                Dispatcher.UIThread.Post(biw ??= SchliesseTastatur);
+                Dispatcher.UIThread.Post(schliesseTastatur ??= SchliesseTastatur);
             }
         }
 
         internal void SchliesseTastatur()
         {
-            biv.TastaturSchliessen(top);
+            app.TastaturSchliessen(top);
         }
 
         internal void BeiZeigerLosgelassen(object? a, PointerReleasedEventArgs e)
@@ -78,7 +78,7 @@ public sealed partial class App : Application
             // set again on a later dispatcher turn, so the field receives focus anew.
             if (feld is not null && feld.IsFocused && !sichtbar)
             {
-                biv.FokusLoesen(top);
+                app.FokusLoesen(top);
 
                 Dispatcher.UIThread.Post(() => feld.Focus(NavigationMethod.Pointer));
                 return;
@@ -89,7 +89,7 @@ public sealed partial class App : Application
                 && (e.Source as Visual)?.FindAncestorOfType<Button>(true) is null
                 && top.FocusManager?.GetFocusedElement() is TextBox)
             {
-                biv.TastaturSchliessen(top);
+                app.TastaturSchliessen(top);
             }
         }
     }
@@ -289,26 +289,26 @@ public sealed partial class App : Application
 
         internal string Schluessel(string n)
         {
-            // An existing profile key matched by vs is reused; otherwise n is used as given.
-            return wurzel.Select(x => x.Key).FirstOrDefault(k => vs(k, n)) ?? n;
+            // An existing profile key matched by TextGleich is reused; otherwise n is used as given.
+            return wurzel.Select(x => x.Key).FirstOrDefault(k => TextGleich(k, n)) ?? n;
         }
 
         internal bool PasstZuNeu(string n)
         {
-            return vs(n, neu) && (alt == null || !vs(n, alt));
+            return TextGleich(n, neu) && (alt == null || !TextGleich(n, alt));
         }
 
         internal void ListeAnpassen(string key, bool hinzufuegen, int max)
         {
             var schluessel = Schluessel(key);
             var liste = wurzel[schluessel] as JsonArray ?? new JsonArray();
-            // Blank entries and entries matching alt or neu under vs are dropped. neu is then
+            // Blank entries and entries matching alt or neu under TextGleich are dropped. neu is then
             // appended at the end when adding.
             var eintraege = liste
                 .Select(x => x?.GetValue<string>())
                 .Where(x => !string.IsNullOrWhiteSpace(x)
-                    && (alt == null || !vs(x, alt))
-                    && (neu == null || !vs(x, neu)))
+                    && (alt == null || !TextGleich(x, alt))
+                    && (neu == null || !TextGleich(x, neu)))
                 .Select(x => x!)
                 .ToList();
             if (neu != null & hinzufuegen)
@@ -326,7 +326,7 @@ public sealed partial class App : Application
 
         internal bool PasstZuAlt(string k)
         {
-            return vs(k, alt);
+            return TextGleich(k, alt);
         }
     }
 
@@ -509,10 +509,10 @@ public sealed partial class App : Application
 
         internal async ValueTask PruefeHostAsync(DirectoryHost g, CancellationToken abbruch)
         {
-            var ergebnis = new hf { ble = this, g = g };
+            var ergebnis = new HostupdateErgebnis { auftrag = this, g = g };
             try
             {
-                var empfang = new hg();
+                var empfang = new HostupdateEmpfang();
                 // Each host gets at most 150 s in total, and cancelling the run also cancels this
                 // limit.
                 using var frist = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
@@ -525,7 +525,7 @@ public sealed partial class App : Application
                 empfang.antwort = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
                 // The handler is registered before StartAsync so a reply cannot arrive unobserved,
                 // and disposing it after the block unregisters it.
-                using (hub.On<string, string>("SignalFromHost", empfang.blh))
+                using (hub.On<string, string>("SignalFromHost", empfang.Empfange))
                 {
                     await hub.StartAsync(frist.Token);
                     if (!await hub.InvokeAsync<bool>("SignalToHost", g.HostId, "update-suchen", "{}", frist.Token))
@@ -558,7 +558,7 @@ public sealed partial class App : Application
             }
             // The result line is updated on the UI thread because the checks run in parallel off
             // it.
-            await Dispatcher.UIThread.InvokeAsync(ergebnis.blf ??= ergebnis.blg);
+            await Dispatcher.UIThread.InvokeAsync(ergebnis.zeileSetzen ??= ergebnis.ZeileSetzen);
         }
 
         internal void VerbindungEinrichten(HttpConnectionOptions o)
@@ -574,20 +574,20 @@ public sealed partial class App : Application
         }
     }
 
-    private sealed partial class hf
+    private sealed partial class HostupdateErgebnis
     {
         public DirectoryHost g;
         public string? text;
-        public HostupdateAuftrag ble;
-        public Action? blf;
+        public HostupdateAuftrag auftrag;
+        public Action? zeileSetzen;
 
-        internal void blg() => ble.ablauf.app.HostupdateZeileSetzen(ble.ct, ble.katalog!, ble.zeilen, g, text ?? "");
+        internal void ZeileSetzen() => auftrag.ablauf.app.HostupdateZeileSetzen(auftrag.ct, auftrag.katalog!, auftrag.zeilen, g, text ?? "");
     }
 
-    private sealed class hg
+    private sealed class HostupdateEmpfang
     {
         public TaskCompletionSource<string> antwort = null!;
 
-        internal void blh(string art, string roh) => HostupdateAntwortLesen(antwort, art, roh);
+        internal void Empfange(string art, string roh) => HostupdateAntwortLesen(antwort, art, roh);
     }
 }

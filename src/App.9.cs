@@ -123,7 +123,7 @@ public sealed partial class App : Application
         // does not clear it.
         if (_wartenderLink is { } link)
         {
-            if (_geraete is not null) { _seite.Child = Hinzufuegeseite(link.Chip, link.Code); return; }
+            if (_geraete is not null) { _seite.Child = Hinzufuegeseite(link.Kennung, link.Code); return; }
             reiter = 0;
             _reiter = reiter;
             // The bar is rebuilt so it reflects tab 0 instead of the requested tab.

@@ -29,10 +29,10 @@ public sealed partial class App : Application
 
     private const string Datenschutzseite = "https://remote-help.example/datenschutz";
 
-    private static TextBlock Hilfetext(string text, double groesse) => wl(text, groesse, Skin.Ink);
+    private static TextBlock Hilfetext(string text, double groesse) => Fliesstext(text, groesse, Skin.Ink);
 
     /// <summary>A value of the app's AssemblyMetadata (ElvaVikBuild, ElvaVikBaudatum); null without it.</summary>
-    private static string? Baumerkmal(string name) => wk(name);
+    private static string? Baumerkmal(string name) => Metadatenwert(name);
 
     /// <summary>A problem report goes out as a mail with version, device and system.</summary>
     private Control ProblemMelden0812() => Verweisknopf(MenueText("rueckmeldung"),
@@ -55,6 +55,6 @@ public sealed partial class App : Application
     private sealed partial record Uebersichtsmass
     {
         // A group's height: its rows and the one-pixel lines between them.
-        private double zj(Einstellungspunkt[] gruppe) => gruppe.Length * Zeile + gruppe.Length - 1;
+        private double Gruppenzeilenhoehe(Einstellungspunkt[] gruppe) => gruppe.Length * Zeile + gruppe.Length - 1;
     }
 }

@@ -37,10 +37,10 @@ public sealed partial class App : global::Avalonia.Application
         DesktopSymbole.Pfade.Keys.Where(k => k.StartsWith("Sym.", StringComparison.Ordinal)).Select(k => (k, "T.Gruppensymbol." + k[4..]));
 
     // Group names are the same when they match trimmed and ignoring case.
-    private static bool NameGleich(string? a, string? b) => vs(a, b);
-    private static bool GruppeGleich(string? a, string? b) => vs(a, b);
+    private static bool NameGleich(string? a, string? b) => TextGleich(a, b);
+    private static bool GruppeGleich(string? a, string? b) => TextGleich(a, b);
 
-    private static JsonElement? VIGetProperty(JsonElement e, string name) => vf(e, name);
+    private static JsonElement? VIGetProperty(JsonElement e, string name) => JsonEigenschaft(e, name);
 
     /// <summary>The non-blank strings of a JSON array, trimmed; anything else gives none.</summary>
     private static string[] VIJsonText(JsonElement? e) => e is { ValueKind: JsonValueKind.Array } liste

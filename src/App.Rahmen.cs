@@ -84,7 +84,7 @@ public sealed partial class App : global::Avalonia.Application
     private IReadOnlyList<Geraetezeile>? _geraete;
     private Fernsitzung? _sitzung;
     private WriteableBitmap? _bitmap;
-    private (string Chip, string Code)? _wartenderLink;
+    private (string Kennung, string Code)? _wartenderLink;
     private bool _familienLinkWartet;
     private bool _desktopAlarmWartet;
     private Button? _familienhinweis;

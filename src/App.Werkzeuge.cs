@@ -68,34 +68,34 @@ public sealed partial class App
     private const string EigenePfadfehler = "Bitte einen Namen und einen gültigen Pfad für das Zielsystem eingeben.";
 
     // A direct action button of the toolbar: the action's id, the app and where to report.
-    private sealed partial class fc
+    private sealed partial class Direktaktion
     {
-        public (string id, (App bdc, Action<string> melde) bds) bdv;
+        public (string id, (App app, Action<string> melde) kontext) auftrag;
         public Button direkt = null!;
     }
 
-    // fk.Unterpunkte: the session, its tools and the order of the areas in the ring.
-    private sealed class fp
+    // Schnellwerkzeug.Unterpunkte: the session, its tools and the order of the areas in the ring.
+    private sealed class Werkzeugringkontext
     {
-        public fk bfp = null!;
+        public Schnellwerkzeug werkzeug = null!;
         public Fernsitzung? s;
         public IReadOnlyList<Fernsitzung.Werkzeug> liste = [];
         public string[] reihe = [];
 
-        internal int bfq(Fernsitzung.Werkzeug w) => RingRang(reihe, w);
+        internal int Rang(Fernsitzung.Werkzeug w) => RingRang(reihe, w);
 
-        internal Unterpunkt bfr(Fernsitzung.Werkzeug w) => bfp.bey.RingPunkt(bfp.werkzeuge, s!, w, bfp.melde);
+        internal Unterpunkt Punkt(Fernsitzung.Werkzeug w) => werkzeug.app.RingPunkt(werkzeug.werkzeuge, s!, w, werkzeug.melde);
 
-        internal Task<Ringseite> bfs() => bfp.bey.EigenerWerkzeugringAsync(bfp.werkzeuge, s!, liste, bfp.melde);
+        internal Task<Ringseite> EigeneWerkzeugeAsync() => werkzeug.app.EigenerWerkzeugringAsync(werkzeug.werkzeuge, s!, liste, werkzeug.melde);
     }
 
     // A sample tool of the preview.
-    private sealed class fq
+    private sealed class Vorschauwerkzeug
     {
-        public fk bft = null!;
+        public Schnellwerkzeug werkzeug = null!;
         public string id = "";
 
-        internal void bfu() => bft.bey.ZeigeVorschauAusgabe(bft.werkzeuge, id);
+        internal void Zeige() => werkzeug.app.ZeigeVorschauAusgabe(werkzeug.werkzeuge, id);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed partial class App
     /// </summary>
     private Border Laufband(Panel leiste, out Action zeigen, out Action verstecken, out Func<bool> offen)
     {
-        var rad = new ih { bny = this, knoepfe = leiste.Children.OfType<Button>().ToArray() };
+        var rad = new Werkzeugrad { app = this, knoepfe = leiste.Children.OfType<Button>().ToArray() };
         rad.anzahl = rad.knoepfe.Count;
         rad.flaeche = new Canvas { Height = RadHoehe, Background = Brushes.Transparent };
         rad.bogen = new global::Avalonia.Controls.Shapes.Path { Stroke = HudSymbol, StrokeThickness = 1.2 };

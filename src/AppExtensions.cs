@@ -23,9 +23,9 @@ public sealed partial class App
         fenster.WindowState = vollbild ? WindowState.Normal : WindowState.FullScreen;
 
     // The tool wheel: its state, and the drawing and gesture code that runs on it.
-    private sealed partial class ih
+    private sealed partial class Werkzeugrad
     {
-    public App bny = null!;
+    public App app = null!;
     public Border huelle = null!;
     public Canvas flaeche = null!, ring = null!;
     public Control beschriftung = null!;
@@ -47,8 +47,8 @@ public sealed partial class App
     public Point? druck, ringDruck;
     public IDisposable? flug, raste, ringFlug, ringRaste, zu;
     public Action schliessen = null!, zeigeRad = null!;
-    public Action? bob, boc, bod;
-    public EventHandler<SizeChangedEventArgs>? boa;
+    public Action? fokussiereAktuelle, starteEinflug, versteckeNachAusflug;
+    public EventHandler<SizeChangedEventArgs>? beiGroessenwechsel;
     public Action<int>? werkzeugAuswahl, werkzeugFokus;
 
     /// <summary>Hooks the gestures, keys and size changes and hands the ring pages to the app.</summary>
@@ -71,9 +71,9 @@ public sealed partial class App
         zeigeRad = Oeffne;
         werkzeugAuswahl = ZeigeRing;
         werkzeugFokus = SetzeStand;
-        bny._ringFortsetzen = RingAntwort;
-        bny._ringAktualisieren = AntwortAnkommen;
-        bny._ringAntwort = RingBeantwortung;
+        app._ringFortsetzen = RingAntwort;
+        app._ringAktualisieren = AntwortAnkommen;
+        app._ringAntwort = RingBeantwortung;
     }
 
     // Die mittlere Kachel ist der digitale Zeigefinger: an ihr steht, welcher Punkt wirklich ausgelöst wird.
@@ -83,7 +83,7 @@ public sealed partial class App
         {
             // Only a tile within half a step of stand is highlighted; at a half position such as
             // stand 0.5, no tile is.
-            kacheln[n].Background = we(Math.Abs(Verschiebung(n)) < 0.5);
+            kacheln[n].Background = Kachelgrund(Math.Abs(Verschiebung(n)) < 0.5);
         }
     }
 
@@ -119,7 +119,7 @@ public sealed partial class App
                 // Staggers the opening: the centre tile reaches 1 at einflug ≈ 0.76, tiles two
                 // steps out reach it at exactly 1 (1.32 - 0.32).
                 var offen = Math.Clamp(einflug * 1.32 - 0.16 * lage, 0, 1);
-                var s = oeffnend ? wg(offen) : offen * offen;
+                var s = oeffnend ? Federkurve(offen) : offen * offen;
                 var tuerx = mitte + abstand * RadAbstand - k.Width / 2;
                 // Arc: y is 26 at the centre, 18 one step out and -6 two steps out, so outer tiles
                 // sit higher.
@@ -167,7 +167,7 @@ public sealed partial class App
         flug = DispatcherTimer.Run(() =>
         {
             var t = Math.Min(1, uhr.Elapsed.TotalMilliseconds / ms);
-            einflug = start + (ziel - start) * wg(t);
+            einflug = start + (ziel - start) * Federkurve(t);
             SpurHebe();
             if (t < 1) { return true; }
             // The surface is hidden only when the menu ended up closed.
@@ -255,24 +255,24 @@ public sealed partial class App
             if (k.IsVisible)
             {
                 Canvas.SetLeft(k, mitte + d * RingAbstand - k.Width / 2);
-                Canvas.SetTop(k, wh(d) - 46 * RadMass * (1 - offen));
+                Canvas.SetTop(k, RingY(d) - 46 * RadMass * (1 - offen));
                 var groesse = Math.Max(0.62, 1.04 - 0.20 * weg) * (0.5 + 0.5 * offen);
                 if (k.RenderTransform is ScaleTransform ss) { ss.ScaleX = groesse; ss.ScaleY = groesse; }
                 // punkte and ringKacheln are filled together in RingZeige, so index n matches.
                 // Inactive items are drawn at 55 %.
                 k.Opacity = (weg < 0.5 ? 1 : weg < 1.5 ? 0.90 : 0.42) * offen * (punkte[n].Aktiv ? 1 : 0.55);
-                k.Background = we(weg < 0.5);
+                k.Background = Kachelgrund(weg < 0.5);
             }
         }
         var bahn = new StreamGeometry();
         using (var ctx = bahn.Open())
         {
-            ctx.BeginFigure(new Point(mitte - 3.2 * RingAbstand, wh(3.2) + 42 * RadMass), false);
+            ctx.BeginFigure(new Point(mitte - 3.2 * RingAbstand, RingY(3.2) + 42 * RadMass), false);
             // The bound 3.21 absorbs the rounding of repeated 0.2 steps so the point at 3.2 is
             // still drawn.
             for (var d = -3.0; d <= 3.21; d += 0.2)
             {
-                ctx.LineTo(new Point(mitte + d * RingAbstand, wh(d) + 42 * RadMass));
+                ctx.LineTo(new Point(mitte + d * RingAbstand, RingY(d) + 42 * RadMass));
             }
             ctx.EndFigure(false);
         }
@@ -281,11 +281,11 @@ public sealed partial class App
         var trennung = new StreamGeometry();
         using (var ctx = trennung.Open())
         {
-            ctx.BeginFigure(new Point(mitte - 2.4 * RingAbstand, wi(2.4)), false);
+            ctx.BeginFigure(new Point(mitte - 2.4 * RingAbstand, TrennerY(2.4)), false);
             // Same tolerance for 0.1 steps up to 2.4.
             for (var d = -2.3; d <= 2.41; d += 0.1)
             {
-                ctx.LineTo(new Point(mitte + d * RingAbstand, wi(d)));
+                ctx.LineTo(new Point(mitte + d * RingAbstand, TrennerY(d)));
             }
             ctx.EndFigure(false);
         }
@@ -359,7 +359,7 @@ public sealed partial class App
         ringRaste = DispatcherTimer.Run(() =>
         {
             var t = Math.Min(1, uhr.Elapsed.TotalMilliseconds / ms);
-            ringStand = start + (ziel - start) * wg(t);
+            ringStand = start + (ziel - start) * Federkurve(t);
             RingHebe();
             return t < 1;
         }, TimeSpan.FromMilliseconds(16));
@@ -461,7 +461,7 @@ public sealed partial class App
         {
             if (istOffen && ladestand.Gilt(anfrage))
             {
-                bny._ringFortsetzen?.Invoke(neu);
+                app._ringFortsetzen?.Invoke(neu);
             }
         };
     }
