@@ -320,7 +320,7 @@ public sealed partial class App : Application
             bestaetigen.IsEnabled = true;
         };
         // Abmelden ist in dieser Pflichtmaske der einzige Rückweg in die Anmeldung.
-        abmelden.Click += (_, _) => MelderedenKatalogOeffnen();
+        abmelden.Click += (_, _) => TelefonmaskeAbmelden();
         return new StackPanel
         {
             Spacing = 16,

@@ -329,7 +329,7 @@ public sealed partial class App : global::Avalonia.Application {
             this.huelle.Content = this.atq.Registrierungsmaske(ats);
         }
     }
-    private sealed partial class cn {
+    private sealed partial class Anbieteranmeldung {
         public global::Avalonia.Controls.Button google;
         public global::System.Func<global::System.Uri, string, System.Threading.Tasks.Task<global::System.Uri?>> browser;
         public global::Avalonia.Controls.Button microsoft;

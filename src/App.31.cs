@@ -237,7 +237,7 @@ public sealed partial class App : Application
         {
             menue.Items.Add(Eintrag(
                 vollbild ? Sprache.T("Vollbild beenden") : Sprache.T("Vollbild"),
-                () => SetzeVollbild(fenster, vollbild),
+                () => VollbildUmschalten(fenster, vollbild),
                 true));
         }
         menue.Items.Add(Eintrag(Sprache.T("Zoom zurücksetzen"), () => ZoomZuruecksetzen?.Invoke(), true));

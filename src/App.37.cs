@@ -119,28 +119,28 @@ private static async Task<List<Geraetezeile>> LadeGeraeteAsync(DirectoryCatalog 
             if (ergebnis.Item1 is { Length: > 0 } profil)
             {
                 using var dok = JsonDocument.Parse(profil);
-                Uebersicht.LeereGruppen = VIJsonText(VIGetProperty(dok.RootElement, "Gruppen"));
+                Uebersicht.LeereGruppen = Profiltexte(Profilfeld(dok.RootElement, "Gruppen"));
                     // At most three pinned groups are kept.
-                    Uebersicht.AngehefteteGruppen = VIJsonText(VIGetProperty(dok.RootElement, "AppAngehefteteGruppen")).Take(3).ToArray();
+                    Uebersicht.AngehefteteGruppen = Profiltexte(Profilfeld(dok.RootElement, "AppAngehefteteGruppen")).Take(3).ToArray();
                 // Gruppen-Symbole: Gruppenname → Dateiname eines bekannten Desktop-Symbols.
                 var symbole = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
                 // Only symbols whose file name is in DesktopSymbole.Pfade are accepted.
-                if (VIGetProperty(dok.RootElement, "Gruppensymbole") is JsonElement gs && gs.ValueKind == JsonValueKind.Object)
+                if (Profilfeld(dok.RootElement, "Gruppensymbole") is JsonElement gs && gs.ValueKind == JsonValueKind.Object)
                     foreach (var eintrag in gs.EnumerateObject())
                         if (eintrag.Value.ValueKind == JsonValueKind.String && eintrag.Value.GetString() is { } dateiname
                             && DesktopSymbole.Pfade.ContainsKey(dateiname)) symbole[eintrag.Name.Trim()] = dateiname;
                 Uebersicht.Gruppensymbole = symbole;
-                if (VIGetProperty(dok.RootElement, "Hosts") is JsonElement hosts && hosts.ValueKind == JsonValueKind.Array)
+                if (Profilfeld(dok.RootElement, "Hosts") is JsonElement hosts && hosts.ValueKind == JsonValueKind.Array)
                     foreach (var ho in hosts.EnumerateArray())
                     {
-                        var id = VIGetProperty(ho, "DirectoryId")?.GetString();
+                        var id = Profilfeld(ho, "DirectoryId")?.GetString();
                         if (string.IsNullOrEmpty(id)) continue;
-                        var eigenerName = VIGetProperty(ho, "CustomName") is { ValueKind: JsonValueKind.String } cn ? cn.GetString() : null;
+                        var eigenerName = Profilfeld(ho, "CustomName") is { ValueKind: JsonValueKind.String } cn ? cn.GetString() : null;
                         // A missing or non-Int32 Order becomes int.MaxValue, which sorts the host
                         // after every ordered one.
-                        var order = VIGetProperty(ho, "Order") is { ValueKind: JsonValueKind.Number } o && o.TryGetInt32(out var oi) ? oi : int.MaxValue;
+                        var order = Profilfeld(ho, "Order") is { ValueKind: JsonValueKind.Number } o && o.TryGetInt32(out var oi) ? oi : int.MaxValue;
                         namen[id] = (string.IsNullOrWhiteSpace(eigenerName) ? null : eigenerName.Trim(), order,
-                            VIGetProperty(ho, "Favorit") is { ValueKind: JsonValueKind.True }, VIGetProperty(ho, "Gruppe") is { ValueKind: JsonValueKind.String } gr ? gr.GetString()?.Trim() ?? "" : "");
+                            Profilfeld(ho, "Favorit") is { ValueKind: JsonValueKind.True }, Profilfeld(ho, "Gruppe") is { ValueKind: JsonValueKind.String } gr ? gr.GetString()?.Trim() ?? "" : "");
                     }
             }
         }
@@ -167,7 +167,7 @@ private static async Task<List<Geraetezeile>> LadeGeraeteAsync(DirectoryCatalog 
         // Exchange hands each object to only one caller, so it is disposed or cancelled at most
         // once.
         Interlocked.Exchange(ref _sitzungsbegleitung, null)?.Dispose();
-        Interlocked.Exchange(ref _uebAbbruch, null)?.Cancel();
+        Interlocked.Exchange(ref _uebertragungsabbruch, null)?.Cancel();
         _bildwacheTakt?.Dispose(); _bildwacheTakt = null;
         VerlaufBeenden();
         BildschirmWach?.Invoke(false);

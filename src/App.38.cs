@@ -401,7 +401,7 @@ public sealed partial class App : Application
                 var dekoder = _dekoder;
                 Protokoll?.Invoke(Bildstreckenwerte.Diagnose("AppAnzeige: StillMs=2500 ms, AbstandMs=3000 ms, TaktMs=500 ms",
                     typeof(App).Assembly.GetName().Version,
-                    $"decoder={dekoder.GetType().Name}; stillMs={BildwacheStillMs}; abstandMs={BildwacheAbstandMs}; taktMs={HaltenMs}; verlustfreiesStandbild=false"));
+                    $"decoder={dekoder.GetType().Name}; stillMs={BildwacheStillMs}; abstandMs={BildwacheAbstandMs}; taktMs={BildwacheTaktMs}; verlustfreiesStandbild=false"));
                 // Nur wenn Konto und Gerät noch dieselben sind, gilt das Standbild.
                 b.eigenesGeraet = eigenesGeraet && _konto == konto && g.HostId != _einmalHostId
                     && _geraete is not null && _geraete.Any(z => z.HostId == g.HostId);
@@ -464,9 +464,9 @@ public sealed partial class App : Application
                 _ = sitzung.SystemErfragenAsync();
                 WerkzeugeAnschliessen(sitzung, Melde);
                 // Any watchdog from an earlier session is disposed first. The new one ticks every
-                // HaltenMs and is disposed when this session ends.
+                // BildwacheTaktMs and is disposed when this session ends.
                 _bildwacheTakt?.Dispose();
-                _bildwacheTakt = b.wache = new System.Threading.Timer(b.WacheTick, null, HaltenMs, HaltenMs);
+                _bildwacheTakt = b.wache = new System.Threading.Timer(b.WacheTick, null, BildwacheTaktMs, BildwacheTaktMs);
                 sitzung.Beendet += b.WacheBeenden;
                 sitzung.Bild += b.BildEingang;
                 Melde(Sprache.T("Verbunden, warte auf das erste Bild …"));

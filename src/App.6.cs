@@ -22,11 +22,11 @@ public sealed partial class App : Application
     private void ArbeitBemerkt()
     {
         // Der tatsächliche Arbeit neu beginnt: die Erfolgsleiste verschwindet von selbst.
-        if (!_uebAusblendenBeiArbeit) return;
-        _uebAusblendenBeiArbeit = false;
+        if (!_uebertragungAusblendenBeiArbeit) return;
+        _uebertragungAusblendenBeiArbeit = false;
         DispatcherTimer.RunOnce(() =>
         {
-            if (_uebAbbruch == null && _uebLeiste != null) _uebLeiste.IsVisible = false;
+            if (_uebertragungsabbruch == null && _uebertragungsleiste != null) _uebertragungsleiste.IsVisible = false;
         }, TimeSpan.FromSeconds(3));
     }
 
@@ -85,7 +85,7 @@ public sealed partial class App : Application
         var sae = Leistenknopf("M12,3 L19,6 V11 C19,15.5 16,19 12,21 C8,19 5,15.5 5,11 V6 Z M9.5,12 L11.3,13.8 L14.8,10.2", Sprache.T("Strg+Alt+Entf"));
         sae.Name = "SendCadButton";
         sae.Tag = 0;
-        _saeBeschriftung = ((StackPanel)sae.Content!).Children[1] as TextBlock;
+        _strgAltEntfBeschriftung = ((StackPanel)sae.Content!).Children[1] as TextBlock;
         BeschrifteSae(_sitzung?.Zielsystem);
         sae.Click += menues.aql;
         leiste.Children.Add(sae);
@@ -133,13 +133,13 @@ public sealed partial class App : Application
 
     private Border Uebertragungsleiste()
     {
-        if (_uebLeiste != null) return _uebLeiste;
+        if (_uebertragungsleiste != null) return _uebertragungsleiste;
         _uebKnopf.Click += (_, _) =>
         {
-            if (_uebAbbruch != null) _uebAbbruch.Cancel(); else _uebLeiste!.IsVisible = false;
+            if (_uebertragungsabbruch != null) _uebertragungsabbruch.Cancel(); else _uebertragungsleiste!.IsVisible = false;
         };
         DockPanel.SetDock(_uebKnopf, Dock.Right);
-        _uebLeiste = new Border
+        _uebertragungsleiste = new Border
         {
             Background = Skin.Panel,
             BorderBrush = Skin.Border,
@@ -159,29 +159,29 @@ public sealed partial class App : Application
                 }
             }
         };
-        return _uebLeiste;
+        return _uebertragungsleiste;
     }
 
     private CancellationTokenSource BeginneUebertragung(string text, Fernsitzung sitzung)
     {
-        _uebAbbruch?.Cancel();
-        _uebAbbruch = CancellationTokenSource.CreateLinkedTokenSource(sitzung.Sitzungsende);
+        _uebertragungsabbruch?.Cancel();
+        _uebertragungsabbruch = CancellationTokenSource.CreateLinkedTokenSource(sitzung.Sitzungsende);
         Uebertragungsleiste().IsVisible = true;
         _uebText.Text = text;
         _uebBalken.Value = 0;
         _uebBalken.IsVisible = true;
         _uebKnopf.Content = Sprache.T("Abbrechen");
-        return _uebAbbruch;
+        return _uebertragungsabbruch;
     }
 
     private void BeendeUebertragung(string text, Action<string> melde, CancellationTokenSource? lauf = null)
     {
-        if (lauf != null && !ReferenceEquals(lauf, _uebAbbruch)) return;
-        _uebAbbruch = null;
+        if (lauf != null && !ReferenceEquals(lauf, _uebertragungsabbruch)) return;
+        _uebertragungsabbruch = null;
         _uebText.Text = text;
         _uebBalken.IsVisible = false;
         _uebKnopf.Content = Sprache.T("Schließen");
-        _uebAusblendenBeiArbeit = text.StartsWith('✓');
+        _uebertragungAusblendenBeiArbeit = text.StartsWith('✓');
         melde(text);
     }
 
@@ -191,7 +191,7 @@ public sealed partial class App : Application
         double? anfang = null;
         return new Progress<double>(anteil =>
         {
-            if (!ReferenceEquals(lauf, _uebAbbruch) || lauf.IsCancellationRequested) return;
+            if (!ReferenceEquals(lauf, _uebertragungsabbruch) || lauf.IsCancellationRequested) return;
             anfang ??= anteil;
             _uebBalken.Value = anteil;
             long bisher = (long)(anteil * gesamt);
@@ -322,8 +322,8 @@ public sealed partial class App : Application
 
     private void BeschrifteSae(string system)
     {
-        if (_saeBeschriftung == null) return;
-        _saeBeschriftung.Text = system switch
+        if (_strgAltEntfBeschriftung == null) return;
+        _strgAltEntfBeschriftung.Text = system switch
         {
             "macos" => Sprache.T("Aktivitäten"),
             "linux" => Sprache.T("Systemmonitor"),
@@ -332,8 +332,8 @@ public sealed partial class App : Application
         // Zwei Zeilen in der schmalen Vollbildleiste.
         if (Desktop && system is not "macos" and not "linux")
         {
-            int nach = _saeBeschriftung.Text.LastIndexOf('+');
-            if (nach >= 0) _saeBeschriftung.Text = _saeBeschriftung.Text.Insert(nach + 1, "\n");
+            int nach = _strgAltEntfBeschriftung.Text.LastIndexOf('+');
+            if (nach >= 0) _strgAltEntfBeschriftung.Text = _strgAltEntfBeschriftung.Text.Insert(nach + 1, "\n");
         }
     }
 

@@ -48,7 +48,7 @@ public sealed partial class App : global::Avalonia.Application
         m.kennwort.InnerRightContent = taste;
         m.knopf = Knopf(Sprache.T("Anmelden"));
         m.knopf.Click += m.atr;
-        var n = new cn
+        var n = new Anbieteranmeldung
         {
             atv = m,
             google = Anbieterknopf("google", Sprache.T("Mit Google anmelden")),
@@ -78,7 +78,7 @@ public sealed partial class App : global::Avalonia.Application
         return m.huelle;
     }
 
-    private sealed partial class cn
+    private sealed partial class Anbieteranmeldung
     {
         /// <summary>Signs in with the clicked provider and finishes like every other sign-in.</summary>
         internal async void AnbieterGeklickt(object? sender, RoutedEventArgs e)
@@ -117,7 +117,7 @@ public sealed partial class App : global::Avalonia.Application
     }
 
     /// <summary>"Abmelden" on the phone mask: signs out on this device.</summary>
-    private void MelderedenKatalogOeffnen()
+    private void TelefonmaskeAbmelden()
     {
         _telefonFehlt = false;
         _ = MeldeLokalAbAsync();

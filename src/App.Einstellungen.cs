@@ -25,7 +25,7 @@ public sealed partial class App : Application
     private static bool? _kompakteZeilen;
 
     // Help pictures per scheme and step, decoded once.
-    private static readonly Dictionary<string, Bitmap> Anleitungsbilder0812 = [];
+    private static readonly Dictionary<string, Bitmap> Anleitungsbilder = [];
 
     private const string Datenschutzseite = "https://remote-help.example/datenschutz";
 
@@ -35,7 +35,7 @@ public sealed partial class App : Application
     private static string? Baumerkmal(string name) => Metadatenwert(name);
 
     /// <summary>A problem report goes out as a mail with version, device and system.</summary>
-    private Control ProblemMelden0812() => Verweisknopf(MenueText("rueckmeldung"),
+    private Control ProblemMelden() => Verweisknopf(MenueText("rueckmeldung"),
         "mailto:hallo@support.example?subject=" + Uri.EscapeDataString("elvavik " + Fassungsnummer())
         + "&body=" + Uri.EscapeDataString(Fassungszeile() + "\n" + System.Runtime.InteropServices.RuntimeInformation.OSDescription + "\n\n"));
 

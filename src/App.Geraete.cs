@@ -40,10 +40,10 @@ public sealed partial class App : global::Avalonia.Application
     private static bool NameGleich(string? a, string? b) => TextGleich(a, b);
     private static bool GruppeGleich(string? a, string? b) => TextGleich(a, b);
 
-    private static JsonElement? VIGetProperty(JsonElement e, string name) => JsonEigenschaft(e, name);
+    private static JsonElement? Profilfeld(JsonElement e, string name) => JsonEigenschaft(e, name);
 
     /// <summary>The non-blank strings of a JSON array, trimmed; anything else gives none.</summary>
-    private static string[] VIJsonText(JsonElement? e) => e is { ValueKind: JsonValueKind.Array } liste
+    private static string[] Profiltexte(JsonElement? e) => e is { ValueKind: JsonValueKind.Array } liste
         ? liste.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!.Trim()).Where(x => x.Length > 0).ToArray()
         : [];
 

@@ -25,7 +25,7 @@ public static class Hosts
 public sealed partial class App : global::Avalonia.Application
 {
     // Watchdog tick, and the still time and gap its log line reports (Bildwachenstand keeps those).
-    private const int HaltenMs = 500, BildwacheStillMs = 2500, BildwacheAbstandMs = 3000;
+    private const int BildwacheTaktMs = 500, BildwacheStillMs = 2500, BildwacheAbstandMs = 3000;
     // Largest remote cursor shape taken, in pixels per side.
     private const int ZeigerformHoechstens = 256;
 
@@ -157,7 +157,7 @@ public sealed partial class App : global::Avalonia.Application
     }
 
     /// <summary>
-    /// Frame watchdog, every HaltenMs: pictures keep arriving but none has been shown for 2.5 s, so
+    /// Frame watchdog, every BildwacheTaktMs: pictures keep arriving but none has been shown for 2.5 s, so
     /// the decoder starts afresh (Bildwachenstand allows that once every 3 s).
     /// </summary>
     private void Bildwache(Fernsitzung s, ILiveDekoder dekoder, Bildwachenstand stand)

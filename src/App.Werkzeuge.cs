@@ -13,10 +13,10 @@ namespace ElvaVik.Probe.Avalonia;
 public sealed partial class App
 {
     // Transfer bar and toolbar.
-    private Border? _uebLeiste;
-    private CancellationTokenSource? _uebAbbruch;
-    private bool _uebAusblendenBeiArbeit;
-    private TextBlock? _saeBeschriftung;
+    private Border? _uebertragungsleiste;
+    private CancellationTokenSource? _uebertragungsabbruch;
+    private bool _uebertragungAusblendenBeiArbeit;
+    private TextBlock? _strgAltEntfBeschriftung;
 
     // Chat of the current session.
     private Button? _chatKnopf;

@@ -36,9 +36,9 @@ public sealed partial class App : Application
             string schluessel = bildart + "-" + name;
             // Bitmaps are cached per set and step, so each PNG is decoded at most once. A skin
             // change loads the other set on first use.
-            if (!Anleitungsbilder0812.TryGetValue(schluessel, out Bitmap? bild))
+            if (!Anleitungsbilder.TryGetValue(schluessel, out Bitmap? bild))
             {
-                Anleitungsbilder0812[schluessel] = bild = new Bitmap(AssetLoader.Open(
+                Anleitungsbilder[schluessel] = bild = new Bitmap(AssetLoader.Open(
                     new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/Hilfe/{schluessel}.png")));
             }
             (string titel, string text)[] fassungen =
@@ -100,7 +100,7 @@ public sealed partial class App : Application
         seite.Children.Add(Infoangaben());
         seite.Children.Add(Aktualisierungsinfo());
         seite.Children.Add(abspann);
-        seite.Children.Add(ProblemMelden0812());
+        seite.Children.Add(ProblemMelden());
         seite.Children.Add(Verweisknopf(Sprache.T("Website"), "https://remote-help.example"));
         seite.Children.Add(Verweisknopf(Sprache.T("Datenschutz"), Datenschutzseite));
         seite.Children.Add(Lizenzbereich());

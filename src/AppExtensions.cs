@@ -17,10 +17,10 @@ namespace ElvaVik.Probe.Avalonia;
 public sealed partial class App
 {
     /// <summary>
-    /// Maps vollbild true to Normal and false to FullScreen; vollbild itself is not changed here.
+    /// Maps istVollbild true to Normal and false to FullScreen; istVollbild itself is not changed here.
     /// </summary>
-    static void SetzeVollbild(Window fenster, bool vollbild) =>
-        fenster.WindowState = vollbild ? WindowState.Normal : WindowState.FullScreen;
+    static void VollbildUmschalten(Window fenster, bool istVollbild) =>
+        fenster.WindowState = istVollbild ? WindowState.Normal : WindowState.FullScreen;
 
     // The tool wheel: its state, and the drawing and gesture code that runs on it.
     private sealed partial class Werkzeugrad

@@ -37,18 +37,18 @@ public sealed class DesktopDekoder : ILiveDekoder, IDisposable
             {
                 try
                 {
-                    using DecodedFrame? bildFuer = await dekoder.DecodeAsync(new EncodedFrame(
+                    using DecodedFrame? dekodiert = await dekoder.DecodeAsync(new EncodedFrame(
                         Paket, ZeitUs, nummer++)).ConfigureAwait(false);
-                    if (bildFuer is null) continue;
+                    if (dekodiert is null) continue;
                     // Stride can be wider than Width × 4. Copying row by row removes the padding,
                     // e.g. width 1366 gives 5464 bytes per row.
-                    int zeile = bildFuer.Width * 4;
-                    byte[] flach = new byte[zeile * bildFuer.Height];
-                    ReadOnlySpan<byte> quelle = bildFuer.Bgra32;
-                    for (int y = 0; y < bildFuer.Height; y++)
-                        quelle.Slice(y * bildFuer.Stride, zeile)
+                    int zeile = dekodiert.Width * 4;
+                    byte[] flach = new byte[zeile * dekodiert.Height];
+                    ReadOnlySpan<byte> quelle = dekodiert.Bgra32;
+                    for (int y = 0; y < dekodiert.Height; y++)
+                        quelle.Slice(y * dekodiert.Stride, zeile)
                             .CopyTo(flach.AsSpan(y * zeile, zeile));
-                    bild(flach, bildFuer.Width, bildFuer.Height);
+                    bild(flach, dekodiert.Width, dekodiert.Height);
                 }
                 catch (Exception ex)
                 {

@@ -28,12 +28,12 @@ public sealed class DesktopEinzelinstanz : IDisposable
         // Eine Kopie dieser App kann genau zwischen den beiden Schritten gestartet werden: sie ist
         // dann gewollt die einzige. Nur eine Marke von früher gilt als verwaist.
         DateTime vorher = DateTime.UtcNow;
-        FileStream pruefung;
+        FileStream sperre;
         try
         {
             // FileShare.None makes a second holder fail with IOException. The lock lasts until
             // Dispose.
-            pruefung = new FileStream(
+            sperre = new FileStream(
                 Path.Combine(ordner, "support.sperre"),
                 FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
@@ -57,7 +57,7 @@ public sealed class DesktopEinzelinstanz : IDisposable
         }
         try { if (File.GetLastWriteTimeUtc(zeigenDatei) < vorher) File.Delete(zeigenDatei); }
         catch (IOException) { }
-        return new DesktopEinzelinstanz(pruefung, zeigenDatei);
+        return new DesktopEinzelinstanz(sperre, zeigenDatei);
     }
 
     public void Beobachte(Action<Action> zustellen, Action<string?> empfangen)

@@ -17,8 +17,8 @@ internal static class Geraeteplattformbild
 	{
 		// Blue below 80 means dark. Otherwise green above red by more than 8 means turquoise, e.g.
 		// R 20, G 40, B 90 gives tuerkis.
-		var hell = Skin.Paper.Color.B < 80 ? "dunkel" : Skin.Paper.Color.G > Skin.Paper.Color.R + 8 ? "tuerkis" : "hell";
-		var art = Geraeteplattform.Bildart(null, [g.Rechnername, g.Name]) + "-" + hell;
+		var farbschema = Skin.Paper.Color.B < 80 ? "dunkel" : Skin.Paper.Color.G > Skin.Paper.Color.R + 8 ? "tuerkis" : "hell";
+		var art = Geraeteplattform.Bildart(null, [g.Rechnername, g.Name]) + "-" + farbschema;
 		if (!Bilder.TryGetValue(art, out var bild))
 		{
 			var adresse = new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/Geraete/{art}.png");

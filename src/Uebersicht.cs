@@ -264,16 +264,16 @@ public static class Uebersicht
             ZaehlUndVerwaltung(Sprache.T("{0} erreichbar · {1} nicht erreichbar", online, geraete.Count - online), verwaltung),
             karten } };
         // Auf breiten Flächen steht die Suche neben dem Titel, sonst darunter.
-        bool? kompakt = null;
-        seite.SizeChanged += (_, _) => faerbe();
-        void faerbe()
+        bool? warBreit = null;
+        seite.SizeChanged += (_, _) => anordnen();
+        void anordnen()
         {
             // Side by side needs at least 620 px and a text factor of at most 1.4.
             bool breit = seite.Bounds.Width >= 620 && Barrierefreiheit.Textfaktor <= 1.4;
             // The layout is rebuilt only when the wide state flips. It starts as null, so the
             // first SizeChanged always applies it.
-            if (kompakt == breit) return;
-            kompakt = breit;
+            if (warBreit == breit) return;
+            warBreit = breit;
             kopfzeile.ColumnDefinitions = new ColumnDefinitions(breit ? "*,*" : "*");
             kopfzeile.RowDefinitions = new RowDefinitions(breit ? "Auto" : "Auto,Auto");
             kopfzeile.ColumnSpacing = breit ? 24 : 0;
@@ -633,7 +633,7 @@ public static class Uebersicht
                 aktion.Width = Math.Max(WischFeld, Math.Abs(x) - WischLuecke);
             }
 
-            void zugekappt()
+            void zuklappen()
             {
                 start = null;
                 finger = null;
@@ -654,12 +654,12 @@ public static class Uebersicht
             void loesen()
             {
                 bool loesche = loeschen;
-                zugekappt();
+                zuklappen();
                 _offeneWischzeile = null;
                 if (loesche) Entfernen?.Invoke(g, karte);
                 else Bearbeiten?.Invoke(g, karte);
             }
-            schliessen = zugekappt;
+            schliessen = zuklappen;
             aktion.Click += (_, e) => { e.Handled = true; App.Vibrieren?.Invoke(loeschen ? 2 : 0); loesen(); };
 
             lagen.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
@@ -671,7 +671,7 @@ public static class Uebersicht
                 if (e.Pointer.Type == PointerType.Mouse || finger is not null) return;
                 if (aktion.IsVisible && new Rect(aktion.Bounds.Size).Contains(e.GetPosition(aktion))) return;
                 // Eine offene Karte schließt sich bei der nächsten Berührung.
-                if (ruhe != 0) { zugekappt(); e.PreventGestureRecognition(); e.Handled = true; return; }
+                if (ruhe != 0) { zuklappen(); e.PreventGestureRecognition(); e.Handled = true; return; }
                 // Eine andere offene Karte wird geschlossen.
                 if (_offeneWischzeile is { } offen && offen != schliessen)
                 {
@@ -749,7 +749,7 @@ public static class Uebersicht
                 ruhe = WischRuhelage(x);
                 if (ruhe == 0)
                 {
-                    zugekappt();
+                    zuklappen();
                     return;
                 }
                 if (loeschen != ruhe > 0 || voll)
@@ -770,27 +770,27 @@ public static class Uebersicht
                 start = null;
                 finger = null;
                 gezogen = false;
-                if (ruhe == 0) zugekappt();
+                if (ruhe == 0) zuklappen();
                 else versetze(ruhe, true);
             }, RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
             inhalt = lagen;
         }
         // ELVAVIK_BEARBEITENBILD öffnet das Menü oder den Dialog einmal kurz nach dem Einhängen.
-        Action? spaetMacher = null;
+        Action? spaeterAufruf = null;
         // _bearbeitenbildGezeigt is static, so only the first card that qualifies schedules the
-        // delayed call. Both branches share spaetMacher through ??=.
+        // delayed call. Both branches share spaeterAufruf through ??=.
         if (Environment.GetEnvironmentVariable("ELVAVIK_BEARBEITENBILD") == "menue" && !_bearbeitenbildGezeigt
             && Rechtsklick is { } probe)
         {
             _bearbeitenbildGezeigt = true;
             karte.AttachedToVisualTree += (_, _) => DispatcherTimer.RunOnce(
-                spaetMacher ??= () => probe(g, karte, verbinden ?? (_ => { })), TimeSpan.FromMilliseconds(900));
+                spaeterAufruf ??= () => probe(g, karte, verbinden ?? (_ => { })), TimeSpan.FromMilliseconds(900));
         }
         if (Environment.GetEnvironmentVariable("ELVAVIK_BEARBEITENBILD") == "1" && !_bearbeitenbildGezeigt)
         {
             _bearbeitenbildGezeigt = true;
             karte.AttachedToVisualTree += (_, _) => DispatcherTimer.RunOnce(
-                spaetMacher ??= () => Bearbeiten?.Invoke(g, karte), TimeSpan.FromMilliseconds(900));
+                spaeterAufruf ??= () => Bearbeiten?.Invoke(g, karte), TimeSpan.FromMilliseconds(900));
         }
         return inhalt;
     }

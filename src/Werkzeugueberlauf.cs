@@ -81,13 +81,13 @@ sealed class Werkzeugueberlauf : Panel
         _hoehe = Hoehe;
         foreach (var k in _werkzeuge.Append(Mehr))
         {
-            var i = (Control)k.Content!;
-            i.Measure(new Size(double.PositiveInfinity,
+            var inhalt = (Control)k.Content!;
+            inhalt.Measure(new Size(double.PositiveInfinity,
                 double.PositiveInfinity));
             // Content width plus 16, but never narrower than the base button width.
             _breiten[k] = Math.Max(Breite,
-                i.DesiredSize.Width + 16);
-            _hoehe = Math.Max(_hoehe, i.DesiredSize.Height
+                inhalt.DesiredSize.Width + 16);
+            _hoehe = Math.Max(_hoehe, inhalt.DesiredSize.Height
                 + k.Padding.Top + k.Padding.Bottom);
         }
         var zeigen = SichtbareRaenge(
@@ -97,8 +97,8 @@ sealed class Werkzeugueberlauf : Panel
         for (var i = 0; i < _werkzeuge.Length; i++)
             _werkzeuge[i].IsVisible = zeigen.Contains(i);
         Mehr.IsVisible = zeigen.Count < _werkzeuge.Length;
-        foreach (var i in Children.Where(k => k.IsVisible))
-            i.Measure(new Size(_breiten[i], _hoehe));
+        foreach (var kind in Children.Where(k => k.IsVisible))
+            kind.Measure(new Size(_breiten[kind], _hoehe));
         return new Size(
             Math.Min(availableSize.Width,
                 Children.Where(k => k.IsVisible).Sum(k => _breiten[k])),
@@ -111,10 +111,10 @@ sealed class Werkzeugueberlauf : Panel
         // 0, and trailing buttons are narrowed or get zero width.
         var x = Math.Max(0, (finalSize.Width
             - Children.Where(k => k.IsVisible).Sum(k => _breiten[k])) / 2);
-        foreach (var i in Children.Where(k => k.IsVisible))
+        foreach (var kind in Children.Where(k => k.IsVisible))
         {
-            var breite = Math.Min(_breiten[i], Math.Max(0, finalSize.Width - x));
-            i.Arrange(new Rect(x, 0, breite, _hoehe));
+            var breite = Math.Min(_breiten[kind], Math.Max(0, finalSize.Width - x));
+            kind.Arrange(new Rect(x, 0, breite, _hoehe));
             x += breite;
         }
         return finalSize;
