@@ -204,11 +204,11 @@ public sealed partial class App : Application
         var arbeitet = false;
         // The token is fetched once and reused by later clicks in this mask.
         string? token = null;
-        // Preview has neither broker nor catalog: there the mask's twin er takes the clicks and
+        // Preview has neither broker nor catalog: there the mask's twin Telefonpflichtformular takes the clicks and
         // walks the steps without the network.
         if (Vorschau)
         {
-            var zwilling = new er { app = this, katalog = katalog!, senden = senden, bestaetigen = bestaetigen, zustand = zustand, nummer = nummer, codeHinweis = codeHinweis, code = code };
+            var zwilling = new Telefonpflichtformular { app = this, katalog = katalog!, senden = senden, bestaetigen = bestaetigen, zustand = zustand, nummer = nummer, codeHinweis = codeHinweis, code = code };
             senden.Click += zwilling.CodeSenden_Click;
             bestaetigen.Click += zwilling.CodeBestaetigen_Click;
         }

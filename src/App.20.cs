@@ -591,11 +591,11 @@ public sealed partial class App : Application
         neu.MinHeight = 52;
         neu.HorizontalAlignment = HorizontalAlignment.Left;
         wurzel.Children.Add(neu);
-        // kj keeps the state and makes the calls: it loads the mail state on each attach,
+        // Mailbestaetigung keeps the state and makes the calls: it loads the mail state on each attach,
         // and "Aktualisieren" reloads it in place.
-        var k = new kj
+        var k = new Mailbestaetigung
         {
-            ende = new CancellationTokenSource(), katalog = _katalog!, bxz = this, senden = senden, codeLabel = codeLabel,
+            ende = new CancellationTokenSource(), katalog = _katalog!, app = this, senden = senden, codeLabel = codeLabel,
             code = code, bestaetigen = bestaetigen, titel = titel, grund = grund, neu = neu, adresse = adresse,
             adresseAnzeigen = adresseAnzeigen, zustand = zustand,
         };

@@ -14,10 +14,10 @@ using System.Threading.Tasks;
 
 namespace ElvaVik.Probe.Avalonia {
 public sealed partial class App : global::Avalonia.Application {
-    private sealed partial class bg {
-        internal global::Avalonia.Controls.MenuFlyout aqp() {
+    private sealed partial class Werkzeugmenues {
+        internal global::Avalonia.Controls.MenuFlyout AblageMenue() {
             global::Avalonia.Controls.MenuFlyout ergebnis;
-            Fernsitzung sitzung = this.aqh._sitzung;
+            Fernsitzung sitzung = this.app._sitzung;
             if (sitzung == null && !App.Vorschau) {
                 ergebnis = new global::Avalonia.Controls.MenuFlyout();
             }
@@ -48,10 +48,10 @@ public sealed partial class App : global::Avalonia.Application {
             return ergebnis;
         }
 
-        internal global::Avalonia.Controls.MenuFlyout aqq() {
+        internal global::Avalonia.Controls.MenuFlyout BedienungMenue() {
             MenuFlyout flyout = new global::Avalonia.Controls.MenuFlyout();
-            flyout.Items.Add(App.Eintrag((App.Touchpad ? "✓ " : "") + Sprache.T("Touchpad"), aqi ?? (aqi = aqr), true));
-            flyout.Items.Add(App.Eintrag((App.Touchpad ? "" : "✓ ") + Sprache.T("Direkt tippen"), aqj ?? (aqj = aqs), true));
+            flyout.Items.Add(App.Eintrag((App.Touchpad ? "✓ " : "") + Sprache.T("Touchpad"), touchpadWahl ?? (touchpadWahl = TouchpadWaehlen), true));
+            flyout.Items.Add(App.Eintrag((App.Touchpad ? "" : "✓ ") + Sprache.T("Direkt tippen"), direktWahl ?? (direktWahl = DirektTippenWaehlen), true));
             flyout.Items.Add(new global::Avalonia.Controls.Separator());
             string[] hinweise = new string[] { Sprache.T(""), Sprache.T("Zwei Finger tippen: Rechtsklick"), Sprache.T("Halten bis der Ring kommt, loslassen: Rechtsklick"), Sprache.T("Halten bis der Ring kommt, dann ziehen: Taste gedrückt"), Sprache.T("Doppeltippen und ziehen: ebenso"), Sprache.T("Zwei Finger: zoomen und verschieben") };
             int i = 0;
@@ -71,87 +71,87 @@ public sealed partial class App : global::Avalonia.Application {
             }
         }
 
-        internal void aqr() {
+        internal void TouchpadWaehlen() {
             App.Touchpad = true;
             this.melde.Invoke(Sprache.T("Touchpad: Finger schiebt den Zeiger, Tippen klickt"));
         }
 
-        internal void aqs() {
+        internal void DirektTippenWaehlen() {
             App.Touchpad = false;
             this.melde.Invoke(Sprache.T("Direkt tippen: Finger ist die Maus, Ziehen zieht"));
         }
     }
 
-    private sealed class bh {
+    private sealed class Tastenmenuestand {
         public Fernsitzung s;
-        public App.bg aqt;
+        public App.Werkzeugmenues menues;
     }
 
-    private sealed class bi {
+    private sealed class Systemknopfaktion {
         public string name;
         public string text;
-        public App.bh aqu;
+        public App.Tastenmenuestand stand;
 
-        internal void aqv() {
-            this.aqu.s?.Aktion(this.name);
-            this.aqu.aqt.melde.Invoke(this.text + " …");
+        internal void Ausfuehren() {
+            this.stand.s?.Aktion(this.name);
+            this.stand.menues.melde.Invoke(this.text + " …");
         }
     }
 
-    private sealed class bj {
+    private sealed class Tastenaktion {
         public int[] tasten;
         public string text;
-        public App.bh aqw;
+        public App.Tastenmenuestand stand;
 
-        internal void aqx() {
-            if (this.aqw.s != null) {
-                App.Kombination(this.aqw.s, this.tasten);
+        internal void Senden() {
+            if (this.stand.s != null) {
+                App.Kombination(this.stand.s, this.tasten);
             }
-            this.aqw.aqt.melde.Invoke(this.text.Split(" (", System.StringSplitOptions.None)[0] + Sprache.T(" gesendet"));
+            this.stand.menues.melde.Invoke(this.text.Split(" (", System.StringSplitOptions.None)[0] + Sprache.T(" gesendet"));
         }
     }
 
-    private sealed class bn {
+    private sealed class Dateimenueaktionen {
         public Fernsitzung s;
         public global::System.Func<System.Threading.Tasks.Task<(string Name, global::System.IO.Stream Strom, long Laenge)?>> fotos;
-        public App.bg ard;
+        public App.Werkzeugmenues menues;
 
-        internal async void are() {
+        internal async void DateiSenden() {
             if (this.s != null) {
-                await this.ard.aqh.DateiSendenAsync(this.ard.dateien, this.s, this.ard.melde);
+                await this.menues.app.DateiSendenAsync(this.menues.dateien, this.s, this.menues.melde);
             }
         }
 
-        internal async void arf() {
+        internal async void FotoSenden() {
             if (this.s != null) {
-                await this.ard.aqh.FotoSendenAsync(this.fotos, this.s, this.ard.melde);
+                await this.menues.app.FotoSendenAsync(this.fotos, this.s, this.menues.melde);
             }
         }
 
-        internal async void arg() {
+        internal async void DateiHolen() {
             if (this.s != null) {
-                await this.ard.aqh.DateiHolenAuswahlAsync(this.ard.dateien, this.s, this.ard.melde);
+                await this.menues.app.DateiHolenAuswahlAsync(this.menues.dateien, this.s, this.menues.melde);
             }
         }
 
-        internal System.Threading.Tasks.Task<App.Ringseite?> arh() {
-            return this.ard.aqh.DateiRingAsync(this.s, this.ard.melde);
+        internal System.Threading.Tasks.Task<App.Ringseite?> HolenRingAsync() {
+            return this.menues.app.DateiRingAsync(this.s, this.menues.melde);
         }
 
-        internal void ari() {
+        internal void OrdnerOeffnen() {
             this.s?.OrdnerOeffnen();
-            this.ard.melde.Invoke(App.DesktopText("T.Dateien.OrdnerDrueben.Hinweis"));
+            this.menues.melde.Invoke(App.DesktopText("T.Dateien.OrdnerDrueben.Hinweis"));
         }
     }
 
-    private sealed class bp {
-        public App arm;
+    private sealed class MacKurzmenue {
+        public App app;
         public global::Avalonia.Controls.Window fenster;
 
-        internal void arn() {
+        internal void Aufbauen() {
             global::Avalonia.Controls.NativeMenu nativeMenu = new global::Avalonia.Controls.NativeMenu();
-            nativeMenu.Items.Add(App.MenuePunktText(App.DesktopText("T.Ein.Ueber") + " elvavik Support", aro, null));
-            nativeMenu.Items.Add(App.MenuePunktText(Sprache.T("Einstellungen") + "…", arp, new global::Avalonia.Input.KeyGesture(global::Avalonia.Input.Key.OemComma, global::Avalonia.Input.KeyModifiers.Meta)));
+            nativeMenu.Items.Add(App.MenuePunktText(App.DesktopText("T.Ein.Ueber") + " elvavik Support", UeberOeffnen, null));
+            nativeMenu.Items.Add(App.MenuePunktText(Sprache.T("Einstellungen") + "…", EinstellungenOeffnen, new global::Avalonia.Input.KeyGesture(global::Avalonia.Input.Key.OemComma, global::Avalonia.Input.KeyModifiers.Meta)));
             nativeMenu.Items.Add(new global::Avalonia.Controls.NativeMenuItemSeparator());
             nativeMenu.Items.Add(App.MenuePunktText(App.DesktopText("T.Tray.Beenden"), delegate {
                 global::System.Action desktopBeenden;
@@ -162,22 +162,22 @@ public sealed partial class App : global::Avalonia.Application {
                     fenster.Close();
                 }
             }, new global::Avalonia.Input.KeyGesture(global::Avalonia.Input.Key.Q, global::Avalonia.Input.KeyModifiers.Meta)));
-            global::Avalonia.Controls.NativeMenu.SetMenu(this.arm, nativeMenu);
+            global::Avalonia.Controls.NativeMenu.SetMenu(this.app, nativeMenu);
         }
 
-        internal void aro() {
-            this.arm.DesktopEinstellungenOeffnen(4);
+        internal void UeberOeffnen() {
+            this.app.DesktopEinstellungenOeffnen(4);
         }
 
-        internal void arp() {
-            this.arm.DesktopEinstellungenOeffnen(-1);
+        internal void EinstellungenOeffnen() {
+            this.app.DesktopEinstellungenOeffnen(-1);
         }
 
-        internal void arr(object sender, global::System.EventArgs e) {
-            Sprache.Gewechselt -= arn;
+        internal void FensterGeschlossen(object sender, global::System.EventArgs e) {
+            Sprache.Gewechselt -= Aufbauen;
         }
     }
-    private sealed class bv {
+    private sealed class Dateiempfang {
         public Fernsitzung s;
         public Dateiweg.Eintrag e;
         public global::System.Threading.CancellationTokenSource lauf;
@@ -185,81 +185,81 @@ public sealed partial class App : global::Avalonia.Application {
         public string name;
     }
 
-    private sealed class bw {
+    private sealed class Empfangsstrom {
         public global::System.IO.FileStream strom;
-        public App.bv asb;
+        public App.Dateiempfang empfang;
 
-        internal System.Threading.Tasks.Task<(global::System.Boolean pruefung, global::System.String datei)> asc() {
-            return this.asb.s.PrimaerpfadFuer(Verbindung.Dateien).ErhalteAsync(this.asb.e.Name, this.strom, this.asb.fortschritt, this.asb.lauf.Token);
+        internal System.Threading.Tasks.Task<(global::System.Boolean pruefung, global::System.String datei)> ErhalteAsync() {
+            return this.empfang.s.PrimaerpfadFuer(Verbindung.Dateien).ErhalteAsync(this.empfang.e.Name, this.strom, this.empfang.fortschritt, this.empfang.lauf.Token);
         }
     }
 
-    private sealed class bx {
+    private sealed class Empfangsziel {
         public global::System.Func<string, System.Threading.Tasks.Task<Empfangsablage.Dokument>> systemauswahl;
         public global::Avalonia.Platform.Storage.IStorageProvider ablage;
-        public App.bv asd;
+        public App.Dateiempfang empfang;
 
-        internal System.Threading.Tasks.Task<Empfangsablage.Dokument> ase() {
-            return this.systemauswahl(this.asd.name);
+        internal System.Threading.Tasks.Task<Empfangsablage.Dokument> SystemauswahlAsync() {
+            return this.systemauswahl(this.empfang.name);
         }
 
-        internal System.Threading.Tasks.Task<global::Avalonia.Platform.Storage.IStorageFile?> asf() {
+        internal System.Threading.Tasks.Task<global::Avalonia.Platform.Storage.IStorageFile?> SpeicherdialogAsync() {
             return this.ablage.SaveFilePickerAsync(new global::Avalonia.Platform.Storage.FilePickerSaveOptions {
                 Title = Sprache.T("Datei speichern"),
-                SuggestedFileName = this.asd.name,
+                SuggestedFileName = this.empfang.name,
                 ShowOverwritePrompt = true
             });
         }
     }
 
-    private sealed class cd {
+    private sealed class Geraetebildauffrischung {
         public ElvaVik.DeviceDirectory.Client.DirectoryCatalog katalog;
-        public App ast;
+        public App app;
         public global::System.String konto;
 
-        internal global::System.Boolean asu() {
-            return this.katalog == this.ast._katalog && this.konto == this.ast._konto;
+        internal global::System.Boolean GiltNoch() {
+            return this.katalog == this.app._katalog && this.konto == this.app._konto;
         }
 
-        internal void asv() {
-            if (this.asu() && this.ast._reiter == 0 && this.ast._sitzung == null && !this.ast._wartenderLink.HasValue) {
-                this.ast.Zeige(0);
+        internal void ListeNeuZeigen() {
+            if (this.GiltNoch() && this.app._reiter == 0 && this.app._sitzung == null && !this.app._wartenderLink.HasValue) {
+                this.app.Zeige(0);
             }
         }
     }
 
-    private sealed class cg {
+    private sealed class Sicherbereich {
         public global::Avalonia.Controls.Platform.IInsetsManager raender;
-        public App asz;
+        public App app;
 
-        internal void ata() {
+        internal void SeitenFreihalten() {
             global::Avalonia.Thickness safeAreaPadding;
             safeAreaPadding = this.raender.SafeAreaPadding;
-            this.asz._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12, 16 + safeAreaPadding.Right, 12);
-            this.asz._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, 0);
+            this.app._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12, 16 + safeAreaPadding.Right, 12);
+            this.app._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, 0);
         }
 
-        internal void atb(object sender, global::Avalonia.Controls.Platform.SafeAreaChangedArgs e) {
-            this.ata();
+        internal void SeitenGeaendert(object sender, global::Avalonia.Controls.Platform.SafeAreaChangedArgs e) {
+            this.SeitenFreihalten();
         }
 
-        internal void atc() {
+        internal void RundumFreihalten() {
             global::Avalonia.Thickness safeAreaPadding;
             safeAreaPadding = this.raender.SafeAreaPadding;
-            this.asz._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12 + safeAreaPadding.Top, 16 + safeAreaPadding.Right, 12);
-            this.asz._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, safeAreaPadding.Bottom);
+            this.app._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12 + safeAreaPadding.Top, 16 + safeAreaPadding.Right, 12);
+            this.app._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, safeAreaPadding.Bottom);
         }
 
-        internal void atd(object sender, global::Avalonia.Controls.Platform.SafeAreaChangedArgs e) {
-            this.atc();
+        internal void RundumGeaendert(object sender, global::Avalonia.Controls.Platform.SafeAreaChangedArgs e) {
+            this.RundumFreihalten();
         }
     }
-    private sealed class ck {
+    private sealed class Kennwortsicht {
         public global::Avalonia.Controls.TextBox feld;
         public global::Avalonia.Controls.Shapes.Path zeichen;
         public global::Avalonia.Threading.DispatcherTimer uhr;
 
-        internal void atk(bool offen) {
+        internal void Aufdecken(bool offen) {
             this.feld.RevealPassword = offen;
             this.zeichen.Data = global::Avalonia.Media.Geometry.Parse(offen ? AugeZu : AugeOffen);
             this.zeichen.Stroke = (global::Avalonia.Media.IBrush)(offen ? Skin.Action : Skin.Subtle);
@@ -269,74 +269,74 @@ public sealed partial class App : global::Avalonia.Application {
                     Interval = global::System.TimeSpan.FromSeconds(10)
                 };
                 this.uhr.Tick += (_, _) => {
-                    this.atk(false);
+                    this.Aufdecken(false);
                 };
                 this.uhr.Start();
             }
         }
 
-        internal void atm(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
-            this.atk(!this.feld.RevealPassword);
+        internal void AugeGeklickt(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+            this.Aufdecken(!this.feld.RevealPassword);
             this.feld.Focus(global::Avalonia.Input.NavigationMethod.Unspecified, global::Avalonia.Input.KeyModifiers.None);
         }
 
-        internal void atn(object sender, global::Avalonia.Controls.TextChangedEventArgs e) {
+        internal void TextGeaendert(object sender, global::Avalonia.Controls.TextChangedEventArgs e) {
             if (this.feld.RevealPassword) {
                 this.uhr?.Stop();
                 this.uhr?.Start();
             }
         }
 
-        internal void ato(object sender, global::Avalonia.VisualTreeAttachmentEventArgs e) {
-            this.atk(false);
+        internal void Angehaengt(object sender, global::Avalonia.VisualTreeAttachmentEventArgs e) {
+            this.Aufdecken(false);
         }
     }
-    private sealed class cm {
+    private sealed class Anmeldeformular {
         public global::Avalonia.Controls.Button knopf;
         public global::Avalonia.Controls.TextBlock zustand;
         public global::Avalonia.Controls.TextBox email;
         public global::Avalonia.Controls.TextBox kennwort;
-        public App atq;
+        public App app;
         public global::Avalonia.Controls.ContentControl huelle;
         public global::Avalonia.Controls.StackPanel anmelden;
 
-        internal async void atr(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+        internal async void AnmeldenGeklickt(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
             this.knopf.IsEnabled = false;
             ElvaVik.DeviceDirectory.Client.DirectoryCatalog? katalog = null;
             try {
                 this.zustand.Text = Sprache.T("Melde an …");
                 katalog = new ElvaVik.DeviceDirectory.Client.DirectoryCatalog(Vermittlung, (this.email.Text ?? "").Trim(), (this.kennwort.Text ?? ""));
-                await this.atq.AnmeldungAbschliessenAsync(katalog, (this.email.Text ?? "").Trim(), "kennwort");
+                await this.app.AnmeldungAbschliessenAsync(katalog, (this.email.Text ?? "").Trim(), "kennwort");
             }
             catch (Exception ex) {
                 this.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + Sprache.T(ex.Message);
             }
             // A catalog the sign-in did not take over is released.
-            if (katalog != this.atq._katalog) katalog?.Dispose();
+            if (katalog != this.app._katalog) katalog?.Dispose();
             this.kennwort.Text = "";
             this.knopf.IsEnabled = true;
         }
 
-        internal void ats() {
+        internal void ZurAnmeldung() {
             this.huelle.Content = this.anmelden;
         }
 
-        internal void att(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
-            this.huelle.Content = this.atq.KennwortVergessenMaske(ats);
+        internal void VergessenGeklickt(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+            this.huelle.Content = this.app.KennwortVergessenMaske(ZurAnmeldung);
         }
 
-        internal void atu(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
-            this.huelle.Content = this.atq.Registrierungsmaske(ats);
+        internal void AnlegenGeklickt(object sender, global::Avalonia.Interactivity.RoutedEventArgs e) {
+            this.huelle.Content = this.app.Registrierungsmaske(ZurAnmeldung);
         }
     }
     private sealed partial class Anbieteranmeldung {
         public global::Avalonia.Controls.Button google;
         public global::System.Func<global::System.Uri, string, System.Threading.Tasks.Task<global::System.Uri?>> browser;
         public global::Avalonia.Controls.Button microsoft;
-        public App.cm atv;
-        public global::System.Action atw;
+        public App.Anmeldeformular formular;
+        public global::System.Action microsoftZeigen;
 
-        internal async System.Threading.Tasks.Task atz() {
+        internal async System.Threading.Tasks.Task MicrosoftAbwartenAsync() {
             int[] wartezeiten = new int[]
             {
                 0,
@@ -352,7 +352,7 @@ public sealed partial class App : global::Avalonia.Application {
                     object clientId = await ElvaVik.Probe.Kern.MicrosoftHandy.ClientIdAsync(Vermittlung);
                     if (clientId != null) {
                         App._microsoftBereit = true;
-                        Dispatcher.UIThread.Post(this.atw ?? (this.atw = () => {
+                        Dispatcher.UIThread.Post(this.microsoftZeigen ?? (this.microsoftZeigen = () => {
                             this.microsoft.IsVisible = true;
                         }));
                         break;

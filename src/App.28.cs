@@ -172,11 +172,11 @@ public sealed partial class App : Application
             }
         }
 
-        internal void ErsterAbschnitt() => EinstellungenOeffnen(0);
+        internal void KontoOeffnen() => EinstellungenOeffnen(0);
 
         internal void AlleEinstellungen() => EinstellungenOeffnen(-1);
 
-        internal void AbschnittAcht() => EinstellungenOeffnen(8);
+        internal void HilfeOeffnen() => EinstellungenOeffnen(8);
 
         internal async void LokalAbmelden() => await app.MeldeLokalAbAsync();
     }
@@ -233,13 +233,13 @@ public sealed partial class App : Application
 
         internal async void NeuLaden() => await app.DesktopNeuLaden();
 
-        internal void ReiterSieben() => app.ReiterGewaehlt(7);
+        internal void GeraeteverwaltungZeigen() => app.ReiterGewaehlt(7);
 
-        internal void ReiterSechs() => app.ReiterGewaehlt(6);
+        internal void ProtokollZeigen() => app.ReiterGewaehlt(6);
 
-        internal void ReiterZwei() => app.ReiterGewaehlt(2);
+        internal void VerlaufZeigen() => app.ReiterGewaehlt(2);
 
-        internal void ReiterVier() => app.ReiterGewaehlt(4);
+        internal void FreigabeZeigen() => app.ReiterGewaehlt(4);
 
         internal void WeitereZeigen(object? sender, RoutedEventArgs e) =>
             app.DesktopAktionsmenue(aktionen).ShowAt(weitere);
@@ -353,7 +353,7 @@ public sealed partial class App : Application
         internal Window AktivesFenster() =>
             leben?.Windows.FirstOrDefault(w => w.IsActive) ?? fenster;
 
-        internal void AbschnittVier() => EinstellungenOeffnen(4);
+        internal void UeberOeffnen() => EinstellungenOeffnen(4);
 
         internal void AlleEinstellungen() => EinstellungenOeffnen(-1);
 
@@ -447,15 +447,15 @@ public sealed partial class App : Application
             aktiv.WindowState = aktiv.WindowState == WindowState.FullScreen ? WindowState.Normal : WindowState.FullScreen;
         }
 
-        internal void AbschnittAcht() => EinstellungenOeffnen(8);
+        internal void HilfeOeffnen() => EinstellungenOeffnen(8);
 
         internal void RueckmeldungSchreiben() =>
             app.OeffneMacVerweis("mailto:hallo@support.example?subject=" + Uri.EscapeDataString("elvavik " + Fassungsnummer()));
 
-        internal void AbschnittNeun() => EinstellungenOeffnen(9);
+        internal void DatenschutzOeffnen() => EinstellungenOeffnen(9);
     }
 
-    private sealed partial class er
+    private sealed partial class Telefonpflichtformular
     {
         public DirectoryCatalog katalog = null!;
         public App app = null!;

@@ -14,7 +14,7 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : global::Avalonia.Application
 {
-    private sealed partial class er
+    private sealed partial class Telefonpflichtformular
     {
         internal async Task MitPruefungAsync(
             Func<Telefonpruefung?, CancellationToken, Task> aktion)
@@ -28,26 +28,26 @@ public sealed partial class App : global::Avalonia.Application
             {
                 // Set to 1 only by the expired-login catch, so the local logout is awaited after
                 // the try block has finished.
-                var kataTok = 0;
+                var abgelaufen = 0;
                 try
                 {
                     // The 20-second limit covers both fetching the token and the action; running
                     // out lands in the OperationCanceledException branch.
-                    using var sitz = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                    using var frist = new CancellationTokenSource(TimeSpan.FromSeconds(20));
                     // In preview mode the action receives null, so the callers skip the network
                     // calls but still update the screen.
-                    if (Vorschau) { await aktion(null, sitz.Token); return; }
+                    if (Vorschau) { await aktion(null, frist.Token); return; }
                     // The token is fetched once and reused; a null or empty token counts as an
                     // expired login.
-                    if (token is null) { token = await katalog.HoleTokenAsync(sitz.Token); }
+                    if (token is null) { token = await katalog.HoleTokenAsync(frist.Token); }
                     if (token is not { Length: > 0 })
                         throw new AnmeldungAbgelaufenException();
                     using var pruef = new Telefonpruefung(Vermittlung, token);
-                    await aktion(pruef, sitz.Token);
+                    await aktion(pruef, frist.Token);
                 }
                 catch (AnmeldungAbgelaufenException)
                 {
-                    kataTok = 1;
+                    abgelaufen = 1;
                 }
                 catch (OperationCanceledException)
                 {
@@ -64,7 +64,7 @@ public sealed partial class App : global::Avalonia.Application
 
                 // The logout also requires GehoertZumKatalog() to still be true, as the error
                 // messages do.
-                if (kataTok == 1 && GehoertZumKatalog())
+                if (abgelaufen == 1 && GehoertZumKatalog())
                     await app.MeldeLokalAbAsync();
             }
             finally

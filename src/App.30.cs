@@ -126,7 +126,7 @@ public sealed partial class App : Application
         var konto = _konto;
         // Every action checks this again at run time. Preview always passes. Otherwise the session
         // must still be current and open, the account unchanged, and own tools allowed.
-        bool S() => vorschau || (ReferenceEquals(sitzung, _sitzung) && sitzung?.IstOffen == true && _konto == konto && sitzung.EigeneWerkzeugeErlaubt);
+        bool NochGueltig() => vorschau || (ReferenceEquals(sitzung, _sitzung) && sitzung?.IstOffen == true && _konto == konto && sitzung.EigeneWerkzeugeErlaubt);
         // One file per account on this device.
         var datei = vorschau ? "" : EigeneWerkzeuge.KontoDatei(Vermittlung, konto);
         var liste = vorschau ? _eigeneVorschau : EigeneWerkzeuge.Laden(datei);
@@ -135,7 +135,7 @@ public sealed partial class App : Application
         IReadOnlyList<(EigenesWerkzeug w, int idx)> SichtbareMitIndex() => liste.Select((w, n) => (w, n)).Where(x => EigeneWerkzeuge.Passt(x.w, system)).ToArray();
         bool Speichern(IReadOnlyList<EigenesWerkzeug> neu)
         {
-            if (!S()) return false;
+            if (!NochGueltig()) return false;
             try
             {
               // In preview the list is kept only in memory.
@@ -157,12 +157,12 @@ public sealed partial class App : Application
             var pfadGueltig = aktion is not null && EigeneWerkzeuge.PfadGueltig(w.Path, system);
 
             var gerufen = w.Listing;
-            punkte.Add(new Unterpunkt(Sprache.T(gerufen ? "Inhalt auflisten" : "Öffnen"), SymbolWerkzeuge, () => { if (!S() || aktion is null) return; if (vorschau) ZeigeAusgabe(bezug, w.Name, w.Path, null); else StarteWerkzeugAsync(bezug, sitzung!, aktion with { Titel = w.Name }, melde, w.Path); },
+            punkte.Add(new Unterpunkt(Sprache.T(gerufen ? "Inhalt auflisten" : "Öffnen"), SymbolWerkzeuge, () => { if (!NochGueltig() || aktion is null) return; if (vorschau) ZeigeAusgabe(bezug, w.Name, w.Path, null); else StarteWerkzeugAsync(bezug, sitzung!, aktion with { Titel = w.Name }, melde, w.Path); },
                 pfadGueltig, pfadGueltig ? w.Path : Sprache.T(EigeneNichtUnterstuetzt), null, gerufen));
-            punkte.Add(new Unterpunkt(Sprache.T("Bearbeiten"), "M5,16 L16,5 L19,8 L8,19 H5 Z", () => EigenesWerkzeugFormular(bezug, system, w, S, neu => { var neuListe = liste.ToArray(); neuListe[index] = neu; return Speichern(neuListe); }, melde), true, null, null, true));
+            punkte.Add(new Unterpunkt(Sprache.T("Bearbeiten"), "M5,16 L16,5 L19,8 L8,19 H5 Z", () => EigenesWerkzeugFormular(bezug, system, w, NochGueltig, neu => { var neuListe = liste.ToArray(); neuListe[index] = neu; return Speichern(neuListe); }, melde), true, null, null, true));
             Unterpunkt Rutsch(string t, string d, int delta, bool aktiv) => new(Sprache.T(t), d, () =>
             {
-                if (!S()) return;
+                if (!NochGueltig()) return;
                 // Swaps with the visible neighbour by its index in the full list, so hidden
                 // entries between the two keep their slots. For example, with full list [A, X, B]
                 // and X hidden, moving B up swaps indexes 2 and 0, giving [B, X, A].
@@ -186,7 +186,7 @@ public sealed partial class App : Application
             var stelle = platz;
             eintraege.Add(new Unterpunkt(w.Name, SymbolWerkzeuge, () => { }, true, w.Path, () => Task.FromResult(Seite(w, index, stelle)), false));
         }
-        eintraege.Add(new Unterpunkt(Sprache.T("Werkzeug anlegen"), "M12,5 V19 M5,12 H19", () => EigenesWerkzeugFormular(bezug, system, null, S, neu => Speichern([.. liste, neu]), melde),
+        eintraege.Add(new Unterpunkt(Sprache.T("Werkzeug anlegen"), "M12,5 V19 M5,12 H19", () => EigenesWerkzeugFormular(bezug, system, null, NochGueltig, neu => Speichern([.. liste, neu]), melde),
             liste.Count < 80, liste.Count < 80 ? null : Sprache.T("Höchstens 80 eigene Werkzeuge möglich."), null, true));
         return new Ringseite(Sprache.T("Eigene Werkzeuge"), eintraege, null);
     }

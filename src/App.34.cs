@@ -201,7 +201,7 @@ public sealed partial class App
                     StackPanel erlauben = new() { Spacing = 12 };
                     erlauben.Children.Add(Statusmarke(F("meldungenErlauben"), Skin.Warning));
                     erlauben.Children.Add(Kartentext(F("meldungenAus"), false));
-                    erlauben.Children.Add(Schaltflaeche(F("meldungenErlauben"), new kd { freigeben = freigeben, bxj = this }.bxk, true));
+                    erlauben.Children.Add(Schaltflaeche(F("meldungenErlauben"), new Familienseitenbezug { freigeben = freigeben, assistent = this }.FreigebenUndAuffrischen, true));
                     k.Children.Add(Einstellungskarte(erlauben));
                 }
             }
@@ -210,7 +210,7 @@ public sealed partial class App
             StackPanel alarme = Kartenspalte(F("alarme7"));
             // Alarms older than seven days are hidden. Both sides of the comparison are in UTC.
             DateTime grenze = DateTime.UtcNow.AddDays(-7);
-            Familienmeldung[] gezeigt = [.. stand.Alarme.Where(new kd { grenze = grenze }.bxl)];
+            Familienmeldung[] gezeigt = [.. stand.Alarme.Where(new Familienseitenbezug { grenze = grenze }.IstNeu)];
             foreach (Familienmeldung meldung in gezeigt)
             {
                 StackPanel z = Kartenspalte(meldung.Geraet);
@@ -260,7 +260,7 @@ public sealed partial class App
                 AutomationProperties.SetHelpText(zustellung, F("zustellung"));
                 // The handler is attached only after the initializer has set SelectedIndex, so
                 // showing the current delivery mode does not call ZustellungGewaehlt.
-                zustellung.SelectionChanged += new kf { wahl = zustellung, bxs = new kd { bxj = this } }.bxt;
+                zustellung.SelectionChanged += new Zustellungswahl { wahl = zustellung, bezug = new Familienseitenbezug { assistent = this } }.ZustellungGewaehlt;
                 betreuung.Children.Add(zustellung);
                 if (!Desktop) betreuung.Children.Add(Kartentext(F("mitteilungenLaufend"), false));
             }
@@ -273,16 +273,16 @@ public sealed partial class App
             if (betreut.Length == 0) betreuung.Children.Add(Kartentext(F("leerAufpassen"), false));
             k.Children.Add(betreuung);
             // Nur Geräte, zu denen ein eigener ausgehender Kontakt besteht.
-            (string, string)[] ziele = [.. geraete.Where(g => stand.Kontakte.Any(new ki { g = g }.bxy))];
+            (string, string)[] ziele = [.. geraete.Where(g => stand.Kontakte.Any(new Geraetekontaktfilter { g = g }.IstEigenerKontakt))];
             StackPanel vertraeger = Kartenspalte(F("meine"));
             foreach ((string, string) g in ziele)
             {
                 StackPanel gast = Kartenspalte(g.Item2);
-                foreach (Vertrauenskontakt kontakt in stand.Kontakte.Where(new ki { g = g }.bxy))
+                foreach (Vertrauenskontakt kontakt in stand.Kontakte.Where(new Geraetekontaktfilter { g = g }.IstEigenerKontakt))
                     gast.Children.Add(Kontaktkarte(kontakt));
                 vertraeger.Children.Add(Einstellungskarte(gast));
             }
-            vertraeger.Children.Add(Schaltflaeche(F("hinzufuegen"), () => { schritt = 1; bvz(); }, true));
+            vertraeger.Children.Add(Schaltflaeche(F("hinzufuegen"), () => { schritt = 1; EinladungZeigen(); }, true));
             vertraeger.Children.Add(Kartentext(F("nurAmGeraet"), false));
             k.Children.Add(vertraeger);
             seite.Content = k;

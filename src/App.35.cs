@@ -31,7 +31,7 @@ public sealed partial class App : global::Avalonia.Application
 {
     private sealed partial class Familienassistent
 	{
-		public void bvz()
+		public void EinladungZeigen()
 		{
 			var page = new EinladungsSeite
 			{
@@ -42,12 +42,12 @@ public sealed partial class App : global::Avalonia.Application
 			// first open every device is selected.
 			page.auswahl = this.gewaehlt ??= new HashSet<string>(this.geraete.Select(g => g.Id), StringComparer.Ordinal);
 			// `p` must exist before `Feld`, which adds its label and box to it.
-			page.p = App.Kartenspalte(F("hinzufuegen"));
+			page.inhalt = App.Kartenspalte(F("hinzufuegen"));
 			page.name = page.Feld("nameSchutzengel", this.nameEingabe, 80);
 			page.name.PropertyChanged += page.NameGeaendert;
 				page.adresse = page.Feld("email", this.email, 254);
 				page.adresse.PropertyChanged += page.AdresseGeaendert;
-				page.p.Children.Add(App.Kartentext(F("geraeteWahl")));
+				page.inhalt.Children.Add(App.Kartentext(F("geraeteWahl")));
 				// Created before the checkboxes, whose handlers refresh the preview.
 				page.vorschau = new();
 				foreach (var (id, name) in this.geraete)
@@ -71,19 +71,19 @@ public sealed partial class App : global::Avalonia.Application
 		                this.ZeigeMeldung("");
 		                page.VorschauAktualisieren();
 		            };
-					page.p.Children.Add(item);
+					page.inhalt.Children.Add(item);
 				}
-				if (this.geraete.Count == 0) page.p.Children.Add(App.Kartentext(F("keingeraet")));
-            page.p.Children.Add(Schaltflaeche(F("sendenEinladung"), page.Senden));
-            page.p.Children.Add(Schaltflaeche(F("vorschauMail"), page.VorschauUmschalten, false));
-            page.p.Children.Add(page.vorschau);
+				if (this.geraete.Count == 0) page.inhalt.Children.Add(App.Kartentext(F("keingeraet")));
+            page.inhalt.Children.Add(Schaltflaeche(F("sendenEinladung"), page.Senden));
+            page.inhalt.Children.Add(Schaltflaeche(F("vorschauMail"), page.VorschauUmschalten, false));
+            page.inhalt.Children.Add(page.vorschau);
             page.VorschauAktualisieren();
-            page.p.Children.Add(Schaltflaeche(F("abbrechen"),  () => { this.schritt = 0; this.Uebersicht(); }, false));
-			this.seite.Content = page.p;
+            page.inhalt.Children.Add(Schaltflaeche(F("abbrechen"),  () => { this.schritt = 0; this.Uebersicht(); }, false));
+			this.seite.Content = page.inhalt;
             this.NachObenScrollen();
         }
 
-		public async void bwc(object avaloniaObject, EventArgs args)
+		public async void TaktTick(object avaloniaObject, EventArgs args)
 		{
 			// Timer refreshes only on the overview step, so an open invitation form is not
 			// replaced.
@@ -91,7 +91,7 @@ public sealed partial class App : global::Avalonia.Application
 				await this.Neuladen();
 		}
 
-		public async void bwd(object avaloniaObject, VisualTreeAttachmentEventArgs args)
+		public async void Angehaengt(object avaloniaObject, VisualTreeAttachmentEventArgs args)
 		{
 			// A detach cancelled ende: a new one lets the loads and actions run again.
 			if (this.ende.IsCancellationRequested)
@@ -103,20 +103,20 @@ public sealed partial class App : global::Avalonia.Application
 			await this.Neuladen();
 			// Preview only: a step value of 1 to 3 opens the invitation form with sample input.
 			if (Vorschau
-				&& int.TryParse(Environment.GetEnvironmentVariable("ELVAVIK_FAMILIENSCHRITT"), out var schritt)
-				&& schritt is 1 or 2 or 3)
+				&& int.TryParse(Environment.GetEnvironmentVariable("ELVAVIK_FAMILIENSCHRITT"), out var vorschauSchritt)
+				&& vorschauSchritt is 1 or 2 or 3)
 			{
 				this.schritt = 1;
 				this.email = "sam@example.invalid";
 				this.nameEingabe = "Sam";
-				this.bvz();
+				this.EinladungZeigen();
 			}
 			// Posted at ContextIdle so scrolling happens after layout has sized the content.
 			if (Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_FAMILIENUNTEN") == "1")
 				Dispatcher.UIThread.Post(() => this.wurzel.GetVisualAncestors().OfType<ScrollViewer>().FirstOrDefault()?.ScrollToEnd(), DispatcherPriority.ContextIdle);
 		}
 
-		public void bwf(object avaloniaObject, VisualTreeAttachmentEventArgs args)
+		public void Abgehaengt(object avaloniaObject, VisualTreeAttachmentEventArgs args)
 		{
 			this.takt.Stop();
 			this.ende.Cancel();
@@ -187,7 +187,7 @@ public sealed partial class App : global::Avalonia.Application
 	}
 	private sealed class EinladungsSeite
 	{
-		public StackPanel p;
+		public StackPanel inhalt;
 		public TextBox name;
 		public TextBox adresse;
 		public ContentControl vorschau;
@@ -196,7 +196,7 @@ public sealed partial class App : global::Avalonia.Application
 
 		public TextBox Feld(string key, string wert, int max)
 		{
-			this.p.Children.Add(App.Kartentext(F(key)));
+			this.inhalt.Children.Add(App.Kartentext(F(key)));
 			var b = new TextBox
 			{
 				Name = "Familie_" + key,
@@ -207,7 +207,7 @@ public sealed partial class App : global::Avalonia.Application
 				PlaceholderText = F(key)
 			};
 			AutomationProperties.SetName(b, F(key));
-			this.p.Children.Add(b);
+			this.inhalt.Children.Add(b);
 			return b;
 		}
 
@@ -279,99 +279,99 @@ public sealed partial class App : global::Avalonia.Application
 
     }
 
-	private sealed class kc
+	private sealed class Kontaktaktion
 	{
 		public Vertrauenskontakt k;
-		public Familienassistent bwx;
-		public Func<CancellationToken, Task> bwy;
-		public Func<CancellationToken, Task> bwz;
-		public Func<CancellationToken, Task> bxa;
-		public Action bxb;
+		public Familienassistent assistent;
+		public Func<CancellationToken, Task> annehmen;
+		public Func<CancellationToken, Task> erneutEinladen;
+		public Func<CancellationToken, Task> entfernen;
+		public Action entfernenBestaetigt;
 
-		public void bxc()
+		public void Annehmen()
 		{
-			this.bwx.Ausfuehren(this.bwy ??= (ct) => this.bwx.katalog!.FamilieAnnehmenAsync(this.k.Id, Sprache.Kuerzel, ct), false);
+			this.assistent.Ausfuehren(this.annehmen ??= (ct) => this.assistent.katalog!.FamilieAnnehmenAsync(this.k.Id, Sprache.Kuerzel, ct), false);
 		}
 
-		public void bxe()
+		public void ErneutEinladen()
 		{
-			this.bwx.Ausfuehren(this.bwz ??= (ct) => this.bwx.katalog!.FamilieErneutAsync(this.k.Id, Sprache.Kuerzel, ct), true);
+			this.assistent.Ausfuehren(this.erneutEinladen ??= (ct) => this.assistent.katalog!.FamilieErneutAsync(this.k.Id, Sprache.Kuerzel, ct), true);
 		}
 
-		public void bxg()
+		public void Entfernen()
 		{
-			this.bwx.Nachfragen(F("entfernenFrage"),  this.bxb ??= () => this.bwx.Ausfuehren(this.bxa ??= (ct) => this.bwx.katalog!.FamilieEntfernenAsync(this.k.Id, ct), false));
+			this.assistent.Nachfragen(F("entfernenFrage"),  this.entfernenBestaetigt ??= () => this.assistent.Ausfuehren(this.entfernen ??= (ct) => this.assistent.katalog!.FamilieEntfernenAsync(this.k.Id, ct), false));
 		}
 	}
 
-	private sealed class kd
+	private sealed class Familienseitenbezug
 	{
 		public Action freigeben;
 		public DateTime grenze;
-		public Familienassistent bxj;
+		public Familienassistent assistent;
 
-		public void bxk()
+		public void FreigebenUndAuffrischen()
 		{
 			this.freigeben();
 			// After release the refresh runs once, 4 seconds later; the cached delegate is reused.
-			DispatcherTimer.RunOnce(bxj.UebersichtAuffrischen, TimeSpan.FromSeconds(4));
+			DispatcherTimer.RunOnce(assistent.UebersichtAuffrischen, TimeSpan.FromSeconds(4));
 		}
 
-		public bool bxl(Familienmeldung a)
+		public bool IstNeu(Familienmeldung a)
 		{
 			// Alerts stamped exactly at the boundary count as new.
 			return a.ZeitpunktUtc >= this.grenze;
 		}
 	}
 
-	private sealed class ke
+	private sealed class Alarmtrennung
 	{
 		public Familienmeldung a;
-		public kd bxm;
-		public Func<CancellationToken, Task> bxn;
-		public Action bxo;
+		public Familienseitenbezug bezug;
+		public Func<CancellationToken, Task> trennen;
+		public Action trennenBestaetigt;
 
-		public void bxp()
+		public void Trennen()
 		{
-			this.bxm.bxj.Nachfragen(F("trennfrage"),  bxo ??= () =>
+			this.bezug.assistent.Nachfragen(F("trennfrage"),  trennenBestaetigt ??= () =>
 			{
-			this.bxm.bxj.Ausfuehren(bxn ??= (ct) => this.bxm.bxj.katalog!.FamilieTrennenAsync(a.Id, ct), false);
+			this.bezug.assistent.Ausfuehren(trennen ??= (ct) => this.bezug.assistent.katalog!.FamilieTrennenAsync(a.Id, ct), false);
 		});
 		}
 	}
 
-	private sealed class kf
+	private sealed class Zustellungswahl
 	{
 		public ComboBox wahl;
-		public kd bxs;
+		public Familienseitenbezug bezug;
 
-		public void bxt(object avaloniaObject, SelectionChangedEventArgs args)
+		public void ZustellungGewaehlt(object avaloniaObject, SelectionChangedEventArgs args)
 		{
-			if (wahl.SelectedIndex < 0 | bxs.bxj.arbeitet)
+			if (wahl.SelectedIndex < 0 | bezug.assistent.arbeitet)
 				return;
 			// The selected index addresses `Zustellungen` directly, so the combo items must keep
 			// the same order.
 			var wert = Schutzengelliste.Zustellungen[wahl.SelectedIndex].Wert;
-			this.bxs.bxj.Ausfuehren(ct => this.bxs.bxj.katalog!.FamilieZustellungAsync(wert, ct), false, "gespeichert");
+			this.bezug.assistent.Ausfuehren(ct => this.bezug.assistent.katalog!.FamilieZustellungAsync(wert, ct), false, "gespeichert");
 		}
 	}
-	private sealed class ki
+	private sealed class Geraetekontaktfilter
 	{
 		public (string Id, string Name) g;
-		public Func<Vertrauenskontakt, bool> bxx;
+		public Func<Vertrauenskontakt, bool> passt;
 
-		public bool bxy(Vertrauenskontakt k)
+		public bool IstEigenerKontakt(Vertrauenskontakt k)
 		{
 			// Only outgoing contacts of this device match.
 			return !k.Eingehend && k.HostId == g.Id;
 		}
 	}
 
-	private sealed partial class kj
+	private sealed partial class Mailbestaetigung
 	{
 		public CancellationTokenSource ende;
 		public DirectoryCatalog katalog;
-		public App bxz;
+		public App app;
 		public Button senden;
 		public TextBlock codeLabel;
 		public TextBox code;
@@ -386,16 +386,16 @@ public sealed partial class App : global::Avalonia.Application
 		public bool bereit;
 		public TextBlock zustand;
 		public bool gestartet;
-		public Func<CancellationToken, Task> bya;
+		public Func<CancellationToken, Task> codeAnfordern;
 
-		public bool byb()
+		public bool GiltNoch()
 		{
 			// An action result still applies only while the page lives and its catalog is the
 			// current one.
-			return !this.ende.IsCancellationRequested && (Vorschau || katalog == this.bxz._katalog);
+			return !this.ende.IsCancellationRequested && (Vorschau || katalog == this.app._katalog);
 		}
 
-		public void byc()
+		public void KnoepfeAngleichen()
 		{
 			this.senden.IsVisible = this.codeLabel.IsVisible = this.code.IsVisible = this.bestaetigen.IsVisible = !this.fertig;
 			this.titel.IsVisible = this.grund.IsVisible = this.neu.IsVisible = !this.fertig;

@@ -33,21 +33,21 @@ namespace ElvaVik.Probe.Avalonia;
 public sealed partial class App : Application
 {
     /// <summary>Mail bestätigen: Code anfordern, Code prüfen, Mailstand neu laden.</summary>
-    private sealed partial class kj
+    private sealed partial class Mailbestaetigung
     {
         internal async System.Threading.Tasks.Task FuehreAusAsync(System.Func<System.Threading.CancellationToken,
                                           System.Threading.Tasks.Task> aktion,
                                           bool prueft = false)
             {
                 // The && binds tighter than ||. The call is skipped while another action runs or
-                // byb() is false. It is also skipped when neither preview mode nor a catalog is
+                // GiltNoch() is false. It is also skipped when neither preview mode nor a catalog is
                 // available.
-                if (arbeitet || !byb() || !Vorschau && katalog is null)
+                if (arbeitet || !GiltNoch() || !Vorschau && katalog is null)
                     return;
                 // The flag is set before the first await, so a second click that arrives meanwhile
                 // returns at the guard above.
                 arbeitet = true;
-                byc();
+                KnoepfeAngleichen();
                 try
                 {
                     // The token combines two limits: the 15 s deadline for this action and ende,
@@ -61,9 +61,9 @@ public sealed partial class App : Application
                 catch (Exception caught)
                 {
                     // Every exception, including cancellation and timeout, lands here. No status
-                    // text is written when byb() is false, but the finally block still resets the
+                    // text is written when GiltNoch() is false, but the finally block still resets the
                     // flag.
-                    if (!byb())
+                    if (!GiltNoch())
                         return;
                     // 429 always maps to "limit". 400 and 409 map to the code-error text only for
                     // the confirm action (prueft). Everything else shows "fehler".
@@ -82,8 +82,8 @@ public sealed partial class App : Application
                 finally
                 {
                     arbeitet = false;
-                    if (byb())
-                        byc();
+                    if (GiltNoch())
+                        KnoepfeAngleichen();
                 }
             }
         internal async System.Threading.Tasks.Task LadeMailstandAsync(System.Threading.CancellationToken ct)
@@ -92,7 +92,7 @@ public sealed partial class App : Application
                 Mailstand stand = Vorschau
                     ? new Mailstand("alex@example.invalid", false, null, true)
                     : await katalog!.MailstandAsync(ct);
-                if (!byb()) return;
+                if (!GiltNoch()) return;
                 fertig = stand.Bestaetigt;
                 bereit = stand.VersandBereit;
                 adresse.Text = stand.Email;
@@ -108,15 +108,15 @@ public sealed partial class App : Application
         /// <summary>
         /// The delegate is created on the first click and reused by every later click.
         /// </summary>
-        internal async void CodeAnfordernClick(object? a, global::Avalonia.Interactivity.RoutedEventArgs b) => await FuehreAusAsync(bya ??= async ct =>
+        internal async void CodeAnfordernClick(object? a, global::Avalonia.Interactivity.RoutedEventArgs b) => await FuehreAusAsync(codeAnfordern ??= async ct =>
             {
                 if (Vorschau)
                     return;
                 await katalog!.MailcodeAnfordernAsync(ct);
-                if (byb())
+                if (GiltNoch())
                 {
                     zustand.Text = string.Format(Sprache.Kultur,
-                        DesktopText("T.Mailpflicht.Schritt2.Hinweis"), bxz._konto);
+                        DesktopText("T.Mailpflicht.Schritt2.Hinweis"), app._konto);
                     code.Focus();
                 }
             });
@@ -137,7 +137,7 @@ public sealed partial class App : Application
                     // The field is cleared only after the server accepted the code. The reload
                     // that follows shares the same 15 s budget.
                     await katalog!.MailcodeBestaetigenAsync(ziffern, ct);
-                    if (byb())
+                    if (GiltNoch())
                         code.Text = "";
                     await LadeMailstandAsync(ct);
                 }, prueft: true);

@@ -29,7 +29,7 @@ namespace ElvaVik.Probe.Avalonia;
 public sealed partial class App : Application
 {
 /// <summary>Eine empfangene Datei holen: in eine Teildatei streamen, dann im Ablageordner oder (Android) am gewählten Ort ablegen und melden.</summary>
-private async Task ErhalteAsyncLocal(Fernsitzung s, Dateiweg.Eintrag e, Action<string> melde)
+private async Task DateiEmpfangenAsync(Fernsitzung s, Dateiweg.Eintrag e, Action<string> melde)
     {
         CancellationTokenSource? lauf = null;
         string? tempZiel = null;

@@ -305,7 +305,7 @@ public sealed partial class App : Application
         if (Desktop)
         {
             ansicht.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            var statusbinding = new TextBlock
+            var statustext = new TextBlock
             {
                 Foreground = Skin.Subtle,
                 FontSize = 13,
@@ -313,7 +313,7 @@ public sealed partial class App : Application
             };
             // The binding mirrors the header status text, so both lines always show the same
             // state.
-            statusbinding.Bind(TextBlock.TextProperty, new Binding(nameof(TextBlock.Text)) { Source = status });
+            statustext.Bind(TextBlock.TextProperty, new Binding(nameof(TextBlock.Text)) { Source = status });
             var sitzungstitel = new TextBlock
             {
                 Text = g.Name,
@@ -334,8 +334,8 @@ public sealed partial class App : Application
                     sitzungstitel
                 }
             };
-            Grid.SetColumn(statusbinding, 1);
-            statusleiste.Children.Add(statusbinding);
+            Grid.SetColumn(statustext, 1);
+            statusleiste.Children.Add(statustext);
             var details = DesktopKnopf(DesktopText("T.Statuszeile.Details"), "Hinweis",
                 DesktopVerbindungsdetails, true, Skin.Ink, 16, 28, new Thickness(3));
             details.Name = "DesktopVerbindungsdetails";
@@ -390,24 +390,24 @@ public sealed partial class App : Application
                 Melde(Sprache.T("Verbinde über die Vermittlung …"));
                 wartefeld.Schritt(25);
                 // The session's companion: frame counting, watchdog and end handling for this session.
-                var b = new Sitzungsbegleiter
+                var begleiter = new Sitzungsbegleiter
                 {
                     rahmen = rahmen, token = token, uhr = System.Diagnostics.Stopwatch.StartNew(),
                     bildfortschritt = new Bildwachenstand(),
                 };
                 // The frame callback runs outside the UI thread; the companion stamps the output for
                 // the watchdog.
-                _dekoder = b.dekoder = LiveDekoder!(b.ZeigeBild);
+                _dekoder = begleiter.dekoder = LiveDekoder!(begleiter.ZeigeBild);
                 var dekoder = _dekoder;
                 Protokoll?.Invoke(Bildstreckenwerte.Diagnose("AppAnzeige: StillMs=2500 ms, AbstandMs=3000 ms, TaktMs=500 ms",
                     typeof(App).Assembly.GetName().Version,
                     $"decoder={dekoder.GetType().Name}; stillMs={BildwacheStillMs}; abstandMs={BildwacheAbstandMs}; taktMs={BildwacheTaktMs}; verlustfreiesStandbild=false"));
                 // Nur wenn Konto und Gerät noch dieselben sind, gilt das Standbild.
-                b.eigenesGeraet = eigenesGeraet && _konto == konto && g.HostId != _einmalHostId
+                begleiter.eigenesGeraet = eigenesGeraet && _konto == konto && g.HostId != _einmalHostId
                     && _geraete is not null && _geraete.Any(z => z.HostId == g.HostId);
                 // The session is built off the UI thread. The first progress step moves the ring to
                 // 55, every later one to 75.
-                var sitzung = await System.Threading.Tasks.Task.Run(b.OeffneAsync);
+                var sitzung = await System.Threading.Tasks.Task.Run(begleiter.OeffneAsync);
                 // A newer call or a cancellation arrived while the session was being built, so the
                 // session that was just built is disposed rather than left running unowned.
                 if (gen != _verbindungsGeneration || abbruch.IsCancellationRequested)
@@ -422,13 +422,13 @@ public sealed partial class App : Application
                     ZeigeEnde(aufbaugrund.Length > 0 ? aufbaugrund : Sprache.T("Getrennt"));
                     return;
                 }
-                _sitzung = b.sitzung = sitzung;
+                _sitzung = begleiter.sitzung = sitzung;
                 // If the companion cannot be started, the session continues, and the transfer bar
                 // shows a warning that the session may be interrupted in the background.
                 try
                 {
-                    b.begleitung = Sitzungsbegleitung?.Invoke(g.Name, b.GetrenntMelden);
-                    _sitzungsbegleitung = b.begleitung;
+                    begleiter.begleitung = Sitzungsbegleitung?.Invoke(g.Name, begleiter.GetrenntMelden);
+                    _sitzungsbegleitung = begleiter.begleitung;
                 }
                 catch (Exception ex)
                 {
@@ -438,37 +438,37 @@ public sealed partial class App : Application
                 }
                 // The companion is disposed when the session ends. If creating it failed, this
                 // does nothing.
-                sitzung.Sitzungsende.Register(b.BegleitungBeenden);
+                sitzung.Sitzungsende.Register(begleiter.BegleitungBeenden);
                 if (Desktop) _bild.Focus();
                 sitzung.DazuFrage = frage => FrageDazuAsync(g.Name, frage);
-                sitzung.SchutzstandGemeldet += b.SchutzAnzeigen;
-                sitzung.SperreGemeldet += b.SperreAnzeigen;
-                sitzung.Beendet += b.SperreAufgehoben;
-                sitzung.Beendet += b.SchutzAufgehoben;
+                sitzung.SchutzstandGemeldet += begleiter.SchutzAnzeigen;
+                sitzung.SperreGemeldet += begleiter.SperreAnzeigen;
+                sitzung.Beendet += begleiter.SperreAufgehoben;
+                sitzung.Beendet += begleiter.SchutzAufgehoben;
                 // Until the session reports its own state, protection is shown with the reason
                 // "frei" and its flag off.
-                b.SchutzAnzeigen(sitzung.Schutzstand ?? new Schutzmeldung("frei", false, DateTime.UtcNow));
+                begleiter.SchutzAnzeigen(sitzung.Schutzstand ?? new Schutzmeldung("frei", false, DateTime.UtcNow));
                 sitzung.Beendet += _ => BildschirmWach?.Invoke(false);
                 BildschirmWach?.Invoke(true);
-                sitzung.Beendet += b.Ende;
+                sitzung.Beendet += begleiter.Ende;
                 // The session may have ended before the handler was attached, so the end reason is
                 // read directly in that case.
                 if (sitzung.Sitzungsende.IsCancellationRequested)
-                    b.Ende(sitzung.Endgrund ?? Sprache.T("Getrennt"));
+                    begleiter.Ende(sitzung.Endgrund ?? Sprache.T("Getrennt"));
                 // The device's pointer echo waits while the own pointer moves, so it does not jump back.
                 var rueckmeldung = new ZeigerRueckmeldung(aktion => Dispatcher.UIThread.Post(aktion), SetzeZeiger,
-                    b.Laeuft, () => DateTime.UtcNow, () => _eigeneBewegungBis);
+                    begleiter.Laeuft, () => DateTime.UtcNow, () => _eigeneBewegungBis);
                 sitzung.ZielzeigerGemeldet += rueckmeldung.Empfange;
                 sitzung.ZielzeigerAnfordern();
-                sitzung.ZielzeigerformGemeldet += b.Zeigerform;
+                sitzung.ZielzeigerformGemeldet += begleiter.Zeigerform;
                 _ = sitzung.SystemErfragenAsync();
                 WerkzeugeAnschliessen(sitzung, Melde);
                 // Any watchdog from an earlier session is disposed first. The new one ticks every
                 // BildwacheTaktMs and is disposed when this session ends.
                 _bildwacheTakt?.Dispose();
-                _bildwacheTakt = b.wache = new System.Threading.Timer(b.WacheTick, null, BildwacheTaktMs, BildwacheTaktMs);
-                sitzung.Beendet += b.WacheBeenden;
-                sitzung.Bild += b.BildEingang;
+                _bildwacheTakt = begleiter.wache = new System.Threading.Timer(begleiter.WacheTick, null, BildwacheTaktMs, BildwacheTaktMs);
+                sitzung.Beendet += begleiter.WacheBeenden;
+                sitzung.Bild += begleiter.BildEingang;
                 Melde(Sprache.T("Verbunden, warte auf das erste Bild …"));
                 wartefeld.Schritt(85);
             }

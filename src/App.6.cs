@@ -74,12 +74,12 @@ public sealed partial class App : Application
             ? new WrapPanel { Margin = new Thickness(0), ItemWidth = 62, ItemHeight = 50, VerticalAlignment = VerticalAlignment.Center }
             : new WrapPanel { Margin = new Thickness(4, 0, 4, 4), ItemWidth = DesktopVerbindenRand, ItemHeight = 54 };
         leiste.Children.Add(tastatur);
-        // bg holds the toolbar's menus: keys, screens, files, clipboard and touch mode.
-        var menues = new bg { aqh = this, melde = melde };
+        // Werkzeugmenues holds the toolbar's menus: keys, screens, files, clipboard and touch mode.
+        var menues = new Werkzeugmenues { app = this, melde = melde };
 
         const string tastenSymbol = "M3.5,6.5 H20.5 V17.5 H3.5 Z M7.5,12 H15.5 M12.5,9 L15.5,12 L12.5,15";
         var tasten = Leistenknopf(tastenSymbol, Sprache.T("Tasten"));
-        MeldeRingmenue(tasten, tastenSymbol, menues.aqk);
+        MeldeRingmenue(tasten, tastenSymbol, menues.TastenMenue);
         leiste.Children.Add(tasten);
 
         var sae = Leistenknopf("M12,3 L19,6 V11 C19,15.5 16,19 12,21 C8,19 5,15.5 5,11 V6 Z M9.5,12 L11.3,13.8 L14.8,10.2", Sprache.T("Strg+Alt+Entf"));
@@ -87,24 +87,24 @@ public sealed partial class App : Application
         sae.Tag = 0;
         _strgAltEntfBeschriftung = ((StackPanel)sae.Content!).Children[1] as TextBlock;
         BeschrifteSae(_sitzung?.Zielsystem);
-        sae.Click += menues.aql;
+        sae.Click += menues.StrgAltEntfGeklickt;
         leiste.Children.Add(sae);
 
         const string bildschirmSymbol = "M2.5,4.5 H14 V12.5 H2.5 Z M10,9.5 H21.5 V17.5 H10 Z M13.5,20.5 H18";
         var bildschirm = Leistenknopf(bildschirmSymbol, Sprache.T(""));
         bildschirm.Name = "BildschirmKnoepfe";
         bildschirm.Tag = 4;
-        MeldeRingmenue(bildschirm, bildschirmSymbol, menues.aqm);
+        MeldeRingmenue(bildschirm, bildschirmSymbol, menues.BildschirmMenue);
         leiste.Children.Add(bildschirm);
         if (!Desktop)
-            MeldeUnterpunkte(bildschirm, menues.aqn);
+            MeldeUnterpunkte(bildschirm, menues.BildschirmUnterpunkteAsync);
 
         const string dateienSymbol = "M6,3 H14 L19,8 V21 H6 Z M14,3 V8 H19 M9.5,14.5 L12,12 L14.5,14.5 M12,12 V18";
         var dateien = Leistenknopf(dateienSymbol, Sprache.T("Dateien"));
         dateien.Name = "FileTransferButton";
         dateien.Tag = 1;
         menues.dateien = dateien;
-        MeldeRingmenue(dateien, dateienSymbol, menues.aqo);
+        MeldeRingmenue(dateien, dateienSymbol, menues.DateienMenue);
         leiste.Children.Add(dateien);
 
         const string ablageSymbol = "M8.5,4 H15.5 V7 H8.5 Z M8.5,5.5 H5.5 V21 H18.5 V5.5 H15.5 M8.5,12 H15.5 M8.5,16 H13";
@@ -112,12 +112,12 @@ public sealed partial class App : Application
         ablage.Name = "VollbildExtras";
         ablage.Tag = 3;
         menues.ablage = ablage;
-        MeldeRingmenue(ablage, ablageSymbol, menues.aqp);
+        MeldeRingmenue(ablage, ablageSymbol, menues.AblageMenue);
         leiste.Children.Add(ablage);
 
         const string bedienungSymbol = "M4,4.5 H20 V19.5 H4 Z M4,15 H20 M12,15 V19.5";
         var bedienung = Leistenknopf(bedienungSymbol, Sprache.T("Bedienung"));
-        MeldeRingmenue(bedienung, bedienungSymbol, menues.aqq);
+        MeldeRingmenue(bedienung, bedienungSymbol, menues.BedienungMenue);
         leiste.Children.Add(bedienung);
 
         FuegeAnsichtHinzu(leiste, melde);
@@ -310,9 +310,9 @@ public sealed partial class App : Application
         menü.ShowAt(bezug);
     }
 
-    // The fetch itself is ErhalteAsyncLocal: partial file, received-files folder, "name (2).ext".
+    // The fetch itself is DateiEmpfangenAsync: partial file, received-files folder, "name (2).ext".
     private Task DateiHolenAsync(Fernsitzung s, Dateiweg.Eintrag e, Action<string> melde)
-        => ErhalteAsyncLocal(s, e, melde);
+        => DateiEmpfangenAsync(s, e, melde);
 
     private static string? LokalerDateiname(string name)
     {

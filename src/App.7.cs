@@ -359,7 +359,7 @@ public sealed partial class App : global::Avalonia.Application
             }
             // One redraw after the whole loop, posted to the UI thread at background priority.
             if (geaendert)
-                Dispatcher.UIThread.Post(new cd { katalog = katalog, ast = this, konto = konto }.asv, DispatcherPriority.Background);
+                Dispatcher.UIThread.Post(new Geraetebildauffrischung { katalog = katalog, app = this, konto = konto }.ListeNeuZeigen, DispatcherPriority.Background);
         }
         catch (Exception fehler)
         {

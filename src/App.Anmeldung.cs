@@ -32,25 +32,25 @@ public sealed partial class App : global::Avalonia.Application
     /// </summary>
     private Control Anmeldemaske()
     {
-        var m = new cm { atq = this, huelle = new ContentControl(), zustand = Hinweis(_anmeldehinweis ?? "") };
+        var m = new Anmeldeformular { app = this, huelle = new ContentControl(), zustand = Hinweis(_anmeldehinweis ?? "") };
         _anmeldehinweis = null;
         m.email = Feld(Sprache.T("E-Mail"));
         m.kennwort = Feld(Sprache.T("Kennwort"));
         m.kennwort.PasswordChar = '•';
-        var auge = new ck { feld = m.kennwort, zeichen = new global::Avalonia.Controls.Shapes.Path { StrokeThickness = 1.7, Width = 19, Stretch = Stretch.Uniform } };
+        var auge = new Kennwortsicht { feld = m.kennwort, zeichen = new global::Avalonia.Controls.Shapes.Path { StrokeThickness = 1.7, Width = 19, Stretch = Stretch.Uniform } };
         var taste = new Button { Content = auge.zeichen, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Focusable = false, Padding = new Thickness(10, 6), Cursor = new Cursor(StandardCursorType.Hand) };
         ToolTip.SetTip(taste, Sprache.T("Kennwort anzeigen"));
         AutomationProperties.SetName(taste, Sprache.T("Kennwort anzeigen"));
-        taste.Click += auge.atm;
-        m.kennwort.TextChanged += auge.atn;
+        taste.Click += auge.AugeGeklickt;
+        m.kennwort.TextChanged += auge.TextGeaendert;
         // Each time the mask appears the password starts hidden.
-        m.kennwort.AttachedToVisualTree += auge.ato;
+        m.kennwort.AttachedToVisualTree += auge.Angehaengt;
         m.kennwort.InnerRightContent = taste;
         m.knopf = Knopf(Sprache.T("Anmelden"));
-        m.knopf.Click += m.atr;
+        m.knopf.Click += m.AnmeldenGeklickt;
         var n = new Anbieteranmeldung
         {
-            atv = m,
+            formular = m,
             google = Anbieterknopf("google", Sprache.T("Mit Google anmelden")),
             microsoft = Anbieterknopf("microsoft", Sprache.T("Mit Microsoft anmelden")),
         };
@@ -59,11 +59,11 @@ public sealed partial class App : global::Avalonia.Application
         n.microsoft.IsVisible = _microsoftBereit;
         n.google.Click += n.AnbieterGeklickt;
         n.microsoft.Click += n.AnbieterGeklickt;
-        if (!_microsoftBereit) _ = n.atz();
+        if (!_microsoftBereit) _ = n.MicrosoftAbwartenAsync();
         var vergessen = Verweis(Sprache.T("Kennwort vergessen"));
-        vergessen.Click += m.att;
+        vergessen.Click += m.VergessenGeklickt;
         var anlegen = Verweis(Sprache.T("Konto anlegen"));
-        anlegen.Click += m.atu;
+        anlegen.Click += m.AnlegenGeklickt;
         m.anmelden = new StackPanel
         {
             Spacing = 16,
@@ -74,7 +74,7 @@ public sealed partial class App : global::Avalonia.Application
                 vergessen, anlegen,
             }
         };
-        m.ats();
+        m.ZurAnmeldung();
         return m.huelle;
     }
 
@@ -84,18 +84,18 @@ public sealed partial class App : global::Avalonia.Application
         internal async void AnbieterGeklickt(object? sender, RoutedEventArgs e)
         {
             var art = sender == google ? "google" : "microsoft";
-            google.IsEnabled = microsoft.IsEnabled = atv.knopf.IsEnabled = false;
+            google.IsEnabled = microsoft.IsEnabled = formular.knopf.IsEnabled = false;
             try
             {
-                atv.zustand.Text = Sprache.T("Melde an …");
+                formular.zustand.Text = Sprache.T("Melde an …");
                 var ergebnis = art == "google" ? await GoogleDesktop!(Vermittlung, default) : await MicrosoftHandy.SignInAsync(Vermittlung, default);
-                await atv.atq.AnmeldungAbschliessenAsync(new DirectoryCatalog(Vermittlung, ergebnis.Token), ergebnis.Username, art);
+                await formular.app.AnmeldungAbschliessenAsync(new DirectoryCatalog(Vermittlung, ergebnis.Token), ergebnis.Username, art);
             }
             catch (Exception ex)
             {
-                atv.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + ex.Message;
+                formular.zustand.Text = Sprache.T("Anmeldung fehlgeschlagen: ") + ex.Message;
             }
-            google.IsEnabled = microsoft.IsEnabled = atv.knopf.IsEnabled = true;
+            google.IsEnabled = microsoft.IsEnabled = formular.knopf.IsEnabled = true;
         }
     }
 

@@ -43,9 +43,9 @@ public sealed partial class App
         a.meldung.IsVisible = false;
         a.wurzel.Children.Add(a.meldung);
         a.wurzel.Children.Add(a.seite);
-        a.takt.Tick += a.bwc;
-        a.wurzel.AttachedToVisualTree += a.bwd;
-        a.wurzel.DetachedFromVisualTree += a.bwf;
+        a.takt.Tick += a.TaktTick;
+        a.wurzel.AttachedToVisualTree += a.Angehaengt;
+        a.wurzel.DetachedFromVisualTree += a.Abgehaengt;
         return a.wurzel;
     }
 
@@ -87,13 +87,13 @@ public sealed partial class App
 
     private sealed partial class Familienassistent
     {
-        void Annehmen(Vertrauenskontakt k) => new kc { k = k, bwx = this }.bxc();
+        void Annehmen(Vertrauenskontakt k) => new Kontaktaktion { k = k, assistent = this }.Annehmen();
 
-        void ErneutEinladen(Vertrauenskontakt k) => new kc { k = k, bwx = this }.bxe();
+        void ErneutEinladen(Vertrauenskontakt k) => new Kontaktaktion { k = k, assistent = this }.ErneutEinladen();
 
-        void Entfernen(Vertrauenskontakt k) => new kc { k = k, bwx = this }.bxg();
+        void Entfernen(Vertrauenskontakt k) => new Kontaktaktion { k = k, assistent = this }.Entfernen();
 
-        void Trennen(Familienmeldung a) => new ke { a = a, bxm = new kd { bxj = this } }.bxp();
+        void Trennen(Familienmeldung a) => new Alarmtrennung { a = a, bezug = new Familienseitenbezug { assistent = this } }.Trennen();
 
         /// <summary>Whether the guardian can choose how this contact's alarms reach them.</summary>
         static bool ZustellungMoeglich(Vertrauenskontakt k) => k.Bestaetigt && !k.VomGegenueberBeendet;

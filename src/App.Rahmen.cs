@@ -110,9 +110,9 @@ public sealed partial class App : global::Avalonia.Application
         => LadeGeraeteAsync(katalog, hosts);
 
     // iOS keeps the bars itself: only the sides are padded. Edge to edge pads all four sides.
-    private void SicherbereichFreihalten(IInsetsManager raender) => new cg { raender = raender, asz = this }.ata();
+    private void SicherbereichFreihalten(IInsetsManager raender) => new Sicherbereich { raender = raender, app = this }.SeitenFreihalten();
 
-    private void RandlosFreihalten(IInsetsManager raender) => new cg { raender = raender, asz = this }.atc();
+    private void RandlosFreihalten(IInsetsManager raender) => new Sicherbereich { raender = raender, app = this }.RundumFreihalten();
 
     /// <summary>Keeps the application menu Avalonia sets up, so the Mac menu refills that one.</summary>
     internal void MacSystemmenueMerken()
@@ -142,7 +142,7 @@ public sealed partial class App : global::Avalonia.Application
         };
         var programm = _macSystemmenue ?? new NativeMenu();
         programm.Items.Clear();
-        programm.Items.Add(MenuePunkt("ueber", mac.AbschnittVier));
+        programm.Items.Add(MenuePunkt("ueber", mac.UeberOeffnen));
         programm.Items.Add(MenuePunkt("aktualisierung", mac.AktualisierungSuchen));
         programm.Items.Add(new NativeMenuItemSeparator());
         programm.Items.Add(MenuePunkt("einstellungen", mac.AlleEinstellungen, Key.OemComma));
@@ -168,8 +168,8 @@ public sealed partial class App : global::Avalonia.Application
         fenstermenue.Items.Add(MenuePunkt("zoomen", mac.Zoomen));
         fenstermenue.Items.Add(MenuePunkt("vollbild", mac.Vollbild, Key.F, KeyModifiers.Control));
         var hilfe = mac.Untermenue("menueHilfe");
-        hilfe.Items.Add(MenuePunkt("DesktopHilfe", mac.AbschnittAcht));
-        hilfe.Items.Add(MenuePunkt("datenschutz", mac.AbschnittNeun));
+        hilfe.Items.Add(MenuePunkt("DesktopHilfe", mac.HilfeOeffnen));
+        hilfe.Items.Add(MenuePunkt("datenschutz", mac.DatenschutzOeffnen));
         hilfe.Items.Add(MenuePunkt("rueckmeldung", mac.RueckmeldungSchreiben));
         NativeMenu.SetMenu(fenster, mac.menue);
     }

@@ -110,7 +110,7 @@ public sealed partial class App : global::Avalonia.Application
         var ansicht = new Bildansicht { app = this, zoom = 1, finger = new(), zweiFinger = new(), tippUhr = new(), uhr = new() };
         var maus = new Zeigereingabe { app = this, ziel = ansicht.Relativ };
         ZeichneZeiger = ansicht.SetzeZeiger;
-        ZoomZuruecksetzen = ansicht.aqa;
+        ZoomZuruecksetzen = ansicht.ZoomAufheben;
         _bild.PropertyChanged += ansicht.GroesseGeaendert;
         // The mouse comes first and marks its events handled, so Bildansicht gets touch and pen.
         _bild.PointerPressed += maus.Gedrueckt;
@@ -118,10 +118,10 @@ public sealed partial class App : global::Avalonia.Application
         _bild.PointerReleased += maus.Losgelassen;
         _bild.PointerWheelChanged += maus.Gedreht;
         _bild.LostFocus += maus.FokusVerloren;
-        _bild.PointerPressed += ansicht.apv;
-        _bild.PointerMoved += ansicht.apx;
-        _bild.PointerReleased += ansicht.apy;
-        _bild.PointerCaptureLost += ansicht.apz;
+        _bild.PointerPressed += ansicht.Gedrueckt;
+        _bild.PointerMoved += ansicht.Bewegt;
+        _bild.PointerReleased += ansicht.Losgelassen;
+        _bild.PointerCaptureLost += ansicht.ErfassungVerloren;
         // Keys go out only while the picture has the focus; the drawn pointer replaces the own.
         _bild.Focusable = true;
         if (Desktop) _bild.Cursor = new Cursor(StandardCursorType.None);

@@ -360,9 +360,9 @@ public sealed partial class App : Application
             // Every entry closes the connected window first and only then runs its action.
             menue.Items.Add(new MenuItem { Header = titel, Icon = icon, Command = new CommandInstance(() => { _desktopVerbindungsfenster?.Close(); tun(); }) });
         }
-        Menuepunkt(Sprache.T("Konto"), "Person", wahl.ErsterAbschnitt);
+        Menuepunkt(Sprache.T("Konto"), "Person", wahl.KontoOeffnen);
         Menuepunkt(Sprache.T("Einstellungen"), "Zahnrad", wahl.AlleEinstellungen);
-        Menuepunkt(DesktopText("T.Aktion.Hilfe"), "Hilfe", wahl.AbschnittAcht);
+        Menuepunkt(DesktopText("T.Aktion.Hilfe"), "Hilfe", wahl.HilfeOeffnen);
         menue.Items.Add(new Separator());
         Menuepunkt(Sprache.T("Abmelden"), "Schliessen", wahl.LokalAbmelden);
         return menue;

@@ -243,15 +243,15 @@ public sealed class SitzungslaufApp(KontoVermittlung v) : IClassFixture<KontoVer
         var app = await VerbindeAsync(besitzer, g);
         await Bis(() => Sitzung(app)!.Zielsystem == "macos");
         // The toolbar's keys menu for a mac: the system helpers first, ⌘ goes as Ctrl.
-        var menues = Activator.CreateInstance(typeof(App).GetNestedType("bg", Alle)!)!;
+        var menues = Activator.CreateInstance(typeof(App).GetNestedType("Werkzeugmenues", Alle)!)!;
         var gemeldet = new List<string>();
-        Setze(menues, "aqh", app);
+        Setze(menues, "app", app);
         Setze(menues, "melde", new Action<string>(gemeldet.Add));
-        var punkte = ((MenuFlyout)Rufe(menues, "aqk")!).Items.OfType<MenuItem>().ToList();
+        var punkte = ((MenuFlyout)Rufe(menues, "TastenMenue")!).Items.OfType<MenuItem>().ToList();
         punkte.Single(p => Equals(p.Header, Sprache.T("Terminal öffnen"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         punkte.Single(p => Equals(p.Header, Sprache.T("⌘ C (Kopieren)"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await Bis(() => Taste(geraet) == "Taste 17+67" && ausgabe.ToString().Contains("Geöffnet: terminal"));
-        Rufe(menues, "aql", null, null);
+        Rufe(menues, "StrgAltEntfGeklickt", null, null);
         await Bis(() => Taste(geraet) == "Strg+Alt+Entf");
         Assert.Equal(Sprache.T("Aktivitätsanzeige öffnen") + " …", gemeldet[^1]);
         fenster.Close();
