@@ -199,8 +199,8 @@ public sealed partial class App : Application
         return Einstellungskarte(desktopInhalt);
     }
     // The steps with pictures, then the help online in the chosen language.
-    Control Hilfebereich() => new StackPanel { Spacing = 16, Children = { Anleitung0812(), Verweisknopf(Sprache.T("Online ansehen"), Anleitung) } };
-    Control Datenschutzbereich() => Datenschutz0812();
+    Control Hilfebereich() => new StackPanel { Spacing = 16, Children = { Anleitungsschritte(), Verweisknopf(Sprache.T("Online ansehen"), Anleitung) } };
+    Control Datenschutzbereich() => Datenschutztext();
     void GeraetBearbeiten(Geraetezeile g, Control anker) => GeraetBearbeitungsfenster(g, anker, false);
     void GeraetBearbeitungsfenster(Geraetezeile g, Control anker, bool entfernenFragen)
     {

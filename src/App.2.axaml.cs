@@ -28,7 +28,7 @@ public sealed partial class App : Application
     {
         // One panel per tab index 0 to 9. Only c[reiter] is returned, so reiter must lie in that
         // range or the indexing throws. The other panels are filled in part and then dropped.
-        var c = Enumerable.Range(0, 10).Select(_ => new StackPanel { Spacing = 16 }).ToArray();
+        var inhalte = Enumerable.Range(0, 10).Select(_ => new StackPanel { Spacing = 16 }).ToArray();
 
         var konto = new StackPanel
         {
@@ -50,9 +50,9 @@ public sealed partial class App : Application
             }
         };
         // The account card goes into panel 0 on every call but is shown only when reiter is 0.
-        c[0].Children.Add(Einstellungskarte(konto));
+        inhalte[0].Children.Add(Einstellungskarte(konto));
         if (reiter == 0 && (_katalog is not null || Vorschau))
-            c[0].Children.Add(Mailbestaetigungsbereich(false));
+            inhalte[0].Children.Add(Mailbestaetigungsbereich(false));
 
         if (reiter == 1)
         {
@@ -104,8 +104,8 @@ public sealed partial class App : Application
                 };
                 zeile.Children.Add(wahl);
             }
-            c[1].Children.Add(Einstellungskarte(zeile));
-            c[1].Children.Add(Einstellungskarte(schema));
+            inhalte[1].Children.Add(Einstellungskarte(zeile));
+            inhalte[1].Children.Add(Einstellungskarte(schema));
         }
 
         // With no AppSymbolSetzen, tab 5 stays empty.
@@ -116,7 +116,7 @@ public sealed partial class App : Application
                 Spacing = 6,
                 Children = { new TextBlock { Text = Sprache.T("App-Symbol"), Foreground = Skin.Subtle, FontSize = 13 } }
             };
-            c[5].Children.Add(Einstellungskarte(art));
+            inhalte[5].Children.Add(Einstellungskarte(art));
             var aktuell = AppSymbolAktuell?.Invoke();
             foreach (var (name, text) in new (string?, string)[]
                      {
@@ -140,7 +140,7 @@ public sealed partial class App : Application
         }
 
         if (reiter == 3 && _katalog is not null)
-            c[3].Children.Add(Familienbereich());
+            inhalte[3].Children.Add(Familienbereich());
 
         if (reiter == 2)
         {
@@ -198,7 +198,7 @@ public sealed partial class App : Application
                     }
                 };
 
-                c[2].Children.Add(Einstellungskarte(new StackPanel
+                inhalte[2].Children.Add(Einstellungskarte(new StackPanel
                 {
                     Spacing = 6,
                     Children =
@@ -214,25 +214,25 @@ public sealed partial class App : Application
 
         // This runs for every tab, but only shows on tab 2. It runs after the lock card was added,
         // so Insert(0) puts the info above it.
-        c[2].Children.Insert(0, Einstellungskarte(Werkzeugtext(F("sicherheitsinfo"))));
+        inhalte[2].Children.Insert(0, Einstellungskarte(Werkzeugtext(F("sicherheitsinfo"))));
 
         if (reiter == 2 && (_katalog is not null || EinstellungenVoll))
-            c[2].Children.Add(Kontosicherheitsbereich());
+            inhalte[2].Children.Add(Kontosicherheitsbereich());
 
         // When not signed in, tab 3 still shows the family section in preview mode, otherwise just
         // a "not signed in" note.
         if (reiter == 3 && _katalog is null)
-            c[3].Children.Add(Vorschau ? Familienbereich() : Einstellungskarte(Werkzeugtext(Sprache.T("nicht angemeldet"))));
+            inhalte[3].Children.Add(Vorschau ? Familienbereich() : Einstellungskarte(Werkzeugtext(Sprache.T("nicht angemeldet"))));
 
         if (reiter == 4)
-            c[4].Children.Add(InfoBereich0812());
+            inhalte[4].Children.Add(Infobereich());
 
-        if (reiter == 6) c[6].Children.Add(Benachrichtigungsbereich());
-        if (reiter == 7) c[7].Children.Add(Sprachbereich());
-        if (reiter == 8) c[8].Children.Add(Hilfebereich());
-        if (reiter == 9) c[9].Children.Add(Datenschutzbereich());
+        if (reiter == 6) inhalte[6].Children.Add(Benachrichtigungsbereich());
+        if (reiter == 7) inhalte[7].Children.Add(Sprachbereich());
+        if (reiter == 8) inhalte[8].Children.Add(Hilfebereich());
+        if (reiter == 9) inhalte[9].Children.Add(Datenschutzbereich());
 
-        return c[reiter];
+        return inhalte[reiter];
     }
 
     private static string Geraeteinfo(DirectoryHost g)

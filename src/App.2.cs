@@ -26,11 +26,11 @@ public sealed partial class App : global::Avalonia.Application
         }
         _kopf.Name ??= "DesktopGemeinsamerKopf"; _kopf.Padding = new Thickness(12, 4); _kopf.Background = Skin.Brand;
         var logo = DesktopMarke(); logo.Width = 160; logo.Height = 28; logo.Name = "DesktopKopfLogo";
-        var schemata = new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 2 };
+        var kopfaktionen = new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 2 };
         foreach (var (schema, text, symbol) in new[] { (Skin.Schema.Dunkel, "Dunkel", "Mond"), (Skin.Schema.Tuerkis, "Türkis", "Tropfen"), (Skin.Schema.Hell, "Hell", "Sonne") })
-            schemata.Children.Add(DesktopKnopf(Sprache.T(text), symbol, () => DesktopSchemaWaehlen(schema), true, DesktopKopfGedaempft, 18, 34, new(7, 5)));
-        schemata.Children.Add(DesktopKnopf(DesktopText("T.Aktion.Hilfe"), "Hilfe", DesktopHilfe, true, DesktopKopfGedaempft, 18, 34, new(7, 5)));
-        schemata.Children.Add(DesktopKnopf(Sprache.T("Einstellungen"), "Zahnrad", () => DesktopEinstellungenOeffnen(-1), true, DesktopKopfGedaempft, 18, 34, new(7, 5)));
+            kopfaktionen.Children.Add(DesktopKnopf(Sprache.T(text), symbol, () => DesktopSchemaWaehlen(schema), true, DesktopKopfGedaempft, 18, 34, new(7, 5)));
+        kopfaktionen.Children.Add(DesktopKnopf(DesktopText("T.Aktion.Hilfe"), "Hilfe", DesktopHilfe, true, DesktopKopfGedaempft, 18, 34, new(7, 5)));
+        kopfaktionen.Children.Add(DesktopKnopf(Sprache.T("Einstellungen"), "Zahnrad", () => DesktopEinstellungenOeffnen(-1), true, DesktopKopfGedaempft, 18, 34, new(7, 5)));
         _avatarText.Foreground = new SolidColorBrush(global::Avalonia.Media.Color.Parse("#22D3EE"));
         var avatar = new Button { Content = _avatarText, Width = 40, Height = 40, Padding = new Thickness(0), CornerRadius = new CornerRadius(20), Background = new SolidColorBrush(global::Avalonia.Media.Color.Parse("#123C45")), Foreground = new SolidColorBrush(global::Avalonia.Media.Color.Parse("#22D3EE")), BorderBrush = new SolidColorBrush(global::Avalonia.Media.Color.Parse("#22D3EE")), BorderThickness = new Thickness(1), VerticalAlignment = VerticalAlignment.Center };
         AutomationProperties.SetName(avatar, Sprache.T("Konto"));
@@ -39,13 +39,13 @@ public sealed partial class App : global::Avalonia.Application
         // The header keeps its one family badge: each new one started another alarm timer and start check, which
         // opened the alarm page again on every connect.
         if (_familienhinweis != null) Aushaengen(_familienhinweis);
-        schemata.Children.Add(_familienhinweis ??= Familienhinweis());
+        kopfaktionen.Children.Add(_familienhinweis ??= Familienhinweis());
         ToolTip.SetTip(_familienhinweis, F("titel")); AutomationProperties.SetName(_familienhinweis, F("titel"));
-        schemata.Children.Add(avatar);
+        kopfaktionen.Children.Add(avatar);
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
-        schemata.Name = "DesktopKopfAktionen";
+        kopfaktionen.Name = "DesktopKopfAktionen";
         if (_desktopKopfreiter is Control r) { Grid.SetColumn(r, 1); grid.Children.Add(r); }
-        Grid.SetColumn(schemata, 2); grid.Children.Add(logo); grid.Children.Add(schemata);
+        Grid.SetColumn(kopfaktionen, 2); grid.Children.Add(logo); grid.Children.Add(kopfaktionen);
         _kopf.Child = grid;
         return _kopf;
     }
@@ -65,7 +65,7 @@ public sealed partial class App : global::Avalonia.Application
         var umschalten = DesktopKnopf(DesktopText(_desktopLeisteKlein ? "T.Navigation.Aufklappen" : "T.Navigation.Zuklappen"), "Geraeteuebersicht", () => { _desktopLeisteKlein = !_desktopLeisteKlein; Zeige(_reiter); }, true);
         umschalten.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right;
         liste.Children.Add(umschalten);
-        IEnumerable<(string Schlüssel, string Text, string Symbol, int Anzahl)> Monitore()
+        IEnumerable<(string Schlüssel, string Text, string Symbol, int Anzahl)> Filtereintraege()
         {
             yield return ("alle", DesktopText("T.Navigation.AlleGeraete"), "Geraeteuebersicht", g.Count);
             yield return ("online", Sprache.T("Online"), "Bildschirm", g.Count(x => x.Online));
@@ -75,24 +75,24 @@ public sealed partial class App : global::Avalonia.Application
             foreach (var (gruppe, anzahl) in Uebersicht.Gruppen(g))
                 yield return ("gruppe:" + gruppe, gruppe, Uebersicht.Gruppensymbole.GetValueOrDefault(gruppe, "Gruppe"), anzahl);
         }
-        foreach (var (filter, text, symbol, anzahl) in Monitore())
+        foreach (var (filter, text, symbol, anzahl) in Filtereintraege())
         {
-            var monitor = DesktopKnopf(text, symbol, () => { _desktopFilter = filter; ReiterGewaehlt(0); }, _desktopLeisteKlein);
-            monitor.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch;
-            monitor.HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch;
-            if (!_desktopLeisteKlein && monitor.Content is StackPanel inhalt)
+            var filterknopf = DesktopKnopf(text, symbol, () => { _desktopFilter = filter; ReiterGewaehlt(0); }, _desktopLeisteKlein);
+            filterknopf.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch;
+            filterknopf.HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch;
+            if (!_desktopLeisteKlein && filterknopf.Content is StackPanel inhalt)
             {
-                monitor.Content = null;
+                filterknopf.Content = null;
                 var zahl = new TextBlock { Text = anzahl.ToString(), Foreground = Skin.Subtle, VerticalAlignment = VerticalAlignment.Center };
-                var zeile = new DockPanel(); DockPanel.SetDock(zahl, Dock.Right); zeile.Children.Add(zahl); zeile.Children.Add(inhalt); monitor.Content = zeile;
+                var zeile = new DockPanel(); DockPanel.SetDock(zahl, Dock.Right); zeile.Children.Add(zahl); zeile.Children.Add(inhalt); filterknopf.Content = zeile;
             }
-            if (_reiter == 0 && _desktopFilter == filter) monitor.Background = Skin.Selected;
+            if (_reiter == 0 && _desktopFilter == filter) filterknopf.Background = Skin.Selected;
             if (filter.StartsWith("gruppe:", StringComparison.Ordinal))
             {
                 var gruppe = text;
-                monitor.ContextRequested += (_, e) => { e.Handled = true; GruppeMenueOeffnen(gruppe, monitor); };
+                filterknopf.ContextRequested += (_, e) => { e.Handled = true; GruppeMenueOeffnen(gruppe, filterknopf); };
             }
-            liste.Children.Add(monitor);
+            liste.Children.Add(filterknopf);
         }
         var unten = new StackPanel { Spacing = 4, Margin = new Thickness(10) };
         unten.Children.Add(new Border { Background = Skin.BorderSoft, Height = 1, Margin = new Thickness(0, 8) });
@@ -139,8 +139,8 @@ public sealed partial class App : global::Avalonia.Application
     {
         var version = Werkzeugtext(Sprache.T("Fassung {0}", Fassungsnummer()));
         DockPanel.SetDock(version, Dock.Right);
-        var text = new Border { Background = Skin.Panel, BorderBrush = Skin.BorderSoft, BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(20, 10) };
-        var zeile = new DockPanel(); zeile.Children.Add(version); zeile.Children.Add(zustand); text.Child = zeile; return text;
+        var leiste = new Border { Background = Skin.Panel, BorderBrush = Skin.BorderSoft, BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(20, 10) };
+        var zeile = new DockPanel(); zeile.Children.Add(version); zeile.Children.Add(zustand); leiste.Child = zeile; return leiste;
     }
 
     private async Task DesktopNeuLaden()

@@ -37,8 +37,8 @@ public sealed partial class App : Application
                 knopf.Background = Skin.Action;
                 knopf.Foreground = Skin.OnAction;
                 // Symbolpfade in der Schriftfarbe des markierten Reiters zeichnen.
-                if (knopf.Content is Panel zahnrad)
-                    foreach (var pfad in zahnrad.Children.OfType<global::Avalonia.Controls.Shapes.Path>())
+                if (knopf.Content is Panel knopfinhalt)
+                    foreach (var pfad in knopfinhalt.Children.OfType<global::Avalonia.Controls.Shapes.Path>())
                         pfad.Stroke = Skin.OnAction;
             }
             navi.Children.Add(knopf);
@@ -75,11 +75,11 @@ public sealed partial class App : Application
     {
         var teile = new StackPanel { Spacing = 16 };
         // Adds the phone settings content of tab n.
-        void Abgetrennt(int n) => FuegeEinstellungenAn(n, teile);
+        void FuegeReiterAn(int n) => FuegeEinstellungenAn(n, teile);
         switch (abschnitt)
         {
             case 0:
-                Abgetrennt(0);
+                FuegeReiterAn(0);
                 teile.Children.Add(Abmeldeknopf());
                 break;
             case 1: // Sprache
@@ -89,12 +89,12 @@ public sealed partial class App : Application
                 teile.Children.Add(DesktopKarte(Sprache.T("Benachrichtigungen"), "Hinweis", Benachrichtigungsbereich()));
                 break;
             case 2:
-                Abgetrennt(1);
+                FuegeReiterAn(1);
                 if (AppSymbolSetzen is not null)
-                    Abgetrennt(5);
+                    FuegeReiterAn(5);
                 break;
             case 3:
-                Abgetrennt(2);
+                FuegeReiterAn(2);
                 break;
             case 4:
                 teile.Children.Add(DesktopKarte(Sprache.T("Sitzung"), "Bildschirm", Werkzeugtext(DesktopText("T.Ein.Sitzung.Erklaerung"))));
@@ -105,7 +105,7 @@ public sealed partial class App : Application
                 teile.Children.Add(DesktopDateieinstellungen());
                 break;
             case 6:
-                Abgetrennt(3);
+                FuegeReiterAn(3);
                 break;
             case 7: // eine Seite: Ueber + Hilfe & Kontakt + Datenschutz + Lizenzen
                 teile.Children.Add(DesktopKarte(DesktopText("T.Ein.Ueber"), "Hinweis", new StackPanel { Spacing = 10, Children = { new Border { Background = Skin.Brand, Padding = new Thickness(12), Child = DesktopMarke() }, Fusszeile() } }));

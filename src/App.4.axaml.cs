@@ -29,7 +29,7 @@ public sealed partial class App : Application
     private async Task FotoSendenAsync(
         Func<Task<(string Name, Stream Inhalt, long Groesse)?>> auswahl, Fernsitzung s, Action<string> melde)
     {
-        (string Name, Stream Inhalt, long Groesse) w;
+        (string Name, Stream Inhalt, long Groesse) datei;
         CancellationTokenSource? lauf = null;
         IProgress<double> fortschritt;
         try
@@ -37,7 +37,7 @@ public sealed partial class App : Application
             PruefeDateisitzung(s);
             var auswahlErgebnis = await auswahl();
             if (auswahlErgebnis == null) return;
-            w = auswahlErgebnis.Value;
+            datei = auswahlErgebnis.Value;
         }
         catch (OperationCanceledException)
         {
@@ -50,22 +50,22 @@ public sealed partial class App : Application
 
         // The stream is disposed however sending ends. A cancelled or failed selection returns
         // above, so no stream exists there.
-        await using (w.Inhalt)
+        await using (datei.Inhalt)
             try
             {
                 PruefeDateisitzung(s);
-                lauf = BeginneUebertragung(Sprache.T("Sende {0} ({1}) …", w.Name, Groesse(w.Groesse)), s);
-                fortschritt = Fortschritt(Sprache.T("Sende {0}", w.Name), w.Groesse, lauf);
+                lauf = BeginneUebertragung(Sprache.T("Sende {0} ({1}) …", datei.Name, Groesse(datei.Groesse)), s);
+                fortschritt = Fortschritt(Sprache.T("Sende {0}", datei.Name), datei.Groesse, lauf);
                 // Task.Run keeps the send off the UI thread. Progress reaches the display through
                 // the IProgress, and cancelling goes through lauf.
-                var (ok, ausgang) = await Task.Run(() => s.Dateien.SendeAsync(w.Name, w.Inhalt, w.Groesse, fortschritt, lauf.Token));
+                var (ok, ausgang) = await Task.Run(() => s.Dateien.SendeAsync(datei.Name, datei.Inhalt, datei.Groesse, fortschritt, lauf.Token));
                 // Fortgesetzt is read after the send. Any value above zero means the receiver
                 // resumed an earlier partial transfer.
                 var fort = s.Dateien.Fortgesetzt > 0 ? Sprache.T(" (fortgesetzt ab {0})", Groesse(s.Dateien.Fortgesetzt)) : "";
                 // An abort is matched by its exact text. It gets no "resend resumes" hint, while
                 // other failures do.
                 BeendeUebertragung(ok
-                    ? "✓ " + Sprache.T("Gesendet: {0}", w.Name) + fort + (ausgang.Length > 0 ? $" — {ausgang}" : "")
+                    ? "✓ " + Sprache.T("Gesendet: {0}", datei.Name) + fort + (ausgang.Length > 0 ? $" — {ausgang}" : "")
                     : Sprache.T("Nicht gesendet: {0}", ausgang == "Abgebrochen." ? Sprache.T("Abgebrochen.") : ausgang) + (ausgang == "Abgebrochen." ? "" : Sprache.T(" — erneut senden setzt fort")), melde, lauf);
             }
             catch (OperationCanceledException)
@@ -94,9 +94,9 @@ public sealed partial class App : Application
     private void SendeTasteMitHaltetasten(int vk)
     {
         if (_sitzung == null) return;
-        var haltend = _sitzung;
+        var sitzung = _sitzung;
         // Held modifiers come first in the combination and the key comes last.
-        Kombination(haltend, [.. AktiveHaltetasten(), vk]);
+        Kombination(sitzung, [.. AktiveHaltetasten(), vk]);
         LoeseEinmalHaltetasten();
     }
 
@@ -107,17 +107,17 @@ public sealed partial class App : Application
     {
         var aktive = AktiveHaltetasten();
         // The false result means nothing was typed here.
-        if (aktive.Length == 0 || _sitzung is not { } haltend) return false;
+        if (aktive.Length == 0 || _sitzung is not { } sitzung) return false;
         foreach (var zeichen in text)
         {
             // Uppercasing maps letters to the virtual-key codes 'A'–'Z'. Digits map to '0'–'9'.
             // Non-ASCII letters fail this test and are typed without modifiers.
             var c = char.ToUpperInvariant(zeichen);
             if (c is >= 'A' and <= 'Z' or >= '0' and <= '9')
-                Kombination(haltend, [.. aktive, c]);
+                Kombination(sitzung, [.. aktive, c]);
             else if (zeichen == ' ')
-                Kombination(haltend, [.. aktive, 0x20]);
-            else haltend.Tippe(zeichen.ToString());
+                Kombination(sitzung, [.. aktive, 0x20]);
+            else sitzung.Tippe(zeichen.ToString());
         }
         // One-shot modifiers are released once, after the whole text, not after each character.
         LoeseEinmalHaltetasten();

@@ -195,13 +195,13 @@ public sealed partial class App : Application
         links.Children.Add(suche);
         Grid.SetColumn(aktion, 1); links.Children.Add(aktion);
         links.RowDefinitions = new RowDefinitions("Auto,Auto"); links.RowSpacing = 8;
-        var raeder = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), RowSpacing = 12 };
-        raeder.Children.Add(links);
-        raeder.SizeChanged += anzeige.ListengroesseGeaendert;
-        raeder.Children.Add(new ScrollViewer { Content = liste });
+        var listenspalte = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), RowSpacing = 12 };
+        listenspalte.Children.Add(links);
+        listenspalte.SizeChanged += anzeige.ListengroesseGeaendert;
+        listenspalte.Children.Add(new ScrollViewer { Content = liste });
         // Children[1] is the ScrollViewer added on the line above.
-        Grid.SetRow(raeder.Children[1], 1);
-        raster.Children.Add(raeder);
+        Grid.SetRow(listenspalte.Children[1], 1);
+        raster.Children.Add(listenspalte);
         Grid.SetColumn(details, 1);
         raster.Children.Add(details);
         raster.SizeChanged += (_, _) =>

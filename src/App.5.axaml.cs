@@ -319,16 +319,16 @@ public sealed partial class App
             else
                 SetzeSchema(schema);
         };
-        var abstand = new StackPanel { Spacing = 4, Children = { Werkzeugtext(Sprache.T("Sprache")), sprache } };
-        var schild = new StackPanel { Spacing = 4, Children = { Werkzeugtext(Sprache.T("Darstellung")), thema } };
+        var sprachfeld = new StackPanel { Spacing = 4, Children = { Werkzeugtext(Sprache.T("Sprache")), sprache } };
+        var themafeld = new StackPanel { Spacing = 4, Children = { Werkzeugtext(Sprache.T("Darstellung")), thema } };
         var zeile = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,*"),
             ColumnSpacing = 10,
-            Children = { abstand, schild }
+            Children = { sprachfeld, themafeld }
         };
         // The second panel goes in the right-hand column; the first stays in column 0.
-        schild.SetValue(Grid.ColumnProperty, 1);
+        themafeld.SetValue(Grid.ColumnProperty, 1);
 
         return zeile;
     }

@@ -70,10 +70,10 @@ public sealed partial class App : Application
         seite.AddHandler(InputElement.PointerReleasedEvent, (_, _) => start = null, RoutingStrategies.Tunnel, true);
     }
 
-    Control FesterEinstellungskopf(Control inhalt, Control zurueck = null)
+    Control FesterEinstellungskopf(Control inhalt, Control kopf = null)
     {
         var seite = new Grid { Name = "EinstellungsUnterseite", RowDefinitions = new RowDefinitions("Auto,*"), RowSpacing = 8, MaxWidth = 720 };
-        seite.Children.Add(zurueck ?? ZurueckZuEinstellungen());
+        seite.Children.Add(kopf ?? ZurueckZuEinstellungen());
         // Turning off horizontal scrolling makes the content wrap to the page width.
         var seitenlauf = new ScrollViewer { Name = "EinstellungsInhalt", Content = inhalt, HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         var wisch = Wischschutz.Schuetze(seitenlauf);

@@ -23,7 +23,7 @@ namespace ElvaVik.Probe.Avalonia;
 
 public sealed partial class App : Application
 {
-    private Control Anleitung0812()
+    private Control Anleitungsschritte()
     {
         StackPanel raster = new() { Name = "Anleitung0812", Spacing = 24 };
         // Picks the image set from the paper colour. Blue below 80 gives Dunkel, for example
@@ -61,7 +61,7 @@ public sealed partial class App : Application
         return raster;
     }
 
-    private Control Datenschutz0812()
+    private Control Datenschutztext()
     {
         using Stream akte = AssetLoader.Open(new Uri(
             "avares://" + typeof(App).Assembly.GetName().Name + "/Assets/Hilfe/datenschutz-original-de.txt"));
@@ -76,27 +76,27 @@ public sealed partial class App : Application
         return seite;
     }
 
-    private Control InfoBereich0812()
+    private Control Infobereich()
     {
         Verbindungsringe ringe = new() { Name = "InfoRinge", HorizontalAlignment = HorizontalAlignment.Center };
         // Preview shows a still frame. Otherwise the progress starts 250 ms after each attach to
         // the visual tree.
         if (Vorschau) ringe.Standbild(100, 3, 1.2);
         else ringe.AttachedToVisualTree += (_, _) => global::Avalonia.Threading.DispatcherTimer.RunOnce(() => ringe.Fortschritt(100), TimeSpan.FromMilliseconds(250));
-        TextBlock leitungStatus = Hilfetext(Fassungszeile(), 15);
-        leitungStatus.Name = "Fassungszeile";
-        leitungStatus.TextAlignment = TextAlignment.Center;
+        TextBlock fassungText = Hilfetext(Fassungszeile(), 15);
+        fassungText.Name = "Fassungszeile";
+        fassungText.TextAlignment = TextAlignment.Center;
         TextBlock warnungStatus = Hilfetext(Sprache.T("Schutzengel warnen vertraute Personen bei einer Fernsitzung."), 15);
         warnungStatus.TextAlignment = TextAlignment.Center;
-        StackPanel zahlungsstand = new() { Spacing = 10 };
-        zahlungsstand.Children.Add(ringe);
-        zahlungsstand.Children.Add(new TextBlock { Text = "elvavik", FontSize = 27, FontWeight = FontWeight.SemiBold, Foreground = Skin.Ink, HorizontalAlignment = HorizontalAlignment.Center });
-        zahlungsstand.Children.Add(leitungStatus);
-        zahlungsstand.Children.Add(warnungStatus);
+        StackPanel kopfbereich = new() { Spacing = 10 };
+        kopfbereich.Children.Add(ringe);
+        kopfbereich.Children.Add(new TextBlock { Text = "elvavik", FontSize = 27, FontWeight = FontWeight.SemiBold, Foreground = Skin.Ink, HorizontalAlignment = HorizontalAlignment.Center });
+        kopfbereich.Children.Add(fassungText);
+        kopfbereich.Children.Add(warnungStatus);
         Control abspann = DesktopAbspann();
         abspann.Name = "InfoAbspann";
         StackPanel seite = new() { Name = "Info0812", Spacing = 16 };
-        seite.Children.Add(zahlungsstand);
+        seite.Children.Add(kopfbereich);
         seite.Children.Add(Infoangaben());
         seite.Children.Add(Aktualisierungsinfo());
         seite.Children.Add(abspann);

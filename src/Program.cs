@@ -151,7 +151,7 @@ public sealed partial class App : Application
                 .Select((w, i) => (w, i))
                 .Where(x => x.w.Zielsystem == system)
                 .ToArray();
-            var v = new System.Collections.Generic.List<Unterpunkt>
+            var punkte = new System.Collections.Generic.List<Unterpunkt>
             {
                 new(Sprache.T("Hinzufügen"), "M12,4 V20 M4,12 H20",
                     () => EigenesWerkzeugFormular(bezug, system, null,
@@ -175,7 +175,7 @@ public sealed partial class App : Application
                 // Copies the position so each callback keeps its own value.
                 var platz = n;
                 var (w, index) = sichtbar[n];
-                v.Add(new Unterpunkt(w.Name, SymbolWerkzeuge, () => { }, true, w.Path,
+                punkte.Add(new Unterpunkt(w.Name, SymbolWerkzeuge, () => { }, true, w.Path,
                     async () =>
                     {
                         // Reread the file before editing, because the ring may have been built
@@ -183,18 +183,18 @@ public sealed partial class App : Application
                         var frisch = vorschau
                             ? _eigeneVorschau!
                             : await EigeneWerkzeuge.LesenAsync(datei);
-                        var darunter = frisch.Count > index
+                        var unveraendert = frisch.Count > index
                             && EigeneWerkzeuge.Gleich(frisch[index], w);
-                        var darunterNahe = frisch
+                        var frischSichtbar = frisch
                             .Select((x, i) => (x, i))
                             .Where(p => p.x.Zielsystem == system)
                             .ToArray();
                         // The entry must still sit at the same index, still equal the tapped tool
                         // and still be the n-th tool of this system; if the file changed in
                         // between, nothing is edited and the ring is rebuilt.
-                        if (platz >= darunterNahe.Length
-                            || darunterNahe[platz].i != index
-                            || !darunter)
+                        if (platz >= frischSichtbar.Length
+                            || frischSichtbar[platz].i != index
+                            || !unveraendert)
                         {
                             melde(Sprache.T("Nicht möglich"));
                             return EigenerKontoWerkzeugring(bezug, s, angeboten, melde);
@@ -233,7 +233,7 @@ public sealed partial class App : Application
                     }, false));
             }
             return new Ringseite(
-                titel + " · " + system, v,
+                titel + " · " + system, punkte,
                 Sprache.T(EigeneLokal) +
                     (sichtbar.Length == 0
                         ? "\n" + Sprache.T("Noch keine eigenen Werkzeuge für dieses "
@@ -300,7 +300,7 @@ public sealed partial class App : Application
             HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch };
         panel.Children.Add(speichernKnopf);
         panel.Children.Add(abbruchKnopf);
-        var anker = new Flyout
+        var blatt = new Flyout
         {
             Content = new ScrollViewer
             {
@@ -312,7 +312,7 @@ public sealed partial class App : Application
         // often Closed fires.
         Interlocked.Increment(ref _werkzeugAuftraege);
         var offen = true;
-        anker.Closed += (_, _) =>
+        blatt.Closed += (_, _) =>
         {
             if (offen)
             {
@@ -325,7 +325,7 @@ public sealed partial class App : Application
             // The session may have closed or been replaced while the form was open.
             if (!gueltig())
             {
-                anker.Hide();
+                blatt.Hide();
                 melde(Sprache.T("Nicht möglich"));
                 return;
             }
@@ -339,16 +339,16 @@ public sealed partial class App : Application
             }
             if (speichern(werkzeug))
             {
-                anker.Hide();
+                blatt.Hide();
             }
             else
             {
                 fehler.Text = Sprache.T(EigeneFehler);
             }
         };
-        abbruchKnopf.Click += (_, _) => anker.Hide();
+        abbruchKnopf.Click += (_, _) => blatt.Hide();
         // On a phone the toolbar's buttons live in the wheel, out of the visual tree.
-        anker.ShowAt(Desktop ? bezug : _rahmen);
+        blatt.ShowAt(Desktop ? bezug : _rahmen);
         name.Focus();
     }
     private void AblageAutomatisch(Fernsitzung sitzung)

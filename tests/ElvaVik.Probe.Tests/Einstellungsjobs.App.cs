@@ -70,11 +70,11 @@ public sealed class EinstellungsjobsApp
     {
         Sprache.Setze("de");
         var app = new App();
-        var info = ((Control)Rufe(app, "InfoBereich0812")!).GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        var info = ((Control)Rufe(app, "Infobereich")!).GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains(App.Fassungszeile(), info);
         Assert.Contains(RuntimeInformation.OSDescription, info);
-        Assert.Equal(3, ((Control)Rufe(app, "Anleitung0812")!).GetLogicalDescendants().OfType<Image>().Count(b => b.Source is not null));
-        Assert.NotEmpty(((Control)Rufe(app, "Datenschutz0812")!).GetLogicalDescendants().OfType<SelectableTextBlock>().Single().Text!);
+        Assert.Equal(3, ((Control)Rufe(app, "Anleitungsschritte")!).GetLogicalDescendants().OfType<Image>().Count(b => b.Source is not null));
+        Assert.NotEmpty(((Control)Rufe(app, "Datenschutztext")!).GetLogicalDescendants().OfType<SelectableTextBlock>().Single().Text!);
         var lizenzen = (Control)Rufe(app, "Lizenzbereich")!;
         Klick(lizenzen.GetLogicalDescendants().OfType<Button>().Single());
         Assert.Contains("Avalonia", lizenzen.GetLogicalDescendants().OfType<TextBox>().Single().Text);
