@@ -22,17 +22,17 @@ public sealed partial class App : Application
         var hinweis = Aktualisierungshinweis();
         if (hinweis == null) return liste;
         DockPanel.SetDock(hinweis, Dock.Bottom);
-        var hülle = new DockPanel();
-        hülle.Children.Add(hinweis);
-        hülle.Children.Add(liste);
-        return hülle;
+        var huelle = new DockPanel();
+        huelle.Children.Add(hinweis);
+        huelle.Children.Add(liste);
+        return huelle;
     }
 
     private global::Avalonia.Controls.Control? Aktualisierungshinweis()
     {
         if (_neufassung == null) return null;
         var neu = _neufassung;
-        var überschrift = new TextBlock
+        var ueberschrift = new TextBlock
         {
             Text = Sprache.T("Neue Fassung {0} ist da.", neu.Fassung),
             Foreground = Skin.Ink,
@@ -62,7 +62,7 @@ public sealed partial class App : Application
         DockPanel.SetDock(knopf, Dock.Right);
         knopf.Click += new Aktualisierungsinstallation { knopf = knopf, balken = balken, unter = unter, neu = neu }.Installieren;
 
-        var text = new StackPanel { Spacing = 3, Margin = new(0, 0, 10, 0), Children = { überschrift, unter } };
+        var text = new StackPanel { Spacing = 3, Margin = new(0, 0, 10, 0), Children = { ueberschrift, unter } };
         // The button is added first and docked right, so the text takes the remaining width.
         var zeile = new DockPanel { Children = { knopf, text } };
         var kopf = new StackPanel { Spacing = 6, Children = { zeile, balken } };

@@ -65,7 +65,7 @@ public sealed partial class App : global::Avalonia.Application
         var umschalten = DesktopKnopf(DesktopText(_desktopLeisteKlein ? "T.Navigation.Aufklappen" : "T.Navigation.Zuklappen"), "Geraeteuebersicht", () => { _desktopLeisteKlein = !_desktopLeisteKlein; Zeige(_reiter); }, true);
         umschalten.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right;
         liste.Children.Add(umschalten);
-        IEnumerable<(string Schlüssel, string Text, string Symbol, int Anzahl)> Filtereintraege()
+        IEnumerable<(string Schluessel, string Text, string Symbol, int Anzahl)> Filtereintraege()
         {
             yield return ("alle", DesktopText("T.Navigation.AlleGeraete"), "Geraeteuebersicht", g.Count);
             yield return ("online", Sprache.T("Online"), "Bildschirm", g.Count(x => x.Online));

@@ -168,10 +168,10 @@ public sealed partial class App : Application
         }
         var verschiebung = new global::Avalonia.Media.TranslateTransform(); text.RenderTransform = verschiebung;
         // Clipping hides the lines that have scrolled above or still wait below the stage.
-        var bühne = new Canvas { Height = 180, ClipToBounds = true };
-        bühne.Children.Add(text);
+        var buehne = new Canvas { Height = 180, ClipToBounds = true };
+        buehne.Children.Add(text);
         // Breite erst, wenn die Bühne eine hat.
-        bühne.SizeChanged += (_, e) => text.Width = e.NewSize.Width;
+        buehne.SizeChanged += (_, e) => text.Width = e.NewSize.Width;
         var uhr = new global::Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
         var zeit = System.Diagnostics.Stopwatch.StartNew();
         double y = 54;
@@ -181,7 +181,7 @@ public sealed partial class App : Application
             // pixels. The stopwatch restarts on every tick, even while paused, so resuming does
             // not jump.
             double dt = Math.Min(0.1, zeit.Elapsed.TotalSeconds); zeit.Restart();
-            if (bühne.IsPointerOver || bühne.IsKeyboardFocusWithin) return; // Zeiger hält an, Tastatur auch (Barrierefreiheit)
+            if (buehne.IsPointerOver || buehne.IsKeyboardFocusWithin) return; // Zeiger hält an, Tastatur auch (Barrierefreiheit)
             // The credits move up at 22 pixels per second, starting 54 pixels below the top of the
             // 180-pixel stage. With a 400-pixel text they restart after (54 + 400) / 22, about 21
             // seconds.
@@ -190,11 +190,11 @@ public sealed partial class App : Application
         };
         // Reset the clock so time spent detached does not count. In preview the timer never starts
         // and the credits stay still.
-        bühne.AttachedToVisualTree += (_, _) => { zeit.Restart(); if (!Vorschau) uhr.Start(); };
+        buehne.AttachedToVisualTree += (_, _) => { zeit.Restart(); if (!Vorschau) uhr.Start(); };
         // Stop the timer when the stage leaves the tree so ticks do not keep running for a page
         // that is no longer shown.
-        bühne.DetachedFromVisualTree += (_, _) => uhr.Stop();
-        return DesktopKarte(DesktopText("T.Ueber.Abspann"), "Hinweis", bühne);
+        buehne.DetachedFromVisualTree += (_, _) => uhr.Stop();
+        return DesktopKarte(DesktopText("T.Ueber.Abspann"), "Hinweis", buehne);
     }
 
     /// <summary>

@@ -183,13 +183,13 @@ public sealed partial class App
         if (Vorschau && Environment.GetEnvironmentVariable("ELVAVIK_AKTUALISIERUNGSBILD") == "1")
         {
             // Zustände nur zur Darstellungsprobe.
-            var stände = new[] { "Aktuell", "Bereit nach Sitzungsende", "Eigener Aktualisierungsweg", "Offline", "Nicht bestätigt" };
+            var staende = new[] { "Aktuell", "Bereit nach Sitzungsende", "Eigener Aktualisierungsweg", "Offline", "Nicht bestätigt" };
             // The counter advances only for online devices and cycles through the first three
             // states; offline devices always get "Offline". For example, online, offline, online
             // gives Aktuell, Offline, Bereit nach Sitzungsende.
-            int zähler = 0;
+            int zaehler = 0;
             foreach (var g in sortiert.Where(g => g.HostId.Length > 0))
-                Hostzeile(g.HostId).Setze(g.Online ? stände[zähler++ % 3] : "Offline", details: null);
+                Hostzeile(g.HostId).Setze(g.Online ? staende[zaehler++ % 3] : "Offline", details: null);
         }
 
         // Auf dem Smartphone steht die Überschrift im festen Kopf.

@@ -86,7 +86,7 @@ public sealed partial class App : Application
         sae.Name = "SendCadButton";
         sae.Tag = 0;
         _strgAltEntfBeschriftung = ((StackPanel)sae.Content!).Children[1] as TextBlock;
-        BeschrifteSae(_sitzung?.Zielsystem);
+        BeschrifteStrgAltEntf(_sitzung?.Zielsystem);
         sae.Click += menues.StrgAltEntfGeklickt;
         leiste.Children.Add(sae);
 
@@ -300,14 +300,14 @@ public sealed partial class App : Application
         catch (Exception e) { melde(Sprache.T("Austauschordner nicht lesbar: ") + e.Message); return; }
         if (liste.Count == 0) { melde(Sprache.T("Der Austauschordner drüben ist leer")); return; }
         melde(Sprache.T(liste.Count == 1 ? "{0} Datei im Austauschordner" : "{0} Dateien im Austauschordner", liste.Count));
-        var menü = new MenuFlyout();
+        var menue = new MenuFlyout();
         foreach (var e in liste.Take(30))
         {
             var punkt = new MenuItem { Header = e.Name + " · " + Groesse(e.Groesse), FontSize = 16 };
             punkt.Click += async (_, _) => await DateiHolenAsync(s, e, melde);
-            menü.Items.Add(punkt);
+            menue.Items.Add(punkt);
         }
-        menü.ShowAt(bezug);
+        menue.ShowAt(bezug);
     }
 
     // The fetch itself is DateiEmpfangenAsync: partial file, received-files folder, "name (2).ext".
@@ -320,7 +320,7 @@ public sealed partial class App : Application
         return string.IsNullOrEmpty(teil) || teil == "." || teil == ".." ? null : teil;
     }
 
-    private void BeschrifteSae(string system)
+    private void BeschrifteStrgAltEntf(string system)
     {
         if (_strgAltEntfBeschriftung == null) return;
         _strgAltEntfBeschriftung.Text = system switch
@@ -343,7 +343,7 @@ public sealed partial class App : Application
         ChatAnschliessen(sitzung, melde);
         sitzung.SystemGemeldet += system => Dispatcher.UIThread.Post(() =>
         {
-            BeschrifteSae(system);
+            BeschrifteStrgAltEntf(system);
         });
         sitzung.AktionErgebnis += (_, ok) =>
         {
