@@ -19,11 +19,8 @@ using QRCoder;
 using System.Threading;
 using ElvaVik.Codec.OpenH264;
 using ElvaVik.DeviceDirectory.Client;
-using Process = System.Diagnostics.Process;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using System.Net.Sockets;
 using System.Xml.Linq;
-using Tb = Avalonia.Controls.TextBlock;
 
 namespace ElvaVik.Probe.Avalonia;
 

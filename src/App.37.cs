@@ -20,9 +20,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using QRCoder;
-using XmlPfad = System.Xml.XPath.Extensions;
-using MraElement = System.Xml.Linq.XElement;
-using MraDokument = System.Xml.Linq.XDocument;
 
 namespace ElvaVik.Probe.Avalonia;
 

@@ -1,5 +1,4 @@
 using Av = Avalonia;
-using A = Avalonia.Application;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

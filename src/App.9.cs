@@ -12,7 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ElvaVik.DeviceDirectory.Client;
-using AssetFile = Avalonia.Platform.AssetLoader;
+using Avalonia.Platform;
 namespace ElvaVik.Probe.Avalonia;
 public sealed partial class App : Application
 {
@@ -21,7 +21,7 @@ public sealed partial class App : Application
         if (Desktop) return DesktopKopf();
         // The asset URI is built from the assembly name, so the logo resolves in whichever
         // assembly embeds it.
-        using Stream logo = AssetFile.Open(new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/logo.png"));
+        using Stream logo = AssetLoader.Open(new Uri($"avares://{typeof(App).Assembly.GetName().Name}/Assets/logo.png"));
         Image grafik = new() { Source = new Bitmap(logo), Height = 34, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.Uniform };
         // A corner radius of 22 is half the 44-pixel size, which makes the button a circle.
         Button avatar = new() { Name = "Kontoknopf", Width = 44, Height = 44, Padding = new Thickness(0), CornerRadius = new CornerRadius(22), Background = Skin.Selected, BorderBrush = Skin.Action, BorderThickness = new Thickness(1.5), VerticalAlignment = VerticalAlignment.Center, Content = _avatarText };
@@ -231,7 +231,7 @@ public sealed partial class App : Application
     private static Button Anbieterknopf(string anbieter, string text)
     {
         string name = typeof(App).Assembly.GetName().Name!;
-        using Stream bild = AssetFile.Open(new Uri($"avares://{name}/Assets/{anbieter}-72.png"));
+        using Stream bild = AssetLoader.Open(new Uri($"avares://{name}/Assets/{anbieter}-72.png"));
         Grid inhalt = new();
         inhalt.Children.Add(new Image { Source = new Bitmap(bild), Width = 18, Height = 18, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(11, 0, 0, 0) });
         // 35 on both sides keeps the centred text clear of the logo, which ends at 11 + 18 = 29.

@@ -1,5 +1,3 @@
-// The menus' command is the tray menu's.
-global using CommandInstance = ElvaVik.Probe.Avalonia.DesktopHintergrund.Menueaktion;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;

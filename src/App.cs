@@ -212,11 +212,11 @@ public sealed partial class App : Application
             NativeMenu.SetMenu(fenster, menue);
             NativeMenuItem programm = new(MenueText("DesktopProgramm"));
             programm.Menu = new NativeMenu();
-            programm.Menu.Add(new NativeMenuItem(MenueText("DesktopBeenden")) { Command = new CommandInstance(() => DesktopBeenden?.Invoke()) });
+            programm.Menu.Add(new NativeMenuItem(MenueText("DesktopBeenden")) { Command = new DesktopHintergrund.Menueaktion(() => DesktopBeenden?.Invoke()) });
             menue.Add(programm);
             NativeMenuItem konto = new(Sprache.T("Konto"));
             konto.Menu = new NativeMenu();
-            konto.Menu.Add(new NativeMenuItem(MenueText("DesktopAbmelden")) { Command = new CommandInstance(() => _ = MeldeLokalAbAsync()) });
+            konto.Menu.Add(new NativeMenuItem(MenueText("DesktopAbmelden")) { Command = new DesktopHintergrund.Menueaktion(() => _ = MeldeLokalAbAsync()) });
             menue.Add(konto);
             NativeMenuItem skinmenue = new(MenueText("SkinWechselnNameKurz"));
             skinmenue.Menu = new NativeMenu();
@@ -228,13 +228,13 @@ public sealed partial class App : Application
             {
                 skinmenue.Menu.Add(new NativeMenuItem(MenueText(namensschluessel))
                 {
-                    Command = new CommandInstance(() => DesktopSchemaWaehlen(schema))
+                    Command = new DesktopHintergrund.Menueaktion(() => DesktopSchemaWaehlen(schema))
                 });
             }
-            NativeMenuItem skinhilfe = new(MenueText("DesktopSkinwechselHilfe")) { Command = new CommandInstance(() => DesktopEinstellungenOeffnen(8)) };
+            NativeMenuItem skinhilfe = new(MenueText("DesktopSkinwechselHilfe")) { Command = new DesktopHintergrund.Menueaktion(() => DesktopEinstellungenOeffnen(8)) };
             ((NativeMenu)skinmenue.Menu).Add(skinhilfe);
             konto.Menu.Add(skinmenue);
-            konto.Menu.Add(new NativeMenuItem(MenueText("DesktopHilfe")) { Command = new CommandInstance(() => DesktopEinstellungenOeffnen(8)) });
+            konto.Menu.Add(new NativeMenuItem(MenueText("DesktopHilfe")) { Command = new DesktopHintergrund.Menueaktion(() => DesktopEinstellungenOeffnen(8)) });
         }
         // The menu is built now and rebuilt on every language change so its labels follow the
         // language.
@@ -358,7 +358,7 @@ public sealed partial class App : Application
         {
             PathIcon icon = new() { Data = global::Avalonia.Media.Geometry.Parse(DesktopSymbole.Pfade[symbol]), Width = 18, Height = 18 };
             // Every entry closes the connected window first and only then runs its action.
-            menue.Items.Add(new MenuItem { Header = titel, Icon = icon, Command = new CommandInstance(() => { _desktopVerbindungsfenster?.Close(); tun(); }) });
+            menue.Items.Add(new MenuItem { Header = titel, Icon = icon, Command = new DesktopHintergrund.Menueaktion(() => { _desktopVerbindungsfenster?.Close(); tun(); }) });
         }
         Menuepunkt(Sprache.T("Konto"), "Person", wahl.KontoOeffnen);
         Menuepunkt(Sprache.T("Einstellungen"), "Zahnrad", wahl.AlleEinstellungen);

@@ -12,9 +12,8 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using AB = Avalonia.Automation.AutomationProperties;
-using AP = Avalonia.Automation.Provider.IInvokeProvider;
-using TT = Avalonia.Controls.ToolTip;
+using Avalonia.Automation;
+using Avalonia.Automation.Provider;
 
 namespace ElvaVik.Probe.Avalonia;
 
@@ -31,7 +30,7 @@ internal static class Barrierefreiheit
     public static event Action? TextgroesseGeaendert;
     public static double Textfaktor { get; private set; } = 1;
     /// <summary>The name screen readers announce for the control.</summary>
-    internal static void SetzeName(Control c, string? name) => AB.SetName(c, name);
+    internal static void SetzeName(Control c, string? name) => AutomationProperties.SetName(c, name);
     /// <summary>
     /// Non-finite factors fall back to 1. Others are clamped to 0.8–3.5, so 5 becomes 3.5.
     /// </summary>
@@ -127,15 +126,15 @@ internal static class Barrierefreiheit
             { c.MinHeight = Math.Max(c.MinHeight, c.Height); c.Height = double.NaN; }
         }
         // An explicitly set automation name always wins.
-        if (!string.IsNullOrWhiteSpace(AB.GetName(c))) return;
+        if (!string.IsNullOrWhiteSpace(AutomationProperties.GetName(c))) return;
         // Eine sichtbare Caption ist bereits der richtige, übersetzte Name. Wrapper, die zusätzlich ein
         // ToolTip tragen, dürfen diesen Vorrang nicht überschreiben.
         if (c is ContentControl { Content: string }) return;
         // The name is taken from the placeholder or the button/item content, with a string tooltip
         // as fallback.
         string? name = c switch { TextBox t => t.PlaceholderText, ContentControl t when c is Button or ComboBoxItem => Inhalt(t.Content), _ => null };
-        name = string.IsNullOrWhiteSpace(name) ? TT.GetTip(c) as string : name;
-        if (!string.IsNullOrWhiteSpace(name)) AB.SetName(c, name);
+        name = string.IsNullOrWhiteSpace(name) ? ToolTip.GetTip(c) as string : name;
+        if (!string.IsNullOrWhiteSpace(name)) AutomationProperties.SetName(c, name);
     }
 
     internal static string? Inhalt(object? inhalt) => inhalt switch
@@ -166,7 +165,7 @@ internal sealed class Aktionsflaeche : Border
         if (!e.Handled && e.Key is Key.Enter or Key.Space) { e.Handled = true; Ausloesen(); }
     }
     protected override AutomationPeer OnCreateAutomationPeer() => new Peer(this);
-    sealed class Peer : ControlAutomationPeer, AP
+    sealed class Peer : ControlAutomationPeer, IInvokeProvider
     {
         readonly Aktionsflaeche _flaeche;
         public Peer(Aktionsflaeche c) : base(c) => _flaeche = c;
