@@ -134,7 +134,7 @@ public sealed partial class App : global::Avalonia.Application
         _desktopInhalt.Child = _reiter is 0 or 3 or 6 ? _seite : new ScrollViewer { Content = _seite, Padding = new Thickness(20) };
     }
     private static Control DesktopStatusleiste(string zustand)
-        => DesktopStatusleiste((Control)Werkzeugtext(zustand));
+        => DesktopStatusleiste(Werkzeugtext(zustand));
     private static Control DesktopStatusleiste(Control zustand)
     {
         var version = Werkzeugtext(Sprache.T("Fassung {0}", Fassungsnummer()));

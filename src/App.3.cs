@@ -127,9 +127,8 @@ public sealed partial class App : Application
         // Namen unübersetzt; '' steht für "wie das System".
         (string Code, string Name)[] sprachen = { ("", Sprache.T("Wie das System")), ("de", "Deutsch"), ("en", "English"), ("es", "Español"), ("fr", "Français"), ("it", "Italiano"), ("nl", "Nederlands"), ("pl", "Polski"), ("sv", "Svenska"), ("uk", "Українська"), ("wien", "Weanerisch") };
         // A stored code not in the list gives -1, which falls back to entry 0, "Wie das System".
-        var combo = new ComboBox { ItemsSource = sprachen.Select(s => s.Name).ToArray(), MinHeight = 44, HorizontalAlignment = HorizontalAlignment.Stretch,
+        var sprache = new ComboBox { ItemsSource = sprachen.Select(s => s.Name).ToArray(), MinHeight = 44, HorizontalAlignment = HorizontalAlignment.Stretch,
                                    SelectedIndex = Math.Max(0, Array.FindIndex(sprachen, s => s.Code == SpracheGewaehlt)) };
-        var sprache = combo;
         AutomationProperties.SetName(sprache, Sprache.T("Sprache"));
         sprache.SelectionChanged += (_, _) =>
         {

@@ -232,7 +232,7 @@ public sealed partial class App : Application
                 });
             }
             NativeMenuItem skinhilfe = new(MenueText("DesktopSkinwechselHilfe")) { Command = new DesktopHintergrund.Menueaktion(() => DesktopEinstellungenOeffnen(8)) };
-            ((NativeMenu)skinmenue.Menu).Add(skinhilfe);
+            skinmenue.Menu.Add(skinhilfe);
             konto.Menu.Add(skinmenue);
             konto.Menu.Add(new NativeMenuItem(MenueText("DesktopHilfe")) { Command = new DesktopHintergrund.Menueaktion(() => DesktopEinstellungenOeffnen(8)) });
         }

@@ -54,7 +54,6 @@ public sealed partial class App : global::Avalonia.Application
 
     private global::Avalonia.Controls.Control DesktopArbeitsplatz()
     {
-        var self = this;
         var reiter = new global::Avalonia.Controls.TabControl
         {
             Name = "DesktopArbeitsplatz",
@@ -65,7 +64,7 @@ public sealed partial class App : global::Avalonia.Application
             VerticalContentAlignment = global::Avalonia.Layout.VerticalAlignment.Stretch,
             ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel>(() => new DesktopReiterfeld()),
         };
-        self._desktopReiter = reiter;
+        _desktopReiter = reiter;
         _desktopReiter.Template = new global::Avalonia.Controls.Templates.FuncControlTemplate<global::Avalonia.Controls.TabControl>((tab, namen) =>
         {
             // These presenters are looked up by these exact part names, so the names must not
@@ -93,7 +92,7 @@ public sealed partial class App : global::Avalonia.Application
             inhalt.Children.Add(vorversion);
             // The header row sizes to its content and the selected content takes the rest.
             var aufbau = new global::Avalonia.Controls.Grid { RowDefinitions = new("Auto,*") };
-            aufbau.Children.Add(self.DesktopKopf(kopfhost));
+            aufbau.Children.Add(DesktopKopf(kopfhost));
             global::Avalonia.Controls.Grid.SetRow(inhalt, 1);
             aufbau.Children.Add(inhalt);
             return aufbau;
@@ -116,13 +115,13 @@ public sealed partial class App : global::Avalonia.Application
     {
         // Der Verbinden-Reiter ist ein Reiter wie die Sitzungen dahinter.
         var neu = DesktopKnopf(Sprache.T("Verbinden"), "Plus",
-            new Action(() =>
+            () =>
             {
                 // Selects the overview before switching its view, so the connect form appears
                 // there.
                 if (_desktopReiter != null) _desktopReiter.SelectedIndex = 0;
                 ReiterGewaehlt(1);
-            }), true,
+            }, true,
             DesktopKopfTinte, 16, 28, new Thickness(3), null);
         neu.Name = "DesktopNeueVerbindung";
         var inhalt = new global::Avalonia.Controls.Grid { ColumnDefinitions = new("Auto,*,Auto"), ColumnSpacing = 4 };

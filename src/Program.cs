@@ -140,10 +140,9 @@ public sealed partial class App : Application
             return new Ringseite(titel, Array.Empty<Unterpunkt>(),
                 Sprache.T("Das Zielsystem unterstützt keine eigenen Pfadwerkzeuge."));
         }
-        var konto = _konto!;
         try
         {
-            var datei = vorschau ? "" : EigeneWerkzeuge.KontoDatei(Vermittlung, konto);
+            var datei = vorschau ? "" : EigeneWerkzeuge.KontoDatei(Vermittlung, _konto);
             var alle = vorschau ? _eigeneVorschau! : EigeneWerkzeuge.Lesen(datei);
             // Keep each tool's index in the full list, since Ersetzen and the check below address
             // the file by that index and not by position on this page.
@@ -440,7 +439,7 @@ public sealed partial class App : Application
     {
         if (!Desktop)
         {
-            ((Decorator)_seite).Padding = new Thickness(16, 18, 16,
+            _seite.Padding = new Thickness(16, 18, 16,
                 24 + Uebersicht.UntereLeisteUeberstand);
         }
         // The bar draws above the page, and its overhang is not cut off.
