@@ -39,7 +39,7 @@ public sealed partial class App : global::Avalonia.Application
         Dispatcher.UIThread.Post(async () =>
         {
             // Waits before taking the image so the view has been laid out and drawn.
-            await Task.Delay(BildwacheAbstandMs);
+            await Task.Delay(3000);
             // Auf Telefonbreite, ganz gleich wie breit das Gerät ist.
             ansicht.Width = 390;
             ansicht.Height = 1000;
@@ -66,7 +66,7 @@ public sealed partial class App : global::Avalonia.Application
         fenster.Opened += async (_, _) =>
         {
             // Bildgröße in Vielfachen des Fensters.
-            await Task.Delay(BildwacheAbstandMs);
+            await Task.Delay(3000);
             // Only factors from 1 to 3 are accepted. A missing, unparsable or out-of-range value
             // gives 2.
             var bildfaktor = int.TryParse(Environment.GetEnvironmentVariable("ELVAVIK_BILDFAKTOR"),
@@ -320,7 +320,7 @@ public sealed partial class App : global::Avalonia.Application
             SondertastenOffen = !zeile.IsVisible;
             zeile.IsVisible = SondertastenOffen;
             ZeichneSondertastenSchalter();
-            Vibrieren?.Invoke(0);
+            Vibrieren?.Invoke(Spuerbar.Leicht);
             // Focus goes back to the keyboard field so typing continues after the tap.
             _tastaturfeld?.Focus();
         };
@@ -349,7 +349,7 @@ public sealed partial class App : global::Avalonia.Application
                     _ => Haltezustand.Aus,
                 };
                 // Kurze Rückmeldung über die Hülle.
-                Vibrieren?.Invoke(0);
+                Vibrieren?.Invoke(Spuerbar.Leicht);
                 ZeichneHaltetasten();
                 _tastaturfeld?.Focus();
             };

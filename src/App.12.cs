@@ -241,7 +241,7 @@ public sealed partial class App : Application
     }
 
     private static bool IstHaltetaste(int vk)
-        => vk is >= 0x10 and <= 0x12 or 0x14 or 0x5B or 0x5C;
+        => vk is >= Umschalt and <= Alt or 0x14 or Win or 0x5C;
 
     /// <summary>
     /// Taste, die auf diesem Rechner ein Zeichen ergibt; sie geht als Text-Eingang hinueber.
@@ -271,11 +271,11 @@ public sealed partial class App : Application
             Key.Left => 0x25, Key.Up => 0x26, Key.Right => 0x27, Key.Down => 0x28,
             Key.Insert => 0x2D, Key.Delete => 0x2E,
             Key.CapsLock => 0x14, Key.PrintScreen => 0x2C,
-            Key.LeftShift or Key.RightShift => 0x10,
+            Key.LeftShift or Key.RightShift => Umschalt,
             // Unter macOS geht die Befehlstaste als Strg hinueber.
-            Key.LWin when !OperatingSystem.IsMacOS() => 0x5B, Key.RWin when !OperatingSystem.IsMacOS() => 0x5C,
-            Key.LWin or Key.RWin => 0x11,
-            Key.LeftCtrl or Key.RightCtrl => OperatingSystem.IsMacOS() && mac ? 0x5B : 0x11, Key.LeftAlt or Key.RightAlt => 0x12,
+            Key.LWin when !OperatingSystem.IsMacOS() => Win, Key.RWin when !OperatingSystem.IsMacOS() => 0x5C,
+            Key.LWin or Key.RWin => Strg,
+            Key.LeftCtrl or Key.RightCtrl => OperatingSystem.IsMacOS() && mac ? Win : Strg, Key.LeftAlt or Key.RightAlt => Alt,
             Key.Multiply => 0x6A, Key.Add => 0x6B, Key.Subtract => 0x6D, Key.Decimal => 0x6E, Key.Divide => 0x6F,
             _ => 0,
         };

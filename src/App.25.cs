@@ -29,7 +29,7 @@ public sealed partial class App : Application
     } internal void LangGehalten() {
         if (start is not null && !gezogen && finger.Count == 1)
             app.ZeigeZustand(Sprache.T("Loslassen: Rechtsklick · Ziehen: Taste halten"));
-        Vibrieren?.Invoke(0);
+        Vibrieren?.Invoke(Spuerbar.Leicht);
     } internal void Bewegt(object? a, PointerEventArgs e) {
         if (app._sitzung is null) return;
         if (finger.ContainsKey(e.Pointer.Id)) finger[e.Pointer.Id] = e.GetPosition(Rahmen());
@@ -53,7 +53,7 @@ public sealed partial class App : Application
             {
                 gezogen = true; halteUhr?.Dispose();
                 // die Taste geht erst runter, wenn die Ziehabsicht klar ist: lange gehalten, oder Doppeltipp
-                if (zieheMitTaste || uhr!.ElapsedMilliseconds >= 500) { app._sitzung.Taste(0, true); tasteUnten = true; app.ZeigeZustand(Sprache.T("Taste gedrückt")); Vibrieren?.Invoke(0); }
+                if (zieheMitTaste || uhr!.ElapsedMilliseconds >= 500) { app._sitzung.Taste(0, true); tasteUnten = true; app.ZeigeZustand(Sprache.T("Taste gedrückt")); Vibrieren?.Invoke(Spuerbar.Leicht); }
                 else app.ZeigeZustand(null);                // erst losgelaufen: der Hinweis gehörte zur Berührung, kein Nachhall
             }
             // Ziehen wie auf dem Trackpad: der Zeiger läuft vom letzten Stand aus
@@ -73,7 +73,7 @@ public sealed partial class App : Application
         if (geste is { } beginn) {
             if (finger.Count == 0) {
                 geste = null;
-                if (app._sitzung is { } sitzung && Touchpad && zweiFinger!.ElapsedMilliseconds < 350 && Math.Abs(zoom - beginn.Item3) < 0.03 && (versatz - beginn.Item4).Length < 6) { sitzung.Taste(1, true); sitzung.Taste(1, false); Vibrieren?.Invoke(1); }
+                if (app._sitzung is { } sitzung && Touchpad && zweiFinger!.ElapsedMilliseconds < 350 && Math.Abs(zoom - beginn.Item3) < 0.03 && (versatz - beginn.Item4).Length < 6) { sitzung.Taste(1, true); sitzung.Taste(1, false); Vibrieren?.Invoke(Spuerbar.Deutlich); }
             }
             e.Pointer.Capture(null);
             return;
@@ -87,13 +87,13 @@ public sealed partial class App : Application
             Protokoll?.Invoke($"Touchpad: {uhr!.ElapsedMilliseconds} ms, Weg {weg:0} (Abschluss), bewegt {gezogen}");
             if (gezogen || weg > 8) { tippUhr!.Reset(); return; }   // Bewegung ist kein Tipp, auch wenn der Abschluss eng am Start liegt
             var l = uhr!.ElapsedMilliseconds >= 500 ? 1 : 0;
-            if (l == 1) Vibrieren?.Invoke(1);                       // bestätigt die Rechtstaste
+            if (l == 1) Vibrieren?.Invoke(Spuerbar.Deutlich);                       // bestätigt die Rechtstaste
             app._sitzung.Taste(l, true); app._sitzung.Taste(l, false);
             tippOrt = s; tippUhr.Restart(); return;
         }
         if (gezogen) { app._sitzung.Taste(0, false); return; }
         var n = uhr!.ElapsedMilliseconds >= 600 ? 1 : 0;             // lange Berührung = Rechtsklick
-        if (n == 1) Vibrieren?.Invoke(1);
+        if (n == 1) Vibrieren?.Invoke(Spuerbar.Deutlich);
         app._sitzung.Taste(n, true); app._sitzung.Taste(n, false);
     } internal void ErfassungVerloren(object? a, PointerCaptureLostEventArgs e) => finger.Remove(e.Pointer.Id);
     internal void ZoomAufheben() { zoom = 1; versatz = new Vector(0, 0); finger.Clear(); geste = null; Anwenden(); } internal void Gedreht(object? a, PointerWheelEventArgs e) {

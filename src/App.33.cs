@@ -206,7 +206,7 @@ public sealed partial class App : Application
             // The QR size is the window width minus 96, clamped to 200–520. A width of 390 gives
             // 294, a width of 250 gives 200, and a width of 700 gives 520.
             var groesse = Math.Min(520d, Math.Max(200d, breite - 96d));
-            Vibrieren?.Invoke(5);
+            Vibrieren?.Invoke(Spuerbar.Hinweis);
             app.Bearbeitungsfenster(new Border
             {
                 Background = Brushes.White,

@@ -146,9 +146,8 @@ namespace ElvaVik.Probe.Avalonia
         internal static double Federkurve(double t)
         {
             double x = t - 1;
-            // At t = 1 this gives 1 with zero slope. At t = 0 it gives Tempo − 1.4, so the curve
-            // starts at 0 only when Tempo is 1.4.
-            return 1 + 2.4 * x * x * x + Tempo * x * x;
+            // At t = 1 this gives 1 with zero slope; at t = 0 it gives 1 - 2.4 + 1.4 = 0.
+            return 1 + 2.4 * x * x * x + 1.4 * x * x;
         }
 
         /// <summary>
@@ -181,12 +180,12 @@ namespace ElvaVik.Probe.Avalonia
         internal static async Task KopierenAsync(string text, Button knopf, TextBlock? hinweis)
         {
             // Without a top level the copy is skipped, but the feedback still shows.
-            IClipboard zwischenablage = TopLevel.GetTopLevel(knopf)?.Clipboard!;
+            IClipboard? zwischenablage = TopLevel.GetTopLevel(knopf)?.Clipboard;
             if (zwischenablage is not null)
             {
                 await zwischenablage.SetTextAsync(text);
             }
-            Vibrieren?.Invoke(3); // Bestätigung fühlbar
+            Vibrieren?.Invoke(Spuerbar.Bestaetigung); // Bestätigung fühlbar
             // The current content is kept so it can be restored after two seconds.
             object? alt = knopf.Content;
             if (hinweis is null)
@@ -337,7 +336,6 @@ namespace ElvaVik.Probe.Avalonia
                 // Stacked: the title line, then every group with its gap, then the sign-out button
                 // if shown.
                 return Math.Ceiling(1.3 * TitelSchrift)
-                    + 0
                     + gruppen.Sum(g => Abstand + Gruppenzeilenhoehe(g))
                     + (abmelden ? Abstand + Abmelden : 0);
             }

@@ -191,7 +191,7 @@ public sealed partial class App : Application
                 // old catalog.
                 if (Vorschau || ReferenceEquals(katalog, app._katalog))
                 {
-                    Vibrieren?.Invoke(3);
+                    Vibrieren?.Invoke(Spuerbar.Bestaetigung);
                     app._bearbeitungsfensterZu?.Invoke();
                     app._desktopFilter = aenderung.neu == null ? "alle" : "gruppe:" + aenderung.neu;
                     app.Zeige(0);
@@ -199,8 +199,8 @@ public sealed partial class App : Application
             }
             catch (Exception ex)
             {
-                Vibrieren?.Invoke(4);
-                fehler.Text = Sprache.T("Nicht gespeichert: {0}", new object[] { ex.Message });
+                Vibrieren?.Invoke(Spuerbar.Fehler);
+                fehler.Text = Sprache.T("Nicht gespeichert: {0}", ex.Message);
             }
             finally
             {

@@ -54,7 +54,7 @@ public sealed partial class App : Application
                     },
                 };
                 // The menu closes before the scheme is applied.
-                zeile.Click += (_, _) => { menue.Hide(); Vibrieren?.Invoke(3); SetzeSchema(schema); };
+                zeile.Click += (_, _) => { menue.Hide(); Vibrieren?.Invoke(Spuerbar.Bestaetigung); SetzeSchema(schema); };
                 inhalt.Children.Add(zeile);
             }
             menue.ShowAt(farbe);

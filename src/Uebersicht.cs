@@ -574,7 +574,7 @@ public static class Uebersicht
         karte.ContextRequested += (_, e) =>
         {
             e.Handled = true;
-            App.Vibrieren?.Invoke(1);
+            App.Vibrieren?.Invoke(App.Spuerbar.Deutlich);
             if (Rechtsklick is { } menue) menue(g, karte, verbinden);
             else Bearbeiten?.Invoke(g, karte);
         };
