@@ -220,7 +220,7 @@ public sealed partial class App : Application
             },
         };
         entsperren.Click += async (_, _) => await EntsperrenAsync(true);
-        var oben = new StackPanel { Spacing = 0, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(24, DesktopVerbindenRand, 24, 12), Children = { logo } };
+        var oben = new StackPanel { Spacing = 0, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(24, 64, 24, 12), Children = { logo } };
         // The negative top margin pulls the title up into the transparent lower part of the glow
         // box. The size handler reduces it to -14 when the box shrinks to 200.
         var titel = new TextBlock { Text = Sprache.T("Gesperrt"), Foreground = Brushes.White, FontSize = 28, FontWeight = FontWeight.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, -40, 0, 0) };
@@ -284,7 +284,7 @@ public sealed partial class App : Application
             var kastenmass = knapp ? 200 : 320;
             // Box and glow must stay the same size, otherwise the glow is clipped or off centre.
             mitte.Width = schein.Width = schein.Height = mitte.Height = kastenmass;
-            // Replaces the initial DesktopVerbindenRand top margin on the first size change.
+            // Replaces the initial 64 top margin on the first size change.
             oben.Margin = new Thickness(24, knapp ? 20 : 64, 24, knapp ? 4 : 12);
             unten.Margin = new Thickness(0, knapp ? 6 : 12, 0, knapp ? 12 : 34);
             inhalt.Spacing = knapp ? 10 : 14;

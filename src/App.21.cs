@@ -196,8 +196,8 @@ public sealed partial class App : Application
                     if (e.Property == TextBlock.TextProperty) Kuerze();
                 };
                 // Labels stay hidden except for SendCadButton, or when the text factor is larger
-                // than Tempo.
-                text.IsVisible = k.Name == "SendCadButton" || Barrierefreiheit.Textfaktor > Tempo;
+                // than Textfaktorgrenze.
+                text.IsVisible = k.Name == "SendCadButton" || Barrierefreiheit.Textfaktor > Textfaktorgrenze;
                 text.FontSize = 11.5;
                 // Der Knopfinhalt steht mittig, damit Knöpfe verschiedener Höhe in der Leiste nicht verrutschen.
                 k.VerticalContentAlignment = VerticalAlignment.Center;

@@ -59,7 +59,7 @@ public sealed partial class App : Application
             // Ziehen wie auf dem Trackpad: der Zeiger läuft vom letzten Stand aus
             if (gezogen && Bildgroesse() is (var sx, var sy)) {
                 var (zsx, zsy) = app._zeigerstelle ?? (0.5, 0.5);
-                var q = (Math.Clamp(zsx + (pf.X - letzte.X) / zoom * Tempo / sx, 0, 1), Math.Clamp(zsy + (pf.Y - letzte.Y) / zoom * Tempo / sy, 0, 1));
+                var q = (Math.Clamp(zsx + (pf.X - letzte.X) / zoom * 1.4 / sx, 0, 1), Math.Clamp(zsy + (pf.Y - letzte.Y) / zoom * 1.4 / sy, 0, 1));
                 app._eigeneBewegungBis = DateTime.UtcNow.AddMilliseconds(600);
                 app._sitzung.Zeiger(q.Item1, q.Item2); app.SetzeZeiger(q); HalteImBlick(q, (sx, sy)); }
             if (gezogen) letzte = pf;

@@ -230,9 +230,9 @@ public sealed partial class App : Application
             pfeil.IsVisible = !abmelden;
             pfeil.Margin = new(8, 0, 0, 0);
             DockPanel.SetDock(pfeil, Dock.Right);
-            // Up to Tempo the title is trimmed with an ellipsis. Above it, the Viewbox only
+            // Up to Textfaktorgrenze the title is trimmed with an ellipsis. Above it, the Viewbox only
             // shrinks the title to fit and never enlarges it.
-            var text = Barrierefreiheit.Textfaktor <= Tempo
+            var text = Barrierefreiheit.Textfaktor <= Textfaktorgrenze
                 ? (Control)new TextBlock
                 {
                     Text = punkt.Titel, FontSize = schrift, Foreground = farbe,
@@ -268,11 +268,11 @@ public sealed partial class App : Application
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 Content = panel,
             };
-            // A fixed row height applies only up to Tempo. Above it the row keeps its minimum
+            // A fixed row height applies only up to Textfaktorgrenze. Above it the row keeps its minimum
             // height and padding so larger text can grow it. Compact rows are capped at 52.
             if (zeilenhoehe is { } hoehe)
             {
-                if (Barrierefreiheit.Textfaktor <= Tempo)
+                if (Barrierefreiheit.Textfaktor <= Textfaktorgrenze)
                 {
                     zeile.MinHeight = 0;
                     zeile.Height = KompakteZeilen ? Math.Min(hoehe, 52) : hoehe;

@@ -72,7 +72,7 @@ public sealed partial class App : Application
     {
         var leiste = Desktop
             ? new WrapPanel { Margin = new Thickness(0), ItemWidth = 62, ItemHeight = 50, VerticalAlignment = VerticalAlignment.Center }
-            : new WrapPanel { Margin = new Thickness(4, 0, 4, 4), ItemWidth = DesktopVerbindenRand, ItemHeight = 54 };
+            : new WrapPanel { Margin = new Thickness(4, 0, 4, 4), ItemWidth = 64, ItemHeight = 54 };
         leiste.Children.Add(tastatur);
         // Werkzeugmenues holds the toolbar's menus: keys, screens, files, clipboard and touch mode.
         var menues = new Werkzeugmenues { app = this, melde = melde };

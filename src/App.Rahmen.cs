@@ -27,13 +27,10 @@ public sealed partial class App : global::Avalonia.Application
     // Font of the whole interface; Programm registers Inter with WithInterFont.
     private const string Schrift = "fonts:Inter#Inter";
 
-    // Text factor up to which labels stay hidden and rows compact; the touch and ring code use the
-    // same 1.4.
-    private const double Tempo = 1.4;
+    // Text factor up to which labels stay hidden and rows compact.
+    private const double Textfaktorgrenze = 1.4;
 
-    // Row height of the start switches and connect rows, tool width on the phone bar, the lock
-    // screen's top margin before its first resize (which sets 64 or 20) and the side room of the
-    // own-tool form.
+    // Row height of the start switches and connect rows and the side room of the own-tool form.
     internal const double DesktopVerbindenRand = 64;
 
     // The tabs sit on Paper, so their ink follows the scheme. The header buttons sit on Brand,

@@ -132,7 +132,7 @@ public sealed partial class App
                 // 0.6, and shrinks to a quarter while flying in.
                 groesse = Math.Max(0.6, 1.18 - 0.24 * weg) * (0.25 + 0.75 * s);
                 sicht = (weg < 0.5 ? 1 : weg < 1.5 ? 0.92 - 0.2 * (weg - 0.5) : Math.Max(0, 0.5 - 0.4 * (weg - 1.5)))
-                    * Math.Clamp(offen * Tempo, 0, 1);
+                    * Math.Clamp(offen * 1.4, 0, 1);
             }
             else
             {
@@ -296,7 +296,7 @@ public sealed partial class App
     Border RingKachel(Unterpunkt p, int index)
     {
         var figur = new StackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        figur.Children.Add(Symbol.Zeichne(p.Symbol, HudSymbol, 24, Tempo));
+        figur.Children.Add(Symbol.Zeichne(p.Symbol, HudSymbol, 24, 1.4));
         var namenskarte = new Border
         {
             Background = new SolidColorBrush(Color.Parse("#D90B1220")), CornerRadius = new CornerRadius(4),
