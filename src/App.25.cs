@@ -78,8 +78,8 @@ public sealed partial class App : Application
             e.Pointer.Capture(null);
             return;
         }
-        if (app._sitzung is null || start is not { } _startG) return;
-        e.Handled = true; var s = _startG; start = null; e.Pointer.Capture(null);
+        if (app._sitzung is null || start is not { } s) return;
+        e.Handled = true; start = null; e.Pointer.Capture(null);
         if (Touchpad) {
             if (tasteUnten) { app._sitzung.Taste(0, false); tasteUnten = false; }     // gehaltene Taste loslassen, aber es gab keinen Klick zu senden
             app.ZeigeZustand(null); zieheMitTaste = false;

@@ -25,8 +25,7 @@ public sealed partial class App : global::Avalonia.Application {
                 MenuFlyout flyout = new global::Avalonia.Controls.MenuFlyout();
                 MenuItem senden = App.Eintrag(Sprache.T("Zwischenablage zum Rechner senden"), new global::System.Action(async delegate {
                     global::Avalonia.Input.Platform.IClipboard clip = global::Avalonia.Controls.TopLevel.GetTopLevel(this.ablage)?.Clipboard;
-                    string inhalt;
-                    inhalt = ((clip == null) ? null : await global::Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(clip));
+                    string inhalt = clip == null ? null : await global::Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(clip);
                     if (string.IsNullOrEmpty(inhalt)) {
                         this.melde.Invoke(App.Desktop ? Sprache.T("Zwischenablage ist leer.") : Sprache.T("Zwischenablage am Handy ist leer"));
                     }
@@ -233,8 +232,7 @@ public sealed partial class App : global::Avalonia.Application {
         public App app;
 
         internal void SeitenFreihalten() {
-            global::Avalonia.Thickness safeAreaPadding;
-            safeAreaPadding = this.raender.SafeAreaPadding;
+            var safeAreaPadding = this.raender.SafeAreaPadding;
             this.app._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12, 16 + safeAreaPadding.Right, 12);
             this.app._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, 0);
         }
@@ -244,8 +242,7 @@ public sealed partial class App : global::Avalonia.Application {
         }
 
         internal void RundumFreihalten() {
-            global::Avalonia.Thickness safeAreaPadding;
-            safeAreaPadding = this.raender.SafeAreaPadding;
+            var safeAreaPadding = this.raender.SafeAreaPadding;
             this.app._kopf.Padding = new global::Avalonia.Thickness(16 + safeAreaPadding.Left, 12 + safeAreaPadding.Top, 16 + safeAreaPadding.Right, 12);
             this.app._leiste.Padding = new global::Avalonia.Thickness(safeAreaPadding.Left, 0, safeAreaPadding.Right, safeAreaPadding.Bottom);
         }
@@ -262,7 +259,7 @@ public sealed partial class App : global::Avalonia.Application {
         internal void Aufdecken(bool offen) {
             this.feld.RevealPassword = offen;
             this.zeichen.Data = global::Avalonia.Media.Geometry.Parse(offen ? AugeZu : AugeOffen);
-            this.zeichen.Stroke = (global::Avalonia.Media.IBrush)(offen ? Skin.Action : Skin.Subtle);
+            this.zeichen.Stroke = offen ? Skin.Action : Skin.Subtle;
             this.uhr?.Stop();
             if (offen) {
                 this.uhr = new global::Avalonia.Threading.DispatcherTimer {
@@ -349,7 +346,7 @@ public sealed partial class App : global::Avalonia.Application {
                     if (wait > 0) {
                         await Task.Delay(TimeSpan.FromSeconds(wait));
                     }
-                    object clientId = await ElvaVik.Probe.Kern.MicrosoftHandy.ClientIdAsync(Vermittlung);
+                    var clientId = await ElvaVik.Probe.Kern.MicrosoftHandy.ClientIdAsync(Vermittlung);
                     if (clientId != null) {
                         App._microsoftBereit = true;
                         Dispatcher.UIThread.Post(this.microsoftZeigen ?? (this.microsoftZeigen = () => {
@@ -359,10 +356,7 @@ public sealed partial class App : global::Avalonia.Application {
                     }
                 }
                 catch (Exception ex) {
-                    Action<string> protokoll;
-                    if ((protokoll = Protokoll) != null) {
-                        protokoll("Microsoft-Anmeldung nicht abfragbar: " + ex.GetType().Name);
-                    }
+                    Protokoll?.Invoke("Microsoft-Anmeldung nicht abfragbar: " + ex.GetType().Name);
                 }
             }
         }

@@ -406,7 +406,7 @@ public sealed partial class App : Application
         /// This is a reference comparison against the selected tab.
         /// </summary>
         internal bool IstAktiverReiter((App, TabItem, string) s) =>
-            (object)s.Item2 == app._desktopReiter?.SelectedItem;
+            s.Item2 == app._desktopReiter?.SelectedItem;
 
         internal void TrennenAktualisieren(object? sender, EventArgs e) =>
             trennen.IsEnabled = app._desktopSitzungen.Any(IstAktiverReiter);

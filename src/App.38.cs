@@ -125,7 +125,7 @@ public sealed partial class App : Application
             {
                 new TextBlock
                 {
-                    Text = g.Name, Foreground = Skin.Ink, FontSize = Desktop ? 14 : Umschalt,
+                    Text = g.Name, Foreground = Skin.Ink, FontSize = Desktop ? 14 : 16,
                     FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis,
                 },
                 status,
@@ -201,7 +201,7 @@ public sealed partial class App : Application
                 // delegates are replaced by the Laufband versions. Handlers attached afterwards
                 // therefore act on the replacements. If the toolbar is not a Panel, the floating
                 // border stays.
-                werkzeug = (Border)Laufband(hauptleiste, out zeigeWerkzeug, out versteckeWerkzeug, out werkzeugOffen);
+                werkzeug = Laufband(hauptleiste, out zeigeWerkzeug, out versteckeWerkzeug, out werkzeugOffen);
                 schluessel = LaufbandKnopf();
             }
         }
@@ -398,10 +398,9 @@ public sealed partial class App : Application
                 // The frame callback runs outside the UI thread; the companion stamps the output for
                 // the watchdog.
                 _dekoder = begleiter.dekoder = LiveDekoder!(begleiter.ZeigeBild);
-                var dekoder = _dekoder;
                 Protokoll?.Invoke(Bildstreckenwerte.Diagnose("AppAnzeige: StillMs=2500 ms, AbstandMs=3000 ms, TaktMs=500 ms",
                     typeof(App).Assembly.GetName().Version,
-                    $"decoder={dekoder.GetType().Name}; stillMs={BildwacheStillMs}; abstandMs={BildwacheAbstandMs}; taktMs={BildwacheTaktMs}; verlustfreiesStandbild=false"));
+                    $"decoder={begleiter.dekoder.GetType().Name}; stillMs={BildwacheStillMs}; abstandMs={BildwacheAbstandMs}; taktMs={BildwacheTaktMs}; verlustfreiesStandbild=false"));
                 // Nur wenn Konto und Gerät noch dieselben sind, gilt das Standbild.
                 begleiter.eigenesGeraet = eigenesGeraet && _konto == konto && g.HostId != _einmalHostId
                     && _geraete is not null && _geraete.Any(z => z.HostId == g.HostId);
