@@ -118,8 +118,8 @@ internal static class Barrierefreiheit
             }
             if (c is TextBlock text && double.IsFinite(text.LineHeight))
             {
-                var ausgang = alt; ausgang.Zeile ??= text.LineHeight;
-                text.LineHeight = ausgang.Zeile.Value * Textfaktor;
+                alt.Zeile ??= text.LineHeight;
+                text.LineHeight = alt.Zeile.Value * Textfaktor;
             }
             // A fixed height becomes a minimum height so enlarged text can grow the control.
             if ((c is Button or TextBox or ComboBox) && Textfaktor > 1 && double.IsFinite(c.Height))

@@ -6,7 +6,7 @@ using Avalonia.Platform;
 namespace ElvaVik.Probe.Avalonia;
 
 /// <summary>
-/// Desktop-Hälfte K-016: das Fenster versteckt sich statt zu schließen und das Programm läuft
+/// Desktop-Hälfte: das Fenster versteckt sich statt zu schließen und das Programm läuft
 /// im Infobereich. "Beenden" tut das Ende; das Schließkreuz nur, wenn die Einstellung es sagt.
 /// </summary>
 public sealed class DesktopHintergrund : IDisposable

@@ -248,7 +248,7 @@ public static class Uebersicht
         var kopf = GeraeteTitel(geraete.Count, Bild);
         var online = geraete.Count(g => g.Online);
         Control chipLeiste = umbrechen
-            ? (Control)chips
+            ? chips
             : new ScrollViewer { Content = chips, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 Padding = new Thickness(0, 0, 0, 2) };
         var suchzeile = new Panel { Children = { suchfeld, lupe } };
@@ -1064,14 +1064,14 @@ public static class Uebersicht
                 platz.Children.Add(Beschriftung(beschriftung, gruppe, raster.Children.Count));
                 Grid.SetColumn(platz, raster.Children.Count);
                 raster.Children.Add(platz);
-                // The -30 top margin must match KugelUeberstand, which tells callers how far the
+                // The top margin is -KugelUeberstand, which also tells callers how far the
                 // ball reaches above the bar.
                 var anker = new Aktionsflaeche
                 {
                     Width = 62, Height = 62, CornerRadius = new CornerRadius(31),
                     Background = bedienbar ? Skin.Action : Skin.Subtle, BorderBrush = Skin.Paper,
                     BorderThickness = new Thickness(5), HorizontalAlignment = HorizontalAlignment.Center,
-                    VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, -30, 0, 0),
+                    VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, -KugelUeberstand, 0, 0),
                     Cursor = new Cursor(StandardCursorType.Hand),
                     Child = Symbol.Zeichne("M4,4 H10 V10 H4 Z M14,4 H20 V10 H14 Z M4,14 H10 V20 H4 Z M14,14 H16.5 V16.5 H14 Z M17.5,17.5 H20 V20 H17.5 Z M14,19.5 H15.5 M19.5,14 V15.5", Skin.OnAction, 26, 2)
                 };
