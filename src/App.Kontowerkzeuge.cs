@@ -110,7 +110,7 @@ public sealed partial class App : Application
             // Eine Ablage ohne Schreibrecht (Loginschirm, Kiosk) blendet hier still aus.
         }
     }
-    // The tool buttons use EigenerWerkzeugring (App.30.cs), whose pages also open, move and
+    // The tool buttons use EigenerWerkzeugring, whose pages also open, move and
     // remove a tool; it hands over to this ring where a device has no own tools, to say why.
     private Ringseite EigenerKontoWerkzeugring(Control bezug, Fernsitzung? s,
         System.Collections.Generic.IReadOnlyList<Fernsitzung.Werkzeug> angeboten,
@@ -157,7 +157,7 @@ public sealed partial class App : Application
                         () => vorschau || s == _sitzung && s?.IstOffen == true,
                         werkzeug =>
                         {
-                            // Preview adds to the in-memory list, as App.30's ring does.
+                            // Preview adds to the in-memory list, as EigenerWerkzeugring does.
                             if (!vorschau) return EigeneWerkzeuge.Anhaengen(datei, werkzeug);
                             _eigeneVorschau = [.. _eigeneVorschau, werkzeug];
                             return true;
